@@ -1,0 +1,6 @@
+namespace LanraVia.Geo
+{
+    class ConcaveHull
+    {
+    }
+}

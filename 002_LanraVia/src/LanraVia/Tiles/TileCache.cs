@@ -1,0 +1,6 @@
+namespace LanraVia.Tiles
+{
+	public class TileCache
+	{
+	}
+}

@@ -1,0 +1,8 @@
+namespace BrareVia {
+	public partial class Resource {
+		public partial class Style {
+			static Style () => global::Android.Runtime.ResourceIdManager.UpdateIdValues ();
+			Style () { }
+		}
+	}
+}
