@@ -36,7 +36,7 @@ namespace BraroTec
 				// button opens the wiki page for the current resource language.
 				if (!await CurrentPage.DisplayAlert(title, helptext, AppResources.CloseButton, "Wiki"))
 				{
-					Device.OpenUri(new Uri(String.Format(LanraVia.PlatformDependand.WikiBase, AppResources.ResourceLanguage, wiki_chapter)));
+					Device.OpenUri(new Uri(String.Format(LanraVia.PlatformDependant.WikiBase, AppResources.ResourceLanguage, wiki_chapter)));
 				}
 			}
 		}

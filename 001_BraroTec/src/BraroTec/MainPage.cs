@@ -36,7 +36,7 @@ namespace BraroTec
 		public MainPage()
 		{
 			Title = "Start";
-			BackgroundColor = Color.FromHex(PlatformDependand.BackcolorHex);
+			BackgroundColor = Color.FromHex(PlatformDependant.BackcolorHex);
 
 			int offset = 2;
 
@@ -239,11 +239,11 @@ namespace BraroTec
 				// The readme is an embedded resource in this assembly, so its name needs the
 				// "BraroTec." namespace prefix.
 				var info = typeof(MainPage).GetTypeInfo().Assembly;
-				var infotext = HelperX.ReadTextFromResource("BraroTec." + PlatformDependand.Readme, info);
+				var infotext = HelperX.ReadTextFromResource("BraroTec." + PlatformDependant.Readme, info);
 				infotext = App.HelperOS.AssemblyVersions + "\n\n" + infotext + "\n\n" + App.HelperOS.StorageInfo;
 				// The combined text is used as a format string with the application title as {0},
 				// so any other braces in the readme or the info parts must be format-valid.
-				HelperXF.Message(String.Format(infotext,PlatformDependand.ApplicationTitle),"Info");
+				HelperXF.Message(String.Format(infotext,PlatformDependant.ApplicationTitle),"Info");
 			}
 		}
 		#endregion
@@ -282,7 +282,7 @@ namespace BraroTec
 			// On Android no background image is added at all.
 			if (Device.OS != TargetPlatform.Android)
 			{
-				imgBack.Source = (FileImageSource)HelperXF.IconFileName(string.Format("images/{0}_main_portrait.jpg", PlatformDependand.FileSuffix));
+				imgBack.Source = (FileImageSource)HelperXF.IconFileName(string.Format("images/{0}_main_portrait.jpg", PlatformDependant.FileSuffix));
 				// Added first so the image spans all cells beneath the tiles; children added later
 				// are drawn on top of it.
 				grdPortrait.Children.Add(imgBack, 0, 2, 0, 4);
@@ -309,7 +309,7 @@ namespace BraroTec
 
 			if (Device.OS != TargetPlatform.Android)
 			{
-				imgBack.Source = (FileImageSource)HelperXF.IconFileName(string.Format("images/{0}_main_land.jpg", PlatformDependand.FileSuffix));
+				imgBack.Source = (FileImageSource)HelperXF.IconFileName(string.Format("images/{0}_main_land.jpg", PlatformDependant.FileSuffix));
 				// Spans all three columns and rows, behind everything added afterwards.
 				grdLandscape.Children.Add(imgBack, 0, 3, 0, 3);
 			}

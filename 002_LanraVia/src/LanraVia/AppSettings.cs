@@ -1,19 +1,18 @@
 using System;
 using System.Collections.Generic;
-using LanraVia.Db.Sorting;
+using static LanraVia.Db.Sorting;
+using static LanraVia.WeatherOnline;
 using LanraVia.Db.Style;
 using LanraVia.Declares;
 using LanraVia.Declares.RoutingCommon;
 using LanraVia.Geo;
-using LanraVia.Geo.Converter.Garmin;
-using LanraVia.Geo.Units;
+using static LanraVia.Geo.Units;
 using LanraVia.NetDrop;
 using LanraVia.Portal;
 using LanraVia.Portal.Weather;
 using LanraVia.User;
 using LanraVia.Declares.Clouds;
 using LanraVia.Db;
-using LanraVia.Db.Types;
 using LanraVia.Declares.Map;
 using LanraVia.Declares.CompassControl;
 using LanraVia.Navi.Profiles;
@@ -165,6 +164,9 @@ namespace LanraVia
 
         private const string NaviInfoVisibleKeyName = "NaviInfoVisible";
         private const bool NaviInfoVisibleDefault = false;
+
+        private const string SearchInfoVisibleKeyName = "SearchInfoVisible";
+        private const bool SearchInfoVisibleDefault = false;
 
         private const string SearchLastKeyName = "SearchLast";
         private const string SearchLastDefault = "";
@@ -350,10 +352,10 @@ namespace LanraVia
         private const string LocalFolderTokenDefault = "";
 
         private const string CoordinatesystemKeyName = "Coordinatesystem";
-        private const eCoordinatesystem CoordinatesystemDefault = eCoordinatesystem.DDMMM;
+        private const eCoordinatesystem CoordinatesystemDefault = eCoordinatesystem.CSWGS84dgm;
 
         private const string UnitsKeyName = "Units";
-        private const eUnits UnitsDefault = eUnits.Metric;
+        private const eUnits UnitsDefault = eUnits.meter_kilometer;
 
         private const string WeatherModeKeyName = "WeatherMode";
         private const eMode WeatherModeDefault = eMode.Today_at_my_location;
@@ -1035,6 +1037,12 @@ namespace LanraVia
             {
                 AddOrUpdateValue(NaviInfoVisibleKeyName, value);
             }
+        }
+
+        public bool SearchInfoVisible
+        {
+            get { return GetValueOrDefault(SearchInfoVisibleKeyName, SearchInfoVisibleDefault); }
+            set { AddOrUpdateValue(SearchInfoVisibleKeyName, value); }
         }
         
         public string SearchLast

@@ -293,7 +293,7 @@ namespace Brinorel.MapEngine.Layer
                                 vm.LevelOfDetail == eLevelOfDetail.Minimal ? 13 :
                                 vm.LevelOfDetail == eLevelOfDetail.Medium ? 12 :
                                 vm.LevelOfDetail == eLevelOfDetail.Maximal ? 11 :
-                                vm.LevelOfDetail == eLevelOfDetail.full ? 3 :
+                                vm.LevelOfDetail == eLevelOfDetail.Full ? 3 :
                                 12;
 
 
@@ -314,7 +314,7 @@ namespace Brinorel.MapEngine.Layer
                             int styleq = stylefilter.Count;
 
                             // PlacesPlus designates places (villages)
-                            maxpoiways = vm.LevelOfDetail == eLevelOfDetail.full ? 200 : category0.IsPlace ? 100 : (category0.IsQVWP  && cview.Level > 6) ? 150 : (cview.Level > 10) ? 150 : (cview.Level > 5) ? 50 : 0;
+                            maxpoiways = vm.LevelOfDetail == eLevelOfDetail.Full ? 200 : category0.IsPlace ? 100 : (category0.IsQVWP  && cview.Level > 6) ? 150 : (cview.Level > 10) ? 150 : (cview.Level > 5) ? 50 : 0;
 
                             // _poiLevel keeps the value from the last category processed. FindAt
                             // uses that value.

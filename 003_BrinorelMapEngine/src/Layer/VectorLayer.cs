@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using Brinorel.MapEngine.Skia;
 using LanraVia;
 using LanraVia.Db;
-using LanraVia.Db.EnumsConsts;
+using static LanraVia.Db.EnumsConsts;
 using LanraVia.Db.Style;
 using LanraVia.Geo;
 using LanraVia.Maps;

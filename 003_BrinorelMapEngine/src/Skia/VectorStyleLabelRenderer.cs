@@ -6,7 +6,6 @@ using LanraVia.Logging;
 using SkiaSharp;
 using System.Collections.Generic;
 using System.Linq;
-using static LanraVia.Db.CommonEnums;
 
 namespace Brinorel.MapEngine.Skia
 {

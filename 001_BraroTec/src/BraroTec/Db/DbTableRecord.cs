@@ -9,7 +9,7 @@ using BraroTec.Maps;
 using BraroTec.Resources;
 using LanraVia;
 using LanraVia.Db;
-using LanraVia.Db.EnumsConsts;
+using static LanraVia.Db.EnumsConsts;
 using LanraVia.Diverse;
 using LanraVia.Localization;
 using QzhTools.Enums;

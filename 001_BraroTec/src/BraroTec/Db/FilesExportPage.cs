@@ -94,7 +94,7 @@ namespace BraroTec.Db
                 lblExport.Text = "Export " + DbHelper.CountRecords(_datatype, _marks.Count);
 
                 opickDest.Init(new List<eExportDest> { eExportDest.dropbox, eExportDest.email, eExportDest.file }, App.Settings.ExportDest);
-                opickFormat.Init(new List<eExportFormat> { eExportFormat.gpx }, App.Settings.ExportFormat);
+                opickFormat.Init(new List<eExportFormat> { eExportFormat.Gpx }, App.Settings.ExportFormat);
             }
             else
             {
@@ -138,7 +138,7 @@ namespace BraroTec.Db
         {
             try
             {
-                if (format == eExportFormat.gpx)
+                if (format == eExportFormat.Gpx)
                 {
                     var gpx = await CreateGpxFile();
                     return gpx;

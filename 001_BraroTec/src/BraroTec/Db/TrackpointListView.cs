@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Linq;
 using BraroTec.Maps;
 using LanraVia.Localization;
-using LanraVia.Db.EnumsConsts;
+using static LanraVia.Db.EnumsConsts;
 using LanraVia.Geo;
 
 namespace BraroTec.Db

@@ -4,7 +4,7 @@ using BraroTec.Find;
 using BraroTec.Helper;
 using LanraVia;
 using LanraVia.Db;
-using LanraVia.Db.EnumsConsts;
+using static LanraVia.Db.EnumsConsts;
 using LanraVia.Localization;
 using LanraVia.User;
 using LanraviaUser.User;

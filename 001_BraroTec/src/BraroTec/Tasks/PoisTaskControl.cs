@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using BraroTec.Helper;
 using BraroTec.Maps;
 using LanraVia.Db;
-using LanraVia.Db.EnumsConsts;
+using static LanraVia.Db.EnumsConsts;
 using LanraVia.Pois;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,7 +3,7 @@ using BraroTec.License;
 using BraroTec.Maps;
 using BraroTec.Tasks;
 using LanraVia.Db;
-using LanraVia.Db.EnumsConsts;
+using static LanraVia.Db.EnumsConsts;
 using LanraVia.Localization;
 using LanraVia.Pois;
 using LanraViaShared;

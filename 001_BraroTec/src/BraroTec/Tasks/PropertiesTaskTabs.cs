@@ -6,7 +6,7 @@ using Xamarin.CommunityToolkit.Converters;
 using Xamarin.CommunityToolkit.Effects;
 using Xamarin.CommunityToolkit.Extensions;
 using BraroTec.Maps;
-using LanraVia.Db.EnumsConsts;
+using static LanraVia.Db.EnumsConsts;
 using LanraVia.Localization;
 using System;
 using System.Collections.Generic;

@@ -138,7 +138,7 @@ namespace BraroTec.Tasks
             if (await HelperXF.AskYeyNo(AppResources.TextClearCache + "?" + Environment.NewLine + namesstr))
                 foreach (var vm in _visibleMaps)
                 {
-                    await MapPage.UpdateMark(vm, (WhatsChanging)WhatsChanged.InternetContent);
+                    await MapPage.UpdateMark(vm, WhatsChanging.InternetContent);
                 }
         }
 
@@ -171,7 +171,7 @@ namespace BraroTec.Tasks
                 // The "none" button has no Tag and only affects the POI category list.
                 mapex.Mark.Visible = rb.IsChecked;
                 await mapex.Save();
-                await MapPage.UpdateMark(mapex, (WhatsChanging)WhatsChanged.Visibility);
+                await MapPage.UpdateMark(mapex, WhatsChanging.Visibility);
                 // Re-read the loaded maps so that clearing the cache covers the current set.
                 UpdateVisbleMaps();
 

@@ -166,7 +166,7 @@ namespace BraroTec.Tasks
                 {
                     return await CreateGpxFile();
                 }
-                else if (format == Clouds.eExportFormat.Qmp)
+                else if (format == LanraVia.Declares.Clouds.eExportFormat.Qmp)
                 {
                     // The package name is built with the "GPX" type, the same as GPX exports; only
                     // the extension differs.

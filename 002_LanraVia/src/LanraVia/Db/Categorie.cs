@@ -2,7 +2,6 @@ using System;
 using Newtonsoft.Json;
 using SQLite;
 using System.ComponentModel;
-using LanraVia.Exif;
 
 namespace LanraVia.Db
 {

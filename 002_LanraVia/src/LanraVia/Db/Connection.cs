@@ -1,8 +1,6 @@
 using System;
 using Newtonsoft.Json;
 using SQLite;
-using LanraVia.Web;
-using LanraVia.System;
 
 namespace LanraVia.Db
 {

@@ -441,7 +441,7 @@ namespace LanraVia.Db
 			progress?.Invoke(AppResources.MessageDownloadFull + " " + markex.Mark.Name, eReportStatus.Busy, 0);
 			var result = await HelperWeb.DownloadAsyncResult(markex.Mark.Source, HelperWeb.eWhat.text);
 			if (result.IsOk)
-				await markex.FullDataDownloaded(result.ResultAsString, progress);
+				await OnlinePortal.FullDataDownloaded(markex, result.ResultAsString, progress);
 			else
 				progress?.Invoke(result.ErrorMessage, eReportStatus.Error, 0);
 		}

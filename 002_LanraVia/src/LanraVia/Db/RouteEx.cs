@@ -261,7 +261,7 @@ namespace LanraVia.Db
 			if (Mark.Id == 0)
 				ID = DbExtensions.NewRandomID;
 		}
-		public RouteEx(Route route, ViewModel viewmodel)
+		public RouteEx(Route route, ViewModel viewmodel = null)
 		{
 			Viewmodel = viewmodel;
 			Mark = route;
@@ -749,7 +749,7 @@ namespace LanraVia.Db
 					}
 
 					_route.Summary = result.ResultSummary;
-					this.CopyStatistics(result, _route);
+					result.CopyStatistics(_route);
 					await Save(true);
 				}
 				resultaction?.Invoke(result);
@@ -798,7 +798,7 @@ namespace LanraVia.Db
 						}
 						_route.Summary = result.ResultSummary;
 						await MoreIfTraffic(result);
-						this.CopyStatistics(result, _route);
+						result.CopyStatistics(_route);
 
 						NeedFullsave = true;
 						progress?.Invoke(result.ResultSummary, eReportStatus.AutoClose10);
@@ -1008,6 +1008,10 @@ namespace LanraVia.Db
 				}
 			}
 		}
+		/// <summary>
+		/// The routing options of the profile as stored in the settings.
+		/// </summary>
+		public int NaviOptions => (int)Profile.Flags;
 		public string QmrFile
 		{
 			get => _route.Profile?.RouterDb;

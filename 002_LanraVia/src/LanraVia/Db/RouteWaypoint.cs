@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using LanraVia.Geo;
 using LanraVia.Navi;
 using SQLite;
+using static LanraVia.Db.Waypoint;
 using System;
 using System.ComponentModel;
 

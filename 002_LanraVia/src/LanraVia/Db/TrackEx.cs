@@ -18,7 +18,7 @@ namespace LanraVia.Db
         bool _busySavingTrps = false;
 
         #region CONSTRUCTORS
-        public TrackEx(Track track, ViewModel viewmodel)
+        public TrackEx(Track track, ViewModel viewmodel = null)
         {
             Viewmodel = viewmodel;
             Mark = track;

@@ -28,11 +28,11 @@ namespace LanraVia.Db
             // for example a Poi's id.
             if (Mark.Id == 0) ID = DbExtensions.NewRandomID;
         }
-        public WaypointEx(IMark wp, ViewModel viewmodel, long id)
+        public WaypointEx(IMark wp, ViewModel viewmodel = null, long originalid = 0)
         {
             Viewmodel = viewmodel;
             Mark = wp;
-            ID = id;
+            ID = originalid;
         }
         #endregion
         #region IMARKWITHPOINTSEX IMPLEMENTATION

@@ -1,7 +1,6 @@
 using LanraVia.Db;
 using LanraVia.Live.Azure;
 using LanraVia.Qmv;
-using LanraVia.TrackEditing;
 using System;
 using System.Linq;
 using System.Threading;

@@ -41,7 +41,7 @@ namespace LanraVia.Localization
 			var type = value.GetType();
 
 			// Coordinate system values are returned as their raw names, without a resource lookup.
-			if (type.Name == nameof(Geo.eCoordinatesystem))
+			if (type.Name == nameof(Geo.Units.eCoordinatesystem))
 				return value.ToString();
 
 			// Resource key example: value Red of enum Color looks up "enum_Color_Red".

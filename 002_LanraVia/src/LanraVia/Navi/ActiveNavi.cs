@@ -1,7 +1,6 @@
 using LanraVia.Db;
 using LanraVia.Geo;
 
-using LanraVia.Positioning;
 namespace LanraVia.Navi
 {
   /// <summary>

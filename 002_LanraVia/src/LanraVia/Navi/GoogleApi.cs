@@ -1,11 +1,6 @@
 using LanraVia.Db;
 using LanraVia.Geo;
-using LanraVia.Log;
 using System.Net.Http;
-using LanraVia.Settings;
-using LanraVia.Rdp;
-using LanraVia.Device;
-using LanraVia.Settings.ReadOnly;
 
 namespace LanraVia.Navi {
     /// <summary>

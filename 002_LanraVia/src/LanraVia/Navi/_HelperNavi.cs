@@ -4,7 +4,6 @@ using LanraVia.Geo;
 
 using LanraVia.Localization;
 
-using LanraVia.Positioning;
 
 
 namespace LanraVia.Navi

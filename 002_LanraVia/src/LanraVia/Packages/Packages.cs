@@ -7,7 +7,6 @@ namespace LanraVia.Packages
     using LanraVia.Localization;
     using LanraVia.Portal;
     using LanraVia.Qmv;
-    using LanraVia.Qmv.Buffs;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;

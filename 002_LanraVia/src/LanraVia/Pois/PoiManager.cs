@@ -1,13 +1,10 @@
 using LanraVia.Db;
 using LanraVia.Qmv;
-using LanraVia.Viewing;
 using SQLite;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using static LanraVia.Localization.AppResources;
-using static LanraVia.Serializergroup.Extensions;
 
 
 namespace LanraVia.Pois

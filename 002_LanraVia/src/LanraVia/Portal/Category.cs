@@ -1,5 +1,4 @@
 using LanraVia.Qmv;
-using LanraVia.Logic;
 
 namespace LanraVia.Portal
 {

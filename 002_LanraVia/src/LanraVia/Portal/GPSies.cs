@@ -1,7 +1,5 @@
 using LanraVia.Db;
 using LanraVia.Geo;
-using LanraVia.Gpx.Gpx11;
-using LanraVia.Logic;
 using LanraVia.Portal.Geonames;
 using LanraVia.Portal.Xml;
 using LanraVia.Qmv;

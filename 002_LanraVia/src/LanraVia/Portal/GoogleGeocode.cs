@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using LanraVia.Geo;
-using LanraVia.Logic;
 using static LanraVia.HelperWeb;
 
 namespace LanraVia.Portal

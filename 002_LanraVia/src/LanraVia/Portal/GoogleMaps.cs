@@ -1,7 +1,6 @@
 using LanraVia.Qmv;
 using System.Threading.Tasks;
 using LanraVia.Db;
-using LanraVia.Logic;
 using static LanraVia.Db.Links;
 
 namespace LanraVia.Portal

@@ -1,7 +1,6 @@
 using LanraVia.Qmv;
 using LanraVia.Geo;
 using LanraVia.Localization;
-using LanraVia.Logic;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;

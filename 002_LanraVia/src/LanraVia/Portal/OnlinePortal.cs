@@ -1,7 +1,6 @@
 using LanraVia.Qmv;
 using LanraVia.Db;
 using LanraVia.Localization;
-using LanraVia.Logic;
 using LanraVia.Portal.Geonames;
 using System;
 using System.Threading.Tasks;
@@ -58,6 +57,15 @@ namespace LanraVia.Portal
                     break;
             }
             return portal;
+        }
+
+        /// <summary>
+        /// By the server's name (eServer); null for an unknown name.
+        /// </summary>
+        public static IOnlinePortal CreateInstance(string servername, out eSearchWhere searchwhere)
+        {
+            searchwhere = eSearchWhere.Nominatim;
+            return Enum.TryParse(servername, out eServer server) ? CreateInstance(server, out searchwhere) : null;
         }
 
 

@@ -9,7 +9,7 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using static LanraVia.Portal.HelperWeb;
+using static LanraVia.HelperWeb;
 
 namespace LanraVia.Portal
 {
@@ -73,7 +73,7 @@ namespace LanraVia.Portal
             Info = $"https://overpass-turbo.eu{Environment.NewLine}OSM-Pois, Tankstellen, Unterkunft, Essen, Medizinische Versorgung etc",
             Url = "https://overpass-turbo.eu",
             Source = eSearchWhere.OsmOverpass.ToString(),
-            Flags = eMappageFlags.MapInfos | eMappageFlags.Area | eMappageFlags.Hidden | eMappageFlags.RenderAreas,
+            Flags = (int)(eMappageFlags.MapInfos | eMappageFlags.Area | eMappageFlags.Hidden | eMappageFlags.RenderAreas),
             Vecmapsettings = new VecmapSettings
             {
                 VisiblePoiCategories = DefaultCategories,

@@ -31,7 +31,7 @@ namespace LanraVia.Tiles
 			_connection = connection;
 		}
 
-		public MapBoxTileManager(Db.MapItem map, SQLite.SQLiteConnectionEx connection, ReportProgressDelegate reportprogress)
+		public MapBoxTileManager(Db.MapItem map, SQLite.SQLiteConnectionEx connection, ReportProgressDelegate reportprogress = null)
 		{
 			_reportProgress = reportprogress;
 

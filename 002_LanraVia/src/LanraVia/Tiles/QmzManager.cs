@@ -45,7 +45,7 @@ namespace LanraVia.Tiles
 		/// </summary>
 		private static object _locker = new object();
 
-		public QmzManager(System.IO.Stream qmzstream, MapItem map, string serial, ReportProgressDelegate reportprogress)
+		public QmzManager(System.IO.Stream qmzstream, MapItem map, string serial, ReportProgressDelegate reportprogress = null)
 		{
 			try
 			{

@@ -1,14 +1,14 @@
-using OsmSharp.IO.Xml.Gpx;
-using OsmSharp.IO.Xml.Gpx.v1_0;
-using OsmSharp.IO.Xml.Gpx.v1_1;
-using OsmSharp.IO.Xml.Sources;
+using LanraVia.Xml.Gpx;
+using LanraVia.Xml.Gpx.v1_0;
+using LanraVia.Xml.Gpx.v1_1;
+using LanraVia.Xml.Sources;
 using LanraVia.Db;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-namespace LanraVia.Xml
+namespace LanraVia.Xml.Gpx
 {
     /// <summary>
     /// Writes marks to GPX 1.1 through the Export path, or reads GPX 1.0 and 1.1 through the stream
@@ -255,7 +255,7 @@ namespace LanraVia.Xml
                                 // The "as" casts turn a mismatched root object into null. The
                                 // reader then throws on its first field access, and its own catch
                                 // stores that error.
-                                ReadGpxv1_0(gpx as OsmSharp.IO.Xml.Gpx.v1_0.gpx);
+                                ReadGpxv1_0(gpx as v1_0.gpx);
                                 break;
 
                             case GpxVersion.Gpxv1_1:

@@ -1,6 +1,7 @@
 using LanraVia.Db;
 using LanraVia.Db.Style;
 using LanraVia.Geo;
+using SharpKml.Base;
 using SharpKml.Dom;
 using SharpKml.Engine;
 using System;

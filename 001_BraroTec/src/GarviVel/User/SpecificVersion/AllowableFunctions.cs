@@ -1,7 +1,7 @@
 namespace GarviVel.User.SpecificVersion
 {
 	using LanraVia;
-	using LanraVia.Db.EnumsConsts;
+	using static LanraVia.Db.EnumsConsts;
 	using System;
 	using System.Collections.Generic;
 

@@ -1,6 +1,6 @@
 namespace GarviVel.User.SpecificVersion
 {
-	using LanraVia.Db.EnumsConsts;
+	using static LanraVia.Db.EnumsConsts;
 	using System;
 	using System.Collections.Generic;
 

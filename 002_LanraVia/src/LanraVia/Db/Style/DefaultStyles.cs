@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using LanraVia.Api;
-using LanraVia.Platform.Helper;
 namespace LanraVia.Db.Style
 {
     /// <summary>
@@ -249,7 +247,7 @@ namespace LanraVia.Db.Style
         /// <param name="mark"></param>
         public static void ApplyDefaultStyle(IMark mark)
         {
-            DefaultStyles.ApplyDefaultStyle(FromDatatype(mark.Datatype()), mark);
+            DefaultStyles.ApplyDefaultStyle(FromDatatype(DbHelper.Datatype(mark)), mark);
         }
 
         /// <summary>
@@ -321,7 +319,7 @@ namespace LanraVia.Db.Style
             // overload, which ignores None.
             if (defaultstyletype == StyleTypes.None)
             {
-                defaultstyletype = FromDatatype(markstyle.Datatype());
+                defaultstyletype = FromDatatype(DbHelper.Datatype(markstyle));
             }
 
             // A new MarkStyle is stored, built from the given style, so the stored entry is a

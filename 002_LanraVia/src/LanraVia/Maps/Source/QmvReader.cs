@@ -6,6 +6,7 @@ using LanraVia.Geo;
 using LanraVia.Maps.Scene;
 using LanraVia.Qmv;
 using LanraVia.Maps.Projection;
+using LanraVia.Tiles;
 
 using LanraVia.Db;
 namespace LanraVia.Maps.Source
