@@ -11,6 +11,8 @@ using static LanraVia.Db.EnumsConsts;
 
 namespace LanraVia.Tests
 {
+    // CopyPaste is one static clipboard: tests using it must not run at the same time
+    [Collection("CopyPaste")]
     public class DatabaseTests : IDisposable
     {
         readonly string _folder = Path.Combine(Path.GetTempPath(), "dbtests_" + Guid.NewGuid().ToString("N"));
@@ -127,20 +129,51 @@ namespace LanraVia.Tests
         public async Task CopiedRoute_PastesIntoOtherTable_WithOwnPoints()
         {
             var vm = NewDb();
-            var tableA = vm.NewItemCategorieId(eDatatypes.Route);
-            var tableB = vm.GetOrCreateCategorieId("Other", eDatatypes.Route);
-            var original = new RouteEx(new Route { Name = "Tour", IdCat = tableA }, vm) { RWPs = Points(47.0, 47.1) };
+            var tableA = vm.GetCategorie(vm.NewItemCategorieId(eDatatypes.Route));
+            var tableB = vm.GetCategorie(vm.GetOrCreateCategorieId("Other", eDatatypes.Route));
+            var original = new RouteEx(new Route { Name = "Tour", IdCat = tableA.Id }, vm) { RWPs = Points(47.0, 47.1) };
             await original.Save(true);
 
-            var copy = original.Clone;
-            copy.Mark.IdCat = tableB;
-            await copy.Save(true);
+            CopyPaste.InitCopy(vm, tableA, false);
+            CopyPaste.AddToClip(vm.GetRoute(original.Mark.Id));
+            var ids = CopyPaste.Paste(vm, tableB, out _);
 
-            Assert.NotEqual(original.Mark.Id, copy.Mark.Id);
-            Assert.Equal(tableB, vm.GetRoute(copy.Mark.Id).IdCat);
-            Assert.Equal(tableA, vm.GetRoute(original.Mark.Id).IdCat);
-            Assert.Equal(2, vm.GetRouteWaypoints(copy.Mark).Count);
+            var copy = vm.GetRoute(Assert.Single(ids));
+            Assert.NotEqual(original.Mark.Id, copy.Id);
+            Assert.Equal(tableB.Id, copy.IdCat);
+            Assert.Equal(tableA.Id, vm.GetRoute(original.Mark.Id).IdCat);
+            Assert.Equal(new[] { 47.0, 47.1 }, vm.GetRouteWaypoints(copy).Select(r => r.Lat));
             Assert.Equal(2, vm.GetRouteWaypoints(original.Mark).Count);
+        }
+
+        [Fact]
+        public void MarkWithIdOfOtherDatabase_IsInsertedOnSave()
+        {
+            var source = NewDb();
+            var dest = NewDb(DbType.SharedLocations);
+            var wp = new Waypoint { Name = "A", IdCat = source.NewItemCategorieId(eDatatypes.Waypoint) };
+            source.SaveMark(wp);
+
+            var pasted = wp.FullClone();
+            pasted.IdCat = dest.NewItemCategorieId(eDatatypes.Waypoint);
+            dest.SaveMark(pasted);
+
+            Assert.Equal("A", dest.GetMark(pasted.Id, eDatatypes.Waypoint).Name);
+            Assert.Equal(source.GetMark(wp.Id, eDatatypes.Waypoint).IdCat, wp.IdCat);
+        }
+
+        [Fact]
+        public void MapTileCache_KeepsOneTilePerPlace()
+        {
+            var cache = new ViewModel(new SQLite.SQLiteConnectionEx(Path.Combine(_folder, "c.mbtiles")), "c", "c", eDatatypes.MapTile);
+            _open.Add(cache);
+            cache.SaveMapTile(5, 1, 2, new byte[] { 1 });
+            cache.SaveMapTile(5, 1, 2, new byte[] { 2 });
+            cache.SaveMapTile(5, 1, 3, new byte[] { 3 });
+
+            Assert.Equal(2, cache.GetMapTile(5, 1, 2).Tile[0]);
+            cache.DeleteAllTiles();
+            Assert.Null(cache.GetMapTile(5, 1, 3));
         }
     }
 }

@@ -21,6 +21,29 @@ namespace LanraVia.Tests
         }
 
         [Fact]
+        public void MarkReferenceIsStoredRelativeToTheDataFolder()
+        {
+            var old = PlatformDependant.AppDataRootFolder;
+            var root = Path.Combine(Path.GetTempPath(), "qvroot");
+            PlatformDependant.AppDataRootFolder = root;
+            try
+            {
+                var db = Path.Combine(root, "Dbs", "tour.qvmdb");
+                var text = new UID { Path = db, Datatype = EnumsConsts.eDatatypes.Waypoint, IdCat = 2, Id = 3 }.ToStringRelativePath(null);
+                Assert.StartsWith(Path.Combine("Dbs", "tour.qvmdb") + "|", text);
+                Assert.Equal(db, UID.Create(text).Path);
+
+                // a folder that only starts with the same letters is outside the data folder
+                var other = root + "2" + Path.DirectorySeparatorChar + "x.qvmdb";
+                Assert.Equal(other, UID.Create(new UID { Path = other }.ToStringRelativePath(null)).Path);
+            }
+            finally
+            {
+                PlatformDependant.AppDataRootFolder = old;
+            }
+        }
+
+        [Fact]
         public void PhotoWaypointPositionIsWrittenIntoTheJpeg()
         {
             var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".jpg");

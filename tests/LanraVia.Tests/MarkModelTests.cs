@@ -12,6 +12,7 @@ using Xunit;
 
 namespace LanraVia.Tests
 {
+    [Collection("CopyPaste")]
     public class MarkModelTests
     {
         static readonly DateTime T0 = new DateTime(2024, 5, 1, 10, 0, 0);

@@ -40,8 +40,6 @@ namespace LanraVia.Db
             _conn.Dispose();
         }
 
-        public override string ToString() => Name;
-
         void CreateTables()
         {
             if (Datatype == EnumsConsts.eDatatypes.MapTile)

@@ -1,6 +1,5 @@
 using LanraVia.Db;
 using LanraVia.Live.Azure;
-using LanraVia.Qmv;
 using System;
 using System.Linq;
 using System.Threading;
@@ -199,7 +198,7 @@ namespace LanraVia.Geo
 
                 // OnLocationShared is raised before and after the request so listeners can show
                 // progress.
-                if (await ShareClient.ShareMyLocation(_settings.ShareMyUID, _newlocation, 0, additional))
+                if (await ShareClient.ShareMyLocation(_settings.ShareMyUID, _newlocation, _settings.ShareMyID, _settings.SharedKeys, r => { if (r.NewRecordId != null) _settings.ShareMyUID = r.NewRecordId; }, additional))
                     _newlocation = null;
 
                 if (OnLocationShared != null)

@@ -114,7 +114,7 @@ namespace LanraVia.Navi
             // one.
             _status = new NaviStatus() { ResultOk = false };
 
-            _stations = rwps.JustStations();
+            _stations = RouteEx.JustStations(rwps);
 
             // Limit on the number of stations in one request; larger lists are refused before any
             // request is sent.
@@ -162,7 +162,7 @@ namespace LanraVia.Navi
             _googleResult = null;
             _status = new NaviStatus() { ResultOk = false };
 
-            _stations = rwps.JustStations();
+            _stations = RouteEx.JustStations(rwps);
 
             int maxsize = 23;       // see https://developers.google.com/maps/documentation/directions/intro#Limits
 

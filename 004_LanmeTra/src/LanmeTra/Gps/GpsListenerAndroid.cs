@@ -80,7 +80,7 @@ namespace LanmeTra.Gps {
                 if (value && locMgr == null) {  // --> becomes active
                     MyLocation.Viewmodel = App.AllMyData.GpsOnlineLogs;
                     MyLocation.IsFirstpoint = true;
-                    MyLocation.Status = CurrentLocation.eStatus.onlineInactive;
+                    MyLocation.Status = CurrentLocation.eStatus.Connecting;
                     locMgr = GetSystemService(LocationService) as Android.Locations.LocationManager;
                     locationProvider = LocationManager.GpsProvider;
                     if (locMgr.IsProviderEnabled(locationProvider)) {
@@ -100,7 +100,7 @@ namespace LanmeTra.Gps {
                     RequestSatStatus(false, null);
                     locMgr.RemoveUpdates(this);
                     locMgr = null;
-                    MyLocation.Status = CurrentLocation.eStatus.off;
+                    MyLocation.Status = CurrentLocation.eStatus.Disabled;
                 }
             }
         }
@@ -133,14 +133,14 @@ namespace LanmeTra.Gps {
             //  https://codinghub.io/implement-a-service-in-xamarin-android-that-gets-the-users-location/
             switch (status) {
                 case Availability.TemporarilyUnavailable:
-                    MyLocation.Status = CurrentLocation.eStatus.onlineInactive;
+                    MyLocation.Status = CurrentLocation.eStatus.Connecting;
 
                     break;
                 case Availability.OutOfService:
-                    MyLocation.Status = CurrentLocation.eStatus.off;
+                    MyLocation.Status = CurrentLocation.eStatus.Disabled;
                     break;
                 case Availability.Available:
-                    MyLocation.Status = CurrentLocation.eStatus.onlineWithLocation;
+                    MyLocation.Status = CurrentLocation.eStatus.Ok;
                     break;
             }
         }
@@ -220,7 +220,7 @@ namespace LanmeTra.Gps {
         /// changed.
         /// </summary>
         public void SetMockLocation(Coordinate fakelocation) {
-            MyLocation.Status = CurrentLocation.eStatus.simulated;
+            MyLocation.Status = CurrentLocation.eStatus.Mock;
             fakelocation.Datetime = DateTime.UtcNow;
             MyLocation.Location = fakelocation;
 
@@ -235,11 +235,11 @@ namespace LanmeTra.Gps {
             // The status is raised to having a location only for fixes with a reported accuracy
             // under 100 m; later coarser fixes still update the position but do not lower the
             // status.
-            if (MyLocation.Status != CurrentLocation.eStatus.onlineWithLocation
+            if (MyLocation.Status != CurrentLocation.eStatus.Ok
                 && location.HasAccuracy
                 && location.Accuracy < 100
                 ) {
-                MyLocation.Status = CurrentLocation.eStatus.onlineWithLocation;
+                MyLocation.Status = CurrentLocation.eStatus.Ok;
             }
             MyLocation.Location = AppConverters.AndroidLocation2XCoordinate(location);
         }

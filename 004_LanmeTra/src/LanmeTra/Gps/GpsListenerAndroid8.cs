@@ -137,7 +137,7 @@ namespace LanmeTra.Gps
                 {
                     MyLocation.Viewmodel = App.AllMyData.GpsOnlineLogs;
                     MyLocation.IsFirstpoint = true;
-                    MyLocation.Status = CurrentLocation.eStatus.Permission;
+                    MyLocation.Status = CurrentLocation.eStatus.Connecting;
                     locMgr = GetSystemService(Context.LocationService) as LocationManager;
                     locationProvider = LocationManager.GpsProvider;
                     if (locMgr.IsProviderEnabled(locationProvider))
@@ -164,7 +164,7 @@ namespace LanmeTra.Gps
                         locMgr.RemoveUpdates(this);
                         locMgr = null;
 
-                        MyLocation.Status = CurrentLocation.eStatus.Off;
+                        MyLocation.Status = CurrentLocation.eStatus.Disabled;
                     }
 
                 }
@@ -201,13 +201,13 @@ namespace LanmeTra.Gps
             switch (status)
             {
                 case Availability.Available:
-                    { MyLocation.Status = CurrentLocation.eStatus.On; break; }
+                    { MyLocation.Status = CurrentLocation.eStatus.Ok; break; }
                 case Availability.OutOfService:
-                    { MyLocation.Status = CurrentLocation.eStatus.Off; break; }
-                // TemporarilyUnavailable is reported with the same Permission status that is set
+                    { MyLocation.Status = CurrentLocation.eStatus.Disabled; break; }
+                // TemporarilyUnavailable is reported with the same Connecting status that is set
                 // while waiting for the first fix.
                 case Availability.TemporarilyUnavailable:
-                    { MyLocation.Status = CurrentLocation.eStatus.Permission; break; }
+                    { MyLocation.Status = CurrentLocation.eStatus.Connecting; break; }
                 default:
                     break;
             }
@@ -318,9 +318,9 @@ namespace LanmeTra.Gps
 
             // The status is raised to On only for a fix reporting accuracy under 100 m; it is
             // never lowered here, and the position is stored whatever its accuracy.
-            if (MyLocation.Status != CurrentLocation.eStatus.On)
+            if (MyLocation.Status != CurrentLocation.eStatus.Ok)
                 if (location.HasAccuracy && location.Accuracy < 100)
-                    MyLocation.Status = CurrentLocation.eStatus.On;
+                    MyLocation.Status = CurrentLocation.eStatus.Ok;
 
 
             MyLocation.Location = AppConverters.AndroidLocation2XCoordinate(location);

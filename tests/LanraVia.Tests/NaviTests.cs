@@ -1,0 +1,142 @@
+using LanraVia.Db;
+using LanraVia.Db.DefaultDbs;
+using LanraVia.Geo;
+using LanraVia.Navi;
+using LanraVia.Navi.Profiles;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace LanraVia.Tests
+{
+    public class NaviTests : IDisposable
+    {
+        readonly string _folder = Path.Combine(Path.GetTempPath(), "navitests_" + Guid.NewGuid().ToString("N"));
+        ViewModel _vm;
+
+        public NaviTests() { Directory.CreateDirectory(_folder); }
+
+        public void Dispose()
+        {
+            _vm?.Dispose();
+            Directory.Delete(_folder, true);
+        }
+
+        /// <summary>AppSettings over a plain dictionary, as a platform store would hold it.</summary>
+        class DictSettings : AppSettings
+        {
+            readonly Dictionary<string, object> _store = new Dictionary<string, object>();
+            T Get<T>(string key, T defaultValue) => _store.TryGetValue(key, out var v) ? (T)v : defaultValue;
+
+            public override void AddOrUpdateValue(string key, string value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, int value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, bool value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, float value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, double value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, DateTime value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, Coordinate value) => _store[key] = value;
+            public override string GetValueOrDefault(string key, string defaultValue) => Get(key, defaultValue);
+            public override int GetValueOrDefault(string key, int defaultValue) => Get(key, defaultValue);
+            public override bool GetValueOrDefault(string key, bool defaultValue) => Get(key, defaultValue);
+            public override float GetValueOrDefault(string key, float defaultValue) => Get(key, defaultValue);
+            public override double GetValueOrDefault(string key, double defaultValue) => Get(key, defaultValue);
+            public override DateTime GetValueOrDefault(string key, DateTime defaultValue) => Get(key, defaultValue);
+            public override Coordinate GetValueOrDefault(string key, Coordinate defaultValue) => Get(key, defaultValue);
+        }
+
+        /// <summary>An offroad route north along 11°E: 47.00 -> 47.01 -> 47.02.</summary>
+        static async Task<RouteEx> OffroadRoute()
+        {
+            LanraVia.Db.Style.DefaultStyles.InitDefaultStyles(null);
+            var route = new RouteEx
+            {
+                RWPs = new[] { 47.0, 47.01, 47.02 }.Select(lat => new RouteWaypoint { Lat = lat, Lon = 11.0 }).ToList(),
+                Profile = Profile.CreateOffroadProfile,
+            };
+            var status = await route.CalculateAsync(null);
+            Assert.True(status.ResultOk);
+            return route;
+        }
+
+        [Fact]
+        public void GpsFix_WithTracklogOn_GoesIntoANewTrackOfToday()
+        {
+            _vm = StandardDb.Create(_folder, DbType.GpsOnlineLogs);
+            var yesterday = new Track { Name = "yesterday", Datetime = DateTime.Now.AddDays(-1), IdCat = _vm.NewItemCategorieId(EnumsConsts.eDatatypes.Track) };
+            _vm.SaveMark(yesterday);
+            var settings = new DictSettings { GpsActive = true, TracklogActive = true, TracklogResolution = 0, GpsNewTracklogEachDay = true };
+            var location = new CurrentLocation(settings) { Viewmodel = _vm, Status = CurrentLocation.eStatus.Ok };
+            Coordinate reported = null;
+            location.OnNewLocation += c => reported = c;
+
+            location.Location = new Coordinate(47.3, 11.4, 600, 0, 0, DateTime.UtcNow, 0, 0, 0);
+
+            Assert.Equal(47.3, reported.Latitude);
+            var track = _vm.GetOnlineTrack(settings.ShareMyID, false);
+            Assert.NotEqual(yesterday.Id, track.Id);
+            Assert.Equal(DateTime.Now.Date, track.Datetime.Date);
+            Assert.Equal(47.3, Assert.Single(_vm.GetTrackPoints(track)).Lat);
+            Assert.Empty(_vm.GetTrackPoints(yesterday));
+        }
+
+        [Fact]
+        public async Task OffroadRoute_HasStraightLegsBetweenItsPoints()
+        {
+            var route = await OffroadRoute();
+            var leg = Calculations.CalcDistanceMeter(new Coordinate(47.0, 11.0), new Coordinate(47.01, 11.0));
+
+            Assert.Equal(2 * leg, route.Navi.Status.LengthMeters, 3);
+            Assert.Equal(3, route.Navi.ResultTrack.Count);
+            var directions = route.Navi.ResultDirectons;
+            Assert.Equal(new[] { 0, leg, 2 * leg }, directions.Select(d => d.TotalMeters));
+            Assert.Equal(new[] { eManeuver.Start, eManeuver.IntermidiateDest, eManeuver.Destination }, directions.Select(d => d.ManeuverType));
+        }
+
+        [Fact]
+        public async Task ActiveNavi_FixNearRouteGivesDistanceToGo_FixesFarOffAskForRecalc()
+        {
+            var navi = new ActiveNavi(new DictSettings(), null) { ActiveRoute = await OffroadRoute() };
+            Assert.True(navi.IsNavigating);
+
+            var near = new Coordinate(47.005, 11.0001);
+            var status = navi.ActiveRoute.Navi.ProcessNewLocation(near);
+            var togo = Calculations.CalcDistanceMeter(near, new Coordinate(47.01, 11.0)) + Calculations.CalcDistanceMeter(new Coordinate(47.01, 11.0), new Coordinate(47.02, 11.0));
+            Assert.Equal(togo, status.DestDistMeter, 0);
+            Assert.False(status.LostRoute);
+
+            var far = new Coordinate(47.1, 11.5);
+            navi.ActiveRoute.Navi.ProcessNewLocation(far);
+            status = navi.ActiveRoute.Navi.ProcessNewLocation(far);
+            Assert.True(status.LostRoute);
+            Assert.True(status.NeedImmidiateRecalc);
+        }
+
+        [Fact]
+        public async Task Simulator_MovesAlongTheRouteAtItsSpeed()
+        {
+            var route = await OffroadRoute();
+            var positions = new List<Coordinate>();
+            using (var simulator = new Simulator(route, null))
+            {
+                simulator.OnSimulatedLocation += positions.Add;
+                simulator.Start();
+                simulator.OneShot();
+                simulator.OneShot();
+                simulator.Position = 2;
+            }
+
+            Assert.Equal(4, positions.Count);
+            Assert.Equal(47.0, positions[0].Latitude, 6);
+            for (int i = 1; i < 3; i++)
+            {
+                Assert.Equal(Simulator.BaseSpeedKmh / 3.6, Calculations.CalcDistanceMeter(positions[i - 1], positions[i]), 1);
+                Assert.Equal(11.0, positions[i].Longitude, 6);
+                Assert.Equal(0, positions[i].Course, 0);
+            }
+            Assert.Equal(47.02, positions[3].Latitude, 6);
+        }
+    }
+}
