@@ -7,7 +7,7 @@ using System.Text.Json;
 
 namespace WebServices
 {
-    public class Place
+    internal class Place
     {
         public string name { get; set; }
         public double lat { get; set; }
@@ -18,7 +18,7 @@ namespace WebServices
         public string wikidata { get; set; }
     }
 
-    public class Poi
+    internal class Poi
     {
         public string name { get; set; }
         public double lat { get; set; }
@@ -27,14 +27,19 @@ namespace WebServices
         public string Tag(string k) => tags != null && tags.TryGetValue(k, out var v) ? v : null;
     }
 
-    public static class Data
+    internal static class Data
     {
         static readonly System.Reflection.Assembly Asm = typeof(Data).Assembly;
+
+        /// <summary>
+        /// The data files start with a // comment line.
+        /// </summary>
+        public static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip };
 
         public static readonly List<Place> Places = Load<List<Place>>("data/places.json");
         public static readonly List<Poi> Pois = Load<List<Poi>>("data/pois.json");
 
-        public static T Load<T>(string name) => JsonSerializer.Deserialize<T>(Read(name));
+        public static T Load<T>(string name) => JsonSerializer.Deserialize<T>(Read(name), JsonOptions);
 
         public static byte[] Read(string name)
         {

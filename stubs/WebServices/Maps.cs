@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 
 namespace WebServices
 {
-    public static class Maps
+    internal static class Maps
     {
         const string Downloads = "/karten/qm/downloads/";
         const string BaseUrl = "https://files.example" + Downloads;
@@ -74,7 +74,7 @@ namespace WebServices
         {
             return Data.Files("packages/").Where(n => n.EndsWith("/package.json")).Select(n =>
             {
-                var meta = JsonSerializer.Deserialize<PackageMeta>(Data.Read(n));
+                var meta = JsonSerializer.Deserialize<PackageMeta>(Data.Read(n), Data.JsonOptions);
                 meta.Folder = n.Substring("data/packages/".Length, n.Length - "data/packages/".Length - "/package.json".Length);
                 return meta;
             }).OrderBy(m => m.name).ToList();
@@ -155,7 +155,7 @@ namespace WebServices
     /// <summary>
     /// Writes a one-colour RGB PNG.
     /// </summary>
-    public static class Png
+    internal static class Png
     {
         static readonly uint[] Crc = Enumerable.Range(0, 256).Select(n =>
         {

@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 
 namespace WebServices
 {
-    public static class Portals
+    internal static class Portals
     {
         public static Reply Handle(Request r)
         {
@@ -236,7 +236,7 @@ namespace WebServices
                 {
                     var near = Data.Nearest(area[1], area[2]);
                     sb.Append($"<way id=\"{Math.Abs((int)(area[1] * 1000) * 7919 + (int)(area[2] * 1000))}\"><center lat=\"{Geo.F(area[1] + 0.0001)}\" lon=\"{Geo.F(area[2])}\"/>")
-                      .Append($"<tag k=\"highway\" v=\"residential\"/><tag k=\"name\" v=\"{Geo.Esc(near.name)}er Straße\"/><tag k=\"surface\" v=\"asphalt\"/></way>");
+                      .Append($"<tag k=\"highway\" v=\"residential\"/><tag k=\"name\" v=\"Hauptstraße\"/><tag k=\"addr:city\" v=\"{Geo.Esc(near.name)}\"/><tag k=\"surface\" v=\"asphalt\"/></way>");
                     continue;
                 }
                 if (s.Groups[1].Value != "node")
@@ -385,7 +385,7 @@ namespace WebServices
         {
             var parts = words.Trim().TrimStart('/').Split('.');
             if (parts.Length != 3 || parts.Any(p => !Regex.IsMatch(p, @"^\p{L}+$")))
-                return Reply.Json(new { error = new { code = "BadWords", message = "words must be three words separated by dots" } }, 400);
+                return Reply.Json(new { error = new { code = "BadWords", message = "words must be three words separated by dots" } });
             int h = parts.Aggregate(17, (a, w) => a * 31 + w.Aggregate(0, (b, c) => b * 131 + c));
             var place = Data.Places[Math.Abs(h % Data.Places.Count)];
             double lat = Math.Round(place.lat + (h & 0xFF) / 25600.0, 6), lng = Math.Round(place.lon + ((h >> 8) & 0xFF) / 25600.0, 6);

@@ -4,7 +4,7 @@ using System.Threading;
 
 namespace WebServices
 {
-    public static class Program
+    internal static class Program
     {
         /// <summary>
         /// Usage: WebServices [port | url]; else env WEBSERVICES_URL, else http://127.0.0.1:5099.

@@ -7,7 +7,7 @@ using System.Text;
 
 namespace WebServices
 {
-    public static class Weather
+    internal static class Weather
     {
         public static Reply Handle(Request r)
         {

@@ -16,7 +16,7 @@ namespace WebServices
     /// One request as the app sent it: the host meant (header X-Original-Host, else the Host
     /// header), path and decoded query.
     /// </summary>
-    public class Request
+    internal class Request
     {
         public string Method;
         public string Host;
@@ -56,7 +56,7 @@ namespace WebServices
         }
     }
 
-    public class Reply
+    internal class Reply
     {
         public int Status = 200;
         public string ContentType = "text/plain; charset=utf-8";
@@ -174,7 +174,7 @@ namespace WebServices
     /// <summary>
     /// Geometry and number formats shared by the services.
     /// </summary>
-    public static class Geo
+    internal static class Geo
     {
         public static double Distance(double lat1, double lon1, double lat2, double lon2)
         {

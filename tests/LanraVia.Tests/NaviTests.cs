@@ -57,7 +57,7 @@ namespace LanraVia.Tests
                 Profile = Profile.CreateOffroadProfile,
             };
             var status = await route.CalculateAsync(null);
-            Assert.True(status.ResultOk);
+            Assert.True(status.ResultOk, status.Error?.ToString() + status.ResultSummary);
             return route;
         }
 

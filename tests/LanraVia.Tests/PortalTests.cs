@@ -7,6 +7,7 @@ using Xunit;
 
 namespace LanraVia.Tests
 {
+    [Collection("WebServices")]
     public class PortalTests
     {
         /// <summary>

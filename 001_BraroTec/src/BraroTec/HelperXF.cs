@@ -4,7 +4,10 @@ using System.Threading.Tasks;
 using LanraVia.Localization;
 using System.Linq;
 using System.IO;
+using System.Reflection;
 using BraroTec.Helper;
+using Xamarin.Forms.PlatformConfiguration;
+using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 
 namespace BraroTec
 {
@@ -96,6 +99,121 @@ namespace BraroTec
 			}
 			else
 				return icon;
+		}
+
+		/// <summary>
+		/// Yes/No question on the current page; true for Yes.
+		/// </summary>
+		public static Task<bool> AskYeyNo(string message, string title = "")
+		{
+			return CurrentPage.DisplayAlert(title, message, AppResources.DialogYes, AppResources.DialogNo);
+		}
+
+		/// <summary>
+		/// Opens the address in the device's browser (or the app that handles it).
+		/// </summary>
+		public static Task OpenUrl(string url)
+		{
+			Device.OpenUri(new Uri(url));
+			return Task.CompletedTask;
+		}
+
+		/// <summary>
+		/// Starts an e-mail to be addressed by the user, through the platform.
+		/// </summary>
+		public static void CreateEmail(string subject, string body)
+		{
+			App.HelperOS.CreateEmail(string.Empty, subject, body, null, null);
+		}
+
+		/// <summary>
+		/// Background of lists and panels that follows the light or dark app theme.
+		/// </summary>
+		public static Color AppthemeBackcolor
+		{
+			get { return Application.Current?.RequestedTheme == OSAppTheme.Dark ? Color.Black : Color.White; }
+		}
+
+		/// <summary>
+		/// On iPhones with a notch the page keeps out of the unsafe screen edges; elsewhere nothing changes.
+		/// </summary>
+		public static void NewIphonesUseSafeArea(Page page, bool use)
+		{
+			page.On<iOS>().SetUseSafeArea(use);
+		}
+
+		// Icons are embedded resources: the app's own below BraroTec/Resources/Icons, the OEM's below
+		// BelviVo/Oem/Icons, the core library's below LanraVia/Icons. Art missing from the build is
+		// shown as the blank placeholder BraroTec.Resources.blank.png.
+		static readonly Assembly OwnAssembly = typeof(HelperXF).Assembly;
+		static readonly Assembly LanraviaAssembly = typeof(LanraVia.HelperX).Assembly;
+		const string Placeholder = "BraroTec.Resources.blank.png";
+
+		/// <summary>
+		/// An icon of the app, e.g. "info" (BraroTec.Resources.Icons.info.png).
+		/// </summary>
+		public static ImageSource ImageSourceFromResource(string name)
+		{
+			return FromResource(OwnAssembly, "BraroTec.Resources.Icons.", name);
+		}
+
+		/// <summary>
+		/// An icon of the OEM edition, e.g. "maps" (BelviVo.Oem.Icons.maps.png).
+		/// </summary>
+		public static ImageSource ImageSourceFromGarrarelResource(string name)
+		{
+			return FromResource(OwnAssembly, "BelviVo.Oem.Icons.", name);
+		}
+
+		/// <summary>
+		/// An icon of the core library: a full resource name ("LanraVia.Icons.Standard.x.png") or a
+		/// name below LanraVia.Icons ("navi.navdir_grey", "navi/u_turn", a mark symbol).
+		/// </summary>
+		public static ImageSource ImageSourceFromLanraviaResource(string name)
+		{
+			return FromResource(LanraviaAssembly, "LanraVia.Icons.", name);
+		}
+
+		/// <summary>
+		/// An image given as base64 text (as mark symbols may be stored).
+		/// </summary>
+		public static ImageSource ImageSourceFromBase64(string base64)
+		{
+			var bytes = Convert.FromBase64String(base64);
+			return ImageSource.FromStream(() => new MemoryStream(bytes));
+		}
+
+		/// <summary>
+		/// The full name of one of the app's embedded resources from a short name ("info",
+		/// "Icons/info.png"); null when there is none.
+		/// </summary>
+		public static string FindResourceName(string name)
+		{
+			return ResourceName(OwnAssembly, "BraroTec.Resources.", name);
+		}
+
+		static ImageSource FromResource(Assembly assembly, string folder, string name)
+		{
+			var resource = string.IsNullOrEmpty(name) ? null : ResourceName(assembly, folder, name);
+			if (resource == null)
+				return ImageSource.FromResource(Placeholder, OwnAssembly);
+			return ImageSource.FromResource(resource, assembly);
+		}
+
+		/// <summary>
+		/// Tries the name as given, below the folder, and as the end of any resource name; "/" counts
+		/// as "." and ".png" is added when the name has no image extension.
+		/// </summary>
+		static string ResourceName(Assembly assembly, string folder, string name)
+		{
+			var n = name.Replace('/', '.').Replace('\\', '.');
+			var ext = Path.GetExtension(n).ToLowerInvariant();
+			if (ext != ".png" && ext != ".jpg" && ext != ".jpeg" && ext != ".gif" && ext != ".svg")
+				n += ".png";
+			var names = assembly.GetManifestResourceNames();
+			return names.FirstOrDefault(r => r.Equals(n, StringComparison.OrdinalIgnoreCase))
+				?? names.FirstOrDefault(r => r.Equals(folder + n, StringComparison.OrdinalIgnoreCase))
+				?? names.FirstOrDefault(r => r.EndsWith("." + n, StringComparison.OrdinalIgnoreCase));
 		}
 	}
 }

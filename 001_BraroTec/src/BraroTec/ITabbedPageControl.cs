@@ -16,10 +16,13 @@ namespace BraroTec
     {
         UpdateSummary,
         Showinmap,
-        Delete
+        Delete,
+        Close,
+        Refresh,
+        Show
     }
 // -----------------------------------------------------------------------------
-    interface ITabbedPageControl
+    public interface ITabbedPageControl
     {
         LanraVia.Db.IMarkEx Markex { get; set; }
         void InitView ();
@@ -30,5 +33,9 @@ namespace BraroTec
         /// </summary>
         bool Save ();
         Task<bool> DoCommand (eTabbedPageCommand cmd);
+        /// <summary>
+        /// Icon of the page's tab. Pages that name none give the file name of their Page icon.
+        /// </summary>
+        string IconName => System.IO.Path.GetFileNameWithoutExtension(((this as Page)?.IconImageSource as FileImageSource)?.File);
     }
 }

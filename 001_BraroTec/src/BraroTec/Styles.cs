@@ -96,6 +96,28 @@ namespace BraroTec
 			}
 		};
 
+		/// <summary>
+		/// Black text whatever the theme, for labels on the light overlays of the map.
+		/// </summary>
+		public static Style QvmTextNormalStyleBlack = new Style(typeof(Label))
+		{
+			Setters = 
+			{
+				new Setter { Property = Label.FontSizeProperty, Value = 16 },
+				new Setter { Property = Label.TextColorProperty, Value = Color.Black }
+			}
+		};
+
+		public static Style QvmTextLabelStyleBold = new Style(typeof(Label))
+		{
+			Setters = 
+			{
+				new Setter { Property = Label.FontSizeProperty, Value = 14 },
+				new Setter { Property = Label.FontAttributesProperty, Value = FontAttributes.Bold },
+				new Setter { Property = View.VerticalOptionsProperty, Value = LayoutOptions.Center  }
+			}
+		};
+
 		public static Style QvmTextNormalStyleBold= new Style(typeof(Label))
 		{
 			Setters = 

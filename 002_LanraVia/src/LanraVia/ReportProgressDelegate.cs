@@ -16,6 +16,14 @@ namespace LanraVia
         DownloadFinish,
         /// <summary>A message that closes itself after 10 seconds.</summary>
         AutoClose10,
+
+        // The spellings the UI (001) reports with, from several generations of its code.
+        Undefined, unknown, Normal,
+        start, Started, started, STARTED, StartShort,
+        busy, progress, Active, Working, Processing,
+        Ok, ok, Ready, Complete, completed, Finished, Ended, GREEN, PermanentOk,
+        error, Excepion, ErrorMessage, CriticalError, RED, PermanentProblem,
+        cancelled, notConnected, MessageNoInternet,
     }
 
     /// <summary>

@@ -75,7 +75,19 @@ namespace Brinorel.MapEngine.Layer
         /// Pois has the same value 6 as Internal, so the two cannot be told apart.
         /// </summary>
         Pois = 6,
-        Maps=7
+        Maps=7,
+        /// <summary>
+        /// The plain waypoints: the same group as WPs.
+        /// </summary>
+        Waypoints = WPs,
+        /// <summary>
+        /// Internal waypoints; drawn above all groups but Location.
+        /// </summary>
+        TrackRecord = -1,
+        /// <summary>
+        /// The own location, drawn last.
+        /// </summary>
+        Location = -2
     }
 
     public delegate void OnLayerChangedDelegate();

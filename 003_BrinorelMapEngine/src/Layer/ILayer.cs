@@ -10,12 +10,10 @@ using O = System.Object;
 using System.IO;
 using Brinorel.MapEngine.Skia;
 using System.Numerics;
-using Brinorel.MapEngine.Skia.Gpx;
 using LanraVia.Portal;
 using LanraVia.Qmv;
 using LanraVia.Pois;
 using LanraVia.Geo;
-using LanraVia.Cntn;
 using LanraVia.Tiles;
 
 namespace Brinorel.MapEngine.Layer
@@ -220,8 +218,6 @@ namespace Brinorel.MapEngine.Layer
 					else if (mapitem.IsOnlinePoiLayer)
 						newlayer = new PoisLayer(markex) { RenderGroup = LayerRenderGroup.Internal };
 
-					else if (mapitem.IsOnlineMap)
-						newlayer = new WebTileLayer_mapsui(markex) { RenderGroup = LayerRenderGroup.Maps };
 					
 					else if(MercatorTileLayer.IsTileLayer(markex, _settings.QmzKey))
 						newlayer = new MercatorTileLayer(markex, _settings.QmzKey) { RenderGroup = LayerRenderGroup.Maps };
@@ -317,11 +313,9 @@ namespace Brinorel.MapEngine.Layer
 
 		void CheckMainLayer()
 		{
-			// Online tile maps win over vector maps. Otherwise an empty world layer is used, so
+			// A vector map becomes the main layer. Otherwise an empty world layer is used, so
 			// MainLayer is never null.
-			ILayer newmain = _layers.FirstOrDefault(l => l is WebTileLayer_mapsui);
-			if (newmain == null)
-				newmain = _layers.FirstOrDefault(l => l is QmvLayer);
+			ILayer newmain = _layers.FirstOrDefault(l => l is QmvLayer);
 
 			MainLayer = newmain ?? new EmptyWorldLayer();
 		}

@@ -11,14 +11,10 @@ using System.IO;
 using LanraVia.Geo;
 using LanraVia.Db;
 using LanraVia.Qmv;
-using Brinorel.MapEngine.Skia_;
-using LanraVia.Cntn;
-using Brinorel.MapEngine.Skia.PointMarker;
 using LanraVia.Pois;
 using LanraVia.Portal;
 using SQLite;
 using Brinorel.MapEngine.Skia;
-using LanraVia.Misc;
 
 namespace Brinorel.MapEngine.Layer
 {
@@ -154,6 +150,7 @@ namespace Brinorel.MapEngine.Layer
 	public class PoisLayer : VectorLayer
 	{
 		PoisLayerCache _poiCache;
+		MapItem _map;
 		ConcurrentList<string> _busyKeys = new ConcurrentList<string>();
 		double _querySizeDegree;
 		public PoisLayer(IMarkEx markex)

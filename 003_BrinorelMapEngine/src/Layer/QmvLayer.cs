@@ -30,6 +30,7 @@ namespace Brinorel.MapEngine.Layer
         /// </summary>
         private static ObjectCache<long, Line> _wayCache = new ObjectCache<long, Line>();
         private IPoiSource _poiSource;
+        private MapItem og;
         private VectorMap _vectorMap;
         private RenderThemeEx _renderThemeEx;
         private int _idLandPolygons;

@@ -13,7 +13,6 @@ using LanraVia.Geo;
 using LanraVia.Maps;
 using LanraVia.Maps.Projection;
 using LanraVia.Qmv;
-using LanraVia.Tools;
 
 namespace Brinorel.MapEngine.Layer
 {

@@ -46,6 +46,7 @@ namespace Brinorel.MapEngine.Layer
         }
 
         private eWhatWeather _weatherFlags;
+        private MapItem og;
   
 
         public WeatherLayer()

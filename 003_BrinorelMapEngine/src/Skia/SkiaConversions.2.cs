@@ -257,7 +257,7 @@ namespace Brinorel.MapEngine.Skia
                 {
                     // This changes the element's bitmap in place, so each later recording of the
                     // same element runs it again on the changed pixels.
-                    element.Bitmap.ReplacePixelsRemoveAllGreen();
+                    SkiaConversions.ReplacePixelsRemoveAllGreen(element.Bitmap);
                 }
                 canvas.DrawBitmap(element.Bitmap, rect, paint);
             }
@@ -554,7 +554,7 @@ namespace Brinorel.MapEngine.Skia
                     var size = ((float)(style.Size * style.Factor * factor));
                     if (style.ImageSrc.IsSvgFile())
                     {
-                        bitmap = style.Image.SvgToBitmap(size);
+                        bitmap = SkiaConversions.SvgToBitmap(style.Image, size, 1);
                     }
                     else
                     {
@@ -640,7 +640,7 @@ namespace Brinorel.MapEngine.Skia
                         var bitmap = GetBitmap(style, iconfactor);
                         // The pattern shader is scaled by the line factor, on top of the icon
                         // factor already used to build the bitmap.
-                        var m = SKMatrix.MakeScale(linefactor, linefactor);
+                        var m = SKMatrix.CreateScale(linefactor, linefactor);
                         paint.Shader = SKShader.CreateBitmap(bitmap, SKShaderTileMode.Repeat, SKShaderTileMode.Repeat, m);
                     }
                     else
@@ -669,7 +669,7 @@ namespace Brinorel.MapEngine.Skia
                         }
                         if (style.Bold)
                         {
-                            paint.Typeface = SKTypeface.FromTypeface(ArialTypeface, SKTypefaceStyle.Bold);
+                            paint.Typeface = SKTypeface.FromFamilyName(ArialTypeface.FamilyName, SKFontStyle.Bold);
                         }
                         else
                         {
@@ -916,7 +916,7 @@ namespace Brinorel.MapEngine.Skia
 
         }
 
-        public void AddElement(int draworder, float[] x, float[] y, SingleStyle style, string label, int[] outerinneridx, bool _not_used_ = false, double angle = 0)
+        public void AddElement(int draworder, float[] x, float[] y, SingleStyle style, string label, int[] outerinneridx = null, bool _not_used_ = false, double angle = 0)
         {
 
             // Text and label elements with no text are not added.

@@ -1,5 +1,4 @@
 using LanraVia;
-using LanraVia.Logging;
 using SkiaSharp;
 using SkiaSharp.Extended.Svg;
 using System;
@@ -91,7 +90,7 @@ namespace Brinorel.MapEngine.Skia
                         var matrix = SKMatrix.CreateScale(scale, scale);
                         matrix.TransX = (size - svg.CanvasSize.Width * scale) / 2;
                         matrix.TransY = (size - svg.CanvasSize.Height * scale) / 2;
-                        canvas.DrawPicture(svg.Picture, ref matrix);
+                        canvas.DrawPicture(svg.Picture, in matrix);
                         canvas.Flush();
 
                         // The snapshot is encoded with the default format, which is PNG.

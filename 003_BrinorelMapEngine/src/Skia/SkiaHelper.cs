@@ -5,7 +5,6 @@ using LanraVia;
 using LanraVia.Db;
 using LanraVia.Db.Style;
 using LanraVia.Files;
-using LanraVia.Logging;
 using SkiaSharp;
 
 namespace Brinorel.MapEngine.Skia

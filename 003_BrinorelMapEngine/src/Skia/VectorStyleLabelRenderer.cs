@@ -1,8 +1,6 @@
-using LanraVia.Data;
 using LanraVia.Db;
 using LanraVia.Geo;
 using LanraVia.Geo.RTree;
-using LanraVia.Logging;
 using SkiaSharp;
 using System.Collections.Generic;
 using System.Linq;
@@ -58,7 +56,7 @@ namespace Brinorel.MapEngine.Skia
             foreach (var item in textelements)
             {
                 if (string.IsNullOrEmpty(item.Label)) continue;
-                var s = SkiaRenderer.GetPaint(item.Style, fontfactor).MeasureText(item.Label);
+                var s = SkiaRenderer.GetPaint(item.Style, 0, fontfactor).MeasureText(item.Label);
 
                 if (item.Style.IsPolylineText)
                 {

@@ -132,7 +132,7 @@ namespace BraroTec.Db
                 Content = new ScrollView { Content = g };
             }
         }
-        public async Task<bool> Save()
+        public bool Save()
         {
             return true;
         }

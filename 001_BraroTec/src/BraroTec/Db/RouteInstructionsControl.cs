@@ -106,7 +106,7 @@ namespace BraroTec.Db
 
 		}
 
-		public async Task<bool> Save()
+		public bool Save()
 		{
 			return true;
 		}

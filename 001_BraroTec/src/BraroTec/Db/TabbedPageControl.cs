@@ -167,7 +167,7 @@ namespace BraroTec.Db
 			}
 		}
 
-		public async Task<bool> Save()
+		public bool Save()
 		{
 			if (!_notFound)
 			{
@@ -291,7 +291,7 @@ namespace BraroTec.Db
 			lblDate.Text = "Time of forecast " + txt;
 		}
 
-		public async Task<bool> Save()
+		public bool Save()
 		{
 			return true;
 		}

@@ -55,7 +55,7 @@ namespace BraroTec.Db
 				HorizontalOptions = LayoutOptions.StartAndExpand,
 				VerticalOptions = LayoutOptions.Center, 
 				LineBreakMode = LineBreakMode.WordWrap,
-			Style=BraroTec.Db.Styles.QvmTextNormalStyle};
+			Style=BraroTec.Styles.QvmTextNormalStyle};
 			labelName.SetBinding(Label.TextProperty, "Name");
 			var imageIcon =new Image() {
 				VerticalOptions = LayoutOptions.Center,

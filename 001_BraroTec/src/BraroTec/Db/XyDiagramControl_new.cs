@@ -138,7 +138,7 @@ namespace BraroTec.Db
 			}
 		}
 
-		public async Task<bool> Save()
+		public bool Save()
 		{
 			var control = this.Content;
 			return true;

@@ -270,7 +270,7 @@ namespace BraroTec.GPS
 
         public IMarkEx Markex { get; set; }
 
-        public async Task<bool> Save()
+        public bool Save()
         {
             return true;
         }

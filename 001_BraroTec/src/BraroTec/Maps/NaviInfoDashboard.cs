@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 
 using Xamarin.Forms;
-using Xamarin.CommunityToolkit.ObjectModel;
 
 using LanraVia;
 using LanraVia.Maps;

@@ -2,8 +2,6 @@ using Newtonsoft.Json.Linq;
 using BraroTec.Db;
 using BraroTec.Helper;
 using LanraVia.Db;
-using Xamarin.CommunityToolkit.Converters;
-using Xamarin.CommunityToolkit.Effects;
 using Xamarin.CommunityToolkit.Extensions;
 using BraroTec.Maps;
 using static LanraVia.Db.EnumsConsts;
@@ -11,7 +9,6 @@ using LanraVia.Localization;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Xamarin.CommunityToolkit.ObjectModel;
 using Xamarin.Forms;
 
 namespace BraroTec.Tasks;

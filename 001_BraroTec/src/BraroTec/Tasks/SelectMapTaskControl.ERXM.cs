@@ -201,9 +201,9 @@ namespace BraroTec.Tasks
         {
         }
 
-        public System.Threading.Tasks.Task<bool> Save()
+        public bool Save()
         {
-            return System.Threading.Tasks.Task.FromResult(false);
+            return false;
         }
         public event OnDirtyDelegate OnDirty;
         public System.Threading.Tasks.Task<bool> DoCommand(eTabbedPageCommand cmd)

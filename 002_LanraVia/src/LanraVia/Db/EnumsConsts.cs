@@ -53,6 +53,7 @@ namespace LanraVia.Db
         [Flags]
         public enum eStatisticFlags
         {
+            None = 0,
         }
     }
 

@@ -37,5 +37,13 @@ namespace LanraVia.Db
     public interface ICloudServices
     {
         ConnectionStatus Status { get; }
+        /// <summary>Logs in to the account.</summary>
+        System.Threading.Tasks.Task<bool> Connect();
+        /// <summary>Account name and free space, for the user.</summary>
+        System.Threading.Tasks.Task<string> GetAccountInfo();
+        /// <summary>Logs in and prepares the folder for an export; progress tells what happens.</summary>
+        System.Threading.Tasks.Task<bool> Init(LanraVia.Live.Cloud.eExport export, ReportProgressDelegate progress);
+        /// <summary>Uploads the file into the folder Init prepared.</summary>
+        System.Threading.Tasks.Task<bool> Upload(string path);
     }
 }

@@ -21,6 +21,11 @@ namespace LanraVia.Db.Style
             return (int)(pixel * 100f / SYMBOL100);
         }
 
+        public static float StyleSizeToSymbolPixel(this int stylesize)
+        {
+            return stylesize * SYMBOL100 / 100f;
+        }
+
         public static float StyleSizeToLinePixel(int stylesize)
         {
             return stylesize * LINE100 / 100f;

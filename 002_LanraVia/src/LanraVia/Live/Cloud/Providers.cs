@@ -9,5 +9,16 @@ namespace LanraVia.Live.Cloud
         DropBox,
         OneDrive,
         Ftp,
+        Box,
+        GoogleDrive,
+    }
+
+    /// <summary>
+    /// What an export to a cloud goes to: the provider and the app's database folder there.
+    /// </summary>
+    public enum eExport
+    {
+        dropbox_qvd,
+        googledrive_qvd,
     }
 }

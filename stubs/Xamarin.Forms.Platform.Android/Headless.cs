@@ -1,0 +1,207 @@
+// Stand-in for the Android platform's part in showing pages, alerts, action sheets, prompts and URLs:
+// pages get platform-enabled as they are shown, dialogs are printed and answered from Headless.Answers,
+// Headless.OnDialog, or by default with cancel (an action sheet without cancel: its first button).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Xamarin.Forms.Internals;
+
+namespace Xamarin.Forms.Platform.Android
+{
+	/// <summary>
+	/// One alert, action sheet or prompt that a page shows; Answer(text) closes it.
+	/// </summary>
+	public class HeadlessDialog
+	{
+		public enum eKind { Alert, ActionSheet, Prompt }
+
+		public eKind Kind { get; internal set; }
+		public Page Page { get; internal set; }
+		public string Title { get; internal set; }
+		public string Message { get; internal set; }
+		public string Accept { get; internal set; }
+		public string Cancel { get; internal set; }
+		public string Destruction { get; internal set; }
+		public IReadOnlyList<string> Buttons { get; internal set; } = new string[0];
+		public string InitialValue { get; internal set; }
+		public bool IsAnswered { get; private set; }
+		public string Answered { get; private set; }
+
+		internal Action<string> Result;
+
+		/// <summary>
+		/// Alert: the accept text gives true, any other text false. Action sheet: the text of the button
+		/// chosen (Cancel's text for cancel). Prompt: the text entered (null for cancel).
+		/// </summary>
+		public void Answer(string text)
+		{
+			if (IsAnswered)
+				return;
+			IsAnswered = true;
+			Answered = text;
+			Console.WriteLine("[answer] " + (text ?? "(cancel)"));
+			Result(text);
+		}
+
+		/// <summary>
+		/// Cancel; an action sheet without a cancel button takes its first button.
+		/// </summary>
+		public string DefaultAnswer
+		{
+			get
+			{
+				if (Kind == eKind.ActionSheet)
+					return Cancel ?? Destruction ?? Buttons.FirstOrDefault();
+				return Kind == eKind.Alert ? Cancel : null;
+			}
+		}
+
+		public override string ToString()
+		{
+			var choices = Kind == eKind.Alert ? new[] { Accept, Cancel }
+				: Kind == eKind.ActionSheet ? new[] { Destruction }.Concat(Buttons).Concat(new[] { Cancel }).ToArray()
+				: new[] { Accept, Cancel };
+			return $"[{Kind}] {Title}: {Message}" + (!string.IsNullOrEmpty(InitialValue) ? " (" + InitialValue + ")" : "")
+				+ " [" + string.Join(" | ", choices.Where(c => c != null)) + "]";
+		}
+	}
+
+	public static class Headless
+	{
+		internal static int MainThreadId;
+		internal static SynchronizationContext MainContext;
+
+		/// <summary>Answers for the next dialogs, taken in turn (see HeadlessDialog.Answer).</summary>
+		public static readonly Queue<string> Answers = new Queue<string>();
+
+		/// <summary>When set and Answers is empty, gets each dialog and answers it (now or later).</summary>
+		public static Action<HeadlessDialog> OnDialog;
+
+		/// <summary>Every dialog shown, in order.</summary>
+		public static readonly List<HeadlessDialog> Dialogs = new List<HeadlessDialog>();
+
+		/// <summary>Every URL the app asked to open, in order.</summary>
+		public static readonly List<string> OpenedUrls = new List<string>();
+
+		public static bool QuitRequested { get; internal set; }
+
+		static readonly PropertyInfo IsPlatformEnabledProperty =
+			typeof(VisualElement).GetProperty("IsPlatformEnabled", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+
+		static readonly object Subscriber = new object();
+
+		internal static void OpenUrl(string url)
+		{
+			Console.WriteLine("[open-url] " + url);
+			lock (OpenedUrls)
+				OpenedUrls.Add(url);
+		}
+
+		internal static void SubscribeDialogs()
+		{
+			MessagingCenter.Subscribe<Page, AlertArguments>(Subscriber, "Xamarin.SendAlert", (page, args) =>
+				Show(new HeadlessDialog
+				{
+					Kind = HeadlessDialog.eKind.Alert, Page = page, Title = args.Title, Message = args.Message,
+					Accept = args.Accept, Cancel = args.Cancel,
+					Result = text => args.SetResult(args.Accept != null && string.Equals(text, args.Accept, StringComparison.OrdinalIgnoreCase))
+				}));
+			MessagingCenter.Subscribe<Page, ActionSheetArguments>(Subscriber, "Xamarin.ShowActionSheet", (page, args) =>
+				Show(new HeadlessDialog
+				{
+					Kind = HeadlessDialog.eKind.ActionSheet, Page = page, Title = args.Title,
+					Cancel = args.Cancel, Destruction = args.Destruction,
+					Buttons = (args.Buttons ?? new string[0]).Where(b => b != null).ToList(),
+					Result = text => args.SetResult(text)
+				}));
+			MessagingCenter.Subscribe<Page, PromptArguments>(Subscriber, "Xamarin.SendPrompt", (page, args) =>
+				Show(new HeadlessDialog
+				{
+					Kind = HeadlessDialog.eKind.Prompt, Page = page, Title = args.Title, Message = args.Message,
+					Accept = args.Accept, Cancel = args.Cancel, InitialValue = args.InitialValue,
+					Result = text => args.SetResult(text)
+				}));
+		}
+
+		static void Show(HeadlessDialog dialog)
+		{
+			lock (Dialogs)
+				Dialogs.Add(dialog);
+			Console.WriteLine(dialog.ToString());
+			string answer = null;
+			bool queued = false;
+			lock (Answers)
+				if (Answers.Count > 0)
+				{
+					answer = Answers.Dequeue();
+					queued = true;
+				}
+			if (queued)
+				dialog.Answer(answer);
+			else if (OnDialog != null)
+				OnDialog(dialog);
+			else
+				dialog.Answer(dialog.DefaultAnswer);
+		}
+
+		/// <summary>
+		/// Called while an Application is being constructed (it asks for the system resources): follows
+		/// it, so that its main page, pushed pages, modal pages and their views are platform-enabled.
+		/// </summary>
+		internal static void AttachApplication()
+		{
+			var app = Application.Current;
+			if (app == null)
+				return;
+			app.DescendantAdded += (s, e) => Enable(e.Element);
+			app.ModalPushing += (s, e) => Enable(e.Modal);
+			app.PropertyChanged += (s, e) =>
+			{
+				if (e.PropertyName == nameof(Application.MainPage) && app.MainPage != null)
+					Show(app.MainPage);
+			};
+		}
+
+		/// <summary>
+		/// Marks the element and everything below it platform-enabled (what a renderer does on Android),
+		/// so that alerts arrive, views get sizes and layout runs; a page keeps enabling what is added later.
+		/// </summary>
+		public static void Enable(Element element)
+		{
+			if (element is VisualElement ve && !ve.IsPlatformEnabledInternal())
+			{
+				IsPlatformEnabledProperty.SetValue(ve, true);
+				if (element is Page page && page.RealParentIsNull())
+					page.DescendantAdded += (s, e) => Enable(e.Element);
+			}
+			foreach (var child in ((IElementController)element).LogicalChildren.ToList())
+				Enable(child);
+		}
+
+		/// <summary>
+		/// Shows a page as the whole screen: enables it and lays it out at the screen size.
+		/// </summary>
+		public static void Show(Page page)
+		{
+			Enable(page);
+			var screen = Device.Info.ScaledScreenSize;
+			page.Layout(new Rectangle(0, 0, screen.Width, screen.Height));
+		}
+
+		/// <summary>
+		/// Turns the screen (portrait/landscape) and lays the main page out again.
+		/// </summary>
+		public static void Rotate()
+		{
+			(Device.Info as HeadlessDeviceInfo)?.Rotate();
+			if (Application.Current?.MainPage != null)
+				Show(Application.Current.MainPage);
+		}
+
+		static bool IsPlatformEnabledInternal(this VisualElement ve) => (bool)IsPlatformEnabledProperty.GetValue(ve);
+
+		static bool RealParentIsNull(this Page page) => page.Parent == null;
+	}
+}
