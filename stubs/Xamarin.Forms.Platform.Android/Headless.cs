@@ -102,14 +102,14 @@ namespace Xamarin.Forms.Platform.Android
 		internal static void SubscribeDialogs()
 		{
 			MessagingCenter.Subscribe<Page, AlertArguments>(Subscriber, "Xamarin.SendAlert", (page, args) =>
-				Show(new HeadlessDialog
+				ShowDialog(new HeadlessDialog
 				{
 					Kind = HeadlessDialog.eKind.Alert, Page = page, Title = args.Title, Message = args.Message,
 					Accept = args.Accept, Cancel = args.Cancel,
 					Result = text => args.SetResult(args.Accept != null && string.Equals(text, args.Accept, StringComparison.OrdinalIgnoreCase))
 				}));
 			MessagingCenter.Subscribe<Page, ActionSheetArguments>(Subscriber, "Xamarin.ShowActionSheet", (page, args) =>
-				Show(new HeadlessDialog
+				ShowDialog(new HeadlessDialog
 				{
 					Kind = HeadlessDialog.eKind.ActionSheet, Page = page, Title = args.Title,
 					Cancel = args.Cancel, Destruction = args.Destruction,
@@ -117,7 +117,7 @@ namespace Xamarin.Forms.Platform.Android
 					Result = text => args.SetResult(text)
 				}));
 			MessagingCenter.Subscribe<Page, PromptArguments>(Subscriber, "Xamarin.SendPrompt", (page, args) =>
-				Show(new HeadlessDialog
+				ShowDialog(new HeadlessDialog
 				{
 					Kind = HeadlessDialog.eKind.Prompt, Page = page, Title = args.Title, Message = args.Message,
 					Accept = args.Accept, Cancel = args.Cancel, InitialValue = args.InitialValue,
@@ -125,7 +125,7 @@ namespace Xamarin.Forms.Platform.Android
 				}));
 		}
 
-		static void Show(HeadlessDialog dialog)
+		static void ShowDialog(HeadlessDialog dialog)
 		{
 			lock (Dialogs)
 				Dialogs.Add(dialog);
@@ -148,7 +148,8 @@ namespace Xamarin.Forms.Platform.Android
 
 		/// <summary>
 		/// Called while an Application is being constructed (it asks for the system resources): follows
-		/// it, so that its main page, pushed pages, modal pages and their views are platform-enabled.
+		/// it, so that its main page, pushed pages, modal pages and their views are platform-enabled, and
+		/// pages get Appearing/Disappearing as they come on and leave the screen (as Android's renderers do).
 		/// </summary>
 		internal static void AttachApplication()
 		{
@@ -157,10 +158,66 @@ namespace Xamarin.Forms.Platform.Android
 				return;
 			app.DescendantAdded += (s, e) => Enable(e.Element);
 			app.ModalPushing += (s, e) => Enable(e.Modal);
+			app.ModalPushed += (s, e) =>
+			{
+				var stack = app.MainPage.Navigation.ModalStack;
+				Disappear(stack.Count > 1 ? stack[stack.Count - 2] : app.MainPage);
+				Show(e.Modal);
+			};
+			app.ModalPopped += (s, e) =>
+			{
+				Disappear(e.Modal);
+				var stack = app.MainPage.Navigation.ModalStack;
+				Appear(stack.Count > 0 ? stack[stack.Count - 1] : app.MainPage);
+			};
+			app.PropertyChanging += (s, e) =>
+			{
+				if (e.PropertyName == nameof(Application.MainPage) && app.MainPage != null)
+					Disappear(app.MainPage);
+			};
 			app.PropertyChanged += (s, e) =>
 			{
 				if (e.PropertyName == nameof(Application.MainPage) && app.MainPage != null)
 					Show(app.MainPage);
+			};
+		}
+
+		static void Appear(Page page) => ((IPageController)page).SendAppearing();
+
+		static void Disappear(Page page) => ((IPageController)page).SendDisappearing();
+
+		/// <summary>
+		/// While a navigation page is on screen, a pushed page appears over the one before and a popped
+		/// page leaves for the one below.
+		/// </summary>
+		static void FollowNavigation(NavigationPage nav)
+		{
+			bool shown = false;
+			nav.Appearing += (s, e) => shown = true;
+			nav.Disappearing += (s, e) => shown = false;
+			nav.Pushed += (s, e) =>
+			{
+				if (!shown)
+					return;
+				var stack = nav.Navigation.NavigationStack;
+				if (stack.Count > 1)
+					Disappear(stack[stack.Count - 2]);
+				Appear(e.Page);
+			};
+			nav.Popped += (s, e) =>
+			{
+				if (!shown)
+					return;
+				Disappear(e.Page);
+				Appear(nav.CurrentPage);
+			};
+			nav.PoppedToRoot += (s, e) =>
+			{
+				if (!shown)
+					return;
+				foreach (var page in ((PoppedToRootEventArgs)e).PoppedPages)
+					Disappear(page);
+				Appear(nav.CurrentPage);
 			};
 		}
 
@@ -175,19 +232,22 @@ namespace Xamarin.Forms.Platform.Android
 				IsPlatformEnabledProperty.SetValue(ve, true);
 				if (element is Page page && page.RealParentIsNull())
 					page.DescendantAdded += (s, e) => Enable(e.Element);
+				if (element is NavigationPage nav)
+					FollowNavigation(nav);
 			}
 			foreach (var child in ((IElementController)element).LogicalChildren.ToList())
 				Enable(child);
 		}
 
 		/// <summary>
-		/// Shows a page as the whole screen: enables it and lays it out at the screen size.
+		/// Shows a page as the whole screen: enables it, lays it out at the screen size and lets it appear.
 		/// </summary>
 		public static void Show(Page page)
 		{
 			Enable(page);
 			var screen = Device.Info.ScaledScreenSize;
 			page.Layout(new Rectangle(0, 0, screen.Width, screen.Height));
+			Appear(page);
 		}
 
 		/// <summary>

@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using LanraVia.Db;
+using LanraVia.Db.DefaultDbs;
 using LanraVia.Geo;
 using LanraVia.Xml;
 using LanraVia.Xml.Gpx;
@@ -36,28 +37,58 @@ namespace LanraVia.Tests
         }
 
         [Fact]
-        public async Task Gpx11ImportsAndExportsBackToEqualGpx()
+        public async Task Gpx11ImportsIntoRecordsAndExportsBackToEqualGpx()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "gpx_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var vm = StandardDb.Create(folder, DbType.MyData);
+            try
+            {
+                // as BraroTec's Import and FilesExportPage do it
+                var gpx = new Gpx(ToStream(Gpx11));
+                Assert.Null(gpx.Error);
+                foreach (var markex in gpx.Marks)
+                {
+                    vm.SetDefaultCategorieIfNull(markex.Mark);
+                    markex.Viewmodel = vm;
+                    await markex.Save(true);
+                }
+                var wp = Assert.IsType<Waypoint>(gpx.Marks[0].Mark);
+                Assert.Equal((47.5, 8.25, 410d, "Hut", "Open"), (wp.Lat, wp.Lon, wp.Alt, wp.Name, wp.Info));
+                Assert.Equal(new[] { "A", "B" }, vm.GetRouteWaypoints(gpx.Marks[1].Mark).Select(r => r.Name));
+                Assert.Equal(new[] { 2, 1 }, vm.GetSegments(gpx.Marks[2].Mark).Select(s => s.Count));
+
+                var output = new MemoryStream();
+                Assert.Equal(3, new Gpx().Export(output, gpx.Marks.Select(m => m.Mark).ToList(), vm, null));
+                Assert.Equal(Content(Gpx11), Content(Encoding.UTF8.GetString(output.ToArray())));
+            }
+            finally
+            {
+                vm.Dispose();
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public async Task GpxManagerRoundTripKeepsShapingPoints()
         {
             var gpx = new GpxManager();
-            await gpx.Read(ToStream(Gpx11));
+            await gpx.Read(Gpx11.Replace("<name>A</name>", "<name>A</name><extensions><trp:ShapingPoint xmlns:trp=\"http://www.garmin.com/xmlschemas/TripExtensions/v1\"/></extensions>"));
 
             Assert.Null(gpx.Error);
-            var wp = Assert.IsType<Waypoint>(gpx.Marks[0].Mark);
-            Assert.Equal((47.5, 8.25, 410d, "Hut", "Open"), (wp.Lat, wp.Lon, wp.Alt, wp.Name, wp.Info));
-            Assert.Equal(new[] { "A", "B" }, ((RouteEx)gpx.Marks[1]).RWPs.Select(r => r.Name));
-            var track = gpx.Marks[2].Track;
-            Assert.Equal(new[] { 2, 1 }, track.Select(s => s.Count));
-            Assert.Equal(47.31, track[0][1].Lat);
-
+            Assert.Equal(new[] { true, false }, ((RouteEx)gpx.Marks[1]).RWPs.Select(r => r.IsIntermediatePoint));
             var output = new MemoryStream();
             Assert.Equal(3, gpx.Export(output, gpx.Marks, "test", false));
-            Assert.Equal(Content(Gpx11), Content(Encoding.UTF8.GetString(output.ToArray())));
+            var xml = Encoding.UTF8.GetString(output.ToArray());
+            Assert.Equal(Content(Gpx11), Content(xml));
+            Assert.Equal(new[] { "ShapingPoint", "ViaPoint" }, XDocument.Parse(xml).Descendants().Where(e => e.Name.LocalName == "rtept")
+                .Select(e => e.Descendants().Single(x => x.Name.NamespaceName.Contains("TripExtensions")).Name.LocalName));
         }
 
         [Fact]
         public void Gpx10ReadsThroughTheImport()
         {
-            var gpx = new LanraVia.Xml.Gpx.Gpx(ToStream(@"<gpx version=""1.0"" creator=""t"" xmlns=""http://www.topografix.com/GPX/1/0"">
+            var gpx = new Gpx(ToStream(@"<gpx version=""1.0"" creator=""t"" xmlns=""http://www.topografix.com/GPX/1/0"">
  <wpt lat=""46.5"" lon=""7.5""><name>W</name><cmt>c</cmt><url>http://x.example/w</url></wpt>
  <rte><name>R</name><rtept lat=""46.1"" lon=""7.1""/><rtept lat=""46.2"" lon=""7.2""/></rte>
  <trk><name>T</name><trkseg><trkpt lat=""46.3"" lon=""7.3""><ele>700</ele></trkpt></trkseg><trkseg><trkpt lat=""46.4"" lon=""7.4""/></trkseg></trk></gpx>"));

@@ -196,22 +196,6 @@ namespace LanraVia.Tests
         }
 
         [Fact]
-        public void PackageServerList_Xml_Parses()
-        {
-            var xml = "<?xml version=\"1.0\" encoding=\"utf-8\"?><ServerList><Name>Download</Name><Servers>" +
-                      "<Server><Name>QV Europe</Name><Type>Normal</Type><Url>https://files.example/europe.xml</Url></Server>" +
-                      "<Server><Name>Shop</Name><Type>BratetoPost</Type><Url>https://shop.example/list</Url><PostContent>user=a</PostContent></Server>" +
-                      "</Servers></ServerList>";
-
-            var list = xml.DeserialiseXmlString<QvFiles.ServerList>(out var ex);
-
-            Assert.Null(ex);
-            Assert.Equal(new[] { "QV Europe", "Shop" }, list.Servers.Select(s => s.Name));
-            Assert.Equal(QvFiles.Server.Types.BratetoPost, list.Servers[1].Type);
-            Assert.Equal("user=a", list.Servers[1].PostContent);
-        }
-
-        [Fact]
         public void PackageFileList_Parses_AndListsUpdateCategoryFirst()
         {
             var list = QvFiles.GetTestXml().DeserialiseXmlString<QvFiles.FileList>(out var ex);

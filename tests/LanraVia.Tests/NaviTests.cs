@@ -1,6 +1,8 @@
 using LanraVia.Db;
 using LanraVia.Db.DefaultDbs;
 using LanraVia.Geo;
+using LanraVia.Live;
+using LanraVia.Live.Azure;
 using LanraVia.Navi;
 using LanraVia.Navi.Profiles;
 using System;
@@ -47,19 +49,21 @@ namespace LanraVia.Tests
             public override Coordinate GetValueOrDefault(string key, Coordinate defaultValue) => Get(key, defaultValue);
         }
 
-        /// <summary>An offroad route north along 11°E: 47.00 -> 47.01 -> 47.02.</summary>
-        static async Task<RouteEx> OffroadRoute()
+        /// <summary>A route north along 11°E: 47.00 -> 47.01 -> 47.02, calculated with the profile.</summary>
+        internal static async Task<RouteEx> CalculatedRoute(Profile profile)
         {
             LanraVia.Db.Style.DefaultStyles.InitDefaultStyles(null);
             var route = new RouteEx
             {
                 RWPs = new[] { 47.0, 47.01, 47.02 }.Select(lat => new RouteWaypoint { Lat = lat, Lon = 11.0 }).ToList(),
-                Profile = Profile.CreateOffroadProfile,
+                Profile = profile,
             };
             var status = await route.CalculateAsync(null);
-            Assert.True(status.ResultOk, status.Error?.ToString() + status.ResultSummary);
+            Assert.True(status.ResultOk, status.ResultSummary);
             return route;
         }
+
+        static Task<RouteEx> OffroadRoute() => CalculatedRoute(Profile.CreateOffroadProfile);
 
         [Fact]
         public void GpsFix_WithTracklogOn_GoesIntoANewTrackOfToday()
@@ -83,6 +87,23 @@ namespace LanraVia.Tests
         }
 
         [Fact]
+        public void Tracklog_TakesNoFixBeforeTheFirstGoodOne_NorJitter()
+        {
+            _vm = StandardDb.Create(_folder, DbType.GpsOnlineLogs);
+            var settings = new DictSettings { GpsActive = true, TracklogActive = true, TracklogResolution = 0 };
+            var location = new CurrentLocation(settings) { Viewmodel = _vm, Status = CurrentLocation.eStatus.Connecting };
+
+            location.Location = new Coordinate(46.1, 10.1, 0, 0, 0, DateTime.UtcNow, 0, 0, 0);
+            Assert.Null(_vm.GetOnlineTrack("", false));
+
+            location.Status = CurrentLocation.eStatus.Ok;
+            location.Location = new Coordinate(46.2, 10.1, 0, 0, 0, DateTime.UtcNow, 0, 0, 0);
+            location.Location = new Coordinate(46.200005, 10.100005, 0, 0, 0, DateTime.UtcNow, 0, 0, 0);
+            Assert.Single(_vm.GetTrackPoints(_vm.GetOnlineTrack("", false)));
+            Assert.Equal(0, location.DistanceTravelledMeter);
+        }
+
+        [Fact]
         public async Task OffroadRoute_HasStraightLegsBetweenItsPoints()
         {
             var route = await OffroadRoute();
@@ -98,7 +119,8 @@ namespace LanraVia.Tests
         [Fact]
         public async Task ActiveNavi_FixNearRouteGivesDistanceToGo_FixesFarOffAskForRecalc()
         {
-            var navi = new ActiveNavi(new DictSettings(), null) { ActiveRoute = await OffroadRoute() };
+            var navi = new ActiveNavi(new DictSettings(), null);
+            navi.SetActiveRoute(await OffroadRoute(), null);
             Assert.True(navi.IsNavigating);
 
             var near = new Coordinate(47.005, 11.0001);
@@ -137,6 +159,44 @@ namespace LanraVia.Tests
                 Assert.Equal(0, positions[i].Course, 0);
             }
             Assert.Equal(47.02, positions[3].Latitude, 6);
+        }
+    }
+
+    [Collection("WebServices")]
+    public class NaviOnlineTests
+    {
+        [Theory]
+        [InlineData(OptionFlags.EngineOnroadGoogle)]
+        [InlineData(OptionFlags.EngineGraphhopper)]
+        [InlineData(OptionFlags.EngineOSRM)]
+        [InlineData(OptionFlags.EngineOnroadBing)]
+        public async Task OnlineEngine_GivesTheRouteItsTrackAndDirections(OptionFlags engine)
+        {
+            var route = await NaviTests.CalculatedRoute(new Profile(engine | OptionFlags.VehicleCar));
+            var length = 2 * Calculations.CalcDistanceMeter(new Coordinate(47.0, 11.0), new Coordinate(47.01, 11.0));
+
+            Assert.InRange(route.Navi.Status.LengthMeters, length - 2, length + 2);
+            Assert.Equal(3, route.Navi.ResultTrack.Count);
+            var dest = route.Navi.ResultDirectons.Last();
+            Assert.Equal(eManeuver.Destination, dest.ManeuverType);
+            Assert.InRange(dest.TotalMeters, length - 2, length + 2);
+        }
+
+        [Fact]
+        public async Task SharedPosition_IsFoundByItsKey_AndFollowsTheSharer()
+        {
+            var me = new AzureRestClient();
+            string id = null;
+            Assert.True(await me.ShareMyLocation("", new Coordinate(47.1, 11.2), "Anna", "navikey1", r => id = r.NewRecordId, "on the way"));
+
+            var shared = Assert.Single(await LiveLocation.GetServer(eLiveLocationServer.QlikView, "navikey1").GetAllShared("navikey1", null));
+            Assert.Equal("Anna", shared.Name);
+            Assert.Empty(await LiveLocation.GetServer(eLiveLocationServer.QlikView, "otherkey").GetAllShared("otherkey", null));
+
+            await me.ShareMyLocation(id, new Coordinate(47.2, 11.2), "Anna", "navikey1", null, "arrived");
+            Assert.True(await LiveLocation.GetServer(shared.Source).UpdateWaypoint(new WaypointEx(shared, null), null));
+            Assert.Equal(47.2, shared.Lat);
+            Assert.Equal("arrived", shared.Info);
         }
     }
 }

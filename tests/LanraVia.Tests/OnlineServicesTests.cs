@@ -146,10 +146,34 @@ namespace LanraVia.Tests
             }
 
             public void Dispose() => _db.Dispose();
-            public IEnumerable<ViewModel> AllDBs => new[] { _db };
+            public List<ViewModel> AllDBs => new List<ViewModel> { _db };
             public string DownloadDir { get; }
             public string RootFolderPackages { get; }
-            public void Import(string file) { }
+            public ViewModel Import(string file) => null;
+            // The rest of the data folder's surface; these tests do not reach it.
+            public ViewModel ActiveDb { get => _db; set { } }
+            public ViewModel SelectedDb { get; set; }
+            public Categorie SelectedCat { get; set; }
+            public ViewModel GpsOnlineLogs => null;
+            public ViewModel SharedLocations => null;
+            public List<string> AllDBsNames() => new List<string> { _db.Name };
+            public ViewModel CreateStandardDb(string name, IEnumerable<eDatatypes> tables) => null;
+            public ViewModel RenameDb(ViewModel db, string newname) => null;
+            public bool Delete(ViewModel db) => false;
+            public void UpdateDBsInfo() { }
+            public string RootFolder => Path.GetDirectoryName(DownloadDir);
+            public string RootFolderDbs => RootFolder;
+            public string RootFolderGpx => RootFolder;
+            public string RootFolderMaps => RootFolder;
+            public string RootFolderPic => RootFolder;
+            public string FilenameInData(string file) => File.Exists(file) ? file : null;
+            public string CopyFile(string file, string destfolder, bool overwrite, bool create_folder) => null;
+            public string CreateFileName(string name, string subfolder, bool create_folder) => Path.Combine(RootFolder, subfolder, name);
+            public void BroadcastNewFile(string file) { }
+            public long GetFileSize(string file) => File.Exists(file) ? new FileInfo(file).Length : -1;
+            public ViewModel GetMapCache(string mapname) => null;
+            public string GetMapCacheName(string mapname, out long size) { size = 0; return null; }
+            public SQLiteConnectionEx OpenNewSqliteDb(string file, bool readOnly) => new SQLiteConnectionEx(file, readOnly);
             public bool GetDirExist(string folder, bool create_if_not_exist)
             {
                 if (create_if_not_exist)

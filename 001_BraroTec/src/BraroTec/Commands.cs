@@ -16,7 +16,6 @@ using LanraVia.Localization;
 using LanraVia.Portal;
 using LanraVia.Geo;
 using LanraVia.Maps;
-using LanraVia.Navi.Osrm.IO;
 using Brinorel.MapEngine;
 using Qvm1Navi;
 using QvQvmTrack;

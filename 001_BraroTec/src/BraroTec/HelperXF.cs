@@ -6,8 +6,6 @@ using System.Linq;
 using System.IO;
 using System.Reflection;
 using BraroTec.Helper;
-using Xamarin.Forms.PlatformConfiguration;
-using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 
 namespace BraroTec
 {
@@ -139,7 +137,7 @@ namespace BraroTec
 		/// </summary>
 		public static void NewIphonesUseSafeArea(Page page, bool use)
 		{
-			page.On<iOS>().SetUseSafeArea(use);
+			Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SetUseSafeArea(page.On<Xamarin.Forms.PlatformConfiguration.iOS>(), use);
 		}
 
 		// Icons are embedded resources: the app's own below BraroTec/Resources/Icons, the OEM's below

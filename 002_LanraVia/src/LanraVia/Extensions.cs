@@ -21,6 +21,11 @@ namespace LanraVia
             return s != null && value != null && s.IndexOf(value, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
+        public static bool StartsWithCaseInvariant(this string s, string value)
+        {
+            return s != null && value != null && s.StartsWith(value, StringComparison.OrdinalIgnoreCase);
+        }
+
         public static bool EndsWithCaseInvariant(this string s, string value)
         {
             return s != null && value != null && s.EndsWith(value, StringComparison.OrdinalIgnoreCase);
@@ -128,6 +133,14 @@ namespace LanraVia
         public static bool IsDbFile(this string file)
         {
             return file.Extension() == ".qvmdb";
+        }
+
+        /// <summary>Whether the text is base64 data, as an image stored in a mark's symbol is.</summary>
+        public static bool IsBase64(this string s)
+        {
+            if (string.IsNullOrEmpty(s) || s.Length % 4 != 0)
+                return false;
+            return Convert.TryFromBase64String(s, new byte[s.Length], out _);
         }
 
         public static byte[] ToByteArray(this string s)

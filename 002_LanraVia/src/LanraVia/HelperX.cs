@@ -32,6 +32,12 @@ namespace LanraVia
             return ((a & 0xff) << 24) | ((r & 0xff) << 16) | ((g & 0xff) << 8) | (b & 0xff);
         }
 
+        /// <summary>The same from channels given as fractions 0..1 (as Xamarin.Forms colours have them).</summary>
+        public static int Argb2Color(double a, double r, double g, double b)
+        {
+            return Argb2Color((int)Math.Round(a * 255), (int)Math.Round(r * 255), (int)Math.Round(g * 255), (int)Math.Round(b * 255));
+        }
+
         public static int Rgb2Color(int r, int g, int b)
         {
             return Argb2Color(255, r, g, b);

@@ -6,7 +6,6 @@ using GarviVel.User.Oem;
 using GarviVel.User.SpecificVersion;
 using LanraVia.Navi.Profiles;
 using LanraVia.Search;
-using LanraVia.Packages.QvFiles;
 using LanraVia.User;
 using LanraVia.Packages;
 using LanraVia.Db.DefaultDbs;

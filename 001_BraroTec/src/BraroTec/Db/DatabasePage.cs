@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System;
 using LanraVia.Localization;
-using BraroTec.Db.Import;
 using BraroTec.Helper;
-using BraroTec.Db.Export;
 using LanraVia;
 
 namespace BraroTec.Db

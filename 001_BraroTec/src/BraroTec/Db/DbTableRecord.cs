@@ -6,16 +6,11 @@ using System.Threading.Tasks;
 using BraroTec;
 using BraroTec.Helper;
 using BraroTec.Maps;
-using BraroTec.Resources;
 using LanraVia;
 using LanraVia.Db;
 using static LanraVia.Db.EnumsConsts;
-using LanraVia.Diverse;
 using LanraVia.Localization;
-using QzhTools.Enums;
-using QzhTools.Helper;
 using Xamarin.Forms;
-using QvXF.Helper;
 
 namespace BraroTec.Db
 {

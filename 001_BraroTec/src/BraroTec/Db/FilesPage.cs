@@ -12,7 +12,7 @@ namespace BraroTec.Db
     /// </summary>
     public class FilesPage : TabbedPage
     {
-        public FilesPage(ViewModel viewmodel, Categorie cat, List<IMark> marks, string filetoimport)
+        public FilesPage(ViewModel viewmodel, Categorie cat, List<IMark> marks, string filetoimport = null)
         {
             Title = AppResources.FilesPageTitle;
 

@@ -1,5 +1,6 @@
 using LanraVia;
 using LanraVia.Db;
+using static LanraVia.Db.EnumsConsts;
 using LanraVia.Geo;
 using LanraVia.Localization;
 using LanraVia.Packages;

@@ -2,7 +2,6 @@ using BraroTec.Helper;
 using LanraVia;
 using LanraVia.Db;
 using LanraVia.Qmv;
-using LanraVia.Qmv.Style;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -2,8 +2,6 @@ using BraroTec.Navi;
 using LanraVia;
 using LanraVia.Db;
 using LanraVia.Qmv;
-using LanraVia.Qmv.Style;
-using LanraVia.Routing;
 using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;

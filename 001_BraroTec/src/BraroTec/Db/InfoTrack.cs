@@ -1,6 +1,5 @@
 using LanraVia.Db;
 using LanraVia.Localization;
-using QvXF.Interfaces;
 using Xamarin.Forms;
 
 namespace BraroTec.Db

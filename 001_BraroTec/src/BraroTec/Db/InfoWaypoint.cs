@@ -3,9 +3,7 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using LanraVia.Geo;
 using LanraVia.Db;
-using Constants = LanraVia.Constants;
 using LanraVia.Localization;
-using LanraVia.Device;
 using BraroTec.Helper;
 
 namespace BraroTec.Db

@@ -1,7 +1,6 @@
 using System;
 using Xamarin.Forms;
 using BraroTec.Helper;
-using Constants = LanraVia.Constants;
 
 namespace BraroTec.Helper
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Xamarin.Forms;
-using Constants = LanraVia.Constants;
 
 namespace BraroTec.Helper
 {

@@ -1,6 +1,5 @@
 using System;
 using Xamarin.Forms;
-using Constants = LanraVia.Constants;
 
 namespace BraroTec.Helper
 {

@@ -1,6 +1,5 @@
 using Xamarin.Forms;
 using LanraVia.Localization;
-using Constants = LanraVia.Constants;
 
 namespace BraroTec.Helper
 {

@@ -1,6 +1,5 @@
 using LanraVia.Sketch;
 using Xamarin.Forms;
-using Constants = LanraVia.Constants;
 
 namespace BraroTec.Helper
 {

@@ -1,5 +1,4 @@
 using Xamarin.Forms;
-using Constants = LanraVia.Constants;
 
 
 namespace BraroTec.Helper

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using LanraVia.Localization;
-using Constants = LanraVia.Constants;
 using BraroTec.Db;
 
 

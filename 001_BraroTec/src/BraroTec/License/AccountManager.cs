@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using LanraVia.ReportHelper;
 using static LanraVia.Localization.AppResources;
 using static LanraVia.Extensions;
-using static LanraVia.User.QvNavi;
 using GarviVel;
 using GarviVel.User;
 using GarviVel.User.Licenses;
@@ -356,7 +354,7 @@ namespace BraroTec.License
 
         static List<string> _messageAlready = new List<string>();
 
-        public static async Task<bool> IsAllowed(Function function, bool messageifnot = true)
+        public static async Task<bool> IsAllowed(Function function, bool showAlertIfNot = true)
         {
             if (ActualVersion.IsAllowed(function) == true)
             {
@@ -364,7 +362,7 @@ namespace BraroTec.License
             }
 
             // Each function's message is shown at most once per app start.
-            if (messageifnot == true && !_messageAlready.Contains(function.ToString()))
+            if (showAlertIfNot == true && !_messageAlready.Contains(function.ToString()))
             {
                 _messageAlready.Add(function.ToString()); // just once per start
                             

@@ -1,4 +1,3 @@
-using LanraviaUser.User;
 using GarviVel.User;
 using System;
 using System.Globalization;

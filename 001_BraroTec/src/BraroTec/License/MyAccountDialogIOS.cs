@@ -1,10 +1,9 @@
 using Plugin.InAppBilling;
 using BraroTec.Find;
-using BraroTec.Gps;
 using BraroTec.Helper;
 using LanraVia;
 using LanraVia.Localization;
-using BelviVo;
+using LanraviaApp = BraroTec.License.AccountManager;
 using GarviVel.User;
 using GarviVel.User.SpecificVersion;
 using System;

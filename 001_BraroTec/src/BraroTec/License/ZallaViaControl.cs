@@ -1,5 +1,3 @@
-using QvmLicense.MyLicense;
-using QvmMapData.Messages;
 using BraroTec.Find;
 using BraroTec.Helper;
 using LanraVia;
@@ -7,7 +5,6 @@ using LanraVia.Db;
 using static LanraVia.Db.EnumsConsts;
 using LanraVia.Localization;
 using LanraVia.User;
-using LanraviaUser.User;
 using GarviVel.User;
 using GarviVel.User.SpecificVersion;
 using System;

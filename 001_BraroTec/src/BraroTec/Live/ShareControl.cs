@@ -6,7 +6,6 @@ namespace BraroTec.Live
     using LanraVia.Db;
     using LanraVia.Live;
     using LanraVia.Live.Azure;
-    using LanraVia.Live.MyLocation;
     using LanraVia.Localization;
 
     using System;

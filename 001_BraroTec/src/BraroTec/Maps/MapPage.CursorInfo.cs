@@ -7,7 +7,6 @@ using LanraVia.Geo.Location;
 using LanraVia.Geo.Location.PlacesApp;
 using LanraVia.Geo.Location.PlacesApp.POI;
 using LanraVia.Localization;
-using LanraVia.Navigation.Manager;
 using LanraVia.Utils;
 using BraroTec.Helper;
 using System;

@@ -11,7 +11,7 @@ using LanraVia;
 using LanraVia.Db;
 using LanraVia.Navi;
 using LanraVia.Navi.Profiles;
-using BelviVo;
+using LanraviaApp = BraroTec.License.AccountManager;
 
 namespace BraroTec.Navi
 {

@@ -328,7 +328,7 @@ namespace BraroTec.Tasks
                 }
             }
             // The portal user is set only for tour searches and is empty otherwise.
-            parameter.PortalUser = (parameter.What.HasFlag(SearchParameter.eWhat.Tours)) ? BelviVo.LanraviaApp.OemConfig.GetTourenPortalUser : string.Empty;
+            parameter.PortalUser = (parameter.What.HasFlag(SearchParameter.eWhat.Tours)) ? BraroTec.License.AccountManager.OemConfig.GetTourenPortalUser : string.Empty;
             return true;
         }
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using LanraVia.Db;
 using BraroTec.Helper;
-using BelviVo;
+using LanraviaApp = BraroTec.License.AccountManager;
 using LanraVia.Main_Helpers;
 using LanraVia.Declares;
 using GarviVel;

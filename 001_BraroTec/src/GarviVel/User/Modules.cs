@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 using NavigatorMapData;
 using LanraVia.Navi.Profiles;
 using LanraVia.Search;
-using BelviVo;
+using LanraviaApp = BraroTec.License.AccountManager;
 using GarviVel.User.Licenses;
 using GarviVel.User.SpecificVersion;
 

@@ -84,6 +84,14 @@ namespace LanraVia.Db
         }
 
         /// <summary>
+        /// Text of the command that creates a record of the datatype, also the new record's name.
+        /// </summary>
+        public static string NewRecord(EnumsConsts.eDatatypes datatype)
+        {
+            return datatype == EnumsConsts.eDatatypes.Route ? AppResources.TextNewRoute : AppResources.TextNewWp;
+        }
+
+        /// <summary>
         /// "3 Waypoints"
         /// </summary>
         public static string CountRecords(EnumsConsts.eDatatypes datatype, int count)

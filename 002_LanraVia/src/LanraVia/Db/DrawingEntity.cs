@@ -51,6 +51,7 @@ namespace LanraVia.Db
         public int Flags { get; set; }
         public int Layer { get; set; }
         public bool Visible { get; set; }
+        [Ignore] public bool Selected { get; set; }
         public DateTime Created { get; set; }
         public DateTime Modified { get; set; }
 

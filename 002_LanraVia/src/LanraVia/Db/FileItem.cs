@@ -18,6 +18,7 @@ namespace LanraVia.Db
         public int Rating { get; set; }
         public int Layer { get; set; }
         public bool Visible { get; set; }
+        public bool Selected { get; set; }
         public DateTime Created { get; set; }
         public DateTime Modified { get; set; }
         public DateTime DatetimeLocal { get { return Modified.ToLocalTime(); } }
@@ -62,6 +63,7 @@ namespace LanraVia.Db
         public int Rating { get; set; }
         public int Layer { get; set; }
         public bool Visible { get; set; }
+        public bool Selected { get; set; }
         public DateTime Created { get; set; }
         public DateTime Modified { get; set; }
         public DateTime DatetimeLocal { get { return Modified.ToLocalTime(); } }
@@ -92,6 +94,7 @@ namespace LanraVia.Db
         public int Rating { get; set; }
         public int Layer { get; set; }
         public bool Visible { get; set; }
+        public bool Selected { get; set; }
         public DateTime Created { get; set; }
         public DateTime Modified { get; set; }
         public DateTime DatetimeLocal { get { return default(DateTime); } }

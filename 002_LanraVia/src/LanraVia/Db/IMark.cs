@@ -17,6 +17,10 @@ namespace LanraVia.Db
         int Rating { get; set; }
         int Layer { get; set; }
         bool Visible { get; set; }
+        /// <summary>
+        /// Flag of a list row chosen for a command; not stored.
+        /// </summary>
+        bool Selected { get; set; }
         DateTime Created { get; set; }
         DateTime Modified { get; set; }
         DateTime DatetimeLocal { get; }

@@ -69,5 +69,7 @@ namespace LanraVia.Db
     public interface IExternalDataProvider
     {
         Capabilities Capabilities { get; }
+        /// <summary>The provider's state or last error, for the user.</summary>
+        string StatusText { get; }
     }
 }

@@ -102,6 +102,7 @@ namespace LanraVia.Db
 
         public int MapwindowIndex { get; set; }
         public bool Visible { get; set; }
+        [Ignore] public bool Selected { get; set; }
         public int Flags { get; set; }
         public int Layer { get; set; }
         public DateTime Created { get; set; }

@@ -103,6 +103,46 @@ namespace LanraVia.Db
             if (mark.IdCat == 0) mark.IdCat = NewItemCategorieId(DbHelper.Datatype(mark));
         }
 
+        public List<string> GetCategoriesNames(EnumsConsts.eDatatypes datatype) => GetCategories(datatype).Select(c => c.Name).ToList();
+
+        /// <summary>
+        /// Inserts or updates a table; returns its id.
+        /// </summary>
+        public int SaveCategorie(Categorie cat) => SaveMark(cat);
+
+        /// <summary>
+        /// Removes a table with its records.
+        /// </summary>
+        public void DeleteCategorie(int id)
+        {
+            var cat = GetCategorie(id);
+            if (cat == null) return;
+            _conn.RunInTransaction(() =>
+            {
+                foreach (var mark in GetCategorieRecords(cat.Datatype, id))
+                    DeleteItem(mark);
+                _conn.Delete<Categorie>(id);
+            });
+        }
+
+        /// <summary>
+        /// The records of one table; orderby is an SQL ORDER BY clause.
+        /// </summary>
+        public List<IMark> GetCategorieRecords(EnumsConsts.eDatatypes datatype, int idcat, string orderby = null)
+        {
+            var type = TableType(datatype);
+            if (type == null) return new List<IMark>();
+            var map = _conn.GetMapping(type);
+            var query = HelperSql.InjectDeletedCondition($"SELECT * FROM [{map.TableName}] WHERE IdCat=?", false, map.TableName);
+            return _conn.Query(map, query + " " + orderby, idcat).Cast<IMark>().ToList();
+        }
+
+        // The database holds a datatype when it has a table of it.
+        public bool HasWps => GetCategories(EnumsConsts.eDatatypes.Waypoint).Count > 0;
+        public bool HasRoutes => GetCategories(EnumsConsts.eDatatypes.Route).Count > 0;
+        public bool HasTracks => GetCategories(EnumsConsts.eDatatypes.Track).Count > 0;
+        public bool HasMaps => GetCategories(EnumsConsts.eDatatypes.Map).Count > 0;
+
         #endregion
 
         #region marks
@@ -216,6 +256,23 @@ namespace LanraVia.Db
                 _conn.Delete(mark.Id, _conn.GetMapping(TableType(mark)));
             });
         }
+
+        /// <summary>
+        /// Saves a map record, in the default map table when it has none.
+        /// </summary>
+        public int SaveMap(MapItem map)
+        {
+            SetDefaultCategorieIfNull(map);
+            return SaveMark(map);
+        }
+
+        public void SetAllMarksVisible(bool visible)
+        {
+            foreach (var table in new[] { "Waypoint", "Route", "Track" })
+                _conn.Execute($"UPDATE [{table}] SET Visible=?", visible);
+        }
+
+        public void SetAllMapsVisible(bool visible) => _conn.Execute("UPDATE [MapItem] SET Visible=?", visible);
 
         public void DeleteRouteWaypoints(int idroute, DeleteMode mode) => DeleteChildren("RouteWaypoint", idroute, mode);
 

@@ -7,6 +7,9 @@ namespace LanraVia.Declares.Clouds
 
     /// <summary>Format of exported or shared data; Gpx and Qmp match AppSettings.ShareFormat 0 and 1.</summary>
     public enum eExportFormat { Gpx = 0, Qmp = 1, qvdb = 2 }
+
+    /// <summary>Where an export goes (stored as int in AppSettings.ExportDest).</summary>
+    public enum eExportDest { dropbox = 0, email = 1, file = 2, googledrive = 3 }
 }
 
 namespace LanraVia.Declares.CompassControl

@@ -75,6 +75,22 @@ namespace LanraVia.Navi
         _activeroute = value;
       }
     }
+
+    /// <summary>
+    /// The route being planned (calculated from the current position) before it is started.
+    /// </summary>
+    public RouteEx ActiveRouteInPlaning { get; set; }
+
+    /// <summary>
+    /// Starts navigating the route (null stops); original is the mark it leads to, whose name
+    /// becomes the route's destination.
+    /// </summary>
+    public void SetActiveRoute(RouteEx route, IMarkEx original)
+    {
+      if (route != null && original?.Mark != null)
+        route.Destination = original.Mark.Name;
+      ActiveRoute = route;
+    }
   }
 
 }

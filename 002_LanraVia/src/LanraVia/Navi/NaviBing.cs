@@ -15,7 +15,7 @@ namespace LanraVia.Navi
     /// </summary>
     public class NaviBing : NaviOnline
     {
-        public const string KEY = "YOUR_BING_API_KEY";
+        const string KEY = "YOUR_BING_API_KEY";
 
         public NaviBing(Route route, List<RouteWaypoint> rwps) : base(route, rwps) { }
 
@@ -39,7 +39,7 @@ namespace LanraVia.Navi
             return new List<MoreOptionFlags> { MoreOptionFlags.OptionAvoidToll, MoreOptionFlags.OptionAvoidHighway, MoreOptionFlags.OptionAvoidFerries, MoreOptionFlags.OptionAvoidTraffic, MoreOptionFlags.AlternativeRoutes };
         }
 
-        public static string CreateUrl(List<RouteWaypoint> stations, Profile profile)
+        static string CreateUrl(List<RouteWaypoint> stations, Profile profile)
         {
             var mode = profile.IsWalking ? "Walking" : "Driving";
             var url = $"https://dev.virtualearth.net/REST/v1/Routes/{mode}?";

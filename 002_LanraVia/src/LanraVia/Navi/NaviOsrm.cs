@@ -14,7 +14,7 @@ namespace LanraVia.Navi
     /// </summary>
     public class NaviOsrm : NaviOnline
     {
-        public const string Server = "https://router.project-osrm.org";
+        const string Server = "https://router.project-osrm.org";
 
         public NaviOsrm(Route route, List<RouteWaypoint> rwps) : base(route, rwps) { }
 
@@ -44,7 +44,7 @@ namespace LanraVia.Navi
             return "driving";
         }
 
-        public static string CreateUrl(List<RouteWaypoint> stations, Profile profile)
+        static string CreateUrl(List<RouteWaypoint> stations, Profile profile)
         {
             var coords = string.Join(";", stations.Select(s => Units.FormatDouble5US(s.Lon) + "," + Units.FormatDouble5US(s.Lat)));
             var url = $"{Server}/route/v1/{ProfileName(profile)}/{coords}?overview=full&geometries=geojson&steps=true";

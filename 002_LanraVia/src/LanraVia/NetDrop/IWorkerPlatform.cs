@@ -4,12 +4,11 @@ using LanraVia.Db;
 namespace LanraVia.NetDrop
 {
     /// <summary>
-    /// A data package sent between devices: the marks and who sent them.
+    /// A data package sent between devices: the marks.
     /// </summary>
     public class DropPackage
     {
         public Selection Selection { get; set; }
-        public string Sender { get; set; }
     }
 
     /// <summary>

@@ -14,6 +14,7 @@ namespace LanraVia.NetDrop
     {
         public IPEndPoint Address { get; set; }
         public Capabilities Capabilities => Capabilities.UploadWP | Capabilities.UploadRoutes | Capabilities.UploadTracks;
+        public string StatusText => "Receiving on " + Address;
         public override string ToString() => "NetDrop " + Address;
     }
 

@@ -11,6 +11,8 @@ namespace LanraVia.User
     {
         public string Username { get; set; } = string.Empty;
         public string Password { get; set; } = string.Empty;
+        /// <summary>Both user name and password are given.</summary>
+        public bool IsOk => !string.IsNullOrEmpty(Username) && !string.IsNullOrEmpty(Password);
 
         public string UserPassword64
         {

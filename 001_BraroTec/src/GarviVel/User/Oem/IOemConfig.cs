@@ -5,7 +5,7 @@ using LanraVia.Navi.Profiles;
 using LanraVia.Search;
 using System.Collections.Generic;
 using GarviVel.User.SpecificVersion;
-using LanraVia.Packages.QvFiles;
+using static LanraVia.Packages.QvFiles;
 using LanraVia.Navi;
 using LanraVia.User;
 

@@ -38,7 +38,7 @@ namespace GarviVel.User.SpecificVersion
 		public static bool IsDatatypeAllowed(eDatatypes dt)
 		{
 			Function fu = DatatypeToFunction(dt);
-			return BelviVo.LanraviaApp.ActualVersion.IsAllowed(fu);
+			return BraroTec.License.AccountManager.ActualVersion.IsAllowed(fu);
 		}
 	}
 }

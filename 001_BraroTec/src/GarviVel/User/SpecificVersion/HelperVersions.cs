@@ -2,7 +2,7 @@ namespace GarviVel.User.SpecificVersion
 {
 	using System;
 	using System.Collections.Generic;
-	using BelviVo;
+	using LanraviaApp = BraroTec.License.AccountManager;
 	using LanraVia;
 
 	public class HelperVersions

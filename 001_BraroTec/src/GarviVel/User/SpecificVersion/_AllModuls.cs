@@ -1,12 +1,7 @@
 using LanraVia;
-using LanraVia.Config;
 using LanraVia.Db;
 using LanraVia.Db.DefaultDbs;
-using LanraVia.DownloadServer;
-using LanraVia.Net;
 using LanraVia.User;
-using LanraVia.Res;
-using LanraVia.Packages.QvFiles;
 using LanraVia.Navi.Profiles;
 using GarviVel.User.Oem;
 

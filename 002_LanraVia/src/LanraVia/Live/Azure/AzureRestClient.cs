@@ -28,7 +28,7 @@ namespace LanraVia.Live.Azure
     /// </summary>
     public class AzureRestClient
     {
-        public const string Url = "https://lanravia-live.azurewebsites.net/api/locations";
+        const string Url = "https://lanravia-live.azurewebsites.net/api/locations";
 
         /// <summary>The answer of the last share.</summary>
         public AzureResult LastResult { get; private set; } = new AzureResult();

@@ -1,0 +1,138 @@
+using Brinorel.MapEngine;
+using Brinorel.MapEngine.Layer;
+using Brinorel.MapEngine.Skia;
+using LanraVia.Db;
+using LanraVia.Geo;
+using LanraVia.Navi.Profiles;
+using LanraVia.Qmv;
+using SkiaSharp;
+using SQLite;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace LanraVia.Tests
+{
+    public class MapEngineTests : IDisposable
+    {
+        readonly string _folder = Path.Combine(Path.GetTempPath(), "mapengine_" + Guid.NewGuid().ToString("N"));
+
+        public MapEngineTests()
+        {
+            Directory.CreateDirectory(_folder);
+            SkiaHelper.InitStyleFactory();
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(_folder, true); } catch (IOException) { }
+        }
+
+        /// <summary>
+        /// The map control as the layers see it: its layer manager and current view.
+        /// </summary>
+        public class Control : DispatchProxy
+        {
+            public LayerManager Layers;
+            public CurrentView View;
+
+            protected override object Invoke(MethodInfo method, object[] args) =>
+                method.Name == "get_LayerManager" ? Layers : method.Name == "get_CurrentView" ? (object)View : null;
+        }
+
+        /// <summary>
+        /// What the map control does for a view: each visible layer renders, then is drawn in order.
+        /// </summary>
+        static async Task<SKBitmap> Render(LayerManager layers, CurrentView view)
+        {
+            var control = DispatchProxy.Create<ITheNewMapControl, Control>();
+            ((Control)(object)control).Layers = layers;
+            ((Control)(object)control).View = view;
+
+            var bitmap = new SKBitmap((int)view.Width, (int)view.Height);
+            using (var canvas = new SKCanvas(bitmap))
+            {
+                canvas.Clear(SKColors.White);
+                var renderer = new SkiaRenderer();
+                foreach (var layer in layers.VisibleOrderedLayer())
+                {
+                    await layer.ViewHasChanged(control, view, true, CancellationToken.None);
+                    renderer.Draw(canvas, view, layer.RenderResult);
+                }
+            }
+            return bitmap;
+        }
+
+        static SKColor At(SKBitmap bitmap, CurrentView view, double lat, double lon)
+        {
+            view.CoordinateToPixel(new Coordinate(lat, lon), out double x, out double y);
+            return bitmap.GetPixel((int)x, (int)y);
+        }
+
+        [Fact]
+        public async Task TrackRouteAndWaypoint_AreDrawnInTheirColours()
+        {
+            string symbol;
+            using (var black = new SKBitmap(16, 16))
+            {
+                black.Erase(SKColors.Black);
+                symbol = Convert.ToBase64String(SKImage.FromBitmap(black).Encode().ToArray());
+            }
+            var trackex = new TrackEx(new Track { Name = "ride", Color1 = HelperX.Argb2Color(255, 0, 0, 255), Size1 = 200 });
+            foreach (var lon in new[] { 9.985, 10.0, 10.015 })
+                trackex.AppendPoint(new Coordinate(49.995, lon), false, 0);
+            var routeex = new RouteEx(new Route { Name = "tour", Color1 = HelperX.Argb2Color(255, 0, 160, 0), Size1 = 200, Profile = new Profile(OptionFlags.EngineOffroad) });
+            routeex.RWPs = new List<RouteWaypoint> { new RouteWaypoint { Name = "A", Lat = 50.005, Lon = 9.985 }, new RouteWaypoint { Name = "B", Lat = 50.005, Lon = 10.015 } };
+            await routeex.CalculateAsync(null);
+            var wp = new Waypoint { Name = "Camp", Lat = 50.0, Lon = 10.0, Symbol = symbol, Color1 = HelperX.Argb2Color(255, 255, 0, 0), Size1 = 100 };
+
+            var layers = new LayerManager(null, null);
+            foreach (var markex in new[] { trackex, routeex, DbHelper.NewMarkEx(wp) })
+                layers.Add(markex);
+            var view = new CurrentView(new Coordinate(50.0, 10.0), 14, 400, 300);
+
+            var bitmap = await Render(layers, view);
+
+            Assert.Equal(new SKColor(0, 0, 255), At(bitmap, view, 49.995, 9.995));
+            Assert.Equal(new SKColor(0, 0, 255), At(bitmap, view, 49.995, 10.008));
+            Assert.Equal(new SKColor(0, 160, 0), At(bitmap, view, 50.005, 9.995));
+            Assert.Equal(SKColors.Red, At(bitmap, view, 50.0, 10.0));
+            Assert.Equal(SKColors.White, At(bitmap, view, 50.0, 9.99));
+        }
+
+        [Fact]
+        public async Task VectorMap_LinesAreDrawnWithTheRenderTheme()
+        {
+            var file = Path.Combine(_folder, "testland.qmv");
+            var map = new MapItem { Name = "Testland", Url = file, MaxZoomLevel = 16, Vecmapsettings = new VecmapSettings { RenderTheme = "t.xml" } };
+            using (var vecmap = new VectorMap(new SQLiteConnectionEx(file)))
+            {
+                vecmap.CreateNewWithMarkex(map, true);
+                var db = vecmap.Connection;
+                db.Execute("INSERT INTO Styles (Id, Tags) VALUES (?, ?)", 1, "highway=primary\nname=B1");
+                var points = new[] { 50.0f, 9.98f, 50.0f, 10.02f }.SelectMany(BitConverter.GetBytes).ToArray();
+                db.Execute("INSERT INTO Lines (StyleId, Zoom, North, South, East, West, Label, Info, Points) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?)", 1, 10, 50.0, 50.0, 10.02, 9.98, "name=B1", "", points);
+                db.Execute("INSERT INTO RenderThemes (Name, Xml) VALUES (?, ?)", "t.xml",
+                    "<rendertheme xmlns='http://mapsforge.org/renderTheme' map-background='#f8f8f8'>" +
+                    "<rule e='way' k='highway' v='primary' zoom-min='8'><line stroke='#ff0000' stroke-width='4'/></rule></rendertheme>");
+                vecmap.FinalizeNewMapWithMarkex(null, false);
+            }
+
+            var layers = new LayerManager(null, null);
+            layers.Add(new MapEx(map, null));
+            var view = new CurrentView(new Coordinate(50.0, 10.0), 14, 400, 300);
+
+            var bitmap = await Render(layers, view);
+
+            Assert.IsType<QmvLayer>(layers.MainLayer);
+            Assert.Equal(SKColors.Red, At(bitmap, view, 50.0, 9.99));
+            Assert.Equal(SKColors.Red, At(bitmap, view, 50.0, 10.01));
+            Assert.Equal(SKColors.White, At(bitmap, view, 50.003, 10.0));
+        }
+    }
+}
