@@ -25,8 +25,8 @@ namespace WebServices
                 return Live(r);
             if (r.HostIs("content.dropboxapi.com", "api.dropboxapi.com") && r.Path.StartsWith("/2/files/"))
                 return Dropbox(r);
-            if (r.Host.IndexOf("lic", StringComparison.OrdinalIgnoreCase) >= 0 || r.Path.IndexOf("/lic", StringComparison.OrdinalIgnoreCase) >= 0
-                || r.Path.IndexOf("/device", StringComparison.OrdinalIgnoreCase) >= 0)
+            // The licence and device server (GarviVel LicManager) refuses every request.
+            if (r.HostIs("lic.navigator.example"))
                 return Reply.Json(new { error = "licence refused", message = "No licence or device registration on this server" }, 403);
             return null;
         }

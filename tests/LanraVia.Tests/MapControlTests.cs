@@ -100,40 +100,74 @@ namespace LanraVia.Tests
             Assert.Equal(2, centerchanges);
         }
 
+        [Fact]
+        public void TwoFingersSpreadToTwiceTheirDistanceZoomInOneLevelWithoutClicking()
+        {
+            var (map, canvas) = NewMap();
+            var clicks = 0;
+            map.OnMapClicked += coo => clicks++;
+
+            canvas.SendTouch(new SKTouchEventArgs(1, SKTouchAction.Pressed, new SKPoint(150, 150)));
+            canvas.SendTouch(new SKTouchEventArgs(2, SKTouchAction.Pressed, new SKPoint(250, 150)));
+            canvas.SendTouch(new SKTouchEventArgs(2, SKTouchAction.Moved, new SKPoint(350, 150)));
+            canvas.SendTouch(new SKTouchEventArgs(2, SKTouchAction.Released, new SKPoint(350, 150)));
+            canvas.SendTouch(new SKTouchEventArgs(1, SKTouchAction.Released, new SKPoint(150, 150)));
+
+            Assert.Equal(11, map.Zoom, 5);
+            Assert.Equal(0, clicks);
+        }
+
+        [Fact]
+        public void LoadedMarksLeaveOutTheCursorAndTellWhenAllAreHidden()
+        {
+            var (map, _) = NewMap();
+            var hut = new WaypointEx(new Waypoint { Name = "Hut", Coordinate = Innsbruck, Visible = true });
+            map.AddWaypoint(hut);
+            map.CursorLocation = new Coordinate(47.3, 11.5);
+
+            Assert.Equal(new IMarkEx[] { hut }, map.GetLoadedMarks(EnumsConsts.eDatatypes.Waypoint, out bool all_hidden));
+            Assert.False(all_hidden);
+
+            map.HideMark(hut);
+            Assert.Empty(map.GetLoadedMarks(EnumsConsts.eDatatypes.Waypoint, out all_hidden));
+            Assert.True(all_hidden);
+            Assert.True(map.ContainsMark(hut));
+        }
+
         private static void Tap(SKCanvasView canvas, float x, float y)
         {
             canvas.SendTouch(new SKTouchEventArgs(1, SKTouchAction.Pressed, new SKPoint(x, y)));
             canvas.SendTouch(new SKTouchEventArgs(1, SKTouchAction.Released, new SKPoint(x, y)));
         }
-    }
 
-    /// <summary>
-    /// Test helper: the least of a Xamarin.Forms platform, running main-thread work at once.
-    /// </summary>
-    internal class TestPlatform : IPlatformServices
-    {
-        public static void Init()
+        /// <summary>
+        /// Test helper: the least of a Xamarin.Forms platform, running main-thread work at once.
+        /// </summary>
+        private class TestPlatform : IPlatformServices
         {
-            // the getter throws while no platform is set
-            try { _ = Device.PlatformServices; }
-            catch (InvalidOperationException) { Device.PlatformServices = new TestPlatform(); }
-        }
+            public static void Init()
+            {
+                // the getter throws while no platform is set
+                try { _ = Device.PlatformServices; }
+                catch (InvalidOperationException) { Device.PlatformServices = new TestPlatform(); }
+            }
 
-        public bool IsInvokeRequired => false;
-        public OSAppTheme RequestedTheme => OSAppTheme.Light;
-        public string RuntimePlatform => "Test";
-        public void BeginInvokeOnMainThread(Action action) => action();
-        public Ticker CreateTicker() => null;
-        public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();
-        public string GetHash(string input) => input;
-        public string GetMD5Hash(string input) => input;
-        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => 14;
-        public Color GetNamedColor(string name) => Color.Default;
-        public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => Task.FromResult<Stream>(null);
-        public IIsolatedStorageFile GetUserStoreForApplication() => null;
-        public void OpenUriAction(Uri uri) { }
-        public void StartTimer(TimeSpan interval, Func<bool> callback) { }
-        public void QuitApplication() { }
-        public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest();
+            public bool IsInvokeRequired => false;
+            public OSAppTheme RequestedTheme => OSAppTheme.Light;
+            public string RuntimePlatform => "Test";
+            public void BeginInvokeOnMainThread(Action action) => action();
+            public Ticker CreateTicker() => null;
+            public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();
+            public string GetHash(string input) => input;
+            public string GetMD5Hash(string input) => input;
+            public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => 14;
+            public Color GetNamedColor(string name) => Color.Default;
+            public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => Task.FromResult<Stream>(null);
+            public IIsolatedStorageFile GetUserStoreForApplication() => null;
+            public void OpenUriAction(Uri uri) { }
+            public void StartTimer(TimeSpan interval, Func<bool> callback) { }
+            public void QuitApplication() { }
+            public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest();
+        }
     }
 }

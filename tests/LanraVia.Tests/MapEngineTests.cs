@@ -45,15 +45,19 @@ namespace LanraVia.Tests
                 method.Name == "get_LayerManager" ? Layers : method.Name == "get_CurrentView" ? (object)View : null;
         }
 
+        internal static ITheNewMapControl MapControl(LayerManager layers, CurrentView view)
+        {
+            var control = DispatchProxy.Create<ITheNewMapControl, Control>();
+            ((Control)(object)control).Layers = layers;
+            ((Control)(object)control).View = view;
+            return control;
+        }
+
         /// <summary>
         /// What the map control does for a view: each visible layer renders, then is drawn in order.
         /// </summary>
         static async Task<SKBitmap> Render(LayerManager layers, CurrentView view)
         {
-            var control = DispatchProxy.Create<ITheNewMapControl, Control>();
-            ((Control)(object)control).Layers = layers;
-            ((Control)(object)control).View = view;
-
             var bitmap = new SKBitmap((int)view.Width, (int)view.Height);
             using (var canvas = new SKCanvas(bitmap))
             {
@@ -61,11 +65,19 @@ namespace LanraVia.Tests
                 var renderer = new SkiaRenderer();
                 foreach (var layer in layers.VisibleOrderedLayer())
                 {
-                    await layer.ViewHasChanged(control, view, true, CancellationToken.None);
+                    await layer.ViewHasChanged(MapControl(layers, view), view, true, CancellationToken.None);
                     renderer.Draw(canvas, view, layer.RenderResult);
                 }
             }
             return bitmap;
+        }
+
+        static async Task<RouteEx> Route()
+        {
+            var routeex = new RouteEx(new Route { Name = "tour", Color1 = HelperX.Argb2Color(255, 0, 160, 0), Size1 = 200, Profile = new Profile(OptionFlags.EngineOffroad) });
+            routeex.RWPs = new List<RouteWaypoint> { new RouteWaypoint { Name = "A", Lat = 50.005, Lon = 9.985 }, new RouteWaypoint { Name = "B", Lat = 50.005, Lon = 10.015 } };
+            await routeex.CalculateAsync(null);
+            return routeex;
         }
 
         static SKColor At(SKBitmap bitmap, CurrentView view, double lat, double lon)
@@ -86,9 +98,7 @@ namespace LanraVia.Tests
             var trackex = new TrackEx(new Track { Name = "ride", Color1 = HelperX.Argb2Color(255, 0, 0, 255), Size1 = 200 });
             foreach (var lon in new[] { 9.985, 10.0, 10.015 })
                 trackex.AppendPoint(new Coordinate(49.995, lon), false, 0);
-            var routeex = new RouteEx(new Route { Name = "tour", Color1 = HelperX.Argb2Color(255, 0, 160, 0), Size1 = 200, Profile = new Profile(OptionFlags.EngineOffroad) });
-            routeex.RWPs = new List<RouteWaypoint> { new RouteWaypoint { Name = "A", Lat = 50.005, Lon = 9.985 }, new RouteWaypoint { Name = "B", Lat = 50.005, Lon = 10.015 } };
-            await routeex.CalculateAsync(null);
+            var routeex = await Route();
             var wp = new Waypoint { Name = "Camp", Lat = 50.0, Lon = 10.0, Symbol = symbol, Color1 = HelperX.Argb2Color(255, 255, 0, 0), Size1 = 100 };
 
             var layers = new LayerManager(null, null);
@@ -103,6 +113,26 @@ namespace LanraVia.Tests
             Assert.Equal(new SKColor(0, 160, 0), At(bitmap, view, 50.005, 9.995));
             Assert.Equal(SKColors.Red, At(bitmap, view, 50.0, 10.0));
             Assert.Equal(SKColors.White, At(bitmap, view, 50.0, 9.99));
+        }
+
+        [Fact]
+        public async Task MovedView_ShowsTheRecordingInPlace_UntilTheZoomChanges()
+        {
+            var routeex = await Route();
+            var layers = new LayerManager(null, null);
+            var layer = layers.Add(routeex);
+            await Render(layers, new CurrentView(new Coordinate(50.0, 10.0), 14, 400, 300));
+            var panned = new CurrentView(new Coordinate(50.002, 10.004), 14, 400, 300);
+            var zoomed = new CurrentView(new Coordinate(50.002, 10.004), 14.5, 400, 300, 20);
+
+            var bitmap = new SKBitmap(400, 300);
+            using (var canvas = new SKCanvas(bitmap))
+                new SkiaRenderer().Draw(canvas, zoomed, layer.RenderResult);
+
+            Assert.Equal(new SKColor(0, 160, 0), At(bitmap, zoomed, 50.005, 9.998));
+            Assert.Equal(new SKColor(0, 160, 0), At(bitmap, zoomed, 50.005, 10.01));
+            Assert.False(await layer.ViewHasChanged(MapControl(layers, panned), panned, false, CancellationToken.None));
+            Assert.True(await layer.ViewHasChanged(MapControl(layers, zoomed), zoomed, false, CancellationToken.None));
         }
 
         [Fact]

@@ -157,7 +157,7 @@ namespace LanraVia.Tests
             public ViewModel GpsOnlineLogs => null;
             public ViewModel SharedLocations => null;
             public List<string> AllDBsNames() => new List<string> { _db.Name };
-            public ViewModel CreateStandardDb(string name, IEnumerable<eDatatypes> tables) => null;
+            public ViewModel CreateStandardDb(string name, params eDatatypes[] tables) => null;
             public ViewModel RenameDb(ViewModel db, string newname) => null;
             public bool Delete(ViewModel db) => false;
             public void UpdateDBsInfo() { }

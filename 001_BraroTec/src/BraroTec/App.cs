@@ -14,6 +14,7 @@ namespace BraroTec
 		public static IGpsListener GpsListener { get; set; }
 		public static AppSettings Settings { get; set; }
 		public static ActiveNavi NaviHelper { get; set; }
+		public static LanraVia.NetDrop.NetDropManager NetDropManager { get; set; }
 
 		public static bool Animate { get; set; }
 
@@ -24,6 +25,10 @@ namespace BraroTec
 			HelperOS = helperos;
 			GpsListener = gpslistener;
 			NaviHelper = navihelper;
+			// Route and mark styles: the user's overrides over the built-in defaults.
+			LanraVia.Db.Style.DefaultStyles.InitDefaultStyles(settings.UserStyles);
+			License.AccountManager.OemConfig = new BelviVo.Oem.Garrarel();
+			PlatformDependant.WikiBase = License.AccountManager.OemConfig.WikiBase;
 
 			// Animation is on for iOS only; Android and other platforms navigate without it.
 			Animate = Device.OnPlatform<bool>(true, false, false);

@@ -17,9 +17,6 @@ using LanraVia.Portal;
 using LanraVia.Geo;
 using LanraVia.Maps;
 using Brinorel.MapEngine;
-using Qvm1Navi;
-using QvQvmTrack;
-using QvmRote;
 
 namespace BraroTec
 {

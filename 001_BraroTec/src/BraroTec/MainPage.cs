@@ -8,8 +8,6 @@ using BraroTec.Live;
 using BraroTec.Maps;
 using LanraVia;
 using LanraVia.Localization;
-using LanraVia.Qvm;
-using App = LanraVia.App;
 using Task = System.Threading.Tasks.Task;
 using TaskEx = System.Threading.Tasks.Task;
 using Xamarin.Forms;

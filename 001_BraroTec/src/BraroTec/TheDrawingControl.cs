@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Brinorel.MapEngine;
 using Brinorel.MapEngine.Skia;
@@ -44,14 +45,27 @@ namespace BraroTec
             using (var canvas = new SKCanvas(bitmap))
             {
                 canvas.Clear(SKColors.White);
-                var view = new CurrentView(new Coordinate(0, 0), 0, width, height, 0, density);
-                using (var result = new RenderResult { Scene = scene, CurrentView = view })
+                var view = PixelView(width, height);
+                using (var result = new RenderResult { Scene = scene, CurrentView = view, Scale = density })
                     _renderer.Draw(canvas, view, result);
                 canvas.Flush();
                 using (var data = bitmap.Encode(SKEncodedImageFormat.Png, 100))
                     png = data.ToArray();
             }
             _image.Source = ImageSource.FromStream(() => new MemoryStream(png));
+        }
+
+        /// <summary>
+        /// The renderer places scenes through a map view (web Mercator meters, 0/0 at the north-west
+        /// corner of the world). A view of one meter per pixel centered at (width/2, height/2) there
+        /// maps the scene's pixel coordinates onto the canvas unchanged.
+        /// </summary>
+        static CurrentView PixelView(int width, int height)
+        {
+            double world = LanraVia.Maps.Projection.WebMercator.WorldProjected.Width;
+            double lon = width / 2d / world * 360 - 180;
+            double lat = (2 * Math.Atan(Math.Exp(Math.PI * (1 - height / world))) - Math.PI / 2) * 180 / Math.PI;
+            return new CurrentView(new Coordinate(lat, lon), Math.Log2(world / 256), width, height);
         }
     }
 }

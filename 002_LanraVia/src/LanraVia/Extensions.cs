@@ -135,6 +135,42 @@ namespace LanraVia
             return file.Extension() == ".qvmdb";
         }
 
+        /// <summary>True for a map file the app imports (.qmz, .qmv, .mbtiles).</summary>
+        public static bool IsMapFile(this string file)
+        {
+            var ext = file.Extension();
+            return ext == ".qmz" || ext == ".qmv" || ext == ".mbtiles";
+        }
+
+        /// <summary>True for the tile cache of an online map (see DbHelper.GetMapCacheName).</summary>
+        public static bool IsMapCacheFile(this string file)
+        {
+            return file.EndsWithCaseInvariant("_cache.mbtiles");
+        }
+
+        public static bool IsGpxFile(this string file)
+        {
+            return file.Extension() == ".gpx";
+        }
+
+        /// <summary>True for a package of maps and marks (.qmp).</summary>
+        public static bool IsPackageFile(this string file)
+        {
+            return file.Extension() == ".qmp";
+        }
+
+        /// <summary>True for an offline routing file (.qmr).</summary>
+        public static bool IsRoutingFile(this string file)
+        {
+            return file.Extension() == ".qmr";
+        }
+
+        /// <summary>The path relative to the data folder (see DbHelper.StripRoot).</summary>
+        public static string StripRoot(this string file, Db.IAllDatatabases alldata)
+        {
+            return Db.DbHelper.StripRoot(file, alldata);
+        }
+
         /// <summary>Whether the text is base64 data, as an image stored in a mark's symbol is.</summary>
         public static bool IsBase64(this string s)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using LanraVia.Db;
 using LanraVia.Live.Cloud;
 
@@ -24,8 +25,8 @@ namespace LanraVia
         bool IsConnectedInternet(bool wifionly);
         string GetUniqueDeviceId();
         long GetFreeStorageSpaceMB(string path);
-        /// <summary>The folders (directories true) or the files matching filter in folder.</summary>
-        string[] GetFileList(string folder, bool directories, string filter = null);
+        /// <summary>The folders (directories true) or the files in folder; filter lists the file extensions to take (".gpx").</summary>
+        string[] GetFileList(string folder, bool directories, List<string> filter = null);
         void Speak(string text, bool immediately);
         /// <summary>Opens the mail app with the file attached; problems are reported through progress.</summary>
         void CreateEmail(string to, string subject, string body, string attachment, ReportProgressDelegate progress);

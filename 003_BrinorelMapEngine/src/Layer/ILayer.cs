@@ -530,11 +530,11 @@ namespace Brinorel.MapEngine.Layer
 					if (image != null)
 					{
 						// 20037508.342789244 is the Web Mercator half-extent in metres. The
-						// corners are mirrored across it because the scene starts at the bottom
+						// corners are moved by it into the layers' plane, which starts at the top
 						// left.
 						t.GeoCornersMeter(out double l, out double r, out double t_, out double b_);
 						// drehung! Start ist links UNTEN
-						scene.AddElement(1, (float)t_, (float)(20037508.342789244 - l), (float)(20037508.342789244 - r), (float)b_, image);
+						scene.AddElement(1, (float)(l + 20037508.342789244), (float)(20037508.342789244 - t_), (float)(20037508.342789244 - b_), (float)(r + 20037508.342789244), image);
 					}
 				}
 

@@ -235,7 +235,7 @@ namespace LanmeTra
         void GoOnWithInit()
         {
             
-            var a = new BraroTec.App(AllMyData, Settings, HelperOS, _gpsListener, NaviHelper, null);
+            var a = new BraroTec.App(AllMyData, Settings, HelperOS, _gpsListener, NaviHelper);
 
             LoadApplication(a);
             // The launch intent is handled only after LoadApplication, so the shared app exists

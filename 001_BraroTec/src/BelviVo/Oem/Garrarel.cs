@@ -60,7 +60,7 @@ namespace BelviVo.Oem
         /// </summary>
         public Garrarel()
         {
-            NaviGraphhopper.SetApiKey(NaviGraphhopper.eApiKey.Lanravia, false, "GARRAREL");
+            NaviGraphhopper.SetApiKey(NaviGraphhopper.eApiKey.garrarel, false, "GARRAREL");
             NaviBing.SetApiKey("", false);
         }
         public IVersion TrialVersion => new GarrarelTrial();

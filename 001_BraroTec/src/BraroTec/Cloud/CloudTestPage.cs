@@ -2,7 +2,6 @@ using System;
 using Xamarin.Forms;
 using LanraVia.Live.Cloud;
 using BraroTec.Helper;
-using static BraroTec.Log;
 using static LanraVia.Db.IExternalDataProvider;
 
 namespace BraroTec.Cloud

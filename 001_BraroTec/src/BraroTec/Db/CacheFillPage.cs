@@ -275,7 +275,7 @@ namespace BraroTec.Db
 
                     // create waypoint tilelist
                     Segment s = new Segment();
-                    foreach (IMarkEx mex in BraroTec.Maps.MapPage.GetLoadedMarks(eDatatypes.waypoint, false))
+                    foreach (IMarkEx mex in BraroTec.Maps.MapPage.GetLoadedMarks(eDatatypes.Waypoint, false))
                         s.Add(mex.Mark as Waypoint);
 
                     // Waypoints
@@ -299,9 +299,9 @@ namespace BraroTec.Db
                     Segments ss = new Segments();
                     if (App.Settings.CacheFillMode == 1)
                     {
-                        foreach (IMarkEx mex in BraroTec.Maps.MapPage.GetLoadedMarks(eDatatypes.track, false))
+                        foreach (IMarkEx mex in BraroTec.Maps.MapPage.GetLoadedMarks(eDatatypes.Track, false))
                             ss.AddRange((mex as TrackEx).Track);
-                        foreach (IMarkEx mex in BraroTec.Maps.MapPage.GetLoadedMarks(eDatatypes.route, false))
+                        foreach (IMarkEx mex in BraroTec.Maps.MapPage.GetLoadedMarks(eDatatypes.Route, false))
                             ss.AddRange((mex as RouteEx).Track);
                     }
                     else if (App.Settings.CacheFillMode == 1)

@@ -61,10 +61,10 @@ namespace BraroTec.Db
             Children.Add(new ContentPage() { Title = AppResources.DatabasesText, Icon= (FileImageSource)HelperXF.IconFileName("db"), Padding = (Thickness)6, Content = lstDatabases });
             // The data tabs are built here but only added to Children by SetPviVisible once a
             // database is selected.
-            this.pviTracks = new ContentPage() { Title = "Tracks", Icon = (FileImageSource)HelperXF.IconFileName("tracks"), Content = new DbTableRecord(EnumsConsts.eDatatypes.eTracks, this) }; 
-            this.pviRoutes = new ContentPage() { Title = AppResources.TextDbRoutes, Icon = (FileImageSource)HelperXF.IconFileName("route"), Content = new DbTableRecord(EnumsConsts.eDatatypes.eRoutes, this) };
-            this.pviWps = new ContentPage() { Title = AppResources.TextDbWps, Icon = (FileImageSource)HelperXF.IconFileName("wps"), Content = new DbTableRecord(EnumsConsts.eDatatypes.eWps, this) };
-            this.pviMaps = new ContentPage() { Title = AppResources.TextDbMaps, Icon = (FileImageSource)HelperXF.IconFileName("maps"), Content = new DbTableRecord(EnumsConsts.eDatatypes.eMaps, this) };
+            this.pviTracks = new ContentPage() { Title = "Tracks", Icon = (FileImageSource)HelperXF.IconFileName("tracks"), Content = new DbTableRecord(EnumsConsts.eDatatypes.Track, this) }; 
+            this.pviRoutes = new ContentPage() { Title = AppResources.TextDbRoutes, Icon = (FileImageSource)HelperXF.IconFileName("route"), Content = new DbTableRecord(EnumsConsts.eDatatypes.Route, this) };
+            this.pviWps = new ContentPage() { Title = AppResources.TextDbWps, Icon = (FileImageSource)HelperXF.IconFileName("wps"), Content = new DbTableRecord(EnumsConsts.eDatatypes.Waypoint, this) };
+            this.pviMaps = new ContentPage() { Title = AppResources.TextDbMaps, Icon = (FileImageSource)HelperXF.IconFileName("maps"), Content = new DbTableRecord(EnumsConsts.eDatatypes.Map, this) };
             this.CurrentPageChanged += DatabasePage_CurrentPageChanged;
             // Fills the list before building the toolbar; selecting an item here raises
             // ItemSelected, which adds the data tabs.
@@ -149,7 +149,7 @@ namespace BraroTec.Db
                     var d = await AskInputPage.EnterName("", AppResources.MessageNewDatabase, "", App.AllMyData.AllDBsNames());
                     if (!string.IsNullOrEmpty(d))
                     {
-                        var newdb = App.AllMyData.CreateStandardDb(d, EnumsConsts.eDatatypes.eWps | EnumsConsts.eDatatypes.eRoutes | EnumsConsts.eDatatypes.eTracks | EnumsConsts.eDatatypes.eMaps);
+                        var newdb = App.AllMyData.CreateStandardDb(d, EnumsConsts.eDatatypes.Waypoint, EnumsConsts.eDatatypes.Route, EnumsConsts.eDatatypes.Track, EnumsConsts.eDatatypes.Map);
                         if (newdb != null)
                         {
                             App.AllMyData.SelectedDb = newdb;

@@ -57,7 +57,7 @@ namespace BraroTec.Db
             this.lstRecords = new ListView();
             // Route and roundtrip rows use the summary template; all other datatypes use the info
             // template.
-            if (this._datatype == eDatatypes.Roundtrip || this._datatype == eDatatypes.Route)
+            if (this._datatype == eDatatypes.Route || this._datatype == eDatatypes.Route)
             {
                 this.lstRecords.ItemTemplate = new DataTemplate(typeof(RecordListviewItemSum));
             }
@@ -303,7 +303,7 @@ namespace BraroTec.Db
                 }
             };
             tbitems.Add(tbiaddtable);
-            if (this._datatype == eDatatypes.Loc || this._datatype == eDatatypes.Route || this._datatype == eDatatypes.Roundtrip)
+            if (this._datatype == eDatatypes.Waypoint || this._datatype == eDatatypes.Route || this._datatype == eDatatypes.Route)
             {
                 var tbitem = new ToolbarItem() { Icon = HelperXF.IconFileName("add"), Text = DbHelper.NewRecord(this._datatype) };
                 tbitem.Clicked += async (s, e) =>

@@ -18,7 +18,7 @@ namespace BraroTec.Db
         public void DeleteMark(IMarkEx markex)
         {
             // Only layer marks have files; other types are just removed from the view model.
-            if (markex.Datatype == EnumsConsts.eDatatypes.layer)
+            if (markex.Datatype == EnumsConsts.eDatatypes.Map)
             {
                 MapItem map = (MapItem) markex.Mark;
                 string filename = App.AllMyData.FilenameInData(map.Url);

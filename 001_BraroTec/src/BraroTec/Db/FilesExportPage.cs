@@ -3,7 +3,7 @@ using System;
 using LanraVia.Db;
 using LanraVia.Live.Cloud;
 using LanraVia.Localization;
-using LanraVia.Xml;
+using LanraVia.Xml.Gpx;
 using Xamarin.Forms;
 using System.Threading.Tasks;
 using System.IO;

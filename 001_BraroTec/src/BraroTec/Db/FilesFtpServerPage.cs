@@ -142,11 +142,11 @@ namespace BraroTec.Db
                 _stayAlive = true;
                 string file = System.IO.Path.GetFileName(path);
 
-                if (DbHelper.IsMapCacheFile(file))
+                if (file.IsMapCacheFile())
                 {
                     ShowMessage("Map-cache was deleted " + file, LanraVia.eReportStatus.STARTED);
                 }
-                else if (DbHelper.IsDbFile(file))
+                else if (file.IsDbFile())
                 {
                     // The database path is matched ignoring case. The entry is removed only when
                     // the deleted file belongs to a known database.
@@ -161,7 +161,7 @@ namespace BraroTec.Db
                         ShowMessage("Can't delete " + file, LanraVia.eReportStatus.STARTED);
                     }
                 }
-                else if (DbHelper.IsMapFile(file))
+                else if (file.IsMapFile())
                 {
                     ShowMessage("Map was deleted " + file + "\nHint: References in databases to this map were not deleted.", LanraVia.eReportStatus.STARTED);
                 }

@@ -35,7 +35,7 @@ namespace BraroTec.Db
             {
                 _filter = new List<string>(new string[1] { ".qvmdb" });
             }
-            else if (cat.Datatype == EnumsConsts.eDatatypes.layer)
+            else if (cat.Datatype == EnumsConsts.eDatatypes.Map)
             {
                 _filter = new List<string>(new string[] { ".qmz", ".qmv", ".mbtiles", ".qmr", ".qmp" });
             }

@@ -6,7 +6,7 @@ using LanraVia.Localization;
 using LanraVia.Packages;
 using LanraVia.Qmv;
 using LanraVia.Tiles;
-using LanraVia.Xml;
+using LanraVia.Xml.Gpx;
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -35,7 +35,7 @@ namespace BraroTec.Db
             _cat = cat;
             // Without a category the import accepts every GPX item type, because MarkEx is treated
             // as "take all" in ImportGpx.
-            _datatype = _cat == null ? eDatatypes.MarkEx : _cat.Datatype;
+            _datatype = _cat == null ? eDatatypes.None : _cat.Datatype;
             _reportProgress = reportprogress;
             _page = page;
         }
@@ -49,24 +49,24 @@ namespace BraroTec.Db
         {
             string file = Path.GetFileName(url);
             string destfile = String.Empty;
-            if (DbHelper.IsPackageFile(file))
+            if (file.IsPackageFile())
             {
                 string dest = new PackageManager(App.AllMyData, null).GetDestPath(url, true);
                 destfile = Path.Combine(dest, Path.GetFileName(url));
             }
-            else if (DbHelper.IsDbFile(file))
+            else if (file.IsDbFile())
             {
                 destfile = Path.Combine(App.AllMyData.RootFolderDbs, file);
             }
-            else if (DbHelper.IsMapFile(file))
+            else if (file.IsMapFile())
             {
                 destfile = Path.Combine(App.AllMyData.RootFolderMaps, file);
             }
-            else if (DbHelper.IsRoutingFile(file))
+            else if (file.IsRoutingFile())
             {
                 destfile = Path.Combine(App.AllMyData.RootFolder, "Routing", file);
             }
-            else if (DbHelper.IsGpxFile(file))
+            else if (file.IsGpxFile())
             {
                 destfile = Path.Combine(App.AllMyData.RootFolderGpx, file);
             }
@@ -390,12 +390,12 @@ namespace BraroTec.Db
         {
             if (_destViewmodel == null || _cat == null)
             {
-                _destViewmodel = App.AllMyData.CreateStandardDb(Path.GetFileNameWithoutExtension(file), eDatatypes.MarkEx);
+                _destViewmodel = App.AllMyData.CreateStandardDb(Path.GetFileNameWithoutExtension(file), LanraVia.Db.DefaultDbs.StandardDb.Tables(LanraVia.Db.DefaultDbs.DbType.MyData));
             }
 
             int catid_wp = _cat != null ? _cat.Id : _destViewmodel.NewItemCategorieId(eDatatypes.Waypoint);
             int catid_rt = _cat != null ? _cat.Id : _destViewmodel.NewItemCategorieId(eDatatypes.Track);
-            int catid_tr = _cat != null ? _cat.Id : _destViewmodel.NewItemCategorieId(eDatatypes.TrackList);
+            int catid_tr = _cat != null ? _cat.Id : _destViewmodel.NewItemCategorieId(eDatatypes.Track);
             int cnt_wp = 0, cnt_tr = 0, cnt_rt = 0;
 
             IMarkEx markexupdate = null;
@@ -406,7 +406,7 @@ namespace BraroTec.Db
                 {
                     // Items of other types are skipped unless the import was opened without a
                     // category.
-                    if (markex.Datatype == _datatype || _datatype == eDatatypes.MarkEx)
+                    if (markex.Datatype == _datatype || _datatype == eDatatypes.None)
                     {
                         if (markex.Datatype == eDatatypes.Waypoint)
                         {
@@ -418,7 +418,7 @@ namespace BraroTec.Db
                             markex.Mark.IdCat = catid_rt;
                             cnt_rt++;
                         }
-                        else if (markex.Datatype == eDatatypes.TrackList)
+                        else if (markex.Datatype == eDatatypes.Track)
                         {
                             markex.Mark.IdCat = catid_tr;
                             cnt_tr++;
@@ -435,7 +435,7 @@ namespace BraroTec.Db
             string count = "";
             if (cnt_wp > 0) HelperX.AddToString(ref count, ", ", DbHelper.CountRecords(eDatatypes.Waypoint, cnt_wp));
             if (cnt_rt > 0) HelperX.AddToString(ref count, ", ", DbHelper.CountRecords(eDatatypes.Track, cnt_rt));
-            if (cnt_tr > 0) HelperX.AddToString(ref count, ", ", DbHelper.CountRecords(eDatatypes.TrackList, cnt_tr));
+            if (cnt_tr > 0) HelperX.AddToString(ref count, ", ", DbHelper.CountRecords(eDatatypes.Track, cnt_tr));
             if (!string.IsNullOrEmpty(count))
             {
                 count = String.Format(AppResources.ImportSuccessful, count);

@@ -41,7 +41,7 @@ namespace BraroTec.Db
                 fileorurl = fileorurl.Replace("file://", "");
             }
             _fileOrUrl = fileorurl;
-            _needDownloading = HelperX.IsWebFile(fileorurl);
+            _needDownloading = fileorurl.IsWebUrl();
 
             var layout = new Grid
             {

@@ -99,7 +99,7 @@ namespace BraroTec.Db
                 {
                     _markInfo = new InfoWaypoint { Markex = Markex };
                 }
-                else if (Markex.Datatype == ViewModel.EnumsConsts.eDatatypes.RoutePoint)
+                else if (Markex.Datatype == ViewModel.EnumsConsts.eDatatypes.RouteWP)
                 {
                     _markInfo = new InfoRouteWP { Markex = Markex };
                 }

@@ -96,7 +96,7 @@ namespace BraroTec.Db
 			Coordinate coo = null;
 			// On a parse failure nothing in the coordinate is changed, but a changed via flag has
 			// already been written.
-			if (Coordinatesystems.TryParse(txtCoordinate.Text, ref coo)) {
+			if (Coordinatesystems.TryParse(txtCoordinate.Text, out coo)) {
 				_rwp.Lat = coo.Latitude;
 				_rwp.Lon = coo.Longitude;
 			}

@@ -112,7 +112,7 @@ namespace BraroTec.Db
             Waypoint wp = (this.Markex as WaypointEx).Mark as Waypoint;
 
             Coordinate coo = null;
-            if (Coordinatesystems.TryParse(txtCoordinate.Text, ref coo))
+            if (Coordinatesystems.TryParse(txtCoordinate.Text, out coo))
             {
                 wp.Lat = coo.Latitude;
                 wp.Lon = coo.Longitude;

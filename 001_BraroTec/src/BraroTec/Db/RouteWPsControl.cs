@@ -80,11 +80,11 @@ namespace BraroTec.Db
 					optionsactions.Add (AppResources.RwpDown);
 				// Paste-before needs a selected waypoint. Plain paste is offered only when nothing
 				// is selected.
-				if (CopyPaste.CanPaste (eDatatypes.Rte)) {
+				if (CopyPaste.CanPaste (eDatatypes.Route)) {
 					optionsactions.Add (AppResources.AppBarPasteBefore);
 				}
 
-			} else if (CopyPaste.CanPaste (eDatatypes.Rte)) {
+			} else if (CopyPaste.CanPaste (eDatatypes.Route)) {
 				optionsactions.Add (AppResources.AppBarPaste);
 				title = _routeEx.Mark.Name;
 			}

@@ -21,7 +21,7 @@ namespace BraroTec.Db {
     public RouteWpsListView(RouteEx routeex) {
       _routeEx = routeex;
       HasUnevenRows = true;
-      _isRb = HelperX.IsFlagSet(_routeEx.Mark.Flags, 4096);
+      _isRb = _routeEx.Mark.Flags.IsFlagSet(4096);
       if (_isRb) {
         this.ItemTemplate = new DataTemplate(typeof(RoadbookRowListviewItem));
         this.SeparatorVisibility = SeparatorVisibility.None;

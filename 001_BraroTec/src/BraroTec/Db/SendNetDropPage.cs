@@ -91,7 +91,7 @@ namespace BraroTec.Db
 				// Matching is by Name, so a device found again in a new scan is reselected; with
 				// no match SelectedItem becomes null.
 				destpicker.SelectedItem = destpicker.Values.Find(d => d.Name == _lastChoice);
-				destpicker.SetLabel(LanraVia.Db.DbHelper.CountRecords(LanraVia.Db.EnumsConsts.eDatatypes.dtExternalDataProvider, potentialdestinations.Count));
+				destpicker.SetLabel(LanraVia.Db.DbHelper.CountRecords(LanraVia.Db.EnumsConsts.eDatatypes.Connection, potentialdestinations.Count));
 
 				string msg;
 				// A failed scan reports the manager's status instead of the "no device" text, even

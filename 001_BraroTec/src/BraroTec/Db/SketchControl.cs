@@ -158,7 +158,7 @@ namespace BraroTec.Db {
       get {
         if (Markex.Datatype == EnumsConsts.eDatatypes.Waypoint) {
           return (Markex.Mark as Waypoint).Sketch;
-        } else if (Markex.Datatype == EnumsConsts.eDatatypes.RouteWaypoint) {
+        } else if (Markex.Datatype == EnumsConsts.eDatatypes.RouteWP) {
           return (Markex.Mark as RouteWaypoint).Sketch;
         }
         return null;
@@ -166,7 +166,7 @@ namespace BraroTec.Db {
       set {
         if (Markex.Datatype == EnumsConsts.eDatatypes.Waypoint) {
           (Markex.Mark as Waypoint).Sketch = value;
-        } else if (Markex.Datatype == EnumsConsts.eDatatypes.RouteWaypoint) {
+        } else if (Markex.Datatype == EnumsConsts.eDatatypes.RouteWP) {
           (Markex.Mark as RouteWaypoint).Sketch = value;
         }
       }

@@ -42,10 +42,10 @@ namespace BraroTec.Db
                 // The page edits a clone so nothing reaches Markex.Mark until Save copies the
                 // fields back; closing without Save leaves the mark unchanged.
                 _style = Markex.Mark.Clone as ViewModel.IMarkStyle;
-                ViewModel.DbHelper.SetDefaultStyle(_style, false);
+                ViewModel.Style.StyleExtensions.SetDefaultStyle(_style, false);
                 // Route points are treated like waypoints here, so they get a symbol button and
                 // the show-name checkbox; lines get an outline colour instead.
-                _isWp = Markex.Datatype == ViewModel.EnumsConsts.eDatatypes.Waypoint || Markex.Datatype == ViewModel.EnumsConsts.eDatatypes.RoutePoint;
+                _isWp = Markex.Datatype == ViewModel.EnumsConsts.eDatatypes.Waypoint || Markex.Datatype == ViewModel.EnumsConsts.eDatatypes.RouteWP;
                 var stack = new StackLayout
                 {
                     Orientation = StackOrientation.Vertical,
@@ -96,7 +96,7 @@ namespace BraroTec.Db
                 row2.Children.Add(sldTransparenz);
                 chkShowname = new ImageTextCheckbox(AppResources.MarksShowname, "checked_")
                 {
-                    Checked = HelperX.IsFlagNotSet(_style.Flagstyle, 2)
+                    Checked = _style.Flagstyle.IsFlagNotSet(2)
                 };
                 if (_isWp)
                 {

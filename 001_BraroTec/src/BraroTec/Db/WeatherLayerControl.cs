@@ -4,6 +4,7 @@ using LanraVia.Db;
 using BraroTec.Db;
 using BraroTec.Helper;
 using Xamarin.Forms;
+using LanraVia;
 
 namespace BraroTec.Db
 {
@@ -62,10 +63,10 @@ namespace BraroTec.Db
 
 				chkWind = new ImageTextCheckbox("Wind");
 				// Bit value 2 marks the wind layer and 1 the rain layer.
-				chkWind.Checked = LanraVia.HelperX.IsFlagSet(_weatherMap.TempFlags, 2);
+				chkWind.Checked = _weatherMap.TempFlags.IsFlagSet(2);
 				chkWind.OnCheckedChanged += chkWind_OnCheckedChanged;
 				chkRain = new ImageTextCheckbox("Rain");
-				chkRain.Checked = LanraVia.HelperX.IsFlagSet(_weatherMap.TempFlags, 1);
+				chkRain.Checked = _weatherMap.TempFlags.IsFlagSet(1);
 				chkRain.OnCheckedChanged += chkRain_OnCheckedChanged;
 
 				var rowofbuttons = StandardLayouts.StackLayoutRow(btnMinus, btnNow, btnPlus, 40);

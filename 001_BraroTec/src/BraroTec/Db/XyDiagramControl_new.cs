@@ -14,6 +14,7 @@ using Xamarin.Forms;
 using Xamarin.Essentials;
 using Brinorel.MapEngine;
 using Brinorel.MapEngine.Skia;
+using LanraVia;
 
 namespace BraroTec.Db
 {
@@ -190,7 +191,7 @@ namespace BraroTec.Db
 				_selection = new Selection(Markex);
 				_noOptions = false;
 				Selection sel;
-				if (_selection.Datatype == EnumsConsts.eDatatypes.Point || _selection.Datatype == EnumsConsts.eDatatypes.Trackpoint)
+				if (_selection.Datatype == EnumsConsts.eDatatypes.RouteWP || _selection.Datatype == EnumsConsts.eDatatypes.Trackpoint)
 				{
 					_pointsMode = true;
 					sel = _selection.Parent;
@@ -445,7 +446,7 @@ namespace BraroTec.Db
 			}
 			// The name label is drawn along the line only while bit 2 of the mark's flag style is
 			// not set.
-			if (HelperX.IsFlagNotSet(((IMarkStyle)mark).Flagstyle, 2))
+			if (((IMarkStyle)mark).Flagstyle.IsFlagNotSet(2))
 			{
 				var stout = mark.ToLineLabelStyle();
 				scene.AddElement(drow+2, x, y, stout, mark.Name, pathindecies, false, 0.0);

@@ -132,7 +132,7 @@ namespace BraroTec.License
         {
             int countmaps = AccountManager.PersonalData.Modules.Count(m => !m.QvArticleNo.StartsWith("S"));
             _btnGotoDownload.IsEnabled = countmaps > 0;
-            _btnGotoDownload.Text = countmaps == 0 ? AppResources.DownloadAndInstall : DbHelper.CountRecords(eDatatypes.map, countmaps) + " - " + AppResources.DownloadAndInstall;
+            _btnGotoDownload.Text = countmaps == 0 ? AppResources.DownloadAndInstall : DbHelper.CountRecords(eDatatypes.Map, countmaps) + " - " + AppResources.DownloadAndInstall;
         }
     }
 }

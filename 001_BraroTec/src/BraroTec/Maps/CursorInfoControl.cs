@@ -2,6 +2,7 @@ using LanraVia.Geo;
 using Xamarin.Forms;
 using LanraVia.Localization;
 using LanraVia.Db;
+using LanraVia.Maps;
 using BraroTec.Db;
 using System;
 using Lang = LanraVia.Localization.AppResources;
@@ -39,7 +40,7 @@ namespace BraroTec.Maps
 		{
 			InitUI();
 			_cursor = cursor;
-			_cursor.OnCursorChanged += Cursor_OnCursorChanged;
+			MapCursor.OnCursorChanged += Cursor_OnCursorChanged;
 		}
 		void InitUI()
 		{
@@ -182,7 +183,7 @@ namespace BraroTec.Maps
 			});
 		}
 
-		void Cursor_OnCursorChanged()
+		void Cursor_OnCursorChanged(Coordinate location, double cursor_width_degree)
 		{
 			txtLocation.Text = _cursor.LocationText;
 			UpdateLocation();
@@ -278,7 +279,7 @@ namespace BraroTec.Maps
 		/// </summary>
 		public void Dispose()
 		{
-			_cursor.OnCursorChanged -= Cursor_OnCursorChanged;
+			MapCursor.OnCursorChanged -= Cursor_OnCursorChanged;
 			App.GpsListener.MyLocation.OnNewLocation-=MyLocation_OnNewLocation;
 		}
 

@@ -1,13 +1,9 @@
 using LanraVia;
 using LanraVia.Db;
-using LanraVia.Db.Interfaces;
 using LanraVia.Db.Style;
 using LanraVia.Geo;
-using LanraVia.Geo.Location;
-using LanraVia.Geo.Location.PlacesApp;
-using LanraVia.Geo.Location.PlacesApp.POI;
 using LanraVia.Localization;
-using LanraVia.Utils;
+using LanraVia.Maps;
 using BraroTec.Helper;
 using System;
 using System.Collections.Generic;

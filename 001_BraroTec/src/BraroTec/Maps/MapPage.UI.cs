@@ -6,7 +6,7 @@ using LanraVia;
 using LanraVia.Db;
 using LanraVia.Geo;
 using LanraVia.Portal;
-using LanraVia.CoordSystems;
+using LanraVia.Maps;
 using BraroTec.Find;
 using BraroTec.GPS;
 using LanraVia.Qmv;
@@ -848,7 +848,7 @@ namespace BraroTec.Maps
             _map.UpdateRoute(_cursorInfo.CursorRoute);
         }
 
-        private void Cursor_OnCursorChanged()
+        private void Cursor_OnCursorChanged(Coordinate location, double cursor_width_degree)
         {
             App.Settings.CursorLocation = _cursor.Location;
             _map.CursorLocation = _cursor.Location; 

@@ -9,7 +9,6 @@ using LanraVia.Portal;
 using LanraVia.Qmv;
 using LanraVia.Maps;
 using BraroTec.Find;
-using LanraVia.CoordSystems;
 using BraroTec.GPS;
 using BraroTec.Db;
 using LanraVia.Localization;
@@ -306,7 +305,7 @@ namespace BraroTec.Maps
 
             // Every handler attached here is detached in OnDisappearing, so each appearing adds it
             // only once.
-            _cursor.OnCursorChanged += Cursor_OnCursorChanged;
+            MapCursor.OnCursorChanged += Cursor_OnCursorChanged;
 
             _map.OnMapClicked += _map_OnMapClicked;
             _map.OnMarkClicked += _map_OnMarkClicked;
@@ -351,7 +350,7 @@ namespace BraroTec.Maps
             _map.OnMarkClicked -= _map_OnMarkClicked;
             _map.OnMapCenterChanged -= _map_OnMapCenterChanged;
             _map.OnMapHeadingChanged -= _map_OnMapHeadingChanged;
-            _cursor.OnCursorChanged -= Cursor_OnCursorChanged;
+            MapCursor.OnCursorChanged -= Cursor_OnCursorChanged;
             App.HelperOS.KeepScreenOn = false;
             App.HelperOS.StatusBarHidden = false;
         }

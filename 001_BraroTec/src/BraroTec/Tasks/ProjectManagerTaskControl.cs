@@ -6,7 +6,6 @@ using LanraVia.Db;
 using static LanraVia.Db.EnumsConsts;
 using LanraVia.Localization;
 using LanraVia.Pois;
-using LanraViaShared;
 using System;
 using System.Collections.Generic;
 using System.Linq;

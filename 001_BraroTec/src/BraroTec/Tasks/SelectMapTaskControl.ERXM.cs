@@ -10,7 +10,6 @@ using LanraVia;
 using LanraVia.Db;
 using LanraVia.Declares;
 using LanraVia.Localization;
-using LanraVia.Main_Helpers;
 using Xamarin.Forms;
 using static BraroTec.Helper.StandardLayouts;
 

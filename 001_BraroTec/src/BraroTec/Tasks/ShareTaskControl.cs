@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using LanraVia.Db;
 using BraroTec.Helper;
 using LanraviaApp = BraroTec.License.AccountManager;
-using LanraVia.Main_Helpers;
 using LanraVia.Declares;
 using GarviVel;
 using BraroTec.License;

@@ -79,6 +79,8 @@ namespace LanraVia.Db
 			return new Trackpoint { Coordinate = markpoint.Coordinate, Info = mark.Info, Links = mark.Links, Flags = mark.Flags };
 		}
 
+		public static EnumsConsts.eDatatypes Datatype(this IMark mark) => DbHelper.Datatype(mark);
+
 		public static Coordinate Coordinate(this IMark mark)
 		{
 			var pmark = mark as IMarkPoint;

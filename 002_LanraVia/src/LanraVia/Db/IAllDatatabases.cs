@@ -39,7 +39,7 @@ namespace LanraVia.Db
         /// Creates a database file of that name in the databases folder with a table for each
         /// datatype and adds it to AllDBs; null when it cannot be created.
         /// </summary>
-        ViewModel CreateStandardDb(string name, IEnumerable<EnumsConsts.eDatatypes> tables);
+        ViewModel CreateStandardDb(string name, params EnumsConsts.eDatatypes[] tables);
         /// <summary>
         /// Renames the database and its file; returns the database under the new name, null on failure.
         /// </summary>

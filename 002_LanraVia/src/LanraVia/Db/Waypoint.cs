@@ -75,6 +75,13 @@ namespace LanraVia.Db
         [Ignore]
         public bool Selected { get; set; }
 
+        /// <summary>
+        /// The name was taken from the MOB counter (AppSettings.MobNameNextNumber), which moves on
+        /// when the waypoint is saved.
+        /// </summary>
+        [Ignore]
+        public bool MobSaveAutoIncrement { get; set; }
+
         public DateTime Datetime { get; set; }
         public DateTime Created { get; set; }
         public DateTime Modified { get; set; }

@@ -168,6 +168,28 @@ namespace LanraVia.Geo
             return IsMetric ? meter.ToString("0", US) + " m" : (meter / MeterPerFoot).ToString("0", US) + " ft";
         }
 
+        /// <summary>
+        /// Without unit the bare number in the unit of the settings, e.g. "512" (for editing).
+        /// </summary>
+        public static string ToStringAlt(double meter, bool withunit)
+        {
+            if (withunit) return ToStringAlt(meter);
+            return (IsMetric ? meter : meter / MeterPerFoot).ToString("0", US);
+        }
+
+        /// <summary>
+        /// Reads an altitude in the unit of the settings (a trailing "m" or "ft" is allowed) into meters.
+        /// </summary>
+        public static bool ParseAlt(string text, out double meter)
+        {
+            meter = 0;
+            if (string.IsNullOrWhiteSpace(text)) return false;
+            var number = text.Trim().TrimEnd('m', 'f', 't', 'M', 'F', 'T').Trim().Replace(',', '.');
+            if (!double.TryParse(number, System.Globalization.NumberStyles.Float, US, out var value)) return false;
+            meter = IsMetric ? value : value * MeterPerFoot;
+            return true;
+        }
+
         public static string ToStringCourse(double course)
         {
             return ((course % 360 + 360) % 360).ToString("0", US) + "°";

@@ -15,9 +15,18 @@ namespace LanraVia.Navi
     /// </summary>
     public class NaviBing : NaviOnline
     {
-        const string KEY = "YOUR_BING_API_KEY";
+        static string KEY = "YOUR_BING_API_KEY";
 
         public NaviBing(Route route, List<RouteWaypoint> rwps) : base(route, rwps) { }
+
+        /// <summary>
+        /// The key of the edition, for every instance. Bing offers no option that a limited
+        /// edition leaves out, so limitedoptions changes nothing here.
+        /// </summary>
+        public static void SetApiKey(string key, bool limitedoptions)
+        {
+            KEY = key;
+        }
 
         public override OptionFlags Engine => OptionFlags.EngineOnroadBing;
         protected override string ServiceName => "Bing";

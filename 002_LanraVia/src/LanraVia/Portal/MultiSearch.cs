@@ -139,7 +139,9 @@ namespace LanraVia.Portal
             switch (job.SearchWhere)
             {
                 case eSearchWhere.Nominatim: return new Nominatim(false);
-                case eSearchWhere.NominatimReverse: return new Nominatim(true);
+                case eSearchWhere.NominatimReverse:
+                case eSearchWhere.Free:
+                case eSearchWhere.Online_FirstHit: return new Nominatim(true);
                 case eSearchWhere.GoogleGeocode: return new GoogleGeocode();
                 case eSearchWhere.GooglePlaces: return new GooglePlaces();
                 case eSearchWhere.GeoNamesOrg: return new GeoNamesOrg();

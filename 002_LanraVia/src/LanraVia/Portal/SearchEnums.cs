@@ -20,6 +20,10 @@ namespace LanraVia.Portal
         What3WordsForward,
         /// <summary>A weather spot on the map (WeatherLayer).</summary>
         LocationMap,
+        /// <summary>The free reverse geocoder (OSM Nominatim), e.g. for the map cursor address.</summary>
+        Free,
+        /// <summary>The first online hit at a position (reverse lookup).</summary>
+        Online_FirstHit,
     }
 
     public enum eSortResult { None, Name, Distance, LastUsed, Rating, Scale }

@@ -51,6 +51,9 @@ namespace LanraVia.Search
             OsmOverpass = 0x800,
             Wikidata = 0x1000,
             easyROUTES = 0x2000,
+            /// <summary>Licensed map data (modules S07005, S07010 with toll roads).</summary>
+            Navteq = 0x4000,
+            Navteq_TollRoads = 0x8000,
         }
 
         [Flags]

@@ -36,7 +36,7 @@ namespace LanraVia.Xml.Gpx
         /// written. The stream is disposed after a successful write, so callers must not reuse it.
         /// An exception is rethrown without disposing the stream and without calling reportcount.
         /// </summary>
-        public int Export(Stream resultstream, List<IMark> marks, ViewModel _viewmodel, Action<int> reportcount)
+        public int Export(Stream resultstream, List<IMark> marks, ViewModel _viewmodel, Action<int> reportcount = null)
         {
             count = 0;
             if (resultstream != null)

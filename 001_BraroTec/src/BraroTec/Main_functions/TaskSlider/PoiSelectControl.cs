@@ -1,8 +1,6 @@
-using Itinero.Geo;
 using BraroTec.Helper;
 using LanraVia;
 using LanraVia.Db;
-using LanraVia.Internet.Geo3Rd;
 using LanraVia.Localization;
 using LanraVia.Portal;
 using LanraVia.Qmv;
