@@ -47,6 +47,7 @@ namespace Brinorel.MapEngine
         void InitDrag(RelativeLayout layout, Coordinate coo, Action<Coordinate, DragButton.DragButtonStatus> doneaction);
 
         Task UpdateRouteOrTrack(IMarkEx markex,ReportProgressDelegate progress=null);
+        void UpdateMark(IMarkEx markex, WhatsChanging whatschanging);
 
         bool UwpGesturesPaused { get;set; }
 

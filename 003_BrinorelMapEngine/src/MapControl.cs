@@ -42,6 +42,7 @@ namespace Brinorel.MapEngine
         CancellationTokenSource _renderCancel;
         Task _renderTask = Task.CompletedTask;
 
+        LocationArea _pendingDetail;
         IMarkEx _cursorMark, _myLocationMark;
         TrackEx _onlineTrack;
 
@@ -130,6 +131,15 @@ namespace Brinorel.MapEngine
             get { return _view.CurrentAreaWgs; }
             set
             {
+                // without a size yet, the area is shown once the size is known
+                if (_view.Width <= 0 || _view.Height <= 0)
+                {
+                    _pendingDetail = value;
+                    Center = value.Center;
+                    return;
+                }
+                _pendingDetail = null;
+
                 var unit = new CurrentView(value.Center, 0, 1, 1, 0, _deviceScale);
                 unit.CoordinateToPixel(new Coordinate(value.North, value.West), out double x1, out double y1);
                 unit.CoordinateToPixel(new Coordinate(value.South, value.East), out double x2, out double y2);
@@ -178,6 +188,8 @@ namespace Brinorel.MapEngine
             if (width == _view.Width && height == _view.Height)
                 return;
             _view = new CurrentView(_view.Center, _view.Zoom, width, height, _view.Rotation, _deviceScale);
+            if (_pendingDetail != null)
+                CurrentVisibleMapDetail = _pendingDetail;
             Refresh(RenderLoopFlags.Resize);
         }
 
@@ -235,7 +247,7 @@ namespace Brinorel.MapEngine
             if (!_engineReady && view.IsValid)
             {
                 _engineReady = true;
-                OnMapEngineIsReady?.Invoke(this, EventArgs.Empty);
+                Device.BeginInvokeOnMainThread(() => OnMapEngineIsReady?.Invoke(this, EventArgs.Empty));
             }
         }
 
@@ -351,17 +363,21 @@ namespace Brinorel.MapEngine
                 await _renderTask;
                 var hits = (await LayerManager.FindAt(coo)).Where(m => !m.IsCursor() && !m.IsMyLocation()).ToList();
 
+                // the handlers open dialogs, so they run on the main thread
                 if (hits.Count == 0)
                 {
-                    OnMapClicked?.Invoke(coo);
+                    Device.BeginInvokeOnMainThread(() => OnMapClicked?.Invoke(coo));
                     return;
                 }
 
-                OnMarksClicked?.Invoke(hits, coo);
                 var markex = hits[0];
                 var hit = markex.MouseHit;
                 int segment = hit == null ? -1 : markex is RouteEx ? hit.LineIdx : hit.PointIdx;
-                OnMarkClicked?.Invoke(markex, coo, segment, location.X, location.Y, new MarkDrag(this, markex));
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    OnMarksClicked?.Invoke(hits, coo);
+                    OnMarkClicked?.Invoke(markex, coo, segment, location.X, location.Y, new MarkDrag(this, markex));
+                });
             }
             catch (Exception ex)
             {
@@ -548,6 +564,20 @@ namespace Brinorel.MapEngine
                 AddRoute(routeex);
             else
                 LayerManager.Add(markex);
+        }
+
+        /// <summary>
+        /// Draws a changed mark anew (e.g. while it is dragged).
+        /// </summary>
+        public void UpdateMark(IMarkEx markex, WhatsChanging whatschanging)
+        {
+            LayerManager.UpdateMark(markex, whatschanging);
+            var layer = LayerManager.FindLayer(markex);
+            if (layer != null)
+            {
+                layer.IsDirty = true;
+                Refresh(RenderLoopFlags.LayerDirty);
+            }
         }
 
         public void RemoveMark(IMarkEx markex)

@@ -57,6 +57,19 @@ namespace LanraVia.Tests
         }
 
         [Fact]
+        public void DetailGivenBeforeTheLayoutIsShownOnceTheMapHasItsSize()
+        {
+            TestPlatform.Init();
+            var map = new MapControl(null, null);
+            var wanted = new LocationArea(48.2, 11.3, 48.0, 11.9);
+            map.CurrentVisibleMapDetail = wanted;
+
+            ((RelativeLayout)map.UIControl).Children.OfType<SKCanvasView>().Single().Layout(new Rectangle(0, 0, 400, 300));
+
+            Assert.Equal(wanted.WidthInDegrees, map.CurrentVisibleMapDetail.WidthInDegrees, 6);
+        }
+
+        [Fact]
         public async Task TapOnWaypointClicksTheMarkAndBesideItTheMap()
         {
             var (map, canvas) = NewMap();
@@ -143,7 +156,7 @@ namespace LanraVia.Tests
         /// <summary>
         /// Test helper: the least of a Xamarin.Forms platform, running main-thread work at once.
         /// </summary>
-        private class TestPlatform : IPlatformServices
+        internal class TestPlatform : IPlatformServices
         {
             public static void Init()
             {
@@ -168,6 +181,29 @@ namespace LanraVia.Tests
             public void StartTimer(TimeSpan interval, Func<bool> callback) { }
             public void QuitApplication() { }
             public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest();
+        }
+    }
+
+    [Collection("WebServices")]
+    public class MapControlWebMapTests
+    {
+        [Fact]
+        public async Task OnlineMapIsDrawnFromItsTiles()
+        {
+            MapControlTests.TestPlatform.Init();
+            var map = new MapControl(null, null);
+            var ready = new TaskCompletionSource<bool>();
+            map.OnMapEngineIsReady += (s, e) => ready.TrySetResult(true);
+            map.Center = new Coordinate(47.2692, 11.4041);
+            map.Zoom = 10;
+            await map.AddMap(new MapEx(new MapItem { Name = "Online", Url = "https://tiles.example.org/{0}/{1}/{2}.png", Visible = true }, null));
+
+            var canvas = ((RelativeLayout)map.UIControl).Children.OfType<SKCanvasView>().Single();
+            canvas.Layout(new Rectangle(0, 0, 400, 300));
+            await ready.Task.WaitAsync(TimeSpan.FromSeconds(20));
+
+            // the stand-in's tiles of zoom 10 are grey 210 all over
+            Assert.Equal(new SKColor(210, 210, 210), canvas.Snapshot().GetPixel(200, 150));
         }
     }
 }

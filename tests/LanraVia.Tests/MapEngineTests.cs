@@ -45,7 +45,7 @@ namespace LanraVia.Tests
                 method.Name == "get_LayerManager" ? Layers : method.Name == "get_CurrentView" ? (object)View : null;
         }
 
-        internal static ITheNewMapControl MapControl(LayerManager layers, CurrentView view)
+        static ITheNewMapControl MapControl(LayerManager layers, CurrentView view)
         {
             var control = DispatchProxy.Create<ITheNewMapControl, Control>();
             ((Control)(object)control).Layers = layers;
@@ -133,6 +133,32 @@ namespace LanraVia.Tests
             Assert.Equal(new SKColor(0, 160, 0), At(bitmap, zoomed, 50.005, 10.01));
             Assert.False(await layer.ViewHasChanged(MapControl(layers, panned), panned, false, CancellationToken.None));
             Assert.True(await layer.ViewHasChanged(MapControl(layers, zoomed), zoomed, false, CancellationToken.None));
+        }
+
+        [Fact]
+        public async Task OfflineTileMap_TileIsDrawnWhereItLies()
+        {
+            var file = Path.Combine(_folder, "test.mbtiles");
+            using (var red = new SKBitmap(256, 256))
+            using (var db = new SQLiteConnection(file))
+            {
+                red.Erase(SKColors.Red);
+                db.Execute(LanraVia.Tiles.MapBoxTile.CreateTableCommand);
+                // the tile of 50°N 10°E at zoom 14 is x 8647, y 5556; MBTiles rows count from the bottom
+                db.Execute("INSERT INTO tiles (zoom_level, tile_column, tile_row, tile_data) VALUES (?, ?, ?, ?)", 14, 8647, 16383 - 5556, SKImage.FromBitmap(red).Encode().ToArray());
+            }
+            var layers = new LayerManager(null, null);
+            var layer = new MercatorTileLayer(new MapEx(new MapItem { Name = "Mb", Url = file }, null), "") { IsVisible = true };
+            var view = new CurrentView(new Coordinate(50.0, 10.0), 12, 400, 300);
+
+            await layer.ViewHasChanged(MapControl(layers, view), view, true, CancellationToken.None);
+            var bitmap = new SKBitmap(400, 300);
+            using (var canvas = new SKCanvas(bitmap))
+                new SkiaRenderer().Draw(canvas, view, layer.RenderResult);
+
+            Assert.Equal(SKColors.Red, At(bitmap, view, 50.0, 10.01));
+            Assert.NotEqual(SKColors.Red, At(bitmap, view, 50.0, 9.99));
+            Assert.NotEqual(SKColors.Red, At(bitmap, view, 50.0, 10.03));
         }
 
         [Fact]

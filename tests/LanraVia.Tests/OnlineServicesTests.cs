@@ -166,6 +166,7 @@ namespace LanraVia.Tests
             public string RootFolderGpx => RootFolder;
             public string RootFolderMaps => RootFolder;
             public string RootFolderPic => RootFolder;
+            public string RootFolderRouting => RootFolder;
             public string FilenameInData(string file) => File.Exists(file) ? file : null;
             public string CopyFile(string file, string destfolder, bool overwrite, bool create_folder) => null;
             public string CreateFileName(string name, string subfolder, bool create_folder) => Path.Combine(RootFolder, subfolder, name);

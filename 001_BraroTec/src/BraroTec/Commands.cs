@@ -35,8 +35,8 @@ namespace BraroTec
             string title;
             List<eCommands> commands = new List<eCommands>();
             var mapcontrol = MapPage.MapControl;
-            bool isrt = (markex.Datatype == EnumsConsts.eDatatypes.Route), iswp = (markex.Datatype == EnumsConsts.eDatatypes.Waypoint), isrt_ = (markex.Datatype == EnumsConsts.eDatatypes.RouteWaypoint), istr = (markex.Datatype == EnumsConsts.eDatatypes.Track), istrp = false;
-            bool ispoi = (markex.Datatype == EnumsConsts.eDatatypes.POI);
+            bool isrt = (markex.Datatype == EnumsConsts.eDatatypes.Route), iswp = (markex.Datatype == EnumsConsts.eDatatypes.Waypoint), isrt_ = (markex.Datatype == EnumsConsts.eDatatypes.RouteWP), istr = (markex.Datatype == EnumsConsts.eDatatypes.Track), istrp = false;
+            bool ispoi = (markex.Datatype == EnumsConsts.eDatatypes.Poi);
 
             // A mark counts as stored only with a view model and a nonzero id; this decides the
             // delete entry and properties versus save as new.
@@ -52,8 +52,8 @@ namespace BraroTec
             var markexwithpoints = (routeex ?? markex) as IMarkWithPointsEx;
             // These three delete labels are compared directly against the chosen text further
             // down, so they must differ from each other and from every command label.
-            string symu = LanraVia.HelperX.FormatDeOrEn(DbHelper.DatatypeToString(EnumsConsts.eDatatypes.RouteWPMove), LanraVia.Localization.AppResources.AppBarDeleteButtonText);
-            string symrp = LanraVia.HelperX.FormatDeOrEn(DbHelper.DatatypeToString(EnumsConsts.eDatatypes.RouteWaypoint), LanraVia.Localization.AppResources.AppBarDeleteButtonText);
+            string symu = LanraVia.HelperX.FormatDeOrEn(DbHelper.DatatypeToString(EnumsConsts.eDatatypes.Trackpoint), LanraVia.Localization.AppResources.AppBarDeleteButtonText);
+            string symrp = LanraVia.HelperX.FormatDeOrEn(DbHelper.DatatypeToString(EnumsConsts.eDatatypes.RouteWP), LanraVia.Localization.AppResources.AppBarDeleteButtonText);
             string symm = LanraVia.HelperX.FormatDeOrEn(DbHelper.DatatypeToString(markex.Datatype), LanraVia.Localization.AppResources.AppBarDeleteButtonText);
             string smesis = "Stop " + LanraVia.Localization.AppResources.Measurement;
             title = isrt_ ? (markex as IMarkPointEx).Parent?.Mark.Name + "/" + markex.Mark.Name : markex.Mark.Name;
@@ -70,7 +70,7 @@ namespace BraroTec
                 if (trks != null)
                 {
                     // The track is made ready before GetPoint reads a point by index.
-                    trks.MakeSure();
+                    LanraVia.Db.Statistic.StatsManager.MakeSure(trks);
                     int n = markex.MouseHit?.PointIdx ?? 0;
                     trp = trks.GetPoint(n) as Trackpoint;
                     if (trp != null)
@@ -400,7 +400,7 @@ namespace BraroTec
                     };
                     DefaultStyles.ApplyDefaultStyle(wp);
                     // The name counter is stored back so the next name moves on.
-                    App.Settings.MobNameNextNumber = await DbHelper.SetNewWpName(wp, App.Settings.CursorSaveNewNameMode, App.Settings.MobNameNextNumber, App.Settings.MobNameFormat, null);
+                    App.Settings.MobNameNextNumber = await DbHelper.SetNewWpName(wp, App.Settings.CursorSaveNewNameMode, App.Settings.MobNameNextNumber, App.Settings.MobNameFormat);
                     wp.Info = title + Environment.NewLine + wp.Info;
                     markex = DbHelper.NewMarkEx(wp, App.AllMyData.ActiveDb, null, null);
                 }
@@ -418,7 +418,7 @@ namespace BraroTec
                 // Route point position for insertrwp: 0 for first, 999 for last, after the hit
                 // segment (seli + 1) for insert.
                 RouteWaypoint newrwp = new RouteWaypoint() { Name = "p000", Coordinate = coo, Visible = true };
-                DefaultStyles.ApplyDefaultStyle(DefaultStyles.StyleTypes.RoutenPplOrMore, newrwp);
+                DefaultStyles.ApplyDefaultStyle(DefaultStyles.StyleTypes.RouteWpStyle, newrwp);
                 // With only insertrwp in the menu, where is seli + 1; the other values apply if
                 // the other add commands come up.
                 int where = dobj == commandtostring(eCommands.addrwpfirst) ? 0 : dobj == commandtostring(eCommands.addrwplast) ? 999 : dobj == commandtostring(eCommands.insertrwp) ? seli + 1 : int.MaxValue;
@@ -501,7 +501,7 @@ namespace BraroTec
                 MapPage.RemoveMark(markex, false);
                 var df = new DeleteMarkFiles();
                 df.DeleteMark(markex);
-                await df.DeleteFiles(true);
+                await df.DeleteFiles(true, HelperXF.CurrentPage);
                 DatabasePage.UpdateListsIfChanges(markex);
                 // Mark is cleared last, after every step that still reads it.
                 markex.Mark = null;

@@ -323,7 +323,7 @@ namespace BraroTec
 					if (String.IsNullOrEmpty(App.Settings.QmzKey))
 						App.Settings.QmzKey = HelperAzure.CreateRandomKey();
 
-					string newkey = await AskInputPage.EnterName("", AppResources.QvKeyMapexportHint, App.Settings.QmzKey);
+					string newkey = await AskInputPage.EnterName("", AppResources.QvKeyMapexportHint, App.Settings.QmzKey, null);
 					// Cancelling or clearing the input keeps the previous key.
 					if (!String.IsNullOrEmpty(newkey))
 						App.Settings.QmzKey = newkey;

@@ -308,9 +308,9 @@ namespace LanraVia
             return HelperX.CheckCancelRequested(token, where);
         }
 
-        public static string CreateExeptionMessage(this Exception ex, bool stacktrace)
+        public static string CreateExeptionMessage(this Exception ex, bool stacktrace, string title = null)
         {
-            return HelperX.CreateExeptionMessage(ex, stacktrace);
+            return HelperX.CreateExeptionMessage(ex, stacktrace, title);
         }
 
         public static string SerialiseXmlString<T>(this T obj, out Exception ex)

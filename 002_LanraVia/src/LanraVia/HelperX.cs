@@ -99,6 +99,23 @@ namespace LanraVia
             text = string.IsNullOrEmpty(text) ? add : text + separator + add;
         }
 
+        /// <summary>The first maxlines lines of text (all of it if it has no more).</summary>
+        public static string TruncMaxLines(string text, int maxlines)
+        {
+            if (string.IsNullOrEmpty(text)) return text;
+            var lines = text.Split('\n');
+            return lines.Length <= maxlines ? text : string.Join("\n", lines.Take(maxlines));
+        }
+
+        /// <summary>
+        /// Object and verb in the word order of the UI language: "Wegpunkt löschen" in German,
+        /// "Delete Waypoint" otherwise.
+        /// </summary>
+        public static string FormatDeOrEn(string obj, string verb)
+        {
+            return AppResources.ResourceLanguage == "de" ? obj + " " + verb : verb + " " + obj;
+        }
+
         /// <summary>
         /// Message of the exception and its inner exceptions (optionally with stack trace), headed by
         /// title; it is also written to the debug output.
@@ -130,9 +147,58 @@ namespace LanraVia
             return html_document ? $"<html>{link}</html>" : link;
         }
 
+        /// <summary>
+        /// The text of an html fragment: tags removed, line breaks kept as new lines.
+        /// </summary>
+        public static string RemoveHtmlTags(string html)
+        {
+            if (string.IsNullOrEmpty(html)) return html;
+            var text = System.Text.RegularExpressions.Regex.Replace(html, @"<br\s*/?>|</p>", "\n", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            text = System.Text.RegularExpressions.Regex.Replace(text, "<[^>]*>", string.Empty);
+            return System.Net.WebUtility.HtmlDecode(text).Trim();
+        }
+
+        /// <summary>
+        /// Width and height from the header of a PNG image; false (0, 0) when it is none.
+        /// </summary>
+        public static bool GetPngSize(byte[] png, out int width, out int height)
+        {
+            width = height = 0;
+            // 8 bytes signature, then the IHDR chunk: length, "IHDR", width and height big-endian.
+            if (png == null || png.Length < 24 || png[0] != 0x89 || png[1] != 0x50 || png[2] != 0x4E || png[3] != 0x47) return false;
+            width = (png[16] << 24) | (png[17] << 16) | (png[18] << 8) | png[19];
+            height = (png[20] << 24) | (png[21] << 16) | (png[22] << 8) | png[23];
+            return true;
+        }
+
+        /// <summary>
+        /// Offset of the device's time zone from UTC now, in hours (e.g. 1 or 5.5).
+        /// </summary>
+        public static double GetCurrentTimeZoneOffsetHours()
+        {
+            return TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalHours;
+        }
+
         public static string TodayToString()
         {
             return DateTime.Today.ToString("yyyy-MM-dd");
+        }
+
+        /// <summary>
+        /// Date and time for names, e.g. "2026-12-13_17-05-09".
+        /// </summary>
+        public static string NowToString()
+        {
+            return DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
+        }
+
+        /// <summary>
+        /// A numbered waypoint name: number in the .NET number format, e.g. 7 and "000" give "007",
+        /// 7 and "MOB-00" give "MOB-07".
+        /// </summary>
+        public static string NewWpName(int number, string format)
+        {
+            return number.ToString(format, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>True if the texts of the app are German.</summary>

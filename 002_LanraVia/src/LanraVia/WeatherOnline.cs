@@ -15,8 +15,30 @@ namespace LanraVia
   /// </summary>
   public class WeatherOnline
   {
-    public class OpenWeathermapOrg
+    public class OpenWeathermapOrg : Portal.Weather.IWeather
     {
+      /// <summary>The mode GetWeather(location) asks for.</summary>
+      public eMode Mode { get; set; }
+
+      public string Description => "OpenWeatherMap.org";
+
+      /// <summary>
+      /// The weather at location in Mode, as the weather tabs list it.
+      /// </summary>
+      public async Task<Portal.Weather.RequestedWeather> GetWeather(Coordinate location)
+      {
+        var w = await GetWeather(location, Mode);
+        return new Portal.Weather.RequestedWeather
+        {
+          ok = w.ok, place = w.place, datum = w.datum, error = w.error, location = w.location,
+          forecasts = w.forecasts.Select(f => new Portal.Weather.RequestedWeather.Forecast
+          {
+            condition = f.condition, humidity = f.humidity, icon = f.icon, iconname = f.iconname, wind = f.wind, datetime = f.datetime,
+            hourly = f.hourly, temp_low = f.temp_low, temp_high = f.temp_high, press = f.press, rain = f.rain
+          }).ToList()
+        };
+      }
+
       /// <summary>
       /// Builds the request from the mode. An unknown mode returns a Weather with only error set,
       /// and no request is made. Both URLs use cnt=5, so at most five time entries come back.

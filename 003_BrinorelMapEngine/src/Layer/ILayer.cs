@@ -218,6 +218,8 @@ namespace Brinorel.MapEngine.Layer
 					else if (mapitem.IsOnlinePoiLayer)
 						newlayer = new PoisLayer(markex) { RenderGroup = LayerRenderGroup.Internal };
 
+					else if (mapitem.IsOnlineMap)
+						newlayer = new WebTileLayer(markex) { RenderGroup = LayerRenderGroup.Maps };
 					
 					else if(MercatorTileLayer.IsTileLayer(markex, _settings.QmzKey))
 						newlayer = new MercatorTileLayer(markex, _settings.QmzKey) { RenderGroup = LayerRenderGroup.Maps };

@@ -61,6 +61,15 @@ namespace BraroTec.Db
             }
         }
 
+        /// <summary>
+        /// Deletes one file (e.g. a routing file) after asking, as DeleteFiles does.
+        /// </summary>
+        public System.Threading.Tasks.Task DeleteFile(bool ask, Page page, string file)
+        {
+            AddFile(file);
+            return DeleteFiles(ask, page);
+        }
+
         private void AddFile(string file)
         {
             if (string.IsNullOrEmpty(file)) return;

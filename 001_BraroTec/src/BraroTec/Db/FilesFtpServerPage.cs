@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using LanraVia.Xml;
 using LanraVia.Db;
+using LanraVia;
 
 namespace BraroTec.Db
 {

@@ -236,7 +236,7 @@ namespace BraroTec.Db
                     // needed. _cat is replaced, so later files and the final message use the last
                     // table's category. Maps are made visible when the package closes all other
                     // maps.
-                    String ok = await qmp.UnpackFiles(async (file, table) =>
+                    String ok = (await qmp.UnpackFiles(async (file, table) =>
                     {
                         if (file.IsMapFile() && !String.IsNullOrEmpty(table))
                         {
@@ -252,7 +252,8 @@ namespace BraroTec.Db
                         {
                             ImportDB(file);
                         }
-                    });
+                        return true;
+                    }, null)).Item2;
 
                     // A latitude of exactly 0 is read as "no centre given", so a centre on the
                     // equator is ignored.

@@ -1,6 +1,7 @@
 using BraroTec.Navi;
 using LanraVia;
 using LanraVia.Db;
+using LanraVia.Localization;
 using LanraVia.Qmv;
 using System;
 using System.Threading.Tasks;

@@ -73,7 +73,7 @@ namespace BraroTec.Db
 		{
 			txtCoordinate.Text = Coordinatesystems.ToStringCoo(_rwp.Coordinate);
 			txtAlt.Text = Units.ToStringAlt(_rwp.Coordinate.Altitude, false);
-			chkRwpVia.Checked = _rwp.Flags.IsFlagSet((int)eWpFlags.wpflag_ViapunktOnly);
+			chkRwpVia.Checked = _rwp.Flags.IsFlagSet((int)Waypoint.eFlags.IntermediatePoint);
 		}
 
 		/// <summary>
@@ -83,13 +83,13 @@ namespace BraroTec.Db
 		public bool Save ()
 		{
 			int flags = _rwp.Flags;
-			bool wasvia = flags.IsFlagSet((int)eWpFlags.wpflag_ViapunktOnly);
+			bool wasvia = flags.IsFlagSet((int)Waypoint.eFlags.IntermediatePoint);
 			bool isvia = chkRwpVia.Checked;
 			// change icon, if via-point changed
 			if (wasvia != isvia) {
 				_rwp.Symbol = isvia ? "g16a_circle" : "g16a_square";
-				HelperX.FlagSet(ref flags, (int)eWpFlags.wpflag_ViapunktOnly, isvia);
-				HelperX.FlagSet(ref flags, (int)eWpFlags.wpflag_BMP, isvia);		// is wrong for -1, but BMP is given from symbol in any case
+				HelperX.FlagSet(ref flags, (int)Waypoint.eFlags.IntermediatePoint, isvia);
+				HelperX.FlagSet(ref flags, (int)Waypoint.eFlags.Bmp, isvia);		// is wrong for -1, but BMP is given from symbol in any case
 				_rwp.Flags = flags;
 			}
 

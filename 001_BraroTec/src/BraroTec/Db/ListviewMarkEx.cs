@@ -13,7 +13,7 @@ namespace BraroTec.Db
 	internal class ListviewMarkEx : ListView
 	{
 		List<IMarkEx> _data;
-		Sorting.Mode _sortMode=Sorting.Mode.ByDate;
+		Sorting.Mode _sortMode=Sorting.Mode.TimeNewest;
 
 		public delegate void OnItemSelectedDelegate(IMarkEx selected);
 		public event OnItemSelectedDelegate OnItemSelected;

@@ -56,7 +56,7 @@ namespace BraroTec.Db {
         // Bytes of zero or less is shown as having no cache, and no tile count is read.
         string mapcachename = App.AllMyData.GetMapCacheName(map.Name, out bytes);
         if (bytes > 0) {
-          txtCache.Text = string.Format("{0}\n{1}, {2} tiles.", Path.GetFileName(mapcachename), Units.FormatSizeMem(bytes), App.AllMyData.GetMapCache(map.Name).CountTiles);
+          txtCache.Text = string.Format("{0}\n{1}, {2} tiles.", Path.GetFileName(mapcachename), Units.FormatSizeMem(bytes, Units.eSizeUnit.Megabytes), App.AllMyData.GetMapCache(map.Name).CountTiles);
         } else {
           txtCache.Text = "No cache";
         }

@@ -34,7 +34,7 @@ namespace BraroTec.Db
 			lblSummary = new Xamarin.Forms.Label { Style = Styles.QvmTextLabelStyleAccent, Text = "-" };
 			_rwpList = new ListviewMarkEx(typeof(RouteInstructionsListviewItem), false, onclickselect);
 			// Unsorted keeps the directions in route order.
-			_rwpList.SortMode = LanraVia.Db.Sorting.Mode.Unsorted;
+			_rwpList.SortMode = LanraVia.Db.Sorting.Mode.None;
 			_rwpList.ItemTapped += (s, e) =>
 			{
 				var rwpx = e.Item as IMarkEx;

@@ -14,7 +14,7 @@ namespace BraroTec.Db
 			var rwp = value as RouteWaypoint;
 			// The name is hidden only when the bound waypoint has the flight-point-name flag; null
 			// or any other object shows it.
-			if (rwp != null && rwp.Flags.IsFlagSet ((int)eWpFlags.wpflag_FlightpointName)) {
+			if (rwp != null && rwp.Flags.IsFlagSet ((int)Waypoint.eFlags.FlightpointName)) {
 				return false;
 			}
 			return true;
@@ -35,7 +35,7 @@ namespace BraroTec.Db
 			// Zero, negative or non-numeric distances show as empty text. Value must not be null,
 			// because ToString is called on it.
 			if (double.TryParse (value.ToString (), out dist) && dist > 0)
-				return Units.ToStringDist (dist, false, true, false, true);
+				return Units.ToStringDist (dist, false, true);
 			return string.Empty;
 		}
 

@@ -83,7 +83,7 @@ namespace BraroTec.Db {
       }
     }
 
-    internal void SelectId(int rwpid, bool scrollto) {
+    internal void SelectId(int rwpid, bool scrollto = true) {
       RouteWaypoint item = _routeEx.RWPs.Find(x => x.Id == rwpid);
       if (item != null) {
         // Index is taken from the full route but used on the list, so it matches only while

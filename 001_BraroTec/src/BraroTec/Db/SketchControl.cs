@@ -139,7 +139,7 @@ namespace BraroTec.Db {
     }
 
     async void btnColor1_Clicked(object sender, EventArgs e) {
-      var retcol = await ColorGridPicker.Pick("Select " + btnColor1.Text, App.Settings.SketchColor);
+      var retcol = await ColorGridPicker.Pick("Select " + btnColor1.Text, App.Settings.SketchColor, 1);
       if (retcol != App.Settings.SketchColor) {
         App.Settings.SketchColor = retcol;
         // Show also reloads the background from the stored sketch bytes, not only the button

@@ -17,7 +17,12 @@ namespace BraroTec.Db
     {
         public ViewModel.IMarkEx Markex { get; set; }
 
-        private ViewModel.IMarkStyle _style;
+        protected ViewModel.IMarkStyle _style;
+
+        /// <summary>
+        /// Raised when the user changed a colour, the transparency or the symbol.
+        /// </summary>
+        public event OnDirtyDelegate OnDirty;
 
         private Button btnColor1;
         private Button btnColor2;
@@ -142,6 +147,7 @@ namespace BraroTec.Db
                 _style.Color2 = HelperX.Argb2Color(sldTransparenz.Value, col.R, col.G, col.B);
             }
             Show();
+            OnDirty?.Invoke(true);
         }
 
         async void btnColor1_Clicked(object sender, EventArgs e)
@@ -153,6 +159,7 @@ namespace BraroTec.Db
             {
                 _style.Color1 = col;
                 Show();
+                OnDirty?.Invoke(true);
             }
         }
 
@@ -163,6 +170,7 @@ namespace BraroTec.Db
             {
                 _style.Color2 = col;
                 Show();
+                OnDirty?.Invoke(true);
             }
         }
 
@@ -173,6 +181,7 @@ namespace BraroTec.Db
             {
                 _style.Symbol = pick;
                 Show();
+                OnDirty?.Invoke(true);
             }
         }
 

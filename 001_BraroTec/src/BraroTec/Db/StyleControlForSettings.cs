@@ -22,7 +22,7 @@ namespace BraroTec.Db
 		{
 			if (await License.AccountManager.IsAllowed(GarviVel.User.SpecificVersion.Function.EditDefaultStyle, true))
 			{
-				await Save();
+				Save();
 				// Save runs first so the control's edits are in _style before it becomes the
 				// default.
 				LanraVia.Db.Style.DefaultStyles.ChangeDefaultStyle(_styleType, _style);

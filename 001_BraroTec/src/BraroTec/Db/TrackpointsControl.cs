@@ -76,7 +76,7 @@ namespace BraroTec.Db
 				_oc = new ObservableCollection<IMarkPoint> (list);
 			} 
 			else {
-				var list = _trackEx.Track.GetRenumberedList ();
+				var list = _trackEx.Track.GetRenumberedList (_trackEx.Mark.Id);
 				_oc = new ObservableCollection<IMarkPoint> (list);
 			}
 			lstPoints.ItemsSource = _oc;

@@ -2,10 +2,8 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using BraroTec.Db;
 using LanraVia;
-using static LanraVia.Portal.TourPackage;
 using LanraVia.Db;
 using LanraVia.Localization;
-using qvm;
 
 namespace BraroTec.Find
 {

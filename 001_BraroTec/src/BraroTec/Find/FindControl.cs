@@ -131,8 +131,8 @@ namespace BraroTec.Find
                         pickRegion = new OptionPicker<int>("Region", lw, 0);
                         pickRegion.ValueLabels = new List<string>() { AppResources.FindAreaWorld, AppResources.FindAreaCursor, AppResources.FindAreaLocation };
                         pickRegion.Values = new List<int>() { 0, 1, 2 };
-                        pickRegion.SelectedItem = App.Settings.FindRegionFilter;
-                        pickRegion.OnNewValue += (newvalue) => App.Settings.FindRegionFilter = newvalue;
+                        pickRegion.SelectedItem = (int)App.Settings.FindRegionFilter;
+                        pickRegion.OnNewValue += (newvalue) => App.Settings.FindRegionFilter = (eSearchRegion)newvalue;
                         subchoicesLayout.Children.Insert(0, pickRegion);
                         
                         txtSearch.Placeholder = AppResources.FindAddressHint;
@@ -145,25 +145,25 @@ namespace BraroTec.Find
                         pickRegion = new OptionPicker<int>("Region", lw, 0);
                         pickRegion.ValueLabels = new List<string>() { AppResources.TextAll, AppResources.FindAreaCursor, AppResources.FindAreaLocation };
                         pickRegion.Values = new List<int>() { 0, 1, 2 };
-                        pickRegion.SelectedItem = App.Settings.FindRegionFilter;
+                        pickRegion.SelectedItem = (int)App.Settings.FindRegionFilter;
                         pickRegion.OnNewValue += (newvalue) =>
                         {
-                            App.Settings.FindRegionFilter = newvalue;
+                            App.Settings.FindRegionFilter = (eSearchRegion)newvalue;
                             if (newvalue != 0)
                             {
                                 // Value 3 selects waypoints, the only type that supports a region
                                 // search; it leaves the "all" and favourites choices, which would
                                 // be overridden anyway.
-                                pickWhat.SelectedItem = 3;  // clear favourite and 'all'
+                                pickWhat.SelectedItem = (int)eSearchInWhichDbs.Waypoints;  // clear favourite and 'all'
                             }
                         };
                         subchoicesLayout.Children.Insert(0, pickRegion);
 
                         pickWhat = new OptionPicker<int>("Types", lw, op);
                         pickWhat.ValueLabels = new List<string>() { AppResources.TextAll, AppResources.NaviTextDests, AppResources.TextFavourites, AppResources.TextDbWps, AppResources.TextDbTracks, AppResources.TextDbRoutes, AppResources.TextDbMaps, "Vector maps" };
-                        pickWhat.Values = new List<int>() { 0, 1, 2, 3, 4, 5, 6, 7 };
-                        pickWhat.SelectedItem = App.Settings.FindDbFilter;
-                        pickWhat.OnNewValue += (newvalue) => App.Settings.FindDbFilter = newvalue;
+                        pickWhat.Values = new List<eSearchInWhichDbs>() { eSearchInWhichDbs.All, eSearchInWhichDbs.Destinations, eSearchInWhichDbs.Favourites, eSearchInWhichDbs.Waypoints, eSearchInWhichDbs.Tracks, eSearchInWhichDbs.Routes, eSearchInWhichDbs.Maps, eSearchInWhichDbs.Qmvs }.Select(w => (int)w).ToList();
+                        pickWhat.SelectedItem = (int)App.Settings.FindDbFilter;
+                        pickWhat.OnNewValue += (newvalue) => App.Settings.FindDbFilter = (eSearchInWhichDbs)newvalue;
 
                         txtSearch.Placeholder = AppResources.FindDbHint;
                         stackOptions.Children.Add(subchoicesLayout);
@@ -176,8 +176,8 @@ namespace BraroTec.Find
                         pickRegion = new OptionPicker<int>("Region", lw, 0);
                         pickRegion.ValueLabels = new List<string>() { AppResources.FindAreaCursor, AppResources.FindAreaLocation };
                         pickRegion.Values = new List<int>() { 1, 2 };
-                        pickRegion.SelectedItem = App.Settings.FindRegionFilter;
-                        pickRegion.OnNewValue += (newvalue) => App.Settings.FindRegionFilter = newvalue;
+                        pickRegion.SelectedItem = (int)App.Settings.FindRegionFilter;
+                        pickRegion.OnNewValue += (newvalue) => App.Settings.FindRegionFilter = (eSearchRegion)newvalue;
                         subchoicesLayout.Children.Insert(0, pickRegion);
 
                         pickCategory = new OptionPicker<LanraVia.Portal.Category>("Categorie", lw, op);
@@ -260,8 +260,8 @@ namespace BraroTec.Find
         {
             // The four choices are 5 km, 50 km, 500 km and 5000 km; the answer is matched by its
             // formatted text, and cancel leaves the radius unchanged.
-            string[] radiuslist = new string[] {Units.ToStringDist(5000, false, false, false, false),Units.ToStringDist(50000, false, false, false, false),Units.ToStringDist(500000, false, false, false, false),Units.ToStringDist(5000000, false, false, false, false)};
-            string ss = await _page.DisplayActionSheet("Radius " + Units.ToStringDist(App.Settings.FindRadiusMeter, false, false, false, false), AppResources.DialogCancel, null, radiuslist);
+            string[] radiuslist = new string[] {Units.ToStringDist(5000),Units.ToStringDist(50000),Units.ToStringDist(500000),Units.ToStringDist(5000000)};
+            string ss = await _page.DisplayActionSheet("Radius " + Units.ToStringDist(App.Settings.FindRadiusMeter), AppResources.DialogCancel, null, radiuslist);
             if (ss == radiuslist[0]) App.Settings.FindRadiusMeter = 5000;
             else if (ss == radiuslist[1]) App.Settings.FindRadiusMeter = 50000;
             else if (ss == radiuslist[2]) App.Settings.FindRadiusMeter = 500000;
@@ -325,7 +325,7 @@ namespace BraroTec.Find
                     showinmap.Clicked += async (s, ev) => { await ShowInMap(); };
 
                     // Vector maps cannot be navigated to, so they get no destination button.
-                    if (SelectedItem.Datatype != LanraVia.Db.EnumsConsts.eDatatypes.Qvm) //vector maps can not navigated
+                    if (!(SelectedItem.Mark is MapItem map && map.IsQmv)) //vector maps can not navigated
                     {
                         var dest = new Xamarin.Forms.ToolbarItem() { Icon = (Xamarin.Forms.FileImageSource)HelperXF.IconFileName("dest"), Text = AppResources.NaviTextDest };
                         dest.Clicked += async (s, ev) => { await Goto(); };
@@ -403,7 +403,7 @@ namespace BraroTec.Find
 
             if (_mode == eSearchMode.Address)
             {
-                var where = eSearchWhere.OsmTowns;
+                var where = eSearchWhere.Nominatim;
                 if (String.IsNullOrWhiteSpace(_searchText))
                 {
                     lblMessage.Text = AppResources.FindSpecFilter;
@@ -416,7 +416,7 @@ namespace BraroTec.Find
                     sort = eSortResult.Name;
                     s.AddSearch(where, _searchText);
                 }
-                else if (App.Settings.FindRegionFilter == 1)
+                else if ((int)App.Settings.FindRegionFilter == 1)
                 {
                     if (App.Settings.CursorLocation.IsOk)
                     {
@@ -430,7 +430,7 @@ namespace BraroTec.Find
                     }
 
                 }
-                else if (App.Settings.FindRegionFilter == 2)
+                else if ((int)App.Settings.FindRegionFilter == 2)
                 {
                     if (App.GpsListener.MyLocation.IsOk)
                     {
@@ -458,7 +458,7 @@ namespace BraroTec.Find
                 Coordinate h = null;
                 // Text that parses as a coordinate only moves the cursor and map; s stays null, so
                 // no search runs and the previous results stay listed.
-                if (Coordinatesystems.TryParse(sText, ref h))
+                if (Coordinatesystems.TryParse(sText, out h))
                 {
                     Maps.MapPage.SetCursorAndCenter(h);
                 }
@@ -476,10 +476,8 @@ namespace BraroTec.Find
                     {
                         _resultSuffix = " " + AppResources.AroundMapCenter;
                     }
-                    int hits = App.Settings.SearchDbFlags;
-                    // Default map and the DefaultMaxFlag bits are removed from the user's database
-                    // flags so the visible-map search never returns stored maps.
-                    HelperX.FlagClear(ref hits, (int)eMarksetFlags.DefaultMap | (int)eMarksetFlags.DefaultMaxFlag);
+                    // Maps are left out so the visible-map search never returns stored maps.
+                    var hits = eSearchInWhichDbs.Waypoints | eSearchInWhichDbs.Routes | eSearchInWhichDbs.Tracks;
 
                     s = new MultiSearch(10);
                     // The radius is twice the sum of the visible width and height; e.g. a 2000 m
@@ -488,118 +486,31 @@ namespace BraroTec.Find
                     var rad = (int)(curArea.WidthInMeter + curArea.HeightInMeter) * 2;
 
                     bool hasVectormapLoaded;
-                    foreach (var vmc in Maps.MapPage.GetLoadedMarks(LanraVia.Db.EnumsConsts.eDatatypes.Qvm, out hasVectormapLoaded))
+                    foreach (MapEx vmc in Maps.MapPage.GetLoadedMarks(LanraVia.Db.EnumsConsts.eDatatypes.Map, out hasVectormapLoaded))
                     {
                         if (!vmc.Hidden)
                         {
                             if (vmc.VectorMap != null)
                             {
-                                s.AddVectormapSearch(vmc.VectorMap, sText, curArea.Center, rad, "ways");
-                                s.AddVectormapSearch(vmc.VectorMap, sText, curArea.Center, rad, "pois_name");
-                                s.AddVectormapSearch(vmc.VectorMap, sText, curArea.Center, rad, "pois_info");
+                                s.AddVectormapSearch(vmc.VectorMap, sText, curArea.Center, rad, null, eSearchDbFieldsFlags.Ways);
+                                s.AddVectormapSearch(vmc.VectorMap, sText, curArea.Center, rad, null, eSearchDbFieldsFlags.Name);
+                                s.AddVectormapSearch(vmc.VectorMap, sText, curArea.Center, rad, null, eSearchDbFieldsFlags.Info);
                             }
                         }
                     }
 
-                    s.AddDatabaseSearch(App.AllMyData.AllDBs.ToList(), sText, "", curArea.Center, hits, null, 0);
-                    s.AddRadiusSearch(eSearchWhere.OsmTowns, sText, curArea.Center, rad, null, null);
+                    s.AddDatabaseSearch(App.AllMyData.AllDBs.ToList(), sText, "", curArea.Center, hits, App.Settings.SearchDbFlags, null, 0);
+                    s.AddRadiusSearch(eSearchWhere.Nominatim, sText, curArea.Center, rad, null, null);
                 }
             }
             else if (_mode == eSearchMode.Database)
             {
-                string where = "";
-                string searchText = _searchText;
-                int checkedFlags = App.Settings.SearchDbFlags;
-
-                // "All types" with "all regions" and an empty text would list every record, so at
-                // least one of the three must narrow the query.
-                if (App.Settings.FindDbFilter == 0 && App.Settings.FindRegionFilter == 0 && String.IsNullOrEmpty(searchText))
-                {
-                    lblMessage.Text = AppResources.FindSpecFilter;
-                    return;
-                }
-
-                if (App.Settings.FindDbFilter == 1)
-                {
-                    where = String.Format(" ([flags]&{0})={0} ", (int)eMarksetFlags.Favourite);
-                    sort = eSortResult.LastUsed;
-                }
-                else if (App.Settings.FindDbFilter == 2)
-                {
-                    where += " [rating]>0 ";
-                    sort = eSortResult.Rating;
-                }
-                else if (App.Settings.FindDbFilter == 3)
-                {
-                    checkedFlags = (int)(eMarksetFlags.DefaultWps | eMarksetFlags.Intern | eMarksetFlags.DeleteInvisible);
-                }
-                else if (App.Settings.FindDbFilter == 4)
-                {
-                    checkedFlags = (int)(eMarksetFlags.DefaultTrc | eMarksetFlags.Intern | eMarksetFlags.DeleteInvisible);
-                }
-                else if (App.Settings.FindDbFilter == 5)
-                {
-                    checkedFlags = (int)(eMarksetFlags.DefaultRte | eMarksetFlags.Intern | eMarksetFlags.DeleteInvisible);
-                }
-                else if (App.Settings.FindDbFilter == 6)
-                {
-                    checkedFlags = (int)(eMarksetFlags.DefaultMap | eMarksetFlags.Intern | eMarksetFlags.DeleteInvisible);
-                }
-                else if (App.Settings.FindDbFilter == 7)
-                {
-                    lblMessage.Text = "todo: searching in qmv vector maps";
-                    return;
-                }
-
-
-                LocationArea curArea = null;
-                Coordinate center = null;
-                int radius = 0;
-                // A cursor or GPS region replaces the type chosen above with waypoints only, so
-                // tracks, routes and maps are never radius searched; the region picker also moves
-                // the type picker to waypoints for this reason.
-                if (App.Settings.FindRegionFilter == 1)
-                {
-                    if (App.Settings.CursorLocation.IsOk)
-                    {
-                        radius = App.Settings.FindRadiusMeter;
-                        curArea = new LocationArea(App.Settings.CursorLocation, radius);
-                        center = curArea.Center;
-                        sort = eSortResult.Dist;
-                        checkedFlags = (int)(eMarksetFlags.DefaultWps | eMarksetFlags.Intern | eMarksetFlags.DeleteInvisible);
-                    }
-                    else
-                    {
-                        lblMessage.Text = AppResources.MessageSetCursor;
-                        return;
-                    }
-                }
-                else if (App.Settings.FindRegionFilter == 2)
-                {
-                    if (App.GpsListener.MyLocation.IsOk)
-                    {
-                        radius = App.Settings.FindRadiusMeter;
-                        curArea = new LocationArea(App.GpsListener.MyLocation.Location, radius);
-                        sort = eSortResult.Dist;
-                        center = curArea.Center;
-                        checkedFlags = (int)(eMarksetFlags.DefaultWps | eMarksetFlags.Intern | eMarksetFlags.DeleteInvisible);
-                    }
-                    else
-                    {
-                        lblMessage.Text = AppResources.TextNoGpsPosition;
-                        return;
-                    }
-                }
-                else
-                {
-                    sort = eSortResult.Name;
-                }
-
-
-                // Database searches have no hit limit, unlike the online and address searches,
-                // which stop at 50, and the visible-map search, which stops at 10.
-                s = new MultiSearch(int.MaxValue);
-                s.AddDatabaseSearch(App.AllMyData.AllDBs.ToList(), searchText, where, center, checkedFlags, curArea, radius);
+                // Filters (all, destinations, rated, kinds of marks, vector maps), region and sort
+                // are SearchTools' (002); its result is shown like the others below.
+                ShowMessage(_mess[0], LanraVia.eReportStatus.Started);
+                _results = await SearchTools.SeachDatabasesLocal(_searchText, App.Settings.FindRegionFilter, App.Settings.FindRadiusMeter, App.Settings.CursorLocation, App.GpsListener.MyLocation.IsOk ? App.GpsListener.MyLocation.Location : new Coordinate(), App.Settings.SearchDbFlags, App.Settings.FindDbFilter, App.AllMyData);
+                Xamarin.Forms.Device.BeginInvokeOnMainThread(() => this.lstHits.ItemsSource = _results.Marks);
+                ShowMessage(_results.Status, LanraVia.eReportStatus.Finished);
             }
             else if (_mode == eSearchMode.Online)
             {
@@ -607,10 +518,10 @@ namespace BraroTec.Find
                 sort = eSortResult.Dist;
                 // Subscriptions are passed on only for the easyroutes portal; every other portal
                 // gets null.
-                string abo = (_searchWhere == eSearchWhere.GcEasyroutes) ? App.Settings.FindEasyroutesAbos : null;
+                string abo = (_searchWhere == eSearchWhere.easyROUTES) ? App.Settings.FindEasyroutesAbos : null;
                 // Online mode offers only regions 1 and 2, so a stored 0 from another tab is
                 // treated as a cursor search here.
-                if (App.Settings.FindRegionFilter <= 1)
+                if ((int)App.Settings.FindRegionFilter <= 1)
                 {
                     if (App.Settings.CursorLocation.IsOk)
                     {
@@ -622,7 +533,7 @@ namespace BraroTec.Find
                         return;
                     }
                 }
-                else if (App.Settings.FindRegionFilter == 2)
+                else if ((int)App.Settings.FindRegionFilter == 2)
                 {
                     if (App.GpsListener.MyLocation.IsOk)
                     {
@@ -772,7 +683,7 @@ namespace BraroTec.Find
             /// </summary>
             public override int Compare(IMarkEx y, IMarkEx x)
             {
-                return x.Mark.LastUsed.CompareTo(y.Mark.LastUsed);
+                return x.Mark.Modified.CompareTo(y.Mark.Modified);
             }
         }
 

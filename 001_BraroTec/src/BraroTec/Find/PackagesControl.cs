@@ -6,7 +6,6 @@ using LanraVia;
 using LanraVia.Db;
 using LanraVia.Localization;
 using LanraVia.Packages;
-using LanraVia.UIElements;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -160,7 +159,7 @@ namespace BraroTec.Find
 
             // The cast assumes ItemsSource holds a List of files, which both branches above
             // assign.
-            lblMessage.Text = _filelist.Info + ", " + DbHelper.CountRecords(LanraVia.Db.EnumsConsts.eDatatypes.QvMap, ((List<LanraVia.Packages.QvFiles.File>)this.lstHits.ItemsSource).Count);
+            lblMessage.Text = _filelist.Info + ", " + DbHelper.CountRecords(LanraVia.Db.EnumsConsts.eDatatypes.Map, ((List<LanraVia.Packages.QvFiles.File>)this.lstHits.ItemsSource).Count);
             
         }
 
@@ -208,21 +207,21 @@ namespace BraroTec.Find
             string delete = null;
 
             // Statuses other than these four end the tap without showing any action.
-            switch (qmpfile.Status)
+            switch (qmpfile.VersionInfo)
             {
-				case PackageManager.eNewPackageStatus.newversion:
+				case PackageManager.eNewPackageStatus.Link:
 					actions.Add(AppResources.OpenWebpage);
                     break;
-                case PackageManager.eNewPackageStatus.installed:
+                case PackageManager.eNewPackageStatus.INSTALLED:
                     actions.Add("Info");
                     delete = AppResources.AppBarDeleteButtonText;
                    break;
-				case PackageManager.eNewPackageStatus.same:
+				case PackageManager.eNewPackageStatus.UPDATE:
                     actions.Add("Info");
                     actions.Add("Download");
                     delete = AppResources.AppBarDeleteButtonText;
                     break;
-                case PackageManager.eNewPackageStatus.download:
+                case PackageManager.eNewPackageStatus.NEW:
                     actions.Add("Download");
                    break;
                 default:
@@ -232,7 +231,7 @@ namespace BraroTec.Find
             string command;
             // A package that is only downloadable skips the action sheet and goes straight to the
             // download flow.
-            if (qmpfile.Status == PackageManager.eNewPackageStatus.download)
+            if (qmpfile.VersionInfo == PackageManager.eNewPackageStatus.NEW)
                 command = actions[0];
             else
             {
@@ -281,7 +280,7 @@ namespace BraroTec.Find
                 // files it lists.
                 BraroTec.Navi.RoutingFiles.RefreshList();
 
-                qmpfile.Status = LanraVia.Packages.PackageManager.eNewPackageStatus.download;  // back to download state mode
+                qmpfile.VersionInfo = LanraVia.Packages.PackageManager.eNewPackageStatus.NEW;  // back to download state mode
 
                 if (!string.IsNullOrEmpty(error))
                     this.ShowMessage(error, eReportStatus.Error);
@@ -301,7 +300,7 @@ namespace BraroTec.Find
                 var result = await MarkInfo.EditMark(installed.FirstOrDefault());
                 if (result == eMarkInfoResult.Deleted)
                 {
-                    qmpfile.Status = PackageManager.eNewPackageStatus.download;  // back to download state mode
+                    qmpfile.VersionInfo = PackageManager.eNewPackageStatus.NEW;  // back to download state mode
                 }
             }
             else
@@ -341,7 +340,7 @@ namespace BraroTec.Find
                 {
                     // The status is only set to installed when the download reports success; on
                     // failure it keeps its previous value.
-                    qmpfile.Status =  PackageManager.eNewPackageStatus.installed;  // set download state mode to info mode
+                    qmpfile.VersionInfo =  PackageManager.eNewPackageStatus.INSTALLED;  // set download state mode to info mode
                 }
             }
 
@@ -431,7 +430,7 @@ namespace BraroTec.Find
             {
                 // Arguments are swapped so the most recently used marks come first; SortRating
                 // does the same for highest rating.
-                return y.Mark.LastUsed.CompareTo(x.Mark.LastUsed);
+                return y.Mark.Modified.CompareTo(x.Mark.Modified);
             }
         }
 

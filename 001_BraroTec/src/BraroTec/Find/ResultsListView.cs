@@ -5,7 +5,6 @@ using Xamarin.Forms;
 using xf = Xamarin.Forms;
 using BraroTec.Db;
 using LanraVia.Db;
-using qvm;
 using MopsX = LanraVia;
 
 namespace BraroTec.Find
@@ -21,7 +20,7 @@ namespace BraroTec.Find
         /// </summary>
         IMarkEx SelectedMark => this as xf.ListView != null ? SelectedItem as IMarkEx : null;
 
-        public ResultsListView() : base(typeof(HitsListviewItemMenu))
+        public ResultsListView() : base(typeof(HitsListviewItemMenu), false, null)
         {
             VerticalOptions = xf.LayoutOptions.FillAndExpand;
             ItemTapped += lstHits_ItemTapped;
@@ -133,7 +132,7 @@ namespace BraroTec.Find
             {
                 // The bound item is taken from CommandParameter, so the handler always acts on the
                 // row's current binding context.
-                var markex = (chkVisus as xf.ImageButton).CommandParameter as IMarkEx;
+                var markex = (chkVisus as xf.Button).CommandParameter as IMarkEx;
                 // The tour must be downloaded before the save and the map update, so that the
                 // track can be drawn.
                 await markex.MakeSureTourIsDownloaded();

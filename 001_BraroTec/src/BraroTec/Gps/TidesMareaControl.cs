@@ -8,6 +8,7 @@ using LanraVia;
 using LanraVia.Db;
 using LanraVia.Geo;
 using LanraVia.Localization;
+using LanraVia.Maps;
 using LanraVia.Portal.Weather;
 
 namespace BraroTec.GPS

@@ -14,7 +14,18 @@ namespace BraroTec.Helper
         public event ValueChangedDelegate OnNewValue;
 
         Picker _picker;
+        Label _label;
         List<T> _values;
+
+        /// <summary>Free for the caller, e.g. the value before a change.</summary>
+        public object Tag { get; set; }
+
+        /// <summary>Changes the label's text; a picker made without a label has none.</summary>
+        public void SetLabel(string text)
+        {
+            if (_label != null)
+                _label.Text = text;
+        }
 
         public OptionPicker(string label, int width_label = 0, int width_picker = 0)
         {
@@ -25,7 +36,7 @@ namespace BraroTec.Helper
             HorizontalOptions = LayoutOptions.Start;
             if (!string.IsNullOrEmpty(label))
             {
-                Label lbl = new Label { Style = Styles.QvmTextLabelStyle, Text = label, LineBreakMode = LineBreakMode.TailTruncation, VerticalOptions = LayoutOptions.Center, HorizontalOptions = LayoutOptions.Start };
+                Label lbl = _label = new Label { Style = Styles.QvmTextLabelStyle, Text = label, LineBreakMode = LineBreakMode.TailTruncation, VerticalOptions = LayoutOptions.Center, HorizontalOptions = LayoutOptions.Start };
 
                 if (width_label > 0)
                     lbl.WidthRequest = width_label;

@@ -150,7 +150,7 @@ namespace BraroTec.Maps
 				SetRoutemode(false);
 				// Routemode is switched off before navigation starts, so the drawn route keeps its
 				// points but stops taking edits.
-				BraroTec.Navi.NaviStarter.Goto(CursorRoute, includeoffroad: true, optimize: false);
+				BraroTec.Navi.NaviStarter.Goto(CursorRoute, true, false);
 			}
 			else
 			{
@@ -159,7 +159,7 @@ namespace BraroTec.Maps
 				var mark = _cursor.ToWaypoint;
 				mark.Visible = false;
 				var r = new RouteEx(mark, App.AllMyData.ActiveDb, App.Settings.NaviOptions);
-				BraroTec.Navi.NaviStarter.Goto(r, includeoffroad: true, optimize: false);
+				BraroTec.Navi.NaviStarter.Goto(r, true, false);
 			}
 		}
 
@@ -230,7 +230,7 @@ namespace BraroTec.Maps
 		async private void SaveCursorRoute()
 		{
 			var result = await MarkInfo.EditMark(CursorRoute);
-			if (result != eMarkInfoResult.canceled)
+			if (result != eMarkInfoResult.Unchanged)
 				SetRoutemode(false);
 		}
 

@@ -755,7 +755,7 @@ namespace BraroTec.Maps
             {
                 _map.RemoveMark(markex);
                 markex.Mark.Visible = false;
-                markex.Save();
+                markex.Save(false);
 
                 DatabasePage.UpdateListsIfChanges(markex);
             }
@@ -813,7 +813,7 @@ namespace BraroTec.Maps
                         else
                         {
                             (markex.Mark as IMarkPoint).Coordinate = c;
-                            markex.Save();
+                            markex.Save(false);
                         }
                     }
                 }));
@@ -1128,7 +1128,7 @@ namespace BraroTec.Maps
                     // for a width of 50.
                     double resolutionPixel = this.Width / 6;
                     var resolutionValue = Units.RoundScaleValue(resolution * resolutionPixel);
-                    _scaleBar.SetText(Units.ToStringDist(resolutionValue, false, true, false, false));
+                    _scaleBar.SetText(Units.ToStringDist(resolutionValue, false, true));
                     _scaleBar.WidthRequest = resolutionValue / resolution;
                     // The bar is hidden at zoom 3 or below and at 80° latitude or higher.
                     _scaleBar.IsVisible = _map.Zoom > 3 && Math.Abs(_oldLat) < 80;

@@ -350,7 +350,7 @@ namespace BraroTec.Maps
                         this.txtInfo_2_1.Text = "";
 
                     //update with altitude
-                    string altmeterstring = Units.ToStringAlt(App.GpsListener.MyLocation.Location.Altitude, false, true);
+                    string altmeterstring = Units.ToStringAlt(App.GpsListener.MyLocation.Location.Altitude, true);
                     // The Contains check keeps the altitude line from being added again when the
                     // same text is drawn twice.
                     if (!this.txtInfo_2_1.Text.Contains(altmeterstring))
@@ -362,7 +362,7 @@ namespace BraroTec.Maps
                     if (App.AllMyData.GpsOnlineLogs.GetOnlineTrack("", false) == null)
                         this.txtInfo_2_1.Text += Environment.NewLine + "Trip: empty ";
                     else
-                        this.txtInfo_2_1.Text += Environment.NewLine + "Trip: " + Units.ToStringDuration(App.AllMyData.GpsOnlineLogs.OnlineTrackEx.DurationSeconds, true) + " " + Units.ToStringDist(App.AllMyData.GpsOnlineLogs.OnlineTrackEx.LengthMeter, false, false, false, false);
+                        this.txtInfo_2_1.Text += Environment.NewLine + "Trip: " + Units.ToStringDuration(App.AllMyData.GpsOnlineLogs.OnlineTrackEx.DurationSeconds, true) + " " + Units.ToStringDist(App.AllMyData.GpsOnlineLogs.OnlineTrackEx.LengthMeter);
                 }
 
                 //right label : total / arrival distance etc.

@@ -84,7 +84,7 @@ namespace BraroTec.Navi
                 _wpHome.Coordinate = App.GpsListener.MyLocation.Location;
                 _wpHome.Datetime = DateTime.UtcNow;
                 WaypointEx wpx = new WaypointEx(_wpHome, App.AllMyData.GpsOnlineLogs);
-                wpx.Save();
+                wpx.Save(false);
                 await Maps.MapPage.UpdateMark(wpx);
                 UpdateHome();
             }
@@ -97,7 +97,7 @@ namespace BraroTec.Navi
             // The home mark is found by its name "Home" among the waypoints in the GPS online
             // logs. If none exists, a new unsaved waypoint is made, and it is only saved when the
             // user sets a home.
-            _wpHome = App.AllMyData.GpsOnlineLogs.FindFirstMark("Home", EnumsConsts.eDatatypes.Waypoints, 0) as Waypoint;
+            _wpHome = App.AllMyData.GpsOnlineLogs.FindFirstMark("Home", EnumsConsts.eDatatypes.Waypoints) as Waypoint;
             if (_wpHome == null) _wpHome = new Waypoint { Name = "Home", IdCat = App.AllMyData.GpsOnlineLogs.NewItemCategorieId(EnumsConsts.eDatatypes.Waypoints), Visible = true, Symbol = "g16a_residence" };
         }
 
@@ -157,7 +157,7 @@ namespace BraroTec.Navi
             // This runs an online search for the first result near home, which gives the address
             // shown after the coordinates.
             LanraVia.Portal.SearchResults srr = await LanraVia.Portal.MultiSearch.AsyncSearchJob(new LanraVia.Portal.SearchJob(LanraVia.Portal.eSearchWhere.Online_FirstHit) { Center = home, Phrase = null }, null);
-            if (srr.HasResult) { lblCurrentHome.Text += ", " + srr.Address.Long; }
+            if (srr.HasResult) { lblCurrentHome.Text += ", " + srr.Address.Default; }
         }
         #endregion override functions
     }

@@ -50,7 +50,7 @@ namespace BraroTec.Navi
 			// XOR strips the profile and engine bits out of the mark's flags, leaving only the
 			// other options; each picker then ORs one new engine or profile back in with these
 			// flags.
-			_flags = (LanraVia.Db.EnumsConsts.eFlags)(_naviRoute.Mark.Flags ^ (int)(_profile | _engine));
+			_flags = (LanraVia.Db.EnumsConsts.eFlags)(_naviRoute.NaviOptions ^ (int)(_profile | _engine));
 
 			string[] profiles = AppResources.NaviProfile.Split('|');
 			const int labelSize = 80;
@@ -198,7 +198,7 @@ namespace BraroTec.Navi
 							lblResult.Text += result.ResultSummary;
 						});
 					});
-				_naviRoute.Calculate(action, recalculateDistanceTime: true);
+				_naviRoute.Calculate(action, true);
 			}
 		}
 	}

@@ -134,13 +134,13 @@ namespace BraroTec.Navi
 
 			// Correct Current routingfile
 			var qmrlist = RouterDbFactory.GetFiles(OptionFlags.HopperLocal);
-			string current = NaviStarter.CurrentRoutingFileLocal;
+			string current = RoutingFiles.CurrentRoutingFileLocal;
 			// If the saved routing file no longer exists, the first file found is used, or an
 			// empty string when there is none.
 			if (!qmrlist.Contains(current))
 			{
 				current = qmrlist.FirstOrDefault();
-				NaviStarter.CurrentRoutingFileLocal = current ?? "";
+				RoutingFiles.CurrentRoutingFileLocal = current ?? "";
 			}
 
 			_pickRoutingfile = new OptionPicker<string>("QMR", w1, w2);
@@ -148,7 +148,7 @@ namespace BraroTec.Navi
 			_pickRoutingfile.ValueLabels = RouterDbFactory.GetNames(OptionFlags.HopperLocal);
 			_pickRoutingfile.Values = RouterDbFactory.GetFiles(OptionFlags.HopperLocal);
 
-			_pickRoutingfile.SelectedItem = NaviStarter.CurrentRoutingFileLocal;
+			_pickRoutingfile.SelectedItem = RoutingFiles.CurrentRoutingFileLocal;
 
 			btnDeleteQmr = new Button { Text = "X", WidthRequest = 20, TextColor = Color.Red, HorizontalOptions = LayoutOptions.End, VerticalOptions = LayoutOptions.Center };
 			// After deleting, the picker lists are reloaded and the selection is taken from the
@@ -159,7 +159,7 @@ namespace BraroTec.Navi
 				_pickRoutingfile.ValueLabels = RouterDbFactory.GetNames(OptionFlags.HopperLocal);
 				_pickRoutingfile.Values = RouterDbFactory.GetFiles(OptionFlags.HopperLocal);
 
-				_pickRoutingfile.SelectedItem = NaviStarter.CurrentRoutingFileLocal;
+				_pickRoutingfile.SelectedItem = RoutingFiles.CurrentRoutingFileLocal;
 				CheckQmr();
 
 			};
@@ -313,7 +313,7 @@ namespace BraroTec.Navi
 		{
 			if (value == null)
 				return;
-			NaviStarter.CurrentRoutingFileLocal = value;
+			RoutingFiles.CurrentRoutingFileLocal = value;
 
 			Warning();
 			CheckQmr();

@@ -61,6 +61,15 @@ namespace BraroTec.Navi
 			catch (Exception ex) { HelperXF.ShowExceptionMessage(ex, false, mode + url); }
 		}
 
+		/// <summary>
+		/// Calculates the route with its options without starting it; resultaction gets each
+		/// status (busy, then the result).
+		/// </summary>
+		public static void Calculate(RouteEx naviroute, Action<NaviStatus> resultaction)
+		{
+			naviroute.Calculate(resultaction, true);
+		}
+
 		public static void CancelRunningRecalc()
 		{
 			// Only stops the success action of a calculation already in progress; the next Goto
@@ -78,7 +87,7 @@ namespace BraroTec.Navi
 			{ HelperXF.ShowToast(AppResources.TextNoGpsPosition); return eMarkInfoResult.Unchanged; }
 			if (naviroute.PointsCount == 0)
 			{ HelperXF.ShowToast(AppResources.MessNoPointsNav); return eMarkInfoResult.Unchanged; }
-			naviroute.PrepareNavi(App.GpsListener.MyLocation.ToWaypointStart, App.AllMyData.GpsOnlineLogs, restart);
+			naviroute.PrepareNavi(App.GpsListener.MyLocation.ToWaypointStart, App.AllMyData.GpsOnlineLogs, restart, App.HelperOS.IsConnectedInternet(false));
 
             _cancelled = false;
 			Action ok_action = () =>
@@ -115,7 +124,7 @@ namespace BraroTec.Navi
 					else
 						result.LostRoute = true;
 					return;
-				}, recalculateDistanceTime: true);
+				}, true);
 			// Without the options page the result arrives later in the callback, so this path
 			// always returns Unchanged at once.
 			return eMarkInfoResult.Unchanged;

@@ -32,7 +32,7 @@ namespace BraroTec.NetDrop
 
         public string GetDestinationInfo(EnumsConsts.eDatatypes datatype)
         {
-            if (datatype == EnumsConsts.eDatatypes.Files)
+            if (datatype == EnumsConsts.eDatatypes.Database)
             {
                 // Files are not put into a category, so the destination shown is the fixed data
                 // folder and not a database name.
@@ -42,7 +42,7 @@ namespace BraroTec.NetDrop
             Categorie catFirst = ActiveVm.GetCategories(datatype).FirstOrDefault();
             // Other data types go to the first category of the active database for that type, the
             // same one DoImport uses.
-            string FolderName = DbHelper.GetDatabaseName(DbHelper.NewMarkEx(catFirst, ActiveVm), false);
+            string FolderName = DbHelper.GetDatabaseName(DbHelper.NewMarkEx(catFirst, ActiveVm));
             return string.Format("{0}, Import {1} -> {2}", PlatformDependant.AppNameShort, DbHelper.DatatypesToString(datatype), FolderName);
         }
         /// <summary>
@@ -60,7 +60,7 @@ namespace BraroTec.NetDrop
                 {
                     ViewModel vm = App.AllMyData.ActiveDb;
                     Categorie cat = vm.GetCategories(sel.Datatype).FirstOrDefault();
-                    Import import = new Import(vm: vm, cat: cat);
+                    Import import = new Import(vm, cat, null, null);
                     // Marks are made visible and saved before the import, so the imported copies
                     // show on the map.
                     if (showinmapafterimport)
@@ -72,7 +72,7 @@ namespace BraroTec.NetDrop
                         await sel.Save(false);
                     }
                     import.ImportSelection(sel);
-                    string sNameDest = DbHelper.GetDatabaseName(sel.MarkExFirstItem, true);
+                    string sNameDest = DbHelper.GetDatabaseName(sel.MarkExFirstItem);
                     // The format uses only {1}; the selection text passed as {0} is ignored unless
                     // the resource string refers to it.
                     importtext = string.Format(LanraVia.Localization.AppResources.ImportSuccessful + "\n-> {1}", sel.ToString(), sNameDest);
@@ -98,7 +98,7 @@ namespace BraroTec.NetDrop
                             // The bytes are written into the database root folder first, and the
                             // file is then imported from that path.
                             string file = (item as FileEx).WriteBytesToFile(App.AllMyData.RootFolderDbs);
-                            var import = new Import(report: report);
+                            var import = new Import(null, null, report, null);
                             await import.ImportSingleFile(file, false);
                             HelperX.AddLine(ref importtext, string.Format(LanraVia.Localization.AppResources.ImportSuccessful, Path.GetFileName(file)));
                         }

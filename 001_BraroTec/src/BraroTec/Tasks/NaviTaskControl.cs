@@ -99,7 +99,7 @@ namespace BraroTec.Tasks
 
 
                 _routeEx = routeex;
-                LanraVia.Db.Style.DefaultStyles.ApplyDefaultStyle(LanraVia.Db.Style.DefaultStyles.StyleTypes.RouteInPlanning, routeex.Mark);
+                LanraVia.Db.Style.DefaultStyles.ApplyDefaultStyle(LanraVia.Db.Style.DefaultStyles.StyleTypes.ActiveRouteStyle, routeex.Mark);
                 // Sets Size1 on the route's first point.
                 routeex.RWPs[0].Size1 = 10;
 
@@ -137,7 +137,7 @@ namespace BraroTec.Tasks
             }
 
             _manualRecalc = manual_recalc;
-            App.NaviHelper.ActiveRouteInPlaning = (markex is RouteEx) ? markex.FullCloneWithPoints() as RouteEx : new RouteEx(markex.Mark, markex.Viewmodel, App.Settings.NaviOptions, App.Settings.NaviMoreOptions);
+            App.NaviHelper.ActiveRouteInPlaning = (markex is RouteEx) ? markex.FullCloneWithPoints() as RouteEx : new RouteEx(markex.Mark, markex.Viewmodel, App.Settings.NaviOptions, App.Settings.NaviMoreOptions, null);
             // The start point is adjusted using the target and the current GPS location before the
             // route is prepared from that location.
             App.NaviHelper.ActiveRouteInPlaning.ModifyStartIfAlreadyHalfway(markex, App.GpsListener.MyLocation.Location);

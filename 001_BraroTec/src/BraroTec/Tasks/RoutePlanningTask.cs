@@ -51,10 +51,10 @@ namespace BraroTec.Tasks
             butroundtrip.Clicked += async (s, e) => await ShowMenu(AppResources.TextNewRoundtrip, true);
 
             var butsearchr = new Helper.LabelButtonEx { ImageSource = HelperXF.ImageSourceFromResource("route"), Text = string.Format(AppResources.TextDbMy, AppResources.TextDbRoutes), HorizontalOptions = LayoutOptions.Start };
-            butsearchr.Clicked += async (s, e) => await Maps.MapPage.TaskSlider.ShowSearchPoints(SearchParameter.eWhat.Routes, SearchParameter.eWhere.ActiveDatabase);
+            butsearchr.Clicked += async (s, e) => await Maps.MapPage.TaskSlider.ShowSearchPoints(SearchParameter.eWhat.Routes, SearchParameter.eWhere.DbCurrent);
 
             var butonline = new Helper.LabelButtonEx { ImageSource = HelperXF.ImageSourceFromResource("download"), Text = "BRATETO Touren", HorizontalOptions = LayoutOptions.Start };
-            butonline.Clicked += async (s, e) => await Maps.MapPage.TaskSlider.ShowSearchPoints(SearchParameter.eWhat.Tours, SearchParameter.eWhere.Online);
+            butonline.Clicked += async (s, e) => await Maps.MapPage.TaskSlider.ShowSearchPoints(SearchParameter.eWhat.Tours, SearchParameter.eWhere.easyROUTES);
 
             var butok = new Button { ImageSource = HelperXF.ImageSourceFromResource("ok") };
             Helper.StandardLayouts.ProperSize(butok, 40, 40);
@@ -179,14 +179,14 @@ namespace BraroTec.Tasks
             var newrt = new Route
             {
                 Visible = true,
-                IdCat = App.AllMyData.ActiveDb.NewItemCategorieId(eDatatypes.Routes ),
+                IdCat = App.AllMyData.ActiveDb.NewItemCategorieId(eDatatypes.Route ),
             };
 
             // This flag lets undo delete a new route that has no points yet; Reset clears it, so
             // existing routes opened for editing are never deleted this way.
             _isNewRoute = true;
             newrt.Name = name ?? await NewRouteName(roundtrip);
-            LanraVia.Db.Style.DefaultStyles.ApplyDefaultStyle(LanraVia.Db.Style.DefaultStyles.StyleTypes.Routes, newrt);
+            LanraVia.Db.Style.DefaultStyles.ApplyDefaultStyle(LanraVia.Db.Style.DefaultStyles.StyleTypes.RouteStyle, newrt);
             _routex = new RouteEx(newrt,App.AllMyData.ActiveDb);
 
             _routex.Roundtrip = roundtrip;
@@ -209,7 +209,7 @@ namespace BraroTec.Tasks
         /// </summary>
         async Task<string> NewRouteName(bool roundtrip)
         {
-            var basename = roundtrip ? AppResources.TextNewRoundtrip : DbHelper.NewRecord (eDatatypes.Routes);
+            var basename = roundtrip ? AppResources.TextNewRoundtrip : DbHelper.NewRecord (eDatatypes.Route);
             var allrts = await GetAllRoutes();
             for (var n = 0; n < 1000; n++)
             {
@@ -230,7 +230,7 @@ namespace BraroTec.Tasks
             await Task.Run(async () =>
             {
                 worker = new Worker(Maps.MapPage.MapControl, _busy, new List<LanraVia.Db.ViewModel> { App.AllMyData.ActiveDb }, App.AllMyData.ActiveDb, 0, "", "", null, false);
-                var param = new SearchParameter { What = SearchParameter.eWhat.Routes, Where = SearchParameter.eWhere.ActiveDatabase };
+                var param = new SearchParameter { What = SearchParameter.eWhat.Routes, Where = SearchParameter.eWhere.DbCurrent };
                 await worker.Run(param);
                 _busy.ReportProgress("", eReportStatus.Normal, 0);
             });

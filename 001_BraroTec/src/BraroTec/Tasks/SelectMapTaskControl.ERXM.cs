@@ -81,7 +81,7 @@ namespace BraroTec.Tasks
             if (Device.RuntimePlatform == Device.UWP) _uwpIgonore = true;
             foreach (var itemname in itemnames)
             {
-                var found = db.FindFirstMark(itemname, EnumsConsts.eDatatypes.Maps);
+                var found = db.FindFirstMark(itemname, EnumsConsts.eDatatypes.Map);
                 var map = LanraVia.Db.DbHelper.NewMarkEx(found, db);
                 var visibleMap = _visibleMaps.FirstOrDefault(v => v.IsSame(map));
                 if (visibleMap != null) map = visibleMap;
@@ -143,7 +143,7 @@ namespace BraroTec.Tasks
 
         void UpdateVisbleMaps()
         {
-            _visibleMaps = MapPage.GetLoadedMarks(LanraVia.Db.EnumsConsts.eDatatypes.Maps).Select(m => m as MapEx).OrderBy(m => m.Mark.Layer).ToList();
+            _visibleMaps = MapPage.GetLoadedMarks(LanraVia.Db.EnumsConsts.eDatatypes.Map).Select(m => m as MapEx).OrderBy(m => m.Mark.Layer).ToList();
         }
 
         /// <summary>
@@ -169,7 +169,7 @@ namespace BraroTec.Tasks
             {
                 // The "none" button has no Tag and only affects the POI category list.
                 mapex.Mark.Visible = rb.IsChecked;
-                await mapex.Save();
+                await mapex.Save(true);
                 await MapPage.UpdateMark(mapex, WhatsChanging.Visibility);
                 // Re-read the loaded maps so that clearing the cache covers the current set.
                 UpdateVisbleMaps();

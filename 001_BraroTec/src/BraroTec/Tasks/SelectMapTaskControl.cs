@@ -82,14 +82,14 @@ namespace BraroTec.Tasks
                     if (!previousmap.IsSame(_noMap))
                     {
                         previousmap.Mark.Visible = false;
-                        await previousmap.Save();
+                        await previousmap.Save(true);
                         await MapPage.UpdateMark(previousmap, LanraVia.Db.WhatsChanging.Visibility);
                     }
 
                     if (!selmx.IsSame(_noMap))
                     {
                         selmx.Mark.Visible = true;
-                        await selmx.Save();
+                        await selmx.Save(true);
                         await MapPage.UpdateMark(selmx, LanraVia.Db.WhatsChanging.Visibility);
                     }
 
@@ -148,7 +148,7 @@ namespace BraroTec.Tasks
                 // in most checks.
                 _noMap = new MapEx(new MapItem { Name = "- " + AppResources.TextNone + " -" }, null);
                 _allMaps.Insert(0, _noMap);
-                _visibleMaps = MapPage.GetLoadedMarks(LanraVia.Db.EnumsConsts.eDatatypes.Maps).Select(m => m as MapEx).OrderBy(m => m.Mark.Layer).ToList();
+                _visibleMaps = MapPage.GetLoadedMarks(LanraVia.Db.EnumsConsts.eDatatypes.Map).Select(m => m as MapEx).OrderBy(m => m.Mark.Layer).ToList();
 
 
             }

@@ -53,7 +53,7 @@ namespace BraroTec.Tasks
 
             // The network send option is hidden unless the licence allows it, but it may still be
             // checked from the saved ShareFormat.
-            rbNetdrop = new Xamarin.Forms.RadioButton() { Content = AppResources.ShareNetdrop.Replace("LANRAVIA/M", "DrasaZa X/easyROUTES X/Mobile"), GroupName = "export", IsChecked = App.Settings.ShareFormat == 2, Style = Styles.QvmTextNormalStyle, IsVisible = LanraviaApp.ActualVersion.IsAllowed(User.SpecificVersion.Function.NetDrop) };
+            rbNetdrop = new Xamarin.Forms.RadioButton() { Content = AppResources.ShareNetdrop.Replace("LANRAVIA/M", "DrasaZa X/easyROUTES X/Mobile"), GroupName = "export", IsChecked = App.Settings.ShareFormat == 2, Style = Styles.QvmTextNormalStyle, IsVisible = LanraviaApp.ActualVersion.IsAllowed(GarviVel.User.SpecificVersion.Function.NetDrop) };
             rbQmp = new Xamarin.Forms.RadioButton() { Content = AppResources.ShareQmp.Replace("LANRAVIA/M", "DrasaZa X/easyROUTES X/Mobile"), GroupName = "export", IsChecked = App.Settings.ShareFormat == 1, Style = Styles.QvmTextNormalStyle };
             rbGpx = new Xamarin.Forms.RadioButton() { Content = AppResources.ShareGpx, GroupName = "export", IsChecked = App.Settings.ShareFormat == 0, Style = Styles.QvmTextNormalStyle };
 
@@ -192,7 +192,7 @@ namespace BraroTec.Tasks
                 var stream = await App.AllMyData.GetWriteFileStream(filename);
                 using (stream)
                 {
-                    new GpxManager().Export( stream, _marks, _selection.DestViewmodel);
+                    new GpxManager().Export( stream, _marks, _selection.DestViewmodel, null);
                 }
                 // Announce the file only after the stream is closed, so it is complete when other
                 // apps see it.
@@ -254,7 +254,7 @@ namespace BraroTec.Tasks
             destpicker.SelectedItem = destpicker.Values.Find(d => d.Name == _lastChoice);
 
 
-            destpicker.SetLabel(DbHelper.CountRecords(eDatatypes.Devices, co.Count));
+            destpicker.SetLabel(DbHelper.CountRecords(eDatatypes.Connection, co.Count));
             // A scan error message is shown first; otherwise "no device found" only when the list
             // is empty.
             var mst = string.IsNullOrEmpty(_scanError) ? (co.Count == 0 ? string.Format(AppResources.SendNoDeviceFound, DbHelper.DatatypesToString(_selection.Datatype)) : "") : _scanError;

@@ -221,7 +221,7 @@ namespace BraroTec.Tasks
         {
             // Prefers the already loaded map instance of the same route, so navigation works on
             // the object that is displayed.
-            var mark = MapPage.GetLoadedMarks(LanraVia.Db.EnumsConsts.eDatatypes.ROUTE, false).FirstOrDefault(r => r.IsSame(route));
+            var mark = MapPage.GetLoadedMarks(LanraVia.Db.EnumsConsts.eDatatypes.Route, false).FirstOrDefault(r => r.IsSame(route));
             if (mark != null) route = mark;
             await _directionsTask.Goto(route, false);
         }
@@ -568,7 +568,7 @@ namespace BraroTec.Tasks
         void DataChangedNotifier_OnDataChanged(WhatsChanging whatchanged, Selection selection)
         {
             // Only image data changes refresh the map list.
-            if (selection.Datatype == LanraVia.Db.EnumsConsts.eDatatypes.IMAGE)
+            if (selection.Datatype == LanraVia.Db.EnumsConsts.eDatatypes.Map)
                 _maps?.Refresh();
         }
 

@@ -81,6 +81,21 @@ namespace LanraVia.Db
 
 		public static EnumsConsts.eDatatypes Datatype(this IMark mark) => DbHelper.Datatype(mark);
 
+		public static IMarkEx NewMarkEx(this IMark mark, ViewModel viewmodel) => DbHelper.NewMarkEx(mark, viewmodel);
+
+		/// <summary>Names a copy of a mark: its name with " copy" appended.</summary>
+		public static void AssignDuplicateName(this IMarkEx markex)
+		{
+			markex.Mark.Name = markex.Mark.Name + " " + AppResources.TextDuplicate;
+		}
+
+		/// <summary>Name of one record of the datatype, starting with a capital letter.</summary>
+		public static string DatatypeToStringProperCase(this EnumsConsts.eDatatypes datatype)
+		{
+			var name = DbHelper.DatatypeToString(datatype);
+			return string.IsNullOrEmpty(name) ? name : char.ToUpper(name[0]) + name.Substring(1);
+		}
+
 		public static Coordinate Coordinate(this IMark mark)
 		{
 			var pmark = mark as IMarkPoint;

@@ -84,6 +84,36 @@ namespace LanraVia.Db
         }
 
         /// <summary>
+        /// Name of one record of this datatype, e.g. "Route".
+        /// </summary>
+        public static string DatatypeToString(EnumsConsts.eDatatypes datatype)
+        {
+            switch (datatype)
+            {
+                case EnumsConsts.eDatatypes.Route: return AppResources.TextDbRoute;
+                case EnumsConsts.eDatatypes.Map: return AppResources.TextDbMap;
+                case EnumsConsts.eDatatypes.RouteWP: return AppResources.TextDbRouteWP;
+                case EnumsConsts.eDatatypes.None: return string.Empty;
+            }
+            return datatype.ToString();
+        }
+
+        /// <summary>
+        /// Names a new waypoint by mode: 0 date and time, 1 the next number in format, otherwise its
+        /// coordinate. Returns the next number to use.
+        /// </summary>
+        public static System.Threading.Tasks.Task<int> SetNewWpName(Waypoint wp, int mode, int nextnumber, string format)
+        {
+            if (mode == 0)
+                wp.Name = HelperX.NowToString();
+            else if (mode == 1)
+                wp.Name = HelperX.NewWpName(nextnumber++, format);
+            else
+                wp.Name = Geo.Coordinatesystems.ToStringCoo(wp.Coordinate);
+            return System.Threading.Tasks.Task.FromResult(nextnumber);
+        }
+
+        /// <summary>
         /// Text of the command that creates a record of the datatype, also the new record's name.
         /// </summary>
         public static string NewRecord(EnumsConsts.eDatatypes datatype)
@@ -130,6 +160,14 @@ namespace LanraVia.Db
         public static void SetIntermediatePoint(RouteWaypoint rwp)
         {
             rwp.IsIntermediatePoint = true;
+        }
+
+        /// <summary>
+        /// Name of the database the mark belongs to; empty when it has none.
+        /// </summary>
+        public static string GetDatabaseName(IMarkEx markex)
+        {
+            return markex?.Viewmodel?.Name ?? string.Empty;
         }
 
         /// <summary>

@@ -33,6 +33,11 @@ namespace LanraVia.Db
             Connection = 18,
             ConnectionBrowser = 19,
             CloudFile = 20,
+
+            // other names of the same types
+            Waypoints = Waypoint,
+            route = Route,
+            Routepoint = RouteWP,
         }
 
         /// <summary>
@@ -45,6 +50,25 @@ namespace LanraVia.Db
             IsDestiny = 0x800,
             /// <summary>Route point made by an engine (turn instruction): no station, not editable.</summary>
             ReadOnly = 0x40000,
+
+            // Older names of the routing option bits (engine and profile), as the options dialog
+            // uses them; their values are the bits of Navi.Profiles.OptionFlags.
+            NAVIENGINE_OFFROAD = 0x20000,
+            NAVIENGINE_GOOGLE = 0x80000,
+            NAVIENGINE_BING = 0x100000,
+            NAVIENGINE_ROUTINGFILE = 0x400000,
+            /// <summary>"Fastest": highways allowed.</summary>
+            HIGHWAYS = 0x2,
+            PROFILE_FASTEST = 0x2,
+            /// <summary>"Shortest", unpaved roads allowed.</summary>
+            UNPAVED = 0x4,
+            PROFILE_WALK = 0x8,
+            /// <summary>"Curvy": no toll roads.</summary>
+            TOLLROADS = 0x20,
+            /// <summary>With TOLLROADS "Economical": the car without tolls and ferries.</summary>
+            FERRIES = 0x1,
+            /// <summary>Sporty (racing bike).</summary>
+            PROFILE_SPORTY = 0x400,
         }
 
         /// <summary>

@@ -58,6 +58,8 @@ namespace LanraVia.Db
         string RootFolderGpx { get; }
         string RootFolderMaps { get; }
         string RootFolderPic { get; }
+        /// <summary>Folder of the offline routing files (*.qmr).</summary>
+        string RootFolderRouting { get; }
 
         /// <summary>
         /// Full path of a file stored relative to the data folder (as map urls are); null when missing.

@@ -71,5 +71,9 @@ namespace LanraVia.Db
         Capabilities Capabilities { get; }
         /// <summary>The provider's state or last error, for the user.</summary>
         string StatusText { get; }
+        string Name { get; }
+        /// <summary>A control with the options of sending the selection to this provider.</summary>
+        object SendParameterControl(Selection selection, ReportProgressDelegate progress);
+        System.Threading.Tasks.Task Send(Selection selection);
     }
 }

@@ -193,6 +193,9 @@ namespace LanraVia.Db
         public bool IsOfflinePoiLayer => IsOfflineMap && IsT4a;
 
         [Ignore, XmlIgnore]
+        public bool IsPoiLayer => IsOnlinePoiLayer || IsOfflinePoiLayer;
+
+        [Ignore, XmlIgnore]
         public bool UseServer { get { return (Flags & (int)eFlags.UseServer) != 0; } set { SetFlag(eFlags.UseServer, value); } }
 
         [Ignore, XmlIgnore]

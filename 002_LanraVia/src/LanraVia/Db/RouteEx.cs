@@ -274,7 +274,7 @@ namespace LanraVia.Db
 		/// track, points are thinned at a 60 m resolution and marked not to insert, except the
 		/// last, which becomes the named destination.
 		/// </summary>
-		public RouteEx(IMark navi_dest, ViewModel dest_viewmodel, int navi_options, int moreoptions, string qmrfile)
+		public RouteEx(IMark navi_dest, ViewModel dest_viewmodel, int navi_options, int moreoptions = 0, string qmrfile = "")
 		{
 			_navidestMark = navi_dest;
 			_navidestVm = dest_viewmodel;
@@ -992,6 +992,11 @@ namespace LanraVia.Db
 		}
 
 		/// <summary>
+		/// The routing options of the profile as text, for the route's info.
+		/// </summary>
+		public string RoutingOptionsInfo => Profile?.ToString();
+
+		/// <summary>
 		/// Setting a different profile invalidates the result and drops the Navi, so the next
 		/// access builds an engine that matches the new profile.
 		/// </summary>
@@ -1011,7 +1016,24 @@ namespace LanraVia.Db
 		/// <summary>
 		/// The routing options of the profile as stored in the settings.
 		/// </summary>
-		public int NaviOptions => (int)Profile.Flags;
+		public int NaviOptions
+		{
+			get { return (int)Profile.Flags; }
+			// a new profile, so the change is seen (recalculation, new engine)
+			set { Profile = new Profile((OptionFlags)value, Profile.RouterDb) { MoreOptions = Profile.MoreOptions, Blocked = Profile.Blocked, CurrentCourse = Profile.CurrentCourse }; }
+		}
+
+		/// <summary>
+		/// The profile (vehicle) bits of the options, under their older names.
+		/// </summary>
+		public EnumsConsts.eFlags NaviProfile => (EnumsConsts.eFlags)(Profile.Flags & OptionFlags.VehicleMask);
+
+		/// <summary>
+		/// The engine bits of the options, under their older names.
+		/// </summary>
+		public EnumsConsts.eFlags NaviEngine => (EnumsConsts.eFlags)(Profile.Flags & OptionFlags.EngineMask);
+
+		public bool CanUndo => Undo.CanUndo;
 		public string QmrFile
 		{
 			get => _route.Profile?.RouterDb;

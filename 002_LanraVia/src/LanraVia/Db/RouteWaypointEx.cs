@@ -49,6 +49,8 @@ namespace LanraVia.Db
 
         public IMarkWithPointsEx Parent { get; set; }
 
+        public RouteEx ParentRoute => Parent as RouteEx;
+
         /// <summary>
         /// The viewmodel lives on the parent, so setting it here changes it for every point of that
         /// route.

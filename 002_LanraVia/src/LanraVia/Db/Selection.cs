@@ -34,6 +34,30 @@ namespace LanraVia.Db
             }
         }
 
+        /// <summary>The first mark, null when the selection is empty.</summary>
+        public IMarkEx MarkExFirstItem => Count > 0 ? this[0] : null;
+
+        public IMark MarkFirstItem => MarkExFirstItem?.Mark;
+
+        /// <summary>Set once the selection was sent or shared successfully.</summary>
+        public bool SentOk { get; set; }
+
+        /// <summary>The database the selection is put into or exported from.</summary>
+        public ViewModel DestViewmodel { get; set; }
+
+        /// <summary>Waypoints, routes or tracks: marks kept in a database table (not files or maps).</summary>
+        public bool IsBasicDatabaseMark => Datatype == EnumsConsts.eDatatypes.Waypoint || Datatype == EnumsConsts.eDatatypes.Route || Datatype == EnumsConsts.eDatatypes.Track;
+
+        /// <summary>Marks of one datatype that can be exported or sent (not empty, not mixed).</summary>
+        public bool CanExportSend => Datatype != EnumsConsts.eDatatypes.None;
+
+        /// <summary>Saves every mark.</summary>
+        public async System.Threading.Tasks.Task Save(bool full_save)
+        {
+            foreach (var markex in this)
+                await markex.Save(full_save);
+        }
+
         public bool IsRoutes => Datatype == EnumsConsts.eDatatypes.Route;
 
         public bool IsTracks => Datatype == EnumsConsts.eDatatypes.Track;

@@ -137,6 +137,44 @@ namespace LanraVia.Db
             return _conn.Query(map, query + " " + orderby, idcat).Cast<IMark>().ToList();
         }
 
+        /// <summary>
+        /// The records of one table marked Visible (not deleted): what the map shows. Empty when
+        /// the database has no such table.
+        /// </summary>
+        List<T> VisibleRecords<T>() where T : new()
+        {
+            var map = _conn.GetMapping(typeof(T));
+            if (_conn.GetTableInfo(map.TableName).Count == 0) return new List<T>();
+            var query = HelperSql.InjectDeletedCondition($"SELECT * FROM [{map.TableName}] WHERE Visible=?", false, map.TableName);
+            return _conn.Query<T>(query, true);
+        }
+
+        /// <summary>All maps of the database (not deleted); empty when it has no map table.</summary>
+        public List<MapItem> GetMaps()
+        {
+            var map = _conn.GetMapping(typeof(MapItem));
+            if (_conn.GetTableInfo(map.TableName).Count == 0) return new List<MapItem>();
+            return _conn.Query<MapItem>(HelperSql.InjectDeletedCondition($"SELECT * FROM [{map.TableName}]", false, map.TableName));
+        }
+
+        /// <summary>
+        /// All waypoints of the database (not deleted): in the shared-locations database, the
+        /// positions others share.
+        /// </summary>
+        public List<Waypoint> SharedWaypoints()
+        {
+            var map = _conn.GetMapping(typeof(Waypoint));
+            if (_conn.GetTableInfo(map.TableName).Count == 0) return new List<Waypoint>();
+            return _conn.Query<Waypoint>(HelperSql.InjectDeletedCondition($"SELECT * FROM [{map.TableName}]", false, map.TableName));
+        }
+
+        public int SaveWaypoint(Waypoint wp) => SaveMark(wp);
+
+        public List<MapItem> VisibleMaps() => VisibleRecords<MapItem>();
+        public List<Track> VisibleTracks() => VisibleRecords<Track>();
+        public List<Route> VisibleRoutes() => VisibleRecords<Route>();
+        public List<Waypoint> VisibleWaypoints() => VisibleRecords<Waypoint>();
+
         // The database holds a datatype when it has a table of it.
         public bool HasWps => GetCategories(EnumsConsts.eDatatypes.Waypoint).Count > 0;
         public bool HasRoutes => GetCategories(EnumsConsts.eDatatypes.Route).Count > 0;
@@ -276,6 +314,8 @@ namespace LanraVia.Db
 
         public void DeleteRouteWaypoints(int idroute, DeleteMode mode) => DeleteChildren("RouteWaypoint", idroute, mode);
 
+        public void DeleteTrackpoint(int id) => _conn.Delete<Trackpoint>(id);
+
         public void DeleteTrackpoints(int idtrack, DeleteMode mode) => DeleteChildren("Trackpoint", idtrack, mode);
 
         public void DeleteProjectItems(int idproject, DeleteMode mode) => DeleteChildren("ProjectItem", idproject, mode);
@@ -365,6 +405,15 @@ namespace LanraVia.Db
         #endregion
 
         /// <summary>
+        /// Drops the stored summary, so the next GetSummary computes it again.
+        /// </summary>
+        public void NeedRecalcSummary(IMark mark)
+        {
+            mark.Summary = null;
+            if (!IsReadOnly && mark.Id != 0) SaveMark(mark);
+        }
+
+        /// <summary>
         /// The summary line of a mark. A track without one gets it from its statistics, and it is
         /// stored with the track.
         /// </summary>
@@ -418,6 +467,18 @@ namespace LanraVia.Db
             return _onlineTrack;
         }
 
+        /// <summary>
+        /// The track the GPS positions go to, as a mark of this database; null when there is none.
+        /// </summary>
+        public TrackEx OnlineTrackEx
+        {
+            get
+            {
+                var track = GetOnlineTrack(null, false);
+                return track == null ? null : new TrackEx(track, this);
+            }
+        }
+
         Track LastTrack()
         {
             return _conn.Query<Track>("SELECT * FROM Track WHERE (Deleted=0 OR Deleted IS NULL) ORDER BY Id DESC LIMIT 1").FirstOrDefault();
@@ -458,6 +519,8 @@ namespace LanraVia.Db
         {
             _conn.DeleteAll<MapTile>();
         }
+
+        public int CountTiles => _conn.Table<MapTile>().Count();
 
         #endregion
     }

@@ -24,6 +24,10 @@ namespace LanraVia.Db
             StartpointRoundtrip = 0x20000,
             /// <summary>Not a station: an instruction or track-following point of a route.</summary>
             WpNoRelevance = 0x40000,
+            /// <summary>Via point drawn with a picture (roadbook) symbol.</summary>
+            Bmp = 0x80000,
+            /// <summary>Point of a flight route whose name is not shown in the route list.</summary>
+            FlightpointName = 0x100000,
             /// <summary>Location shared by a live-location server (Source names the server and key).</summary>
             SharedLocation = 0x4000000,
         }

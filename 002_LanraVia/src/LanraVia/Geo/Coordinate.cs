@@ -69,6 +69,31 @@ namespace LanraVia.Geo
         }
 
         /// <summary>
+        /// Latitude and longitude with 5 decimals, e.g. "47.12345, 11.54321".
+        /// </summary>
+        public string ToString5s()
+        {
+            return Latitude.ToString("0.00000", System.Globalization.CultureInfo.InvariantCulture) + ", " + Longitude.ToString("0.00000", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The address found for the position, else the position in the coordinate format of the settings.
+        /// </summary>
+        public string ToStringAddressOrCoordinate()
+        {
+            var address = _more?.Address?.Default;
+            return string.IsNullOrEmpty(address) ? Coordinatesystems.ToStringCoo(this) : address;
+        }
+
+        /// <summary>
+        /// Close in degrees as above and also no more than delta_meter apart.
+        /// </summary>
+        public static bool IsCoordinatesClose(Coordinate a, Coordinate b, double delta_degree, double delta_meter)
+        {
+            return IsCoordinatesClose(a, b, delta_degree) && Calculations.CalcDistanceMeter(a, b) <= delta_meter;
+        }
+
+        /// <summary>
         /// A number unique for each position on a 0.00001° grid, usable as an id.
         /// </summary>
         public long GetHashLong()

@@ -65,6 +65,11 @@ namespace LanraVia.Geo
 
         public static LocationArea World => new LocationArea(90, -180, -90, 180);
 
+        /// <summary>
+        /// True for an area that has bounds (not null, not empty).
+        /// </summary>
+        public static bool IsValid(LocationArea area) => area != null && !area.IsEmpty;
+
         private bool IsEmpty => double.IsNaN(North) || double.IsNaN(South) || double.IsNaN(East) || double.IsNaN(West);
 
         public Coordinate Center => new Coordinate((North + South) / 2, (West + East) / 2);
@@ -74,6 +79,7 @@ namespace LanraVia.Geo
 
         /// <summary>East-west extent through the center.</summary>
         public int WidthInMeter => (int)Calculations.CalcDistanceMeter(new Coordinate(Center.Latitude, West), new Coordinate(Center.Latitude, East));
+        public int HeightInMeter => (int)Calculations.CalcDistanceMeter(new Coordinate(North, Center.Longitude), new Coordinate(South, Center.Longitude));
 
         /// <summary>Distance from the center to a corner.</summary>
         public double RadiusInMeter => Calculations.CalcDistanceMeter(Center, new Coordinate(North, East));

@@ -81,6 +81,21 @@ namespace LanraVia.Geo
         }
 
         /// <summary>
+        /// The longest neat length (1, 2 or 5 times a power of ten, in the unit ToStringDist shows
+        /// for it) not above meter, in metres; for scale bars. 0 for no length.
+        /// </summary>
+        public static double RoundScaleValue(double meter)
+        {
+            if (!(meter > 0)) return 0;
+            double unit = IsMetric ? 1 : meter / MeterPerMile >= 0.25 ? MeterPerMile : _current == eUnits.yard_mile ? MeterPerYard : MeterPerFoot;
+            double value = meter / unit;
+            double power = Math.Pow(10, Math.Floor(Math.Log10(value)));
+            double first = value / power;
+            double neat = first >= 5 ? 5 : first >= 2 ? 2 : 1;
+            return neat * power * unit;
+        }
+
+        /// <summary>
         /// Distance, e.g. "850 m", "1.25 km", "0.8 mi", "420 ft". Rounded gives coarser steps as
         /// navigation shows them (10 steps in the small unit, at most one decimal below 10 in the large one).
         /// </summary>
@@ -238,6 +253,19 @@ namespace LanraVia.Geo
             if (days == 0) return AppResources.TextToday + " " + time.ToString("HH:mm");
             if (days == 1) return AppResources.TextTomorrow + " " + time.ToString("HH:mm");
             return time.ToString("ddd d.M. HH:mm");
+        }
+
+        /// <summary>
+        /// ToStringSoon of a UTC or local time; without time only the day ("Today", "Tomorrow", date).
+        /// </summary>
+        public static string ToStringSoon(DateTime time, bool utc, bool withtime)
+        {
+            var local = utc ? time.ToLocalTime() : time;
+            if (withtime) return ToStringSoon(local);
+            var days = (local.Date - DateTime.Now.Date).TotalDays;
+            if (days == 0) return AppResources.TextToday;
+            if (days == 1) return AppResources.TextTomorrow;
+            return local.ToString("ddd d.M.");
         }
 
         /// <summary>

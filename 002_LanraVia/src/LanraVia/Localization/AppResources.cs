@@ -377,5 +377,8 @@ namespace LanraVia.Localization
 		public static string ZallaViaLoginError => ResourceManager.GetString("ZallaViaLoginError", Culture);
 		public static string ZallaViaMyMaps => ResourceManager.GetString("ZallaViaMyMaps", Culture);
 		public static string ZallaViaResults => ResourceManager.GetString("ZallaViaResults", Culture);
+		public static string MessageNewCursorroute => ResourceManager.GetString("MessageNewCursorroute", Culture);
+		public static string NaviDistance => ResourceManager.GetString("NaviDistance", Culture);
+		public static string SaveRouteQuestion => ResourceManager.GetString("SaveRouteQuestion", Culture);
 	}
 }

@@ -16,6 +16,21 @@ namespace LanraVia.NetDrop
         public Capabilities Capabilities => Capabilities.UploadWP | Capabilities.UploadRoutes | Capabilities.UploadTracks;
         public string StatusText => "Receiving on " + Address;
         public override string ToString() => "NetDrop " + Address;
+        public string Name => ToString();
+        internal IWorkerPlatform Worker { get; set; }
+
+        public object SendParameterControl(Selection selection, ReportProgressDelegate progress) => Worker?.CreateSendParameterControl(StatusText);
+
+        /// <summary>Sends the marks with their points (Selection.ToJson) to the receiver.</summary>
+        public async Task Send(Selection selection)
+        {
+            using (var client = new TcpClient())
+            {
+                await client.ConnectAsync(Address.Address, Address.Port);
+                var bytes = System.Text.Encoding.UTF8.GetBytes(selection.ToJson());
+                await client.GetStream().WriteAsync(bytes, 0, bytes.Length);
+            }
+        }
     }
 
     /// <summary>
@@ -60,7 +75,7 @@ namespace LanraVia.NetDrop
                 {
                     var connect = client.ConnectAsync(endpoint.Address, endpoint.Port);
                     if (await Task.WhenAny(connect, Task.Delay(1000)) == connect && client.Connected)
-                        AvailableDevices.Add(new DropDevice() { Address = endpoint });
+                        AvailableDevices.Add(new DropDevice() { Address = endpoint, Worker = _worker });
                 }
                 catch (SocketException)
                 {

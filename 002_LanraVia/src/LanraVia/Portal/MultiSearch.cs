@@ -30,6 +30,7 @@ namespace LanraVia.Portal
 
         readonly IAllDatatabases _allDatabases;
         readonly List<Job> _jobs = new List<Job>();
+        readonly int _maxResults = 50;
 
         public MultiSearch()
         {
@@ -41,6 +42,14 @@ namespace LanraVia.Portal
         public MultiSearch(IAllDatatabases alldatabases)
         {
             _allDatabases = alldatabases;
+        }
+
+        /// <summary>
+        /// maxresults: the most hits each portal job asks for (50 otherwise).
+        /// </summary>
+        public MultiSearch(int maxresults)
+        {
+            _maxResults = maxresults;
         }
 
         public int CountJobs => _jobs.Count;
@@ -58,9 +67,20 @@ namespace LanraVia.Portal
                 Key = key,
                 Key2 = key2,
                 UserId = userid,
+                MaxResults = _maxResults,
             };
             _jobs.Add(new Job { Kind = eJobKind.Portal, SearchJob = job });
         }
+
+        /// <summary>
+        /// A portal search without spatial limit.
+        /// </summary>
+        public void AddSearch(eSearchWhere where, string phrase) => AddPortalSearch(where, phrase);
+
+        /// <summary>
+        /// A portal search around center; categorie and userid go to the portal as key and user.
+        /// </summary>
+        public void AddRadiusSearch(eSearchWhere where, string phrase, Coordinate center, int radiusmeter, string categorie, string userid) => AddPortalSearch(where, phrase, center, radiusmeter, categorie, userid);
 
         /// <summary>
         /// One job per database and kind of mark named in whichdbs. sqlwhere is an extra SQL
@@ -219,7 +239,14 @@ namespace LanraVia.Portal
         async Task<SearchResults> RunJob(Job job)
         {
             if (job.Kind == eJobKind.Portal)
-                return await AsyncSearchJob(job.SearchJob, null);
+            {
+                var found = await AsyncSearchJob(job.SearchJob, null);
+                // Hits of a search around a center carry their distance from it (sorting, list).
+                if (job.SearchJob.Center != null && found.HasResult)
+                    foreach (var m in found.Marks)
+                        m.SetVectorStart(job.SearchJob.Center);
+                return found;
+            }
             try
             {
                 var result = new SearchResults();

@@ -26,7 +26,7 @@ namespace LanraVia.Portal
         Online_FirstHit,
     }
 
-    public enum eSortResult { None, Name, Distance, LastUsed, Rating, Scale }
+    public enum eSortResult { None, Name, Distance, LastUsed, Rating, Scale, Dist = Distance }
 
     /// <summary>
     /// Which fields a database search looks at. With SqlWhere the search text is itself the SQL

@@ -29,6 +29,7 @@ namespace LanraVia.Portal
 
         public bool HasResult => Marks != null && Marks.Count > 0;
         public bool HasError => !string.IsNullOrEmpty(ErrorMessage);
+        public bool NoError => !HasError;
 
         /// <summary>
         /// One line for the status bar: the count found, else the error, else that nothing was found.

@@ -18,6 +18,8 @@ namespace LanraVia.Qmv
         public bool RenderAreas { get; set; } = true;
         public bool RenderRoads { get; set; } = true;
         public bool RenderPois { get; set; } = true;
+        /// <summary>Transparency of areas, 0 (opaque) to 1.</summary>
+        public float AreaTransparency { get; set; }
         /// <summary>
         /// A Style.PoiGroup value.
         /// </summary>

@@ -188,6 +188,14 @@ namespace LanraVia.Qmv
             return Connection.QueryVec<StyleTags>("SELECT Id, Tags FROM Styles");
         }
 
+        /// <summary>
+        /// The web link of an item (its website or url tag); empty when it has none.
+        /// </summary>
+        public string GetUrlItem(IVectorMapItem item)
+        {
+            return QmvHelper.GetLabelK(item, "website") ?? QmvHelper.GetLabelK(item, "url") ?? string.Empty;
+        }
+
         public StyleTags GetStyle(int id)
         {
             return Connection.QueryVec<StyleTags>("SELECT Id, Tags FROM Styles WHERE Id=?", id).FirstOrDefault();

@@ -21,7 +21,7 @@ namespace BraroTec.Main_functions.TaskSlider
             // FirstOrDefault returns null on an empty group, so poimapFirst is dereferenced here
             // without a null check. If no POI source can be created, the control is left empty.
             if (poimapFirst.PoiSource == null)
-                poimapFirst.PoiSource = LanraVia.Pois.PoiManager.Create(poimapFirst.Mark, null, null);
+                poimapFirst.PoiSource = LanraVia.Pois.PoiManager.Create(poimapFirst.Mark as MapItem, null, null);
 
             if (poimapFirst.PoiSource == null) return;
 
@@ -36,7 +36,7 @@ namespace BraroTec.Main_functions.TaskSlider
             // The "choice root", place and QVWP categories are removed so they never appear as
             // rows; each Find/Remove takes out only the first match. This edits the PoiSource list
             // itself, not a copy.
-            var removechoice = listofitems.Find(c => c.Key == PoiGroup.ChoiceRoot.ToString());
+            var removechoice = listofitems.Find(c => c.Key == "ChoiceRoot");
             if (removechoice != null) listofitems.Remove(removechoice);
             var removePlace = listofitems.Find(c => c.IsPlace);
             if (removePlace != null) listofitems.Remove(removePlace);

@@ -39,6 +39,9 @@ namespace LanraVia.Db.Style
             WeatherIcon = 19,
             Blockage = 26,
             DragButton = 27,
+            // other names
+            Route = RouteStyle,
+            rwp = RouteWpStyle,
             DrawngBase = 100,
             DrawingLine = DrawngBase + 2,
             DrawingArea = DrawngBase + 1,

@@ -33,7 +33,7 @@ namespace LanraVia.Navi.Profiles
             RouterDb = routerdb;
         }
 
-        public Profile(int flags, string routerdb) : this((OptionFlags)flags, routerdb) { }
+        public Profile(int flags, string routerdb = null) : this((OptionFlags)flags, routerdb) { }
 
         public static Profile CreateOffroadProfile => new Profile(OptionFlags.EngineOffroad | OptionFlags.VehicleShortest);
 

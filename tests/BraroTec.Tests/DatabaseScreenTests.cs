@@ -1,0 +1,287 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using BraroTec.Db;
+using LanraVia.Db;
+using LanraVia.Db.DefaultDbs;
+using LanraVia.Localization;
+using SQLite;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+using static LanraVia.Db.EnumsConsts;
+
+namespace BraroTec.Tests
+{
+    /// <summary>
+    /// The database screen as the start page opens it, driven through its toolbar, dialogs and list cells.
+    /// </summary>
+    public class DatabaseScreenTests : IDisposable
+    {
+        readonly string _folder = Directory.CreateTempSubdirectory("dbscreen").FullName;
+        readonly FolderData _data;
+        readonly DatabasePage _page;
+
+        public DatabaseScreenTests()
+        {
+            Forms.Init();
+            Headless.Answers.Clear();
+            App.AllMyData = _data = new FolderData(_folder);
+            _page = new DatabasePage();
+            Application.Current = new Application { MainPage = new NavigationPage(_page) };
+            Headless.Show(Application.Current.MainPage);
+        }
+
+        public void Dispose()
+        {
+            _data.AllDBs.ForEach(db => db.Dispose());
+            Directory.Delete(_folder, true);
+        }
+
+        [Fact]
+        public async Task ListsAndCreatesDatabases()
+        {
+            Assert.Equal(new[] { "MyData" }, Items<ViewModel>(Lists(_page).First()).Select(db => db.Name));
+
+            Tap(AppResources.DbNew);
+            await EnterName("Trips");
+
+            var trips = await Until(() => _data.AllDBs.FirstOrDefault(db => db.Name == "Trips"));
+            Assert.Same(trips, _data.SelectedDb);
+            // The new database gets the four tables, so all four data tabs show.
+            Assert.Equal(5, _page.Children.Count);
+        }
+
+        [Fact]
+        public async Task EmptyDatabaseNameIsRefused()
+        {
+            Tap(AppResources.DbNew);
+            var ok = await EnterName("");
+
+            Assert.False(ok.IsEnabled);
+            ((IButtonController)Buttons(Modal).First(b => b.Text == AppResources.DialogCancel)).SendClicked();
+            await Until(() => Modal == null);
+            Assert.Single(_data.AllDBs);
+        }
+
+        [Fact]
+        public async Task RenamesAndDeletesDatabase()
+        {
+            var db = _data.CreateStandardDb("Old", eDatatypes.Waypoint);
+            _data.SelectedDb = db;
+
+            Headless.Answers.Enqueue(AppResources.RenameText);
+            Tap("Menu");
+            await EnterName("New");
+            var renamed = await Until(() => _data.AllDBs.FirstOrDefault(d => d.Name == "New"));
+            Assert.True(File.Exists(renamed.Path));
+
+            Headless.Answers.Enqueue(AppResources.DatabaseDelete);
+            Headless.Answers.Enqueue(AppResources.DialogYes);
+            Tap("Menu");
+            await Until(() => _data.AllDBs.Count == 1);
+            Assert.False(File.Exists(renamed.Path));
+        }
+
+        [Fact]
+        public async Task CreatesTableAndWaypointInIt()
+        {
+            var records = OpenTab(AppResources.TextDbWps);
+            Tap(AppResources.TextNewTable);
+            await EnterName("Trees");
+            var trees = await Until(() => _data.ActiveDb.GetCategories(eDatatypes.Waypoint).FirstOrDefault(c => c.Name == "Trees"));
+
+            Tap(AppResources.TextNewWp);
+            var editor = await Until(() => Top as MarkInfoPage);
+            Descendants(editor.Children[0]).OfType<Entry>().First().Text = "Oak";
+            Assert.True(await editor.DoCommand(eTabbedPageCommand.Close));
+
+            // After saving, the tab lists its first table again.
+            var oak = await Until(() => _data.ActiveDb.FindFirstMark("Oak", eDatatypes.Waypoint));
+            Assert.Equal(trees.Id, oak.IdCat);
+        }
+
+        [Fact]
+        public async Task EditorSavesChangedName()
+        {
+            var wp = new Waypoint { Name = "Hut", Lat = 47, Lon = 11 };
+            _data.ActiveDb.SetDefaultCategorieIfNull(wp);
+            _data.ActiveDb.SaveMark(wp);
+
+            var result = MarkInfo.EditMark(wp, _data.ActiveDb);
+            var editor = await Until(() => Top as MarkInfoPage);
+            Descendants(editor.Children[0]).OfType<Entry>().First().Text = "Mountain hut";
+            await editor.DoCommand(eTabbedPageCommand.Close);
+
+            Assert.Equal(eMarkInfoResult.Saved, await result);
+            Assert.Equal("Mountain hut", _data.ActiveDb.GetMark(wp.Id, eDatatypes.Waypoint).Name);
+        }
+
+        [Fact]
+        public async Task SelectsAndDeletesRecords()
+        {
+            var records = OpenTab(AppResources.TextDbWps, "A", "B");
+            Headless.Answers.Enqueue(AppResources.SelectAll);
+            Tap("Menu");
+            await Until(() => _page.ToolbarItems.Any(t => t.Text == AppResources.AppBarDeleteButtonText));
+
+            Headless.Answers.Enqueue(AppResources.DialogYes);
+            Tap(AppResources.AppBarDeleteButtonText);
+            await Until(() => Items<IMark>(records).Count == 0);
+            Assert.Null(_data.ActiveDb.FindFirstMark("A", eDatatypes.Waypoint));
+        }
+
+        [Fact]
+        public async Task CopiesRecordIntoAnotherTable()
+        {
+            var second = _data.ActiveDb.SaveCategorie(new Categorie { Name = "Second", Datatype = eDatatypes.Waypoint });
+            var records = OpenTab(AppResources.TextDbWps, "Well");
+            // The row's check box flags the record and switches the toolbar.
+            var cell = (ViewCell)((ITemplatedItemsView<Cell>)records).TemplatedItems[0];
+            Descendants(cell.View).OfType<CheckBox>().First().IsChecked = true;
+            Tap(AppResources.AppBarCopy);
+            Headless.Answers.Enqueue(AppResources.UnSelectAll);
+            Tap("Menu");
+            await Until(() => _page.ToolbarItems.Any(t => t.Text == AppResources.AppBarPaste));
+
+            Lists(_page.CurrentPage).First().SelectedItem = _data.ActiveDb.GetCategorie(second);
+            Tap(AppResources.AppBarPaste);
+
+            var copy = await Until(() => _data.ActiveDb.GetCategorieRecords(eDatatypes.Waypoint, second).SingleOrDefault());
+            Assert.Equal("Well", copy.Name);
+            // A copy leaves the record in its table.
+            Assert.Single(Items<IMark>(records), m => m.Name == "Well");
+        }
+
+        /// <summary>
+        /// Shows the tab of a datatype with the given waypoints in its first table; returns its record list.
+        /// </summary>
+        ListView OpenTab(string title, params string[] waypoints)
+        {
+            var db = _data.ActiveDb;
+            foreach (var name in waypoints)
+                db.SaveMark(new Waypoint { Name = name, IdCat = db.NewItemCategorieId(eDatatypes.Waypoint) });
+            _page.CurrentPage = _page.Children.First(p => p.Title == title);
+            return Lists(_page.CurrentPage).Last();
+        }
+
+        void Tap(string text) => ((IMenuItemController)_page.ToolbarItems.First(t => t.Text == text)).Activate();
+
+        static Page Modal => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault();
+        static Page Top => ((NavigationPage)Application.Current.MainPage).CurrentPage;
+
+        /// <summary>
+        /// Types a name into the name dialog (AskInputPage) and presses OK when it allows; returns the OK button.
+        /// </summary>
+        static async Task<Button> EnterName(string name)
+        {
+            var dialog = await Until(() => Modal);
+            Descendants(dialog).OfType<Entry>().First().Text = name;
+            var ok = Buttons(dialog).First(b => b.Text == AppResources.DialogOk);
+            if (ok.IsEnabled)
+                ((IButtonController)ok).SendClicked();
+            return ok;
+        }
+
+        static IEnumerable<Button> Buttons(Element root) => Descendants(root).OfType<Button>();
+        static List<ListView> Lists(Element root) => Descendants(root).OfType<ListView>().ToList();
+        static List<T> Items<T>(ListView list) => (list.ItemsSource as IEnumerable)?.OfType<T>().ToList() ?? new List<T>();
+
+        static IEnumerable<Element> Descendants(Element root) =>
+            ((IElementController)root).LogicalChildren.SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
+        /// <summary>
+        /// Waits for the handlers (async) until the value is there.
+        /// </summary>
+        static async Task<T> Until<T>(Func<T> value)
+        {
+            for (int i = 0; i < 250; i++)
+            {
+                var v = value();
+                if (v is bool b ? b : v != null)
+                    return v;
+                await Task.Delay(20);
+            }
+            throw new TimeoutException();
+        }
+
+        /// <summary>
+        /// The app's data folder in a temp folder with one database, as the platform head keeps it.
+        /// </summary>
+        class FolderData : IAllDatatabases
+        {
+            public FolderData(string root)
+            {
+                RootFolder = root;
+                ActiveDb = CreateStandardDb("MyData", StandardDb.Tables(DbType.MyData));
+            }
+
+            public List<ViewModel> AllDBs { get; } = new List<ViewModel>();
+            public ViewModel ActiveDb { get; set; }
+            public ViewModel SelectedDb { get; set; }
+            public Categorie SelectedCat { get; set; }
+            public ViewModel GpsOnlineLogs => null;
+            public ViewModel SharedLocations => null;
+            public string RootFolder { get; }
+            public string RootFolderDbs => Directory.CreateDirectory(Path.Combine(RootFolder, "Databases")).FullName;
+            public string RootFolderGpx => Path.Combine(RootFolder, "GPX");
+            public string RootFolderMaps => Path.Combine(RootFolder, "Maps");
+            public string RootFolderPic => Path.Combine(RootFolder, "Pictures");
+            public string RootFolderRouting => Path.Combine(RootFolder, "Routing");
+            public string RootFolderPackages => Path.Combine(RootFolder, "Packages");
+            public string DownloadDir => Path.Combine(RootFolder, "Download");
+
+            public List<string> AllDBsNames() => AllDBs.Select(db => db.Name.ToLower()).ToList();
+            public ViewModel CreateStandardDb(string name, params eDatatypes[] tables)
+            {
+                var db = StandardDb.Create(Path.Combine(RootFolderDbs, name + StandardDb.Extension), tables);
+                AllDBs.Add(db);
+                return db;
+            }
+            public ViewModel Import(string file) => CreateStandardDb(Path.GetFileNameWithoutExtension(file));
+            public ViewModel RenameDb(ViewModel db, string newname)
+            {
+                var file = Path.Combine(RootFolderDbs, newname + StandardDb.Extension);
+                db.Dispose();
+                File.Move(db.Path, file);
+                var renamed = StandardDb.Create(file, new eDatatypes[0]);
+                AllDBs[AllDBs.IndexOf(db)] = renamed;
+                return renamed;
+            }
+            public bool Delete(ViewModel db)
+            {
+                db.Dispose();
+                File.Delete(db.Path);
+                return AllDBs.Remove(db);
+            }
+            public void UpdateDBsInfo() { }
+
+            public string FilenameInData(string file) => File.Exists(file) ? file : null;
+            public string CopyFile(string file, string destfolder, bool overwrite, bool create_folder)
+            {
+                var dest = Path.Combine(Directory.CreateDirectory(destfolder).FullName, Path.GetFileName(file));
+                File.Copy(file, dest, overwrite);
+                return dest;
+            }
+            public string CreateFileName(string name, string subfolder, bool create_folder) =>
+                Path.Combine(Directory.CreateDirectory(Path.Combine(RootFolder, subfolder)).FullName, name);
+            public void BroadcastNewFile(string file) { }
+            public long GetFileSize(string file) => File.Exists(file) ? new FileInfo(file).Length : -1;
+            public ViewModel GetMapCache(string mapname) => null;
+            public string GetMapCacheName(string mapname, out long size) { size = -1; return null; }
+            public SQLiteConnectionEx OpenNewSqliteDb(string file, bool readOnly) => new SQLiteConnectionEx(file, readOnly);
+            public bool GetDirExist(string folder, bool create_if_not_exist) => (create_if_not_exist ? Directory.CreateDirectory(folder) : new DirectoryInfo(folder)).Exists;
+            public bool DeleteFolder(string folder, bool recursive) { Directory.Delete(folder, recursive); return true; }
+            public List<string> GetFiles(string folder, string pattern, bool recursive) =>
+                Directory.GetFiles(folder, pattern, recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly).ToList();
+            public bool GetFileExists(string file) => File.Exists(file);
+            public void DeleteFile(string file) => File.Delete(file);
+            public void SetFileLastWriteTime(string file, DateTime time) => File.SetLastWriteTime(file, time);
+            public Task<Stream> GetReadFileStream(string file) => Task.FromResult<Stream>(File.OpenRead(file));
+            public Task<Stream> GetWriteFileStream(string file) => Task.FromResult<Stream>(File.Create(file));
+        }
+    }
+}

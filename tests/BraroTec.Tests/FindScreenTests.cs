@@ -1,0 +1,265 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using BraroTec.Find;
+using LanraVia;
+using LanraVia.Db;
+using LanraVia.Db.DefaultDbs;
+using LanraVia.Geo;
+using LanraVia.Localization;
+using LanraVia.Packages;
+using LanraVia.Portal;
+using SQLite;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+using static LanraVia.Db.EnumsConsts;
+
+namespace BraroTec.Tests
+{
+    /// <summary>
+    /// The find screen as the start page opens it (FindPage with its tabs), searching the web services stand-in.
+    /// </summary>
+    [Collection("WebServices")]
+    public class FindScreenTests : IDisposable
+    {
+        static readonly Coordinate Offenbach = new Coordinate(50.1006, 8.7665);
+        readonly string _folder = Directory.CreateTempSubdirectory("findscreen").FullName;
+        readonly FolderData _data;
+
+        public FindScreenTests()
+        {
+            Forms.Init();
+            Headless.Answers.Clear();
+            App.Settings = new DictSettings { GpsActive = false, CursorLocation = Offenbach, FindRadiusMeter = 50000 };
+            App.AllMyData = _data = new FolderData(_folder);
+            App.HelperOS = StartPageTests.Platform.Create<IHelperOS>(("IsConnectedInternet", true), ("GetFreeStorageSpaceMB", 100000L));
+            App.GpsListener = StartPageTests.Platform.Create<LanraVia.Gps.IGpsListener>(("MyLocation", new CurrentLocation(App.Settings)));
+        }
+
+        public void Dispose()
+        {
+            _data.AllDBs.ForEach(db => db.Dispose());
+            Directory.Delete(_folder, true);
+        }
+
+        /// <summary>The Find page on screen with the tab of the given index current.</summary>
+        static Page OpenTab(int tab)
+        {
+            var find = new FindPage();
+            Application.Current = new Application { MainPage = new NavigationPage(find) };
+            Headless.Show(Application.Current.MainPage);
+            find.CurrentPage = find.Children[tab];
+            return find.CurrentPage;
+        }
+
+        static void Search(Page tab, string text)
+        {
+            Descendants(tab).OfType<Entry>().First().Text = text;
+            Click(Descendants(tab).OfType<Button>().First(b => b.Text == AppResources.TextFind));
+        }
+
+        static Task<List<IMarkEx>> Hits(Page tab) => Until(() => Items<IMarkEx>(Descendants(tab).OfType<ListView>().First()) is var l && l.Count > 0 ? l : null);
+
+        [Fact]
+        public async Task AddressSearchAroundCursorListsPlacesByDistance()
+        {
+            App.Settings.FindRegionFilter = eSearchRegion.RadiusAroundMapCursor;
+            var tab = OpenTab(0);
+            Search(tab, "am Main");
+
+            var hits = await Hits(tab);
+            Assert.Equal(new[] { "Offenbach am Main", "Frankfurt am Main" }, hits.Select(h => h.Mark.Name));
+            Assert.True(hits[0].Vector.Distance < hits[1].Vector.Distance);
+        }
+
+        [Fact]
+        public async Task EmptyAddressSearchAsksForText()
+        {
+            var tab = OpenTab(0);
+            Search(tab, "");
+
+            await Until(() => Descendants(tab).OfType<Label>().Any(l => l.Text == AppResources.FindSpecFilter));
+            Assert.Null(Descendants(tab).OfType<ListView>().First().ItemsSource);
+        }
+
+        [Fact]
+        public async Task ChosenRadiusIsStored()
+        {
+            var tab = OpenTab(0);
+            Headless.Answers.Enqueue(Units.ToStringDist(5000));
+            Click(Descendants(tab).OfType<Button>().First(b => b.Text == "Radius"));
+
+            await Until(() => App.Settings.FindRadiusMeter == 5000);
+        }
+
+        [Fact]
+        public async Task DatabaseSearchFindsWaypointByName()
+        {
+            var db = _data.ActiveDb;
+            foreach (var name in new[] { "Old oak", "Birch" })
+                db.SaveMark(new Waypoint { Name = name, IdCat = db.NewItemCategorieId(eDatatypes.Waypoint) });
+            var tab = OpenTab(1);
+            Search(tab, "oak");
+
+            Assert.Equal("Old oak", (await Hits(tab)).Single().Mark.Name);
+        }
+
+        [Fact]
+        public async Task OnlinePoiSearchListsHotelsAroundCursor()
+        {
+            App.Settings.CursorLocation = new Coordinate(52.52, 13.405);
+            App.Settings.FindRadiusMeter = 5000;
+            App.Settings.OnlineSearchPortalServer = (int)OnlinePortal.eServer.OSM_Pois;
+            var tab = OpenTab(2);
+            Search(tab, "");
+
+            var hits = await Hits(tab);
+            Assert.Contains(hits, h => h.Mark.Name == "Hotel Adlon");
+            Assert.DoesNotContain(hits, h => h.Mark.Name.StartsWith("Aral"));
+        }
+
+        [Fact]
+        public async Task HitShownInMapIsQueuedForMapPage()
+        {
+            App.Settings.FindRegionFilter = eSearchRegion.World;
+            var tab = (FindControl)OpenTab(0);
+            Search(tab, "Offenbach");
+            var list = Descendants(tab).OfType<ListView>().First();
+            var hit = (await Hits(tab)).Single();
+            list.SelectedItem = hit;
+            list.NotifyItemTapped(hit);
+
+            var queue = typeof(Maps.MapPage).GetField("_showThisMark", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            ((IMenuItemController)tab.ToolbarItems.First(t => t.Text == AppResources.TextShowInMap)).Activate();
+            await Until(() => queue.GetValue(null) is List<IMarkEx> q && q.Contains(hit) || ((NavigationPage)Application.Current.MainPage).CurrentPage is Maps.MapPage);
+        }
+
+        [Fact]
+        public async Task PackageDownloadsInstallsAndDeletes()
+        {
+            var page = new ContentPage();
+            Application.Current = new Application { MainPage = new NavigationPage(page) };
+            var packages = new PackagesControl(page);
+            Headless.Show(Application.Current.MainPage);
+            packages.InitView();
+            var list = Descendants(packages).OfType<ListView>().First();
+            var file = (await Until(() => Items<QvFiles.File>(list).FirstOrDefault(f => f.Name == "Testland")));
+            Assert.Equal(PackageManager.eNewPackageStatus.NEW, file.VersionInfo);
+
+            Headless.Answers.Enqueue("Download");               // confirm the download
+            Headless.Answers.Enqueue(AppResources.DialogYes);   // the package's info text
+            list.SelectedItem = file;
+            list.NotifyItemTapped(file);
+            await Until(() => file.VersionInfo == PackageManager.eNewPackageStatus.INSTALLED);
+            Assert.NotNull(_data.ActiveDb.GetConenction().Table<MapItem>().FirstOrDefault());
+
+            Headless.Answers.Enqueue(AppResources.AppBarDeleteButtonText);
+            Headless.Answers.Enqueue(AppResources.DialogYes);
+            list.NotifyItemTapped(file);
+            await Until(() => file.VersionInfo == PackageManager.eNewPackageStatus.NEW);
+            Assert.False(Directory.Exists(Path.Combine(_data.RootFolderPackages, "Testland")));
+        }
+
+        static void Click(Button button) => ((IButtonController)button).SendClicked();
+        static List<T> Items<T>(ListView list) => (list.ItemsSource as IEnumerable)?.OfType<T>().ToList() ?? new List<T>();
+        static IEnumerable<Element> Descendants(Element root) =>
+            ((IElementController)root).LogicalChildren.SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
+        static async Task<T> Until<T>(Func<T> value)
+        {
+            for (int i = 0; i < 500; i++)
+            {
+                var v = value();
+                if (v is bool b ? b : v != null)
+                    return v;
+                await Task.Delay(20);
+            }
+            throw new TimeoutException();
+        }
+
+        class DictSettings : AppSettings
+        {
+            readonly Dictionary<string, object> _store = new Dictionary<string, object>();
+            T Get<T>(string key, T defaultValue) => _store.TryGetValue(key, out var v) ? (T)v : defaultValue;
+
+            public override void AddOrUpdateValue(string key, string value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, int value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, bool value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, float value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, double value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, DateTime value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, Coordinate value) => _store[key] = value;
+            public override string GetValueOrDefault(string key, string defaultValue) => Get(key, defaultValue);
+            public override int GetValueOrDefault(string key, int defaultValue) => Get(key, defaultValue);
+            public override bool GetValueOrDefault(string key, bool defaultValue) => Get(key, defaultValue);
+            public override float GetValueOrDefault(string key, float defaultValue) => Get(key, defaultValue);
+            public override double GetValueOrDefault(string key, double defaultValue) => Get(key, defaultValue);
+            public override DateTime GetValueOrDefault(string key, DateTime defaultValue) => Get(key, defaultValue);
+            public override Coordinate GetValueOrDefault(string key, Coordinate defaultValue) => Get(key, defaultValue);
+        }
+
+        /// <summary>The app's data folder in a temp folder with one database, as the platform head keeps it.</summary>
+        class FolderData : IAllDatatabases
+        {
+            public FolderData(string root)
+            {
+                RootFolder = root;
+                ActiveDb = CreateStandardDb("MyData", StandardDb.Tables(DbType.MyData));
+            }
+
+            public List<ViewModel> AllDBs { get; } = new List<ViewModel>();
+            public ViewModel ActiveDb { get; set; }
+            public ViewModel SelectedDb { get; set; }
+            public Categorie SelectedCat { get; set; }
+            public ViewModel GpsOnlineLogs => null;
+            public ViewModel SharedLocations => null;
+            public string RootFolder { get; }
+            public string RootFolderDbs => Directory.CreateDirectory(Path.Combine(RootFolder, "Databases")).FullName;
+            public string RootFolderGpx => Path.Combine(RootFolder, "GPX");
+            public string RootFolderMaps => Path.Combine(RootFolder, "Maps");
+            public string RootFolderPic => Path.Combine(RootFolder, "Pictures");
+            public string RootFolderRouting => Path.Combine(RootFolder, "Routing");
+            public string RootFolderPackages => Path.Combine(RootFolder, "Packages");
+            public string DownloadDir => Path.Combine(RootFolder, "Download");
+
+            public List<string> AllDBsNames() => AllDBs.Select(db => db.Name.ToLower()).ToList();
+            public ViewModel CreateStandardDb(string name, params eDatatypes[] tables)
+            {
+                var db = StandardDb.Create(Path.Combine(RootFolderDbs, name + StandardDb.Extension), tables);
+                AllDBs.Add(db);
+                return db;
+            }
+            public ViewModel Import(string file) => CreateStandardDb(Path.GetFileNameWithoutExtension(file));
+            public ViewModel RenameDb(ViewModel db, string newname) => null;
+            public bool Delete(ViewModel db) => false;
+            public void UpdateDBsInfo() { }
+            public string FilenameInData(string file) => File.Exists(file) ? file : null;
+            public string CopyFile(string file, string destfolder, bool overwrite, bool create_folder)
+            {
+                var dest = Path.Combine(Directory.CreateDirectory(destfolder).FullName, Path.GetFileName(file));
+                File.Copy(file, dest, overwrite);
+                return dest;
+            }
+            public string CreateFileName(string name, string subfolder, bool create_folder) =>
+                Path.Combine(Directory.CreateDirectory(Path.Combine(RootFolder, subfolder)).FullName, name);
+            public void BroadcastNewFile(string file) { }
+            public long GetFileSize(string file) => File.Exists(file) ? new FileInfo(file).Length : -1;
+            public ViewModel GetMapCache(string mapname) => null;
+            public string GetMapCacheName(string mapname, out long size) { size = -1; return null; }
+            public SQLiteConnectionEx OpenNewSqliteDb(string file, bool readOnly) => new SQLiteConnectionEx(file, readOnly);
+            public bool GetDirExist(string folder, bool create_if_not_exist) => (create_if_not_exist ? Directory.CreateDirectory(folder) : new DirectoryInfo(folder)).Exists;
+            public bool DeleteFolder(string folder, bool recursive) { Directory.Delete(folder, recursive); return true; }
+            public List<string> GetFiles(string folder, string pattern, bool recursive) =>
+                Directory.GetFiles(folder, pattern, recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly).ToList();
+            public bool GetFileExists(string file) => File.Exists(file);
+            public void DeleteFile(string file) => File.Delete(file);
+            public void SetFileLastWriteTime(string file, DateTime time) => File.SetLastWriteTime(file, time);
+            public Task<Stream> GetReadFileStream(string file) => Task.FromResult<Stream>(File.OpenRead(file));
+            public Task<Stream> GetWriteFileStream(string file) => Task.FromResult<Stream>(File.Create(file));
+        }
+    }
+}

@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using BraroTec.Helper;
+using LanraVia;
+using LanraVia.Db;
+using LanraVia.Geo;
+using LanraVia.Localization;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+namespace BraroTec.Tests
+{
+    public class StartPageTests
+    {
+        /// <summary>AppSettings over a plain dictionary, as the platform's store would hold them.</summary>
+        class DictSettings : AppSettings
+        {
+            readonly Dictionary<string, object> _store = new Dictionary<string, object>();
+            T Get<T>(string key, T defaultValue) => _store.TryGetValue(key, out var v) ? (T)v : defaultValue;
+
+            public override void AddOrUpdateValue(string key, string value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, int value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, bool value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, float value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, double value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, DateTime value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, Coordinate value) => _store[key] = value;
+            public override string GetValueOrDefault(string key, string defaultValue) => Get(key, defaultValue);
+            public override int GetValueOrDefault(string key, int defaultValue) => Get(key, defaultValue);
+            public override bool GetValueOrDefault(string key, bool defaultValue) => Get(key, defaultValue);
+            public override float GetValueOrDefault(string key, float defaultValue) => Get(key, defaultValue);
+            public override double GetValueOrDefault(string key, double defaultValue) => Get(key, defaultValue);
+            public override DateTime GetValueOrDefault(string key, DateTime defaultValue) => Get(key, defaultValue);
+            public override Coordinate GetValueOrDefault(string key, Coordinate defaultValue) => Get(key, defaultValue);
+        }
+
+        /// <summary>The platform's services (IHelperOS, IAllDatatabases): named properties answer the given values, the rest defaults.</summary>
+        public class Platform : DispatchProxy
+        {
+            public Dictionary<string, object> Values = new Dictionary<string, object>();
+
+            public static T Create<T>(params (string, object)[] values)
+            {
+                var proxy = DispatchProxy.Create<T, Platform>();
+                foreach (var (name, value) in values)
+                    ((Platform)(object)proxy).Values[name] = value;
+                return proxy;
+            }
+
+            protected override object Invoke(MethodInfo method, object[] args)
+            {
+                var name = method.Name.StartsWith("get_") ? method.Name.Substring(4) : method.Name;
+                if (Values.TryGetValue(name, out var v))
+                    return v;
+                return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+            }
+        }
+
+        static void StartServices()
+        {
+            Forms.Init();
+            Headless.Answers.Clear();
+            PlatformDependant.ApplicationTitle = "QuoVadis X Mobile";
+            PlatformDependant.FileSuffix = "garrarel";
+            PlatformDependant.BackcolorHex = "888E82";
+            PlatformDependant.Readme = "readme_garrarel_a3.txt";
+            App.Settings = new DictSettings();
+            App.HelperOS = Platform.Create<IHelperOS>(("AssemblyVersions", "BraroTec 1.0"), ("StorageInfo", "Free: 1000 MB"), ("AlternateStorageRoot", ""));
+            App.AllMyData = Platform.Create<IAllDatatabases>(("RootFolder", "/data"));
+        }
+
+        /// <summary>The start as the head runs it: the app with the tile page on screen.</summary>
+        static App StartApp()
+        {
+            StartServices();
+            return new App(App.AllMyData, App.Settings, App.HelperOS, null, null);
+        }
+
+        static IEnumerable<Element> All(Element root) =>
+            new[] { root }.Concat(((IElementController)root).LogicalChildren.SelectMany(All));
+
+        static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 200 && !condition(); i++)
+                Thread.Sleep(10);
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public void Settings_NewDistanceUnits_AreStoredAndFormatDistances()
+        {
+            StartServices();
+            Units.Init(App.Settings.Units);
+            var page = new MainSettingsPage();
+            var picker = All(page).OfType<Picker>().Single(p => p.Items.Contains(nameof(Units.eUnits.yard_mile)));
+
+            picker.SelectedIndex = picker.Items.IndexOf(nameof(Units.eUnits.yard_mile));
+
+            Assert.Equal(Units.eUnits.yard_mile, App.Settings.Units);
+            Assert.Equal("1.00 mi", Units.ToStringDist(1609.344));
+        }
+
+        [Fact]
+        public void HelpTile_Wiki_OpensTheManualInTheCurrentLanguage()
+        {
+            var app = StartApp();
+            var help = All(app.MainPage).OfType<Button>().Single(b => b.Text == AppResources.HelpPageTitle);
+            Headless.Answers.Enqueue("Wiki");
+
+            ((IButtonController)help).SendClicked();
+
+            WaitFor(() => Headless.OpenedUrls.Any(u => u.Contains("id=" + AppResources.ResourceLanguage + ":start")));
+        }
+
+        [Fact]
+        public void MenuInfo_ShowsReadmeWithTitleAndVersions()
+        {
+            var app = StartApp();
+            var start = ((NavigationPage)app.MainPage).CurrentPage;
+            int shown = Headless.Dialogs.Count;
+            Headless.Answers.Enqueue("Info");
+
+            ((IMenuItemController)start.ToolbarItems.Single()).Activate();
+
+            WaitFor(() => Headless.Dialogs.Skip(shown).Any(d => d.Title == "Info"));
+            var info = Headless.Dialogs.Skip(shown).Last(d => d.Title == "Info").Message;
+            Assert.StartsWith("BraroTec 1.0", info);
+            Assert.Contains("QuoVadis X Mobile\n", info.Replace("\r", ""));
+            Assert.Contains("GPS maps and navigation", info);
+            Assert.EndsWith("Free: 1000 MB", info);
+        }
+
+        [Fact]
+        public void Flyout_MenuEntriesOpenTheirPages()
+        {
+            StartServices();
+            var flyout = new MainPageMasterDetail();
+            var entries = All(flyout.Flyout).OfType<LabelButtonEx>().ToList();
+            Page Open(string text)
+            {
+                ((IButtonController)entries.Single(b => b.Text == text)).SendClicked();
+                return ((NavigationPage)flyout.Detail).CurrentPage;
+            }
+
+            Assert.IsType<Maps.MapPage>(((NavigationPage)flyout.Detail).CurrentPage);
+            Assert.IsType<MainSettingsPage>(Open(AppResources.MainSettingsPageTitle));
+            Assert.IsType<Db.NewImportPage>(Open(AppResources.Import));
+            Assert.IsType<License.HelpPage>(Open(AppResources.HelpPageTitle));
+            Assert.IsType<Maps.MapPage>(Open(AppResources.MapPageTitle));
+            Assert.Equal(PageIds.MapPage, flyout.CurrentPageId);
+        }
+
+        [Fact]
+        public void TaskSlider_ShowsItsTabsAndOpensTheLastOne()
+        {
+            StartServices();
+            App.Settings.LastBottomMenu = "Dashboard";
+            var slider = new Tasks.TaskSlider();
+
+            Assert.True(slider.ToggleShowOrHide());
+
+            var tabs = All(All(slider).OfType<TabControl>().First()).OfType<ImageButtonEx>().ToList();
+            Assert.Equal(8, tabs.Count);
+            Assert.Equal(new[] { 7 }, tabs.Select((t, i) => t.Selected ? i : -1).Where(i => i >= 0));
+        }
+    }
+}
