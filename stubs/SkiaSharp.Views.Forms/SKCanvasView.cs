@@ -18,11 +18,6 @@ namespace SkiaSharp.Views.Forms
 		public bool EnableTouchEvents { get; set; }
 
 		/// <summary>
-		/// Size in pixels of the last painted surface.
-		/// </summary>
-		public SKSize CanvasSize { get; private set; }
-
-		/// <summary>
 		/// Paints the view again at its current size; without a size there is nothing to paint.
 		/// </summary>
 		public void InvalidateSurface()
@@ -42,7 +37,6 @@ namespace SkiaSharp.Views.Forms
 
 				using (var surface = SKSurface.Create(info, _screen.GetPixels(), _screen.RowBytes))
 				{
-					CanvasSize = new SKSize(w, h);
 					OnPaintSurface(new SKPaintSurfaceEventArgs(surface, info));
 					surface.Canvas.Flush();
 				}

@@ -156,6 +156,46 @@ namespace BraroTec.Tests
             Assert.Single(Items<IMark>(records), m => m.Name == "Well");
         }
 
+        [Fact]
+        public async Task ImportsGpxFileIntoTable()
+        {
+            var import = Directory.CreateDirectory(Path.Combine(_folder, "Import")).FullName;
+            File.WriteAllText(Path.Combine(import, "walk.gpx"), "<?xml version=\"1.0\"?><gpx version=\"1.1\" creator=\"t\" xmlns=\"http://www.topografix.com/GPX/1/1\">"
+                + "<wpt lat=\"47.1\" lon=\"11.2\"><name>Spring</name></wpt><wpt lat=\"47.2\" lon=\"11.3\"><name>Bridge</name></wpt></gpx>");
+            App.Settings = new MemorySettings { LastImportPath = import };
+            App.HelperOS = FolderOS.Create();
+            var records = OpenTab(AppResources.TextDbWps);
+
+            Headless.Answers.Enqueue("Import");
+            Tap("Menu");
+            var files = await Until(() => Top as FilesPage);
+            var list = Lists(files).Single();
+            ((IListViewController)list).NotifyRowTapped(0, Items<object>(list).Count - 1, null);
+            ((IButtonController)Buttons(files).First(b => b.Text == "Start Import")).SendClicked();
+
+            await Until(() => _data.ActiveDb.FindFirstMark("Bridge", eDatatypes.Waypoint));
+            Assert.Equal(2, _data.ActiveDb.GetCategorieRecords(eDatatypes.Waypoint, _data.ActiveDb.NewItemCategorieId(eDatatypes.Waypoint)).Count);
+        }
+
+        [Fact]
+        public async Task ExportsSelectedRecordsAsGpx()
+        {
+            App.Settings = new MemorySettings { ExportDest = (int)LanraVia.Declares.Clouds.eExportDest.file };
+            var records = OpenTab(AppResources.TextDbWps, "Spring", "Bridge");
+            Headless.Answers.Enqueue(AppResources.SelectAll);
+            Tap("Menu");
+            await Until(() => _page.ToolbarItems.Any(t => t.Text == AppResources.AppBarDeleteButtonText));
+
+            Headless.Answers.Enqueue("Export");
+            Tap("Menu");
+            var files = await Until(() => Top as FilesPage);
+            ((IButtonController)Buttons(files).First(b => b.Text == "Start Export")).SendClicked();
+
+            var gpx = await Until(() => Directory.Exists(_data.RootFolderGpx) ? Directory.GetFiles(_data.RootFolderGpx, "*.gpx").SingleOrDefault() : null);
+            using (var stream = File.OpenRead(gpx))
+                Assert.Equal(new[] { "Bridge", "Spring" }, new LanraVia.Xml.Gpx.Gpx(stream).Marks.Select(m => m.Mark.Name).OrderBy(n => n));
+        }
+
         /// <summary>
         /// Shows the tab of a datatype with the given waypoints in its first table; returns its record list.
         /// </summary>
@@ -209,6 +249,50 @@ namespace BraroTec.Tests
         }
 
         /// <summary>
+        /// The settings store of the platform, in memory.
+        /// </summary>
+        class MemorySettings : LanraVia.AppSettings
+        {
+            readonly Dictionary<string, object> _values = new Dictionary<string, object>();
+            T Get<T>(string key, T value) => _values.TryGetValue(key, out var v) ? (T)v : value;
+            public override void AddOrUpdateValue(string key, string value) => _values[key] = value;
+            public override void AddOrUpdateValue(string key, int value) => _values[key] = value;
+            public override void AddOrUpdateValue(string key, bool value) => _values[key] = value;
+            public override void AddOrUpdateValue(string key, float value) => _values[key] = value;
+            public override void AddOrUpdateValue(string key, double value) => _values[key] = value;
+            public override void AddOrUpdateValue(string key, DateTime value) => _values[key] = value;
+            public override void AddOrUpdateValue(string key, LanraVia.Geo.Coordinate value) => _values[key] = value;
+            public override string GetValueOrDefault(string key, string value) => Get(key, value);
+            public override int GetValueOrDefault(string key, int value) => Get(key, value);
+            public override bool GetValueOrDefault(string key, bool value) => Get(key, value);
+            public override float GetValueOrDefault(string key, float value) => Get(key, value);
+            public override double GetValueOrDefault(string key, double value) => Get(key, value);
+            public override DateTime GetValueOrDefault(string key, DateTime value) => Get(key, value);
+            public override LanraVia.Geo.Coordinate GetValueOrDefault(string key, LanraVia.Geo.Coordinate value) => Get(key, value);
+        }
+
+        /// <summary>
+        /// The platform's file listing (IHelperOS.GetFileList) over the real folders; other members answer defaults.
+        /// </summary>
+        public class FolderOS : System.Reflection.DispatchProxy
+        {
+            public static LanraVia.IHelperOS Create() => Create<LanraVia.IHelperOS, FolderOS>();
+
+            protected override object Invoke(System.Reflection.MethodInfo method, object[] args)
+            {
+                if (method.Name == nameof(LanraVia.IHelperOS.GetFileList))
+                {
+                    var folder = (string)args[0];
+                    if ((bool)args[1])
+                        return Directory.GetDirectories(folder).Select(Path.GetFileName).ToArray();
+                    var filter = args[2] as List<string>;
+                    return Directory.GetFiles(folder).Where(f => filter == null || filter.Contains(Path.GetExtension(f).ToLowerInvariant())).Select(Path.GetFileName).ToArray();
+                }
+                return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+            }
+        }
+
+        /// <summary>
         /// The app's data folder in a temp folder with one database, as the platform head keeps it.
         /// </summary>
         class FolderData : IAllDatatabases
@@ -225,6 +309,8 @@ namespace BraroTec.Tests
             public Categorie SelectedCat { get; set; }
             public ViewModel GpsOnlineLogs => null;
             public ViewModel SharedLocations => null;
+            public ViewModel OnlineMapsAndPois => null;
+            public void Dispose() => AllDBs.ForEach(db => db.Dispose());
             public string RootFolder { get; }
             public string RootFolderDbs => Directory.CreateDirectory(Path.Combine(RootFolder, "Databases")).FullName;
             public string RootFolderGpx => Path.Combine(RootFolder, "GPX");

@@ -122,48 +122,60 @@ namespace BraroTec.Tests
             Assert.DoesNotContain(hits, h => h.Mark.Name.StartsWith("Aral"));
         }
 
-        [Fact]
-        public async Task HitShownInMapIsQueuedForMapPage()
+        /// <summary>Finds Offenbach anywhere, taps the hit and chooses the toolbar action.</summary>
+        static async Task<IMarkEx> ActOnHit(string action)
         {
             App.Settings.FindRegionFilter = eSearchRegion.World;
-            var tab = (FindControl)OpenTab(0);
+            var tab = OpenTab(0);
             Search(tab, "Offenbach");
-            var list = Descendants(tab).OfType<ListView>().First();
             var hit = (await Hits(tab)).Single();
-            list.SelectedItem = hit;
-            list.NotifyItemTapped(hit);
+            Tap(Descendants(tab).OfType<ListView>().First(), hit);
+            ((IMenuItemController)((Page)tab.Parent).ToolbarItems.First(t => t.Text == action)).Activate();
+            return hit;
+        }
 
-            var queue = typeof(Maps.MapPage).GetField("_showThisMark", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            ((IMenuItemController)tab.ToolbarItems.First(t => t.Text == AppResources.TextShowInMap)).Activate();
-            await Until(() => queue.GetValue(null) is List<IMarkEx> q && q.Contains(hit) || ((NavigationPage)Application.Current.MainPage).CurrentPage is Maps.MapPage);
+        static Page Top => ((NavigationPage)Application.Current.MainPage).CurrentPage;
+
+        [Fact]
+        public async Task HitShownInMapOpensTheMapWithIt()
+        {
+            var hit = await ActOnHit(AppResources.TextShowInMap);
+
+            await Until(() => Top is Maps.MapPage);
+            Assert.Contains(hit, Maps.MapPage.GetLoadedMarks(eDatatypes.Waypoint));
+        }
+
+        [Fact]
+        public async Task HitInfoOpensTheMarkEditor()
+        {
+            await ActOnHit("Info");
+
+            var editor = await Until(() => Top as Db.MarkInfoPage);
+            Assert.Equal("Offenbach am Main", editor.Title);
         }
 
         [Fact]
         public async Task PackageDownloadsInstallsAndDeletes()
         {
-            var page = new ContentPage();
-            Application.Current = new Application { MainPage = new NavigationPage(page) };
-            var packages = new PackagesControl(page);
-            Headless.Show(Application.Current.MainPage);
-            packages.InitView();
+            var packages = (PackagesControl)OpenTab(3);
             var list = Descendants(packages).OfType<ListView>().First();
             var file = (await Until(() => Items<QvFiles.File>(list).FirstOrDefault(f => f.Name == "Testland")));
             Assert.Equal(PackageManager.eNewPackageStatus.NEW, file.VersionInfo);
 
             Headless.Answers.Enqueue("Download");               // confirm the download
             Headless.Answers.Enqueue(AppResources.DialogYes);   // the package's info text
-            list.SelectedItem = file;
-            list.NotifyItemTapped(file);
+            Tap(list, file);
             await Until(() => file.VersionInfo == PackageManager.eNewPackageStatus.INSTALLED);
             Assert.NotNull(_data.ActiveDb.GetConenction().Table<MapItem>().FirstOrDefault());
 
             Headless.Answers.Enqueue(AppResources.AppBarDeleteButtonText);
             Headless.Answers.Enqueue(AppResources.DialogYes);
-            list.NotifyItemTapped(file);
+            Tap(list, file);
             await Until(() => file.VersionInfo == PackageManager.eNewPackageStatus.NEW);
             Assert.False(Directory.Exists(Path.Combine(_data.RootFolderPackages, "Testland")));
         }
 
+        static void Tap(ListView list, object item) => list.NotifyRowTapped(Items<object>(list).IndexOf(item), null);
         static void Click(Button button) => ((IButtonController)button).SendClicked();
         static List<T> Items<T>(ListView list) => (list.ItemsSource as IEnumerable)?.OfType<T>().ToList() ?? new List<T>();
         static IEnumerable<Element> Descendants(Element root) =>
@@ -217,6 +229,8 @@ namespace BraroTec.Tests
             public Categorie SelectedCat { get; set; }
             public ViewModel GpsOnlineLogs => null;
             public ViewModel SharedLocations => null;
+            public ViewModel OnlineMapsAndPois => null;
+            public void Dispose() => AllDBs.ForEach(db => db.Dispose());
             public string RootFolder { get; }
             public string RootFolderDbs => Directory.CreateDirectory(Path.Combine(RootFolder, "Databases")).FullName;
             public string RootFolderGpx => Path.Combine(RootFolder, "GPX");

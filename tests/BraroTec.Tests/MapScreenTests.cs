@@ -9,6 +9,7 @@ using BraroTec.Db;
 using BraroTec.Maps;
 using LanraVia;
 using LanraVia.Db;
+using LanraVia.Db.DefaultDbs;
 using LanraVia.Db.Style;
 using LanraVia.Geo;
 using LanraVia.Gps;
@@ -72,14 +73,6 @@ namespace BraroTec.Tests
             }
         }
 
-        class Gps : IGpsListener
-        {
-            public CurrentLocation MyLocation { get; set; }
-            public bool GpsActive { get; set; } = true;
-            public bool IsSimulating { get; set; }
-            public void SimulatorNewLocation(Coordinate location) => MyLocation.Location = location;
-        }
-
         static readonly Coordinate Center = new Coordinate(47.0, 11.0);
         readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mapscreen-" + Guid.NewGuid().ToString("N"))).FullName;
         ViewModel _db, _logs;
@@ -124,9 +117,9 @@ namespace BraroTec.Tests
             var track = new Track { Name = "Walk", Visible = true };
             _db.SetDefaultCategorieIfNull(track);
             _db.SaveMark(track);
-            App.AllMyData = Platform.Create<IAllDatatabases>(("AllDBs", new List<ViewModel> { _db }), ("ActiveDb", _db), ("GpsOnlineLogs", _logs), ("RootFolder", _folder));
+            App.AllMyData = Platform.Create<IAllDatatabases>(("AllDBs", new List<ViewModel> { _db }), ("ActiveDb", _db), ("GpsOnlineLogs", _logs), ("RootFolder", _folder), ("GetFiles", new List<string>()));
             App.HelperOS = Platform.Create<IHelperOS>();
-            App.GpsListener = new Gps { MyLocation = new CurrentLocation(App.Settings) };
+            App.GpsListener = Platform.Create<IGpsListener>(("MyLocation", new CurrentLocation(App.Settings) { Viewmodel = _logs }), ("GpsActive", true));
             App.NaviHelper = new ActiveNavi(App.Settings, _logs);
 
             // one map page per process, as in the app: start each test with a new one
@@ -151,6 +144,9 @@ namespace BraroTec.Tests
             throw new TimeoutException();
         }
 
+        static IEnumerable<Element> All(Element root) =>
+            new[] { root }.Concat(((IElementController)root).LogicalChildren.SelectMany(All));
+
         static T Field<T>(object owner, string name) =>
             (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
 
@@ -168,7 +164,7 @@ namespace BraroTec.Tests
         /// <summary>The route options dialog: OK once the route is calculated.</summary>
         static async Task ConfirmRouteOptions()
         {
-            var ok = await Until(() => (Modal as ContentPage)?.Content.LogicalDescendants().OfType<Button>().FirstOrDefault(b => b.Text == AppResources.DialogOk && b.IsEnabled));
+            var ok = await Until(() => (Modal as ContentPage)?.Content is View v ? All(v).OfType<Button>().FirstOrDefault(b => b.Text == AppResources.DialogOk && b.IsEnabled) : null);
             ((IButtonController)ok).SendClicked();
             await Until(() => Modal == null);
         }
@@ -178,10 +174,10 @@ namespace BraroTec.Tests
         {
             await OpenMap();
 
-            Assert.Equal("Hut", MapPage.GetLoadedMarks(EnumsConsts.eDatatypes.Waypoint, true).Single().Mark.Name);
-            Assert.Equal("Walk", MapPage.GetLoadedMarks(EnumsConsts.eDatatypes.Track, true).Single().Mark.Name);
+            Assert.Equal("Hut", MapPage.GetLoadedMarks(EnumsConsts.eDatatypes.Waypoint, false).Single().Mark.Name);
+            Assert.Equal("Walk", MapPage.GetLoadedMarks(EnumsConsts.eDatatypes.Track, false).Single().Mark.Name);
             Assert.True(Coordinate.IsCoordinatesClose(Center, MapPage.MapControl.Center));
-            var canvas = MapPage.MapControl.UIControl.LogicalDescendants().OfType<SKCanvasView>().Single();
+            var canvas = All(MapPage.MapControl.UIControl).OfType<SKCanvasView>().Single();
             canvas.Layout(new Rectangle(0, 0, 400, 600));
             using (var picture = canvas.Snapshot())
                 Assert.True(picture.Pixels.Distinct().Count() > 1);
@@ -246,7 +242,7 @@ namespace BraroTec.Tests
             await editor.SaveChangesIfNessecary(true);
 
             var route = (Route)_db.FindFirstMark("Cursor Route", EnumsConsts.eDatatypes.Route);
-            Assert.Equal(3, _db.GetRouteWaypoints(route).Count);
+            await Until(() => _db.GetRouteWaypoints(route).Count == 3);
             await Until(() => !cursorInfo.Routemode);
         }
 
@@ -284,15 +280,15 @@ namespace BraroTec.Tests
             typeof(CursorInfoControl).GetMethod("btnGoto_Clicked", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(Field<CursorInfoControl>(map, "_cursorInfo"), new object[] { null, EventArgs.Empty });
             await ConfirmRouteOptions();
-            Assert.True(App.NaviHelper.IsNavigating);
+            await Until(() => App.NaviHelper.IsNavigating);
             var navi = App.NaviHelper.ActiveRoute.Navi;
             Assert.IsType<NaviOffroad>(navi);
             double start = navi.ProcessNewLocation(App.GpsListener.MyLocation.Location).DestDistMeter;
 
             Thread.Sleep(800); // fixes closer than 750 ms apart are not passed on
-            Fix(47.0, 11.05);
+            Fix(47.0, 11.08);
 
-            await Until(() => navi.Status.DestDistMeter < start * 0.6);
+            await Until(() => navi.Status.DestDistMeter < start * 0.5);
         }
     }
 }

@@ -69,7 +69,7 @@ namespace BraroTec.Tests
             PlatformDependant.BackcolorHex = "888E82";
             PlatformDependant.Readme = "readme_garrarel_a3.txt";
             App.Settings = new DictSettings();
-            App.HelperOS = Platform.Create<IHelperOS>(("AssemblyVersions", "BraroTec 1.0"), ("StorageInfo", "Free: 1000 MB"), ("AlternateStorageRoot", ""));
+            App.HelperOS = Platform.Create<IHelperOS>(("AssemblyVersions", "BraroTec 1.0"), ("StorageInfo", "Free: 1000 MB"), ("AlternateStorageRoot", ""), ("GetFileList", new string[0]));
             App.AllMyData = Platform.Create<IAllDatatabases>(("RootFolder", "/data"));
         }
 

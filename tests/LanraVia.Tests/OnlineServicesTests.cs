@@ -156,6 +156,7 @@ namespace LanraVia.Tests
             public Categorie SelectedCat { get; set; }
             public ViewModel GpsOnlineLogs => null;
             public ViewModel SharedLocations => null;
+            public ViewModel OnlineMapsAndPois => null;
             public List<string> AllDBsNames() => new List<string> { _db.Name };
             public ViewModel CreateStandardDb(string name, params eDatatypes[] tables) => null;
             public ViewModel RenameDb(ViewModel db, string newname) => null;

@@ -260,6 +260,15 @@ namespace LanraVia
             return (flags & flag) != 0;
         }
 
+        /// <summary>
+        /// Adds the offset to each value (moves drawing coordinates).
+        /// </summary>
+        public static void Offset(this float[] values, float offset)
+        {
+            for (int i = 0; i < values.Length; i++)
+                values[i] += offset;
+        }
+
         public static bool IsFlagNotSet(this int flags, int flag)
         {
             return (flags & flag) == 0;

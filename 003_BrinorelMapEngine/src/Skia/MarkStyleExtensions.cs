@@ -88,6 +88,29 @@ namespace Brinorel.MapEngine.Skia
         }
 
         /// <summary>
+        /// Whether the line gets an outline (ToOutlineLineStyle).
+        /// </summary>
+        public static bool RenderOuterColor(this IMark mark)
+        {
+            return mark.ToOutlineLineStyle() != null;
+        }
+
+        /// <summary>
+        /// The name written along the line in Color1 with a white outline.
+        /// </summary>
+        public static SingleStyle ToLineLabelStyle(this IMark mark)
+        {
+            var style = mark as IMarkStyle;
+            return new SingleStyle
+            {
+                Flagstyle = SingleStyle.FLAG_LINETEXT,
+                Color = style?.Color1 ?? HelperX.ColorBlack,
+                Color2 = HelperX.ColorWhite,
+                Size = 10,
+            };
+        }
+
+        /// <summary>
         /// Direction arrows along the line, if the mark's style has arrows.
         /// </summary>
         public static SingleStyle ToArrowLineStyle(this IMark mark)

@@ -13,13 +13,10 @@ using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms;
 using LanraVia.Db;
 using LanraVia;
-using LanraVia.PlatformSpecific;
 using BraroTec;
 using LanmeTra.Db;
 using LanraVia.Navi;
 using Android.Views;
-using Android.Provider;
-using Android.App.Slices;
 using MR.Gestures.Android;
 
 
@@ -269,6 +266,7 @@ namespace LanmeTra
 #pragma warning restore
                 LanraVia.PlatformDependant.OS_Platform = LanraVia.PlatformDependant.OS.Androind;
                 LanraVia.PlatformDependant.AppNameShort = "GARRAREL-A";
+                LanraVia.PlatformDependant.IsQVM = true;
 
 
                 LanraVia.MyHttpClient.InitNative(new MyHttpClient.CreateHttpClientDelegate(CreateNative));
@@ -276,6 +274,7 @@ namespace LanmeTra
                 string MyNonBackupableStorage;
                 string MyDeletableStorage;
                 AppLocalStorage.Init(out MyNonBackupableStorage, out MyDeletableStorage);
+                LanraVia.PlatformDependant.AppDataRootFolder = MyNonBackupableStorage;
                 
                 // open PG-database
                 AllMyData = new AllMyData(MyNonBackupableStorage, MyDeletableStorage, Settings.ActiveDatabaseName);

@@ -520,6 +520,9 @@ namespace BraroTec.Db
         protected override void OnSizeAllocated(double width, double height)
         {
             base.OnSizeAllocated(width, height);
+            // Setting Padding in the constructor already runs a layout, before the lists exist.
+            if (this.lstTables == null)
+                return;
             bool orientationPortrait = height > width;
             if (!this._orientationPortrait.HasValue || this._orientationPortrait.Value != orientationPortrait)
             {

@@ -130,6 +130,29 @@ namespace BraroTec.Db
         /// Never throws: any exception from an importer is turned into an error report.
         /// copy_to_qvmdata only affects routing files.
         /// </summary>
+        /// <summary>
+        /// Saves copies of the marks, with their points, into the destination database and category.
+        /// </summary>
+        public void ImportSelection(Selection selection)
+        {
+            foreach (var markex in selection)
+            {
+                var copy = markex.FullCloneWithPoints();
+                copy.Mark.Id = 0;
+                copy.Mark.IdCat = _cat.Id;
+                copy.Viewmodel = _destViewmodel;
+                copy.Save(true).GetAwaiter().GetResult();
+            }
+        }
+
+        /// <summary>
+        /// Tells the user what came in and from where.
+        /// </summary>
+        public static void AfterImportMessage(Selection selection, string source)
+        {
+            HelperXF.Message(string.Format(AppResources.ImportSuccessful, selection.ToString()), source);
+        }
+
         public async Task ImportSingleFile(String file, bool copy_to_qvmdata)
         {
             try

@@ -46,14 +46,14 @@ namespace BraroTec.Db
 		int _widthGraph;
 
 		SingleStyle axisbackground = new SingleStyle() { Color = HelperX.Rgb2Color(235, 235, 235), Flagstyle = 1, Draworder = 9 };
-		SingleStyle gridlinestyle= new SingleStyle() { Color = HelperX.Rgb2Color(205, 205, 205), Dashes=new int[]{8,8}, Size=0.5f, Flagstyle=0, Draworder = 8 };
+		SingleStyle gridlinestyle= new SingleStyle() { Color = HelperX.Rgb2Color(205, 205, 205), Dashes=new float[]{8,8}, Size=1, Factor=0.5f, Flagstyle=0, Draworder = 8 };
 		SingleStyle cursorstyle=new SingleStyle() { Color = HelperX.Rgb2Color(178, 0, 255), Flagstyle = 0, Draworder = 4 };
 		SingleStyle locationstyle=new SingleStyle() { Color = HelperX.Rgb2Color(255, 0, 0), Flagstyle = 0 , Draworder = 4};
-		SingleStyle labelfontcenter = new SingleStyle() { Color = HelperX.Rgb2Color(0, 0, 0), Size = 10f, Flagstyle = 5, Draworder =10 };
-		SingleStyle labelfontleft = new SingleStyle() { Color = HelperX.Rgb2Color(0, 0, 0), Size = 10f, Flagstyle = 5, Draworder = 10,  TextAlign=TextAlign.left };
-		SingleStyle labelfontright = new SingleStyle() { Color = HelperX.Rgb2Color(0, 0, 0), Size = 10f, Flagstyle = 5, Draworder = 10, TextAlign=TextAlign.right };
-		SingleStyle cursorfont = new SingleStyle() { Color = HelperX.Rgb2Color(178, 0, 255), Color2 = HelperX.Rgb2Color(255, 255, 255), Size = 10f, Size2 = 5, Flagstyle = 5, Draworder = 10 };
-		SingleStyle locationfont = new SingleStyle() { Color = HelperX.Rgb2Color(255, 0, 0), Color2 = HelperX.Rgb2Color(255, 255, 255), Size = 10f, Size2 = 5, Flagstyle = 5, Draworder = 10 };
+		SingleStyle labelfontcenter = new SingleStyle() { Color = HelperX.Rgb2Color(0, 0, 0), Size = 10, Flagstyle = 5, Draworder =10 };
+		SingleStyle labelfontleft = new SingleStyle() { Color = HelperX.Rgb2Color(0, 0, 0), Size = 10, Flagstyle = 5, Draworder = 10,  TextAlign=1 }; // left
+		SingleStyle labelfontright = new SingleStyle() { Color = HelperX.Rgb2Color(0, 0, 0), Size = 10, Flagstyle = 5, Draworder = 10, TextAlign=2 }; // right
+		SingleStyle cursorfont = new SingleStyle() { Color = HelperX.Rgb2Color(178, 0, 255), Color2 = HelperX.Rgb2Color(255, 255, 255), Size = 10, Flagstyle = 5, Draworder = 10 };
+		SingleStyle locationfont = new SingleStyle() { Color = HelperX.Rgb2Color(255, 0, 0), Color2 = HelperX.Rgb2Color(255, 255, 255), Size = 10, Flagstyle = 5, Draworder = 10 };
 
 		SceneElementsCollection _scene;
 
@@ -230,7 +230,7 @@ namespace BraroTec.Db
 
 				foreach (var im in sel2)
 				{
-					(im.Mark as IMarkStyle).SetDefaultStyle();
+					(im.Mark as IMarkStyle).SetDefaultStyle(false);
 				}
 				var imex = sel2.MarkExFirstItem as IMarkWithPointsEx;
 				// Stored chart settings on the first item override the current axis modes, the

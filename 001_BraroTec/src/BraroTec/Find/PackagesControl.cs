@@ -20,7 +20,7 @@ namespace BraroTec.Find
     {
         public PackagesControl(Page page)
         {
-            _page = page;
+            _page = page ?? this;   // alone (DownloadMapsPage) it shows its own dialogs
             _qvFiles = new QvFiles();
 
             _qmpManager = new PackageManager(App.AllMyData, this.ShowMessage);
@@ -112,6 +112,12 @@ namespace BraroTec.Find
             // select server from settings
             if (servers != null)
             {
+                // The shop login asks for the shop's maps: its server counts as the stored one.
+                var shop = ShowShopPage ? servers.FirstOrDefault(x => x.Type == LanraVia.Packages.QvFiles.Server.Types.MyZallaViaMaps) : null;
+                if (shop != null)
+                    App.Settings.QvDownloadServerName = shop.Name;
+                ShowShopPage = false;
+
                 foreach (var service in servers)
                     if (App.Settings.QvDownloadServerName == service.Name)
                     {
@@ -394,6 +400,12 @@ namespace BraroTec.Find
         {
             return true;
         }
+
+        /// <summary>
+        /// Set before the page opens (licence screen, shop login): the next server list selects
+        /// the shop's server.
+        /// </summary>
+        public static bool ShowShopPage { get; set; }
 
         private Label lblMessage;
         private ActivityIndicator _busyIndicator;

@@ -1,10 +1,9 @@
 using Foundation;
-using BraroTec.Gps;
 using System;
 using UIKit;
 using Xamarin.Essentials;
 
-namespace BraroTec.Gps
+namespace BraroTec.GPS
 {
     public class CompassListener
     {

@@ -1,6 +1,5 @@
 using System;
 using xf = Xamarin.Forms;
-using qvm;
 
 namespace BraroTec.GPS
 {

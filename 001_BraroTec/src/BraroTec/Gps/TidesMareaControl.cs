@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using qvm;
+using LanraVia.Maps;
 using xf = Xamarin.Forms;
 using BraroTec.Helper;
 using LanraVia;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Xamarin.Forms;
 using LanraVia.Db;
 using LanraVia.Localization;
@@ -38,7 +39,7 @@ namespace BraroTec.Maps
 			_list.Children.Clear();
 			foreach (var type in _types)
 			{
-				var marks = MapPage.GetLoadedMarks(type, true);
+				var marks = MapPage.GetLoadedMarks(type, true).Where(m => !m.IsInternal()).ToList();
 				if (marks.Count == 0)
 				{
 					continue;

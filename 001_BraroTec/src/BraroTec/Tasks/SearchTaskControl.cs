@@ -137,7 +137,7 @@ namespace BraroTec.Tasks
                     else if (choice == StandardLayouts.MENUSEPARATOR)
                         return;
                     else
-                        _what = SearchParameter.eWhat.HidePopup | SearchParameter.eWhat.Online | SearchParameter.eWhat.Routes | SearchParameter.eWhat.Waypoints;
+                        _what = SearchParameter.eWhat.Online | SearchParameter.eWhat.Routes | SearchParameter.eWhat.Waypoints;
                     SearchHint();
                     _busyIndicator.ReportProgress("", eReportStatus.Normal, 0);
                     await Refresh();
@@ -151,13 +151,10 @@ namespace BraroTec.Tasks
             {
                 List<string> choices = new List<string>();
                 var current = App.Settings.TableOrderBy;
-                choices.Add(ModeLabel(Mode.DistanceOrigin, current));
-                choices.Add(ModeLabel(Mode.DistanceMap, current));
-                choices.Add(ModeLabel(Mode.ByType, current));
-                choices.Add(ModeLabel(Mode.ByName, current));
-                choices.Add(ModeLabel(Mode.ByRating, current));
-                choices.Add(ModeLabel(Mode.Relevance, current));
-                choices.Add(ModeLabel(Mode.Author, current));
+                choices.Add(ModeLabel(Mode.DistanceToMe, current));
+                choices.Add(ModeLabel(Mode.DistanceToMapCenter, current));
+                choices.Add(ModeLabel(Mode.NameAZ, current));
+                choices.Add(ModeLabel(Mode.Rating, current));
                 var choice =  await HelperXF.CurrentPage.DisplayActionSheet(AppResources.Sort, AppResources.DialogCancel, null, choices.ToArray());
                 App.HelperOS.IsConnectedInternet(false);
                 if (!string.IsNullOrEmpty(choice) && choice != AppResources.DialogCancel)
@@ -232,11 +229,11 @@ namespace BraroTec.Tasks
                 return;
             // A refresh happens only when the changed datatype matches the single type shown; with
             // All selected no change triggers one.
-            if (selection.Datatype == eDatatypes.Waypoints && _what == SearchParameter.eWhat.Waypoints ||
-                selection.Datatype == eDatatypes.Routes && _what == SearchParameter.eWhat.Routes ||
-                selection.Datatype == eDatatypes.Tracks && _what == SearchParameter.eWhat.Tracks ||
-                selection.Datatype == eDatatypes.Marks && _what == SearchParameter.eWhat.Marks ||
-                selection.Datatype == eDatatypes.Maps  && _what == SearchParameter.eWhat.Maps )
+            if (selection.Datatype == eDatatypes.Waypoint && _what == SearchParameter.eWhat.Waypoints ||
+                selection.Datatype == eDatatypes.Route && _what == SearchParameter.eWhat.Routes ||
+                selection.Datatype == eDatatypes.Track && _what == SearchParameter.eWhat.Tracks ||
+                selection.Datatype == eDatatypes.Poi && _what == SearchParameter.eWhat.Pois ||
+                selection.Datatype == eDatatypes.Map  && _what == SearchParameter.eWhat.Maps )
             {
                 await Refresh();
             }
@@ -250,7 +247,7 @@ namespace BraroTec.Tasks
                 lstHits.SortMode = newsortmode;
                 if (_results != null && _results.HasResult)
                 {
-                    if (App.Settings.TableOrderBy == Mode.DistanceOrigin )
+                    if (App.Settings.TableOrderBy == Mode.DistanceToMe )
                     {
                         if (App.GpsListener.MyLocation.IsOk)
                         {
@@ -258,7 +255,7 @@ namespace BraroTec.Tasks
                             lstHits.Data = _results.Marks;
                         }
                     }
-                    else if ( App.Settings.TableOrderBy == Mode.DistanceMap)
+                    else if ( App.Settings.TableOrderBy == Mode.DistanceToMapCenter)
                     {
                         _results.SortDistance(MapPage.CurrentVisibleMapDetail.Center);
                         lstHits.Data = _results.Marks;
@@ -293,19 +290,19 @@ namespace BraroTec.Tasks
           
             tosearch = tosearch.Replace("CLLocationCoordinate2D", "");
 
-            var where = App.Settings.SearchOnlyActiveDb ? SearchParameter.eWhere.ActiveDatabase : SearchParameter.eWhere.OtherDatabases;
+            var where = App.Settings.SearchOnlyActiveDb ? SearchParameter.eWhere.DbCurrent : SearchParameter.eWhere.Databases;
             // The database scope from the setting is combined with the chosen location. For
             // example, an online choice with the setting off gives OtherDatabases | Online.
             parameter.Where = where | _where;
             parameter.Filter = _filter ;
-            parameter.What = _what | SearchParameter.eWhat.HidePopup;
+            parameter.What = _what;
             parameter.TextToSearch = tosearch;
           
             if (_where.HasFlag(SearchParameter.eWhere.Favorites))
                 parameter.Filter =  _filter | SearchParameter.eFilter.Favorites ;
             else if (_where.HasFlag(SearchParameter.eWhere.Online))
             {
-                if (App.Settings.TableOrderBy == Mode.DistanceMap)
+                if (App.Settings.TableOrderBy == Mode.DistanceToMapCenter)
                 {
                     parameter.Center = MapPage.CurrentVisibleMapDetail.Center;
                     // The radius is never below 100 km: a visible width of 30 km gives 100000 m,
@@ -314,7 +311,7 @@ namespace BraroTec.Tasks
                     parameter.Filter = _filter | SearchParameter.eFilter.Favorites ; // in Umgebung; auch die schon mal angesehenen
 
                 }
-                else if (App.Settings.TableOrderBy == Mode.DistanceOrigin)
+                else if (App.Settings.TableOrderBy == Mode.DistanceToMe)
                 {
                     parameter.Center = App.GpsListener.MyLocation.Location;
                     parameter.RadiusMeter = (int)System.Math.Max(100000, MapPage.CurrentVisibleMapDetail.WidthInMeter);
@@ -362,11 +359,11 @@ namespace BraroTec.Tasks
                     _results = results;
                     // The origin distance sort needs a valid GPS fix; without one, results stay in
                     // the worker's order.
-                    if (App.Settings.TableOrderBy == Mode.DistanceOrigin  && App.GpsListener.MyLocation.IsOk)
+                    if (App.Settings.TableOrderBy == Mode.DistanceToMe  && App.GpsListener.MyLocation.IsOk)
                     {
                         _results.SortDistance(App.GpsListener.MyLocation.Location);
                     }
-                    else if ( App.Settings.TableOrderBy == Mode.DistanceMap)
+                    else if ( App.Settings.TableOrderBy == Mode.DistanceToMapCenter)
                     {
                         _results.SortDistance(MapPage.CurrentVisibleMapDetail.Center);
                     }

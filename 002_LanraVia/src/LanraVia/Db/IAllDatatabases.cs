@@ -10,7 +10,7 @@ namespace LanraVia.Db
     /// All open databases of the app and the file access of its data folder; the platform head
     /// implements it.
     /// </summary>
-    public interface IAllDatatabases
+    public interface IAllDatatabases : IDisposable
     {
         List<ViewModel> AllDBs { get; }
 
@@ -33,6 +33,8 @@ namespace LanraVia.Db
         Categorie SelectedCat { get; set; }
         ViewModel GpsOnlineLogs { get; }
         ViewModel SharedLocations { get; }
+        /// <summary>The online maps and POI portals offered for selection.</summary>
+        ViewModel OnlineMapsAndPois { get; }
 
         List<string> AllDBsNames();
         /// <summary>

@@ -39,6 +39,12 @@ namespace LanraVia.Db
 
         public IMark MarkFirstItem => MarkExFirstItem?.Mark;
 
+        /// <summary>The UID of the first mark, Empty when the selection is empty.</summary>
+        public UID UidFirstItem => MarkExFirstItem != null ? UID.Create(MarkExFirstItem) : UID.Empty;
+
+        /// <summary>The marks the selected points belong to (route or track), each once.</summary>
+        public Selection Parent => new Selection(this.Select(m => m.Parent()).Where(p => p != null).Distinct());
+
         /// <summary>Set once the selection was sent or shared successfully.</summary>
         public bool SentOk { get; set; }
 

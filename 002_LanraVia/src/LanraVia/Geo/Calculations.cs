@@ -9,6 +9,14 @@ namespace LanraVia.Geo
     {
         internal const double EarthRadiusMeter = 6371000.0;
 
+        /// <summary>
+        /// A distance on the sphere as degrees of a great circle (latitude degrees).
+        /// </summary>
+        public static double MeterOnSphereToDegree(double meter)
+        {
+            return meter / EarthRadiusMeter * 180.0 / Math.PI;
+        }
+
         private static double ToRad(double deg) => deg * Math.PI / 180.0;
         private static double ToDeg(double rad) => rad * 180.0 / Math.PI;
 

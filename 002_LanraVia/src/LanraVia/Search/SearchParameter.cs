@@ -31,6 +31,9 @@ namespace LanraVia.Search
             Pois = 0x1000,
             /// <summary>Tours of the online tour portals.</summary>
             Tours = 0x2000,
+            /// <summary>What the online portals find.</summary>
+            Online = PlaceOrAddress | Pois | Tours,
+            All = Waypoints | Routes | Tracks | Maps | Coordinates | Online,
         }
 
         /// <summary>
@@ -54,6 +57,11 @@ namespace LanraVia.Search
             /// <summary>Licensed map data (modules S07005, S07010 with toll roads).</summary>
             Navteq = 0x4000,
             Navteq_TollRoads = 0x8000,
+            /// <summary>The tours the user has marked or viewed on the tour portal.</summary>
+            Favorites = 0x10000,
+            /// <summary>The free online portals.</summary>
+            Online = Nominatim | GoogleGeocode | GeoNamesOrg | OsmOverpass | Wikidata | easyROUTES,
+            All = DbCurrent | Databases | QmvCurrent | Online,
         }
 
         [Flags]
@@ -72,6 +80,10 @@ namespace LanraVia.Search
             MapDetail = 0x400,
             /// <summary>The text holds several addresses separated by commas.</summary>
             MultiAddressCommaSep = 0x800,
+            /// <summary>Tour portal: leave out the tours near the center, the favourite tours, or take them too.</summary>
+            NotNearTours = 0x1000,
+            NotFav = 0x2000,
+            Favorites = 0x4000,
         }
 
         public enum eSearchResult { Ok, NoResults, InsufficentParameter, Cancelled }
@@ -81,6 +93,8 @@ namespace LanraVia.Search
         public eWhere Where { get; set; }
         public eFilter Filter { get; set; }
         public int RadiusMeter { get; set; }
+        /// <summary>Center of a search around a place (my location or the map center).</summary>
+        public Geo.Coordinate Center { get; set; }
         /// <summary>Portal category (SearchJob.Key) and second category (SearchJob.Key2).</summary>
         public Category Category { get; set; }
         public Category Category2 { get; set; }

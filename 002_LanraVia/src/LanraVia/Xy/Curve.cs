@@ -17,6 +17,8 @@ namespace LanraVia.Xy
         public bool Y0 { get; set; }
         public List<double> X { get; } = new List<double>();
         public List<double> Y { get; } = new List<double>();
+        /// <summary>Location of each point (empty for stored diagram data).</summary>
+        public List<Geo.Coordinate> Coordinates { get; } = new List<Geo.Coordinate>();
 
         /// <summary>One curve per mark with points: distance or time against elevation or speed.</summary>
         public static List<Curve> CreateCurves(Selection selection, XAxisMode modex, YAxisMode modey, bool y0)
@@ -34,6 +36,7 @@ namespace LanraVia.Xy
                     if (i > 0) meters += Geo.Calculations.CalcDistanceMeter(points[i - 1].Coordinate, points[i].Coordinate);
                     curve.X.Add(modex == XAxisMode.Distance ? meters : (points[i].Datetime - t0).TotalSeconds);
                     curve.Y.Add(modey == YAxisMode.Elevation ? points[i].Alt : points[i].Speed);
+                    curve.Coordinates.Add(points[i].Coordinate);
                 }
                 curves.Add(curve);
             }

@@ -12,6 +12,8 @@ namespace LanraVia.Xy
         /// <summary>False while no point is chosen: nothing is drawn.</summary>
         public bool Ok { get; set; }
         public double UiX { get; set; }
+        /// <summary>Location of the point on the map; null when the curve has none.</summary>
+        public Geo.Coordinate Coordinate { get; set; }
         public double UiY { get; set; }
         public double X { get; set; }
         public double Y { get; set; }
@@ -78,6 +80,7 @@ namespace LanraVia.Xy
                 ModeY = c.ModeY,
                 UiX = UiX(c, c.X[index]),
                 UiY = UiY(c, c.Y[index]),
+                Coordinate = index < c.Coordinates.Count ? c.Coordinates[index] : null,
             };
         }
 

@@ -11,9 +11,7 @@ using Android.OS;
 using Android.Content.PM;
 using Android.Runtime;
 using Android.Views;
-using Android.Widget;
 using AndroidX.Core.App;
-using AndroidX.Core.Content;
 using Android.Util;
 
 

@@ -4,7 +4,6 @@ using Android.Content;
 using Android.OS;
 using Android.Runtime;
 using Android.Views;
-using Android.Widget;
 
 namespace LanmeTra.Gps {
     //https://stackoverflow.com/questions/41548372/xamarin-service-ondestroy-briefly-method

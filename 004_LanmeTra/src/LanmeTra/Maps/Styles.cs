@@ -1,10 +1,8 @@
 using Android.Graphics;
 
-using Map.Maps.AndroidUtils;
 
 using BraroTec;
 
-using SkiaSharp.Views.Android;
 
 using System;
 using System.Collections.Generic;
@@ -12,7 +10,6 @@ using System.Web;
 
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using Xamarin.Forms.Maps;
 
 using SKPaint = SkiaSharp.SKPaint;
 

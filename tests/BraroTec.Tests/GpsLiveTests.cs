@@ -1,0 +1,200 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using BraroTec.GPS;
+using BraroTec.Live;
+using LanraVia;
+using LanraVia.Db;
+using LanraVia.Db.DefaultDbs;
+using LanraVia.Geo;
+using LanraVia.Gps;
+using LanraVia.Live.Azure;
+using LanraVia.Localization;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+namespace BraroTec.Tests
+{
+    /// <summary>
+    /// The GPS page (GPS, Tracklogs, Weather, Astro) and the Live page, against the web services stand-in.
+    /// </summary>
+    [Collection("WebServices")]
+    public class GpsLiveTests : IDisposable
+    {
+        /// <summary>The GPS receiver: the test hands it fixes and satellite tables.</summary>
+        class TestGps : IGpsListener
+        {
+            public CurrentLocation MyLocation { get; set; }
+            public bool GpsActive { get; set; }
+            public bool IsSimulating { get; set; }
+            public Action<string> Satellites;
+            public void SimulatorNewLocation(Coordinate location) => MyLocation.Location = location;
+            public void RequestSatStatus(bool request, Action<string> sat_action) => Satellites = request ? sat_action : null;
+            public void RequestNmea(bool request, Action<string> nmea_action) { }
+        }
+
+        class DictSettings : AppSettings
+        {
+            readonly Dictionary<string, object> _store = new Dictionary<string, object>();
+            T Get<T>(string key, T defaultValue) => _store.TryGetValue(key, out var v) ? (T)v : defaultValue;
+            public override void AddOrUpdateValue(string key, string value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, int value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, bool value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, float value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, double value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, DateTime value) => _store[key] = value;
+            public override void AddOrUpdateValue(string key, Coordinate value) => _store[key] = value;
+            public override string GetValueOrDefault(string key, string defaultValue) => Get(key, defaultValue);
+            public override int GetValueOrDefault(string key, int defaultValue) => Get(key, defaultValue);
+            public override bool GetValueOrDefault(string key, bool defaultValue) => Get(key, defaultValue);
+            public override float GetValueOrDefault(string key, float defaultValue) => Get(key, defaultValue);
+            public override double GetValueOrDefault(string key, double defaultValue) => Get(key, defaultValue);
+            public override DateTime GetValueOrDefault(string key, DateTime defaultValue) => Get(key, defaultValue);
+            public override Coordinate GetValueOrDefault(string key, Coordinate defaultValue) => Get(key, defaultValue);
+        }
+
+        static readonly Coordinate Berlin = new Coordinate(52.52, 13.405);
+        readonly string _folder = Path.Combine(Path.GetTempPath(), "gpslive_" + Guid.NewGuid().ToString("N"));
+        readonly List<ViewModel> _open = new List<ViewModel>();
+        TestGps _gps;
+
+        /// <summary>The app's statics as the start sets them: GPS logs and shared locations databases, my last position.</summary>
+        public GpsLiveTests()
+        {
+            Directory.CreateDirectory(_folder);
+            Forms.Init();
+            Headless.Answers.Clear();
+            PlatformDependant.BackcolorHex = "888E82";
+            App.Settings = new DictSettings { AllowLocation = true, GpsActive = false, TracklogActive = false, MyLastLocation = Berlin };
+            _open.Add(StandardDb.Create(_folder, DbType.GpsOnlineLogs));
+            _open.Add(StandardDb.Create(_folder, DbType.SharedLocations));
+            App.AllMyData = StartPageTests.Platform.Create<IAllDatatabases>(("GpsOnlineLogs", _open[0]), ("SharedLocations", _open[1]));
+            App.GpsListener = _gps = new TestGps { MyLocation = new CurrentLocation(App.Settings) { Viewmodel = _open[0] } };
+        }
+
+        public void Dispose()
+        {
+            _open.ForEach(v => v.Dispose());
+            Directory.Delete(_folder, true);
+        }
+
+        static IEnumerable<Element> All(Element root) =>
+            new[] { root }.Concat(((IElementController)root).LogicalChildren.SelectMany(All));
+
+        static IEnumerable<string> Texts(Element root) => All(root).OfType<Label>().Select(l => l.Text);
+
+        static void Tap(Element root, string text) =>
+            ((IButtonController)All(root).OfType<Button>().First(b => b.Text == text)).SendClicked();
+
+        static async Task WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 500 && !condition(); i++)
+                await Task.Delay(10);
+            Assert.True(condition());
+        }
+
+        [Fact]
+        public async Task GpsAndTracklogSwitches_ChangeSettingsAndStartPageStatus()
+        {
+            var app = new App(App.AllMyData, App.Settings, App.HelperOS, _gps, null);
+            var nav = (NavigationPage)app.MainPage;
+            var start = nav.CurrentPage;
+            async Task SwitchGpsAndTracklog(bool on)
+            {
+                Tap(start, "GPS");
+                await WaitFor(() => nav.CurrentPage is GpsPage);
+                var page = (GpsPage)nav.CurrentPage;
+                page.CurrentPage = page.Children[0];
+                All(page.Children[0]).OfType<Switch>().First().IsToggled = on;
+                page.CurrentPage = page.Children[1];
+                All(page.Children[1]).OfType<Switch>().First().IsToggled = on;
+                await nav.PopAsync();
+            }
+
+            await SwitchGpsAndTracklog(true);
+            Assert.True(App.Settings.GpsActive && _gps.GpsActive && App.Settings.TracklogActive);
+            Assert.Contains(AppResources.TextOn + " - " + AppResources.TextOn, Texts(start));
+
+            await SwitchGpsAndTracklog(false);
+            Assert.False(App.Settings.GpsActive || _gps.GpsActive || App.Settings.TracklogActive);
+            Assert.Contains(AppResources.TextOff + " - " + AppResources.TextOff, Texts(start));
+        }
+
+        [Fact]
+        public async Task Fix_ShowsOnGpsTab_WithSatellites()
+        {
+            App.Settings.GpsActive = true;
+            var page = new GpsPage();
+            ((IPageController)page).SendAppearing();
+            var fix = new Coordinate(47.26, 11.39, 574, 90, 0, DateTime.UtcNow, 0, 0, 0);
+
+            _gps.MyLocation.Status = CurrentLocation.eStatus.Ok;
+            _gps.MyLocation.Location = fix;
+            _gps.Satellites("Prn     Azim     Elev    Snr\n07      045        60       =====");
+
+            await WaitFor(() => Texts(page).Contains(Units.ToStringCoo(fix)));
+            Assert.Contains(Units.ToStringAlt(574), Texts(page));
+            Assert.Contains(Texts(page), t => t != null && t.Contains("07      045"));
+        }
+
+        [Fact]
+        public async Task WeatherAndSunTimes_ShowForMyLastPosition()
+        {
+            var weather = new WeatherControl();
+            weather.InitView();
+            var forecasts = All(weather).OfType<ListView>().Single();
+            await WaitFor(() => forecasts.ItemsSource is IList list && list.Count > 0);
+            Assert.Contains("°C", ((IList)forecasts.ItemsSource).Cast<object>().First().ToString());
+
+            var astro = new AstroControl();
+            astro.InitView();
+            All(astro).OfType<DatePicker>().Single().Date = new DateTime(2024, 3, 20);
+
+            // Berlin, 20 March 2024: sunrise 05:08 UTC (almanac 05:09), shown in the device's time.
+            var sunrise = new DateTime(2024, 3, 20, 5, 8, 0, DateTimeKind.Utc).ToLocalTime();
+            var shown = Texts(astro).Where(t => t != null && t.Length == 5 && t[2] == ':').Select(t => sunrise.Date + TimeSpan.Parse(t));
+            Assert.Contains(shown, t => Math.Abs((t - sunrise).TotalMinutes) <= 2);
+        }
+
+        [Fact]
+        public async Task SharingOnWithAName_SendsMyPositionToTheService()
+        {
+            var share = (ShareControl)new LivePage().Children[0];
+            All(share).OfType<Switch>().Single().IsToggled = true;
+            var entries = All(share).OfType<Entry>().ToList();
+            entries[1].Text = "Anna";
+            entries[2].Text = "wxyz2345";
+
+            Tap(share, AppResources.ShareNow);
+
+            await WaitFor(() => App.Settings.ShareMyUID != "");
+            var sent = await new AzureRestClient().GetRecord(App.Settings.ShareMyUID);
+            Assert.True(App.Settings.ShareMyLocation);
+            Assert.Equal("Anna", sent.Name);
+            Assert.Equal(Berlin.Latitude, sent.Coordinate.Latitude, 5);
+        }
+
+        [Fact]
+        public async Task FollowingAKey_ListsThePositionSharedWithIt()
+        {
+            await new AzureRestClient().ShareMyLocation("", new Coordinate(46.95, 7.45), "Bea", "abcd6789", null, "on tour");
+            var live = new LivePage();
+            live.CurrentPage = live.Children[1];
+            var shared = live.Children[1];
+
+            Tap(shared, "+");
+            All(shared).OfType<Entry>().Single().Text = "abcd6789";
+            Tap(shared, AppResources.SharedAddId);
+
+            var list = All(shared).OfType<ListView>().Single();
+            await WaitFor(() => list.ItemsSource?.Cast<Waypoint>().Any(w => w.Name == "Bea") == true);
+            var row = (SharedListviewItem)((ITemplatedItemsView<Cell>)list).TemplatedItems[0];
+            Assert.Contains(Texts(row.View), t => t.StartsWith("Bea "));
+            Assert.Contains(Texts(row.View), t => t.Contains("on tour"));
+        }
+    }
+}
