@@ -286,9 +286,9 @@ namespace BraroTec.Tests
             double start = navi.ProcessNewLocation(App.GpsListener.MyLocation.Location).DestDistMeter;
 
             Thread.Sleep(800); // fixes closer than 750 ms apart are not passed on
-            Fix(47.0, 11.08);
+            Fix(47.0, 11.0997); // 23 m before the destination, at the last point of the straight offroad track
 
-            await Until(() => navi.Status.DestDistMeter < start * 0.5);
+            await Until(() => navi.Status.DestDistMeter < start / 10);
         }
     }
 }

@@ -38,6 +38,19 @@ namespace BraroTec.Db
         }
 
         /// <summary>
+        /// Opens the database page (on the main thread) and hands it the mark, so the table in view
+        /// shows it.
+        /// </summary>
+        internal static void ShowDbPageAndSelectMark(LanraVia.Db.IMarkEx markex)
+        {
+            Device.BeginInvokeOnMainThread(async () =>
+            {
+                await HelperXF.CurrentPage.Navigation.PushAsync(Instance(), App.Animate);
+                UpdateListsIfChanges(markex);
+            });
+        }
+
+        /// <summary>
         /// Forwards a changed mark to the table tab now in view; does nothing before the page
         /// exists or while the database list tab is shown.
         /// </summary>

@@ -17,7 +17,7 @@ namespace BraroTec.GPS
     public class GpsControl : ContentPage, ITabbedPageControl
     {
         Switch swGps, swNmea;
-        Label lblStatus, lblPosition, lblAltitude, lblSpeed, lblCourse, lblTime, lblTrip, lblSats, lblNmea;
+        Label lblStatus, lblPosition, lblAltitude, lblSpeed, lblCourse, lblTime, lblSats, lblNmea;
         CompassControl _compass;
         /// <summary>The last NMEA sentences, newest last.</summary>
         readonly Queue<string> _nmea = new Queue<string>();
@@ -57,7 +57,6 @@ namespace BraroTec.GPS
             AddRow(AppResources.ParameterSpeed, lblSpeed = Value());
             AddRow(AppResources.ParameterCourse, lblCourse = Value());
             AddRow(AppResources.ParameterTime, lblTime = Value());
-            AddRow("Trip", lblTrip = Value());
 
             // Satellite table and NMEA sentences are column-aligned texts.
             lblSats = new Label { Style = Styles.QvmTextNormalStyle, FontFamily = "monospace" };
@@ -134,7 +133,6 @@ namespace BraroTec.GPS
                 lblPosition.Text = AppResources.TextNoGpsPosition;
                 lblAltitude.Text = lblSpeed.Text = lblCourse.Text = lblTime.Text = "";
             }
-            lblTrip.Text = Units.ToStringDist(current.DistanceTravelledMeter);
         }
 
         void RequestSatStatus(bool request)

@@ -3,17 +3,22 @@ using Xamarin.Forms;
 namespace BraroTec.GPS
 {
     /// <summary>
-    /// The GPS page with the tabs GPS, Tracklogs, Weather and Astro. It opens on the tab used
+    /// The GPS page with the tabs GPS, Tracklogs, Weather, Astro and Tides. It opens on the tab used
     /// last; each tab is built when it is first chosen, and shown (Show) while on screen.
     /// </summary>
     public class GpsPage : TabbedPage
     {
+        static Page _instance;
+
         /// <summary>
-        /// A new page, as the start page opens it.
+        /// The page the start page opens: made on first use and then reused, so the tabs keep
+        /// their state and follow the map cursor once only.
         /// </summary>
         public static Page Create()
         {
-            return new GpsPage();
+            if (_instance == null)
+                _instance = new GpsPage();
+            return _instance;
         }
 
         Page _shown;
@@ -25,6 +30,7 @@ namespace BraroTec.GPS
             Children.Add(new TracklogControl());
             Children.Add(new WeatherControl());
             Children.Add(new AstroControl());
+            Children.Add(new TidesMareaControl());
 
             CurrentPage = _shown = Children[App.Settings.GpsPageLastPivot];
             (CurrentPage as ITabbedPageControl).InitView();

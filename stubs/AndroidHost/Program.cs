@@ -1,0 +1,32 @@
+// Stand-in for Android: plays what the OS does with the app. It starts the launcher activity LanmeTra.App
+// (create, start, resume), shows the screen as a console (ConsoleDisplay on Console.In/Out), hands `gps` fixes to
+// the GPS device (LocationManager) and the back key to the activity, and on quit pauses and destroys it.
+// Settings (environment variables): LANMETRA_DATA, the app's data folder (default: a folder under the temp
+// folder); LANRAVIA_WEBSERVICES, the address of the web services stand-in (stubs/WebServices).
+using System;
+using Android.Content;
+using Android.Locations;
+using Xamarin.Forms.Platform.Android;
+
+namespace AndroidHost
+{
+	public static class Program
+	{
+		public static int Main(string[] args)
+		{
+			Console.WriteLine($"[android] data folder: {Context.DataFolder}");
+			Console.WriteLine("[android] web services: " + (Environment.GetEnvironmentVariable("LANRAVIA_WEBSERVICES") ?? "(not set)"));
+
+			var activity = new LanmeTra.App();
+			var display = new ConsoleDisplay(Console.In, Console.Out)
+			{
+				Echo = Console.IsInputRedirected,
+				Gps = (latitude, longitude, altitude) => LocationManager.Device.DeliverFix(latitude, longitude, altitude),
+				Back = activity.OnBackPressed,
+				Quit = activity.PerformFinish
+			};
+			display.Run(() => activity.PerformStart(new Intent(Intent.ActionMain), null));
+			return 0;
+		}
+	}
+}
