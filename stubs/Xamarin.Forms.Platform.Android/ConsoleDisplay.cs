@@ -1,6 +1,6 @@
 // Stand-in for the phone's display and touch screen: after every step it prints the current page (title, tabs,
 // toolbar items, its views as numbered lines, the open dialog) and reads commands from a TextReader:
-// tap N, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, rotate,
+// tap N, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate,
 // draw N FILE.png, gps LAT LON [ALT], quit. Plain text, no styling; Xamarin.Forms does the layout.
 using System;
 using System.Collections;
@@ -159,11 +159,12 @@ namespace Xamarin.Forms.Platform.Android
 					case "flyout": ToggleFlyout(); break;
 					case "answer": AnswerDialog(rest); break;
 					case "back": DoBack(); break;
+					case "up": DoUp(); break;
 					case "rotate": Rotate(); break;
 					case "draw": Draw(Line(parts), parts.Length > 2 ? parts[2] : "screen.png"); break;
 					case "gps": SendGps(rest); break;
 					case "quit": DoQuit(); break;
-					default: _out.WriteLine("commands: tap N, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, rotate, draw N FILE.png, gps LAT LON [ALT], quit"); break;
+					default: _out.WriteLine("commands: tap N, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate, draw N FILE.png, gps LAT LON [ALT], quit"); break;
 				}
 			}
 			catch (Exception e) when (e is ArgumentException || e is FormatException || e is InvalidOperationException)
@@ -656,6 +657,18 @@ namespace Xamarin.Forms.Platform.Android
 			}
 			else if (!main.SendBackButtonPressed())
 				DoQuit();
+		}
+
+		/// <summary>The title bar's back arrow: closes the top modal page, else goes back one page in the navigation page.</summary>
+		static void DoUp()
+		{
+			var main = Application.Current?.MainPage;
+			if (main == null)
+				return;
+			if (main.Navigation.ModalStack.Count > 0)
+				main.Navigation.PopModalAsync();
+			else if (main.Navigation.NavigationStack.Count > 1)
+				main.Navigation.PopAsync();
 		}
 
 		static void Rotate()
