@@ -537,8 +537,15 @@ namespace Brinorel.MapEngine
         {
             try
             {
-                if (markex is RouteEx routeex && routeex.NeedRecalc)
-                    await routeex.CalculateAsync(progress ?? ReportProgress);
+                if (markex is RouteEx routeex)
+                {
+                    // a change made while a calculation runs is calculated once that one is done
+                    bool changedWhileBusy = routeex.IsBusyRecalc;
+                    while (routeex.IsBusyRecalc) await Task.Delay(20);
+                    if (changedWhileBusy) routeex.NeedRecalc = true;
+                    if (routeex.NeedRecalc)
+                        await routeex.CalculateAsync(progress ?? ReportProgress);
+                }
 
                 // a new layer takes the changed points and track
                 LayerManager.Remove(markex);

@@ -241,7 +241,7 @@ namespace BraroTec.Tests
             var editor = await Until(() => HelperXF.CurrentPage as MarkInfoPage);
             await editor.SaveChangesIfNessecary(true);
 
-            var route = (Route)_db.FindFirstMark("Cursor Route", EnumsConsts.eDatatypes.Route);
+            var route = await Until(() => (Route)_db.FindFirstMark("Cursor Route", EnumsConsts.eDatatypes.Route));
             await Until(() => _db.GetRouteWaypoints(route).Count == 3);
             await Until(() => !cursorInfo.Routemode);
         }

@@ -350,7 +350,7 @@ namespace LanraVia.Navi {
                 var rmax = Math.Max(idxsel, _status.NextTrpIndex) + 2;
                 if(rmax > cnt) rmax = cnt;
 
-                if(rmin == rmax) {
+                if(rmin > rmax) {
                     _status.LostRoute = true;
                     return;
                 }
