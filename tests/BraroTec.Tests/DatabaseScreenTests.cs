@@ -11,6 +11,7 @@ using LanraVia.Localization;
 using SQLite;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
+using LanraVia.Tests;
 using Xunit;
 using static LanraVia.Db.EnumsConsts;
 
@@ -162,7 +163,7 @@ namespace BraroTec.Tests
             var import = Directory.CreateDirectory(Path.Combine(_folder, "Import")).FullName;
             File.WriteAllText(Path.Combine(import, "walk.gpx"), "<?xml version=\"1.0\"?><gpx version=\"1.1\" creator=\"t\" xmlns=\"http://www.topografix.com/GPX/1/1\">"
                 + "<wpt lat=\"47.1\" lon=\"11.2\"><name>Spring</name></wpt><wpt lat=\"47.2\" lon=\"11.3\"><name>Bridge</name></wpt></gpx>");
-            App.Settings = new MemorySettings { LastImportPath = import };
+            App.Settings = new DictSettings { LastImportPath = import };
             App.HelperOS = FolderOS.Create();
             var records = OpenTab(AppResources.TextDbWps);
 
@@ -180,7 +181,7 @@ namespace BraroTec.Tests
         [Fact]
         public async Task ExportsSelectedRecordsAsGpx()
         {
-            App.Settings = new MemorySettings { ExportDest = (int)LanraVia.Declares.Clouds.eExportDest.file };
+            App.Settings = new DictSettings { ExportDest = (int)LanraVia.Declares.Clouds.eExportDest.file };
             var records = OpenTab(AppResources.TextDbWps, "Spring", "Bridge");
             Headless.Answers.Enqueue(AppResources.SelectAll);
             Tap("Menu");
@@ -248,28 +249,6 @@ namespace BraroTec.Tests
             throw new TimeoutException();
         }
 
-        /// <summary>
-        /// The settings store of the platform, in memory.
-        /// </summary>
-        class MemorySettings : LanraVia.AppSettings
-        {
-            readonly Dictionary<string, object> _values = new Dictionary<string, object>();
-            T Get<T>(string key, T value) => _values.TryGetValue(key, out var v) ? (T)v : value;
-            public override void AddOrUpdateValue(string key, string value) => _values[key] = value;
-            public override void AddOrUpdateValue(string key, int value) => _values[key] = value;
-            public override void AddOrUpdateValue(string key, bool value) => _values[key] = value;
-            public override void AddOrUpdateValue(string key, float value) => _values[key] = value;
-            public override void AddOrUpdateValue(string key, double value) => _values[key] = value;
-            public override void AddOrUpdateValue(string key, DateTime value) => _values[key] = value;
-            public override void AddOrUpdateValue(string key, LanraVia.Geo.Coordinate value) => _values[key] = value;
-            public override string GetValueOrDefault(string key, string value) => Get(key, value);
-            public override int GetValueOrDefault(string key, int value) => Get(key, value);
-            public override bool GetValueOrDefault(string key, bool value) => Get(key, value);
-            public override float GetValueOrDefault(string key, float value) => Get(key, value);
-            public override double GetValueOrDefault(string key, double value) => Get(key, value);
-            public override DateTime GetValueOrDefault(string key, DateTime value) => Get(key, value);
-            public override LanraVia.Geo.Coordinate GetValueOrDefault(string key, LanraVia.Geo.Coordinate value) => Get(key, value);
-        }
 
         /// <summary>
         /// The platform's file listing (IHelperOS.GetFileList) over the real folders; other members answer defaults.

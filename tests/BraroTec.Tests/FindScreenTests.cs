@@ -15,6 +15,7 @@ using LanraVia.Portal;
 using SQLite;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
+using LanraVia.Tests;
 using Xunit;
 using static LanraVia.Db.EnumsConsts;
 
@@ -193,26 +194,6 @@ namespace BraroTec.Tests
             throw new TimeoutException();
         }
 
-        class DictSettings : AppSettings
-        {
-            readonly Dictionary<string, object> _store = new Dictionary<string, object>();
-            T Get<T>(string key, T defaultValue) => _store.TryGetValue(key, out var v) ? (T)v : defaultValue;
-
-            public override void AddOrUpdateValue(string key, string value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, int value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, bool value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, float value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, double value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, DateTime value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, Coordinate value) => _store[key] = value;
-            public override string GetValueOrDefault(string key, string defaultValue) => Get(key, defaultValue);
-            public override int GetValueOrDefault(string key, int defaultValue) => Get(key, defaultValue);
-            public override bool GetValueOrDefault(string key, bool defaultValue) => Get(key, defaultValue);
-            public override float GetValueOrDefault(string key, float defaultValue) => Get(key, defaultValue);
-            public override double GetValueOrDefault(string key, double defaultValue) => Get(key, defaultValue);
-            public override DateTime GetValueOrDefault(string key, DateTime defaultValue) => Get(key, defaultValue);
-            public override Coordinate GetValueOrDefault(string key, Coordinate defaultValue) => Get(key, defaultValue);
-        }
 
         /// <summary>The app's data folder in a temp folder with one database, as the platform head keeps it.</summary>
         class FolderData : IAllDatatabases

@@ -15,6 +15,7 @@ using LanraVia.Live.Azure;
 using LanraVia.Localization;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
+using LanraVia.Tests;
 using Xunit;
 
 namespace BraroTec.Tests
@@ -37,25 +38,6 @@ namespace BraroTec.Tests
             public void RequestNmea(bool request, Action<string> nmea_action) { }
         }
 
-        class DictSettings : AppSettings
-        {
-            readonly Dictionary<string, object> _store = new Dictionary<string, object>();
-            T Get<T>(string key, T defaultValue) => _store.TryGetValue(key, out var v) ? (T)v : defaultValue;
-            public override void AddOrUpdateValue(string key, string value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, int value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, bool value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, float value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, double value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, DateTime value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, Coordinate value) => _store[key] = value;
-            public override string GetValueOrDefault(string key, string defaultValue) => Get(key, defaultValue);
-            public override int GetValueOrDefault(string key, int defaultValue) => Get(key, defaultValue);
-            public override bool GetValueOrDefault(string key, bool defaultValue) => Get(key, defaultValue);
-            public override float GetValueOrDefault(string key, float defaultValue) => Get(key, defaultValue);
-            public override double GetValueOrDefault(string key, double defaultValue) => Get(key, defaultValue);
-            public override DateTime GetValueOrDefault(string key, DateTime defaultValue) => Get(key, defaultValue);
-            public override Coordinate GetValueOrDefault(string key, Coordinate defaultValue) => Get(key, defaultValue);
-        }
 
         static readonly Coordinate Berlin = new Coordinate(52.52, 13.405);
         readonly string _folder = Path.Combine(Path.GetTempPath(), "gpslive_" + Guid.NewGuid().ToString("N"));

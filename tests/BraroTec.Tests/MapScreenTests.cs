@@ -20,6 +20,7 @@ using SQLite;
 using SkiaSharp.Views.Forms;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
+using LanraVia.Tests;
 using Xunit;
 
 namespace BraroTec.Tests
@@ -30,26 +31,6 @@ namespace BraroTec.Tests
     /// </summary>
     public class MapScreenTests : IDisposable
     {
-        class DictSettings : AppSettings
-        {
-            readonly Dictionary<string, object> _store = new Dictionary<string, object>();
-            T Get<T>(string key, T defaultValue) => _store.TryGetValue(key, out var v) ? (T)v : defaultValue;
-
-            public override void AddOrUpdateValue(string key, string value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, int value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, bool value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, float value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, double value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, DateTime value) => _store[key] = value;
-            public override void AddOrUpdateValue(string key, Coordinate value) => _store[key] = value;
-            public override string GetValueOrDefault(string key, string defaultValue) => Get(key, defaultValue);
-            public override int GetValueOrDefault(string key, int defaultValue) => Get(key, defaultValue);
-            public override bool GetValueOrDefault(string key, bool defaultValue) => Get(key, defaultValue);
-            public override float GetValueOrDefault(string key, float defaultValue) => Get(key, defaultValue);
-            public override double GetValueOrDefault(string key, double defaultValue) => Get(key, defaultValue);
-            public override DateTime GetValueOrDefault(string key, DateTime defaultValue) => Get(key, defaultValue);
-            public override Coordinate GetValueOrDefault(string key, Coordinate defaultValue) => Get(key, defaultValue);
-        }
 
         /// <summary>The platform's services: named properties answer the given values, the rest defaults.</summary>
         public class Platform : DispatchProxy
