@@ -37,8 +37,8 @@ namespace BraroTec.Tests
             Headless.Answers.Clear();
             App.Settings = new DictSettings { GpsActive = false, CursorLocation = Offenbach, FindRadiusMeter = 50000 };
             App.AllMyData = _data = new FolderData(_folder);
-            App.HelperOS = StartPageTests.Platform.Create<IHelperOS>(("IsConnectedInternet", true), ("GetFreeStorageSpaceMB", 100000L));
-            App.GpsListener = StartPageTests.Platform.Create<LanraVia.Gps.IGpsListener>(("MyLocation", new CurrentLocation(App.Settings)));
+            App.HelperOS = Platform.Create<IHelperOS>(("IsConnectedInternet", true), ("GetFreeStorageSpaceMB", 100000L));
+            App.GpsListener = Platform.Create<LanraVia.Gps.IGpsListener>(("MyLocation", new CurrentLocation(App.Settings)));
         }
 
         public void Dispose()

@@ -54,7 +54,7 @@ namespace BraroTec.Tests
             App.Settings = new DictSettings { AllowLocation = true, GpsActive = false, TracklogActive = false, MyLastLocation = Berlin };
             _open.Add(StandardDb.Create(_folder, DbType.GpsOnlineLogs));
             _open.Add(StandardDb.Create(_folder, DbType.SharedLocations));
-            App.AllMyData = StartPageTests.Platform.Create<IAllDatatabases>(("GpsOnlineLogs", _open[0]), ("SharedLocations", _open[1]));
+            App.AllMyData = Platform.Create<IAllDatatabases>(("GpsOnlineLogs", _open[0]), ("SharedLocations", _open[1]));
             App.GpsListener = _gps = new TestGps { MyLocation = new CurrentLocation(App.Settings) { Viewmodel = _open[0] } };
         }
 

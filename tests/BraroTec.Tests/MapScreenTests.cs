@@ -32,27 +32,6 @@ namespace BraroTec.Tests
     public class MapScreenTests : IDisposable
     {
 
-        /// <summary>The platform's services: named properties answer the given values, the rest defaults.</summary>
-        public class Platform : DispatchProxy
-        {
-            public Dictionary<string, object> Values = new Dictionary<string, object>();
-
-            public static T Create<T>(params (string, object)[] values)
-            {
-                var proxy = DispatchProxy.Create<T, Platform>();
-                foreach (var (name, value) in values)
-                    ((Platform)(object)proxy).Values[name] = value;
-                return proxy;
-            }
-
-            protected override object Invoke(MethodInfo method, object[] args)
-            {
-                var name = method.Name.StartsWith("get_") ? method.Name.Substring(4) : method.Name;
-                if (Values.TryGetValue(name, out var v))
-                    return v;
-                return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
-            }
-        }
 
         static readonly Coordinate Center = new Coordinate(47.0, 11.0);
         readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mapscreen-" + Guid.NewGuid().ToString("N"))).FullName;

@@ -18,27 +18,6 @@ namespace BraroTec.Tests
     public class StartPageTests
     {
 
-        /// <summary>The platform's services (IHelperOS, IAllDatatabases): named properties answer the given values, the rest defaults.</summary>
-        public class Platform : DispatchProxy
-        {
-            public Dictionary<string, object> Values = new Dictionary<string, object>();
-
-            public static T Create<T>(params (string, object)[] values)
-            {
-                var proxy = DispatchProxy.Create<T, Platform>();
-                foreach (var (name, value) in values)
-                    ((Platform)(object)proxy).Values[name] = value;
-                return proxy;
-            }
-
-            protected override object Invoke(MethodInfo method, object[] args)
-            {
-                var name = method.Name.StartsWith("get_") ? method.Name.Substring(4) : method.Name;
-                if (Values.TryGetValue(name, out var v))
-                    return v;
-                return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
-            }
-        }
 
         static void StartServices()
         {
