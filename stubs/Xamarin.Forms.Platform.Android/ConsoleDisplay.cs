@@ -59,8 +59,10 @@ namespace Xamarin.Forms.Platform.Android
 		{
 			var previousContext = SynchronizationContext.Current;
 			var previousOnDialog = Headless.OnDialog;
-			_loop = new MainLoop(_out);
+			_loop = new MainLoop(e => _out.WriteLine("[error] " + e));
 			SynchronizationContext.SetSynchronizationContext(_loop);
+			Headless.MainThreadId = _loop.ThreadId;
+			Headless.MainContext = _loop;
 			Headless.OnDialog = OnDialog;
 			var next = new SemaphoreSlim(0);
 			try
@@ -106,6 +108,7 @@ namespace Xamarin.Forms.Platform.Android
 			}
 			finally
 			{
+				_loop.Close();
 				Headless.OnDialog = previousOnDialog;
 				SynchronizationContext.SetSynchronizationContext(previousContext);
 			}
@@ -773,77 +776,6 @@ namespace Xamarin.Forms.Platform.Android
 			public ListView List { get; }
 			public int Group { get; }
 			public int Index { get; }
-		}
-
-		/// <summary>
-		/// The main thread's loop: runs what is posted to it, one at a time, on the thread that runs it;
-		/// commands from the input come through it too, so they wait for the steps before them.
-		/// </summary>
-		sealed class MainLoop : SynchronizationContext
-		{
-			readonly System.Collections.Concurrent.BlockingCollection<(Action action, bool isCommand, string command)> _queue =
-				new System.Collections.Concurrent.BlockingCollection<(Action, bool, string)>();
-			readonly int _threadId = Thread.CurrentThread.ManagedThreadId;
-			readonly TextWriter _out;
-
-			public MainLoop(TextWriter output)
-			{
-				_out = output;
-			}
-
-			public override void Post(SendOrPostCallback d, object state) => _queue.Add((() => d(state), false, null));
-
-			public override void Send(SendOrPostCallback d, object state)
-			{
-				if (Thread.CurrentThread.ManagedThreadId == _threadId)
-				{
-					d(state);
-					return;
-				}
-				using (var done = new ManualResetEventSlim())
-				{
-					_queue.Add((() =>
-					{
-						try
-						{
-							d(state);
-						}
-						finally
-						{
-							done.Set();
-						}
-					}, false, null));
-					done.Wait();
-				}
-			}
-
-			public override SynchronizationContext CreateCopy() => this;
-
-			public void PostCommand(string command) => _queue.Add((null, true, command));
-
-			/// <summary>Runs one posted step (an error in it is printed, the loop goes on), or hands out one command.</summary>
-			public bool RunOne(TimeSpan timeout, out bool isCommand, out string command)
-			{
-				isCommand = false;
-				command = null;
-				if (!_queue.TryTake(out var item, timeout))
-					return false;
-				if (item.isCommand)
-				{
-					isCommand = true;
-					command = item.command;
-					return true;
-				}
-				try
-				{
-					item.action();
-				}
-				catch (Exception e)
-				{
-					_out.WriteLine("[error] " + e);
-				}
-				return true;
-			}
 		}
 	}
 }

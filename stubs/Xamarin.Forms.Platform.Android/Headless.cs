@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Xamarin.Forms.Internals;
 
 namespace Xamarin.Forms.Platform.Android
@@ -91,6 +92,57 @@ namespace Xamarin.Forms.Platform.Android
 			typeof(VisualElement).GetProperty("IsPlatformEnabled", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
 		static readonly object Subscriber = new object();
+
+		/// <summary>
+		/// Runs body on a main thread of its own, as Android's looper runs the app's UI code (tests do): what other
+		/// threads post to the main thread (BeginInvokeOnMainThread, timers, await continuations) runs there one step
+		/// at a time. Ends when body has ended and nothing was posted for a moment; the loop is then closed and what
+		/// is posted to it later is dropped. An error in body or in a posted step fails the returned task.
+		/// </summary>
+		public static Task Run(Func<Task> body)
+		{
+			var result = new TaskCompletionSource<bool>();
+			var thread = new Thread(() =>
+			{
+				var errors = new List<Exception>();
+				var loop = new MainLoop(errors.Add);
+				SynchronizationContext.SetSynchronizationContext(loop);
+				Forms.Init();
+				MainThreadId = loop.ThreadId;
+				MainContext = loop;
+				Task task = null;
+				loop.Post(_ =>
+				{
+					try
+					{
+						task = body();
+					}
+					catch (Exception e)
+					{
+						task = Task.FromException(e);
+					}
+				}, null);
+				var end = DateTime.UtcNow.AddMinutes(1);
+				while ((task == null || !task.IsCompleted) && DateTime.UtcNow < end)
+					loop.RunOne(TimeSpan.FromMilliseconds(50), out _, out _);
+				while (DateTime.UtcNow < end && loop.RunOne(TimeSpan.FromMilliseconds(200), out _, out _))
+				{
+				}
+				loop.Close();
+				if (task == null || !task.IsCompleted)
+					errors.Insert(0, new TimeoutException("The main thread's work did not end."));
+				else if (task.IsFaulted)
+					errors.InsertRange(0, task.Exception.InnerExceptions);
+				else if (task.IsCanceled)
+					errors.Insert(0, new TaskCanceledException(task));
+				if (errors.Count > 0)
+					result.SetException(errors.Count == 1 ? errors[0] : new AggregateException(errors));
+				else
+					result.SetResult(true);
+			}) { IsBackground = true, Name = "main" };
+			thread.Start();
+			return result.Task;
+		}
 
 		internal static void OpenUrl(string url)
 		{

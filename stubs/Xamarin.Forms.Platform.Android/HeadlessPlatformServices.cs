@@ -23,8 +23,8 @@ namespace Xamarin.Forms.Platform.Android
 		public OSAppTheme RequestedTheme => OSAppTheme.Light;
 
 		/// <summary>
-		/// Posts to the main thread's SynchronizationContext when there is one (the host's loop);
-		/// without one (tests) the action runs at once on the calling thread.
+		/// Posts to the main thread's loop when there is one (the host's console, Headless.Run);
+		/// without one the action runs at once on the calling thread.
 		/// </summary>
 		public void BeginInvokeOnMainThread(Action action)
 		{
@@ -95,8 +95,14 @@ namespace Xamarin.Forms.Platform.Android
 		public void StartTimer(TimeSpan interval, Func<bool> callback)
 		{
 			Timer timer = null;
+			var loop = Headless.MainContext as MainLoop;
 			timer = new Timer(_ =>
 			{
+				if (loop != null && loop.IsClosed)
+				{
+					timer.Dispose();
+					return;
+				}
 				BeginInvokeOnMainThread(() =>
 				{
 					if (callback())

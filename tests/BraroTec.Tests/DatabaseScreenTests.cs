@@ -43,7 +43,7 @@ namespace BraroTec.Tests
         }
 
         [Fact]
-        public async Task ListsAndCreatesDatabases()
+        public Task ListsAndCreatesDatabases() => Headless.Run(async () =>
         {
             Assert.Equal(new[] { "MyData" }, Items<ViewModel>(Lists(_page).First()).Select(db => db.Name));
 
@@ -54,10 +54,10 @@ namespace BraroTec.Tests
             Assert.Same(trips, _data.SelectedDb);
             // The new database gets the four tables, so all four data tabs show.
             Assert.Equal(5, _page.Children.Count);
-        }
+        });
 
         [Fact]
-        public async Task EmptyDatabaseNameIsRefused()
+        public Task EmptyDatabaseNameIsRefused() => Headless.Run(async () =>
         {
             Tap(AppResources.DbNew);
             var ok = await EnterName("");
@@ -66,10 +66,10 @@ namespace BraroTec.Tests
             ((IButtonController)Buttons(Modal).First(b => b.Text == AppResources.DialogCancel)).SendClicked();
             await Until(() => Modal == null);
             Assert.Single(_data.AllDBs);
-        }
+        });
 
         [Fact]
-        public async Task RenamesAndDeletesDatabase()
+        public Task RenamesAndDeletesDatabase() => Headless.Run(async () =>
         {
             var db = _data.CreateStandardDb("Old", eDatatypes.Waypoint);
             _data.SelectedDb = db;
@@ -85,10 +85,10 @@ namespace BraroTec.Tests
             Tap("Menu");
             await Until(() => _data.AllDBs.Count == 1);
             Assert.False(File.Exists(renamed.Path));
-        }
+        });
 
         [Fact]
-        public async Task CreatesTableAndWaypointInIt()
+        public Task CreatesTableAndWaypointInIt() => Headless.Run(async () =>
         {
             var records = OpenTab(AppResources.TextDbWps);
             Tap(AppResources.TextNewTable);
@@ -103,10 +103,10 @@ namespace BraroTec.Tests
             // After saving, the tab lists its first table again.
             var oak = await Until(() => _data.ActiveDb.FindFirstMark("Oak", eDatatypes.Waypoint));
             Assert.Equal(trees.Id, oak.IdCat);
-        }
+        });
 
         [Fact]
-        public async Task EditorSavesChangedName()
+        public Task EditorSavesChangedName() => Headless.Run(async () =>
         {
             var wp = new Waypoint { Name = "Hut", Lat = 47, Lon = 11 };
             _data.ActiveDb.SetDefaultCategorieIfNull(wp);
@@ -119,10 +119,10 @@ namespace BraroTec.Tests
 
             Assert.Equal(eMarkInfoResult.Saved, await result);
             Assert.Equal("Mountain hut", _data.ActiveDb.GetMark(wp.Id, eDatatypes.Waypoint).Name);
-        }
+        });
 
         [Fact]
-        public async Task SelectsAndDeletesRecords()
+        public Task SelectsAndDeletesRecords() => Headless.Run(async () =>
         {
             var records = OpenTab(AppResources.TextDbWps, "A", "B");
             Headless.Answers.Enqueue(AppResources.SelectAll);
@@ -133,10 +133,10 @@ namespace BraroTec.Tests
             Tap(AppResources.AppBarDeleteButtonText);
             await Until(() => Items<IMark>(records).Count == 0);
             Assert.Null(_data.ActiveDb.FindFirstMark("A", eDatatypes.Waypoint));
-        }
+        });
 
         [Fact]
-        public async Task CopiesRecordIntoAnotherTable()
+        public Task CopiesRecordIntoAnotherTable() => Headless.Run(async () =>
         {
             var second = _data.ActiveDb.SaveCategorie(new Categorie { Name = "Second", Datatype = eDatatypes.Waypoint });
             var records = OpenTab(AppResources.TextDbWps, "Well");
@@ -155,10 +155,10 @@ namespace BraroTec.Tests
             Assert.Equal("Well", copy.Name);
             // A copy leaves the record in its table.
             Assert.Single(Items<IMark>(records), m => m.Name == "Well");
-        }
+        });
 
         [Fact]
-        public async Task ImportsGpxFileIntoTable()
+        public Task ImportsGpxFileIntoTable() => Headless.Run(async () =>
         {
             var import = Directory.CreateDirectory(Path.Combine(_folder, "Import")).FullName;
             File.WriteAllText(Path.Combine(import, "walk.gpx"), "<?xml version=\"1.0\"?><gpx version=\"1.1\" creator=\"t\" xmlns=\"http://www.topografix.com/GPX/1/1\">"
@@ -176,10 +176,10 @@ namespace BraroTec.Tests
 
             await Until(() => _data.ActiveDb.FindFirstMark("Bridge", eDatatypes.Waypoint));
             Assert.Equal(2, _data.ActiveDb.GetCategorieRecords(eDatatypes.Waypoint, _data.ActiveDb.NewItemCategorieId(eDatatypes.Waypoint)).Count);
-        }
+        });
 
         [Fact]
-        public async Task ExportsSelectedRecordsAsGpx()
+        public Task ExportsSelectedRecordsAsGpx() => Headless.Run(async () =>
         {
             App.Settings = new DictSettings { ExportDest = (int)LanraVia.Declares.Clouds.eExportDest.file };
             var records = OpenTab(AppResources.TextDbWps, "Spring", "Bridge");
@@ -195,7 +195,7 @@ namespace BraroTec.Tests
             var gpx = await Until(() => Directory.Exists(_data.RootFolderGpx) ? Directory.GetFiles(_data.RootFolderGpx, "*.gpx").SingleOrDefault() : null);
             using (var stream = File.OpenRead(gpx))
                 Assert.Equal(new[] { "Bridge", "Spring" }, new LanraVia.Xml.Gpx.Gpx(stream).Marks.Select(m => m.Mark.Name).OrderBy(n => n));
-        }
+        });
 
         /// <summary>
         /// Shows the tab of a datatype with the given waypoints in its first table; returns its record list.

@@ -39,6 +39,8 @@ namespace BraroTec.Tests
             App.AllMyData = _data = new FolderData(_folder);
             App.HelperOS = Platform.Create<IHelperOS>(("IsConnectedInternet", true), ("GetFreeStorageSpaceMB", 100000L));
             App.GpsListener = Platform.Create<LanraVia.Gps.IGpsListener>(("MyLocation", new CurrentLocation(App.Settings)));
+            // one map page per process, as in the app: a map page of another test belongs to its navigation
+            typeof(Maps.MapPage).GetField("_instance", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
         }
 
         public void Dispose()
@@ -66,7 +68,7 @@ namespace BraroTec.Tests
         static Task<List<IMarkEx>> Hits(Page tab) => Until(() => Items<IMarkEx>(Descendants(tab).OfType<ListView>().First()) is var l && l.Count > 0 ? l : null);
 
         [Fact]
-        public async Task AddressSearchAroundCursorListsPlacesByDistance()
+        public Task AddressSearchAroundCursorListsPlacesByDistance() => Headless.Run(async () =>
         {
             App.Settings.FindRegionFilter = eSearchRegion.RadiusAroundMapCursor;
             var tab = OpenTab(0);
@@ -75,30 +77,30 @@ namespace BraroTec.Tests
             var hits = await Hits(tab);
             Assert.Equal(new[] { "Offenbach am Main", "Frankfurt am Main" }, hits.Select(h => h.Mark.Name));
             Assert.True(hits[0].Vector.Distance < hits[1].Vector.Distance);
-        }
+        });
 
         [Fact]
-        public async Task EmptyAddressSearchAsksForText()
+        public Task EmptyAddressSearchAsksForText() => Headless.Run(async () =>
         {
             var tab = OpenTab(0);
             Search(tab, "");
 
             await Until(() => Descendants(tab).OfType<Label>().Any(l => l.Text == AppResources.FindSpecFilter));
             Assert.Null(Descendants(tab).OfType<ListView>().First().ItemsSource);
-        }
+        });
 
         [Fact]
-        public async Task ChosenRadiusIsStored()
+        public Task ChosenRadiusIsStored() => Headless.Run(async () =>
         {
             var tab = OpenTab(0);
             Headless.Answers.Enqueue(Units.ToStringDist(5000));
             Click(Descendants(tab).OfType<Button>().First(b => b.Text == "Radius"));
 
             await Until(() => App.Settings.FindRadiusMeter == 5000);
-        }
+        });
 
         [Fact]
-        public async Task DatabaseSearchFindsWaypointByName()
+        public Task DatabaseSearchFindsWaypointByName() => Headless.Run(async () =>
         {
             var db = _data.ActiveDb;
             foreach (var name in new[] { "Old oak", "Birch" })
@@ -107,10 +109,10 @@ namespace BraroTec.Tests
             Search(tab, "oak");
 
             Assert.Equal("Old oak", (await Hits(tab)).Single().Mark.Name);
-        }
+        });
 
         [Fact]
-        public async Task OnlinePoiSearchListsHotelsAroundCursor()
+        public Task OnlinePoiSearchListsHotelsAroundCursor() => Headless.Run(async () =>
         {
             App.Settings.CursorLocation = new Coordinate(52.52, 13.405);
             App.Settings.FindRadiusMeter = 5000;
@@ -121,7 +123,7 @@ namespace BraroTec.Tests
             var hits = await Hits(tab);
             Assert.Contains(hits, h => h.Mark.Name == "Hotel Adlon");
             Assert.DoesNotContain(hits, h => h.Mark.Name.StartsWith("Aral"));
-        }
+        });
 
         /// <summary>Finds Offenbach anywhere, taps the hit and chooses the toolbar action.</summary>
         static async Task<IMarkEx> ActOnHit(string action)
@@ -138,25 +140,25 @@ namespace BraroTec.Tests
         static Page Top => ((NavigationPage)Application.Current.MainPage).CurrentPage;
 
         [Fact]
-        public async Task HitShownInMapOpensTheMapWithIt()
+        public Task HitShownInMapOpensTheMapWithIt() => Headless.Run(async () =>
         {
             var hit = await ActOnHit(AppResources.TextShowInMap);
 
             await Until(() => Top is Maps.MapPage);
             Assert.Contains(hit, Maps.MapPage.GetLoadedMarks(eDatatypes.Waypoint));
-        }
+        });
 
         [Fact]
-        public async Task HitInfoOpensTheMarkEditor()
+        public Task HitInfoOpensTheMarkEditor() => Headless.Run(async () =>
         {
             await ActOnHit("Info");
 
             var editor = await Until(() => Top as Db.MarkInfoPage);
             Assert.Equal("Offenbach am Main", editor.Title);
-        }
+        });
 
         [Fact]
-        public async Task PackageDownloadsInstallsAndDeletes()
+        public Task PackageDownloadsInstallsAndDeletes() => Headless.Run(async () =>
         {
             var packages = (PackagesControl)OpenTab(3);
             var list = Descendants(packages).OfType<ListView>().First();
@@ -174,7 +176,7 @@ namespace BraroTec.Tests
             Tap(list, file);
             await Until(() => file.VersionInfo == PackageManager.eNewPackageStatus.NEW);
             Assert.False(Directory.Exists(Path.Combine(_data.RootFolderPackages, "Testland")));
-        }
+        });
 
         static void Tap(ListView list, object item) => list.NotifyRowTapped(Items<object>(list).IndexOf(item), null);
         static void Click(Button button) => ((IButtonController)button).SendClicked();

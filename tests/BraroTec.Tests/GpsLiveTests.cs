@@ -80,7 +80,7 @@ namespace BraroTec.Tests
         }
 
         [Fact]
-        public async Task GpsAndTracklogSwitches_ChangeSettingsAndStartPageStatus()
+        public Task GpsAndTracklogSwitches_ChangeSettingsAndStartPageStatus() => Headless.Run(async () =>
         {
             var app = new App(App.AllMyData, App.Settings, App.HelperOS, _gps, null);
             var nav = (NavigationPage)app.MainPage;
@@ -104,10 +104,10 @@ namespace BraroTec.Tests
             await SwitchGpsAndTracklog(false);
             Assert.False(App.Settings.GpsActive || _gps.GpsActive || App.Settings.TracklogActive);
             Assert.Contains(AppResources.TextOff + " - " + AppResources.TextOff, Texts(start));
-        }
+        });
 
         [Fact]
-        public async Task Fix_ShowsOnGpsTab_WithSatellites()
+        public Task Fix_ShowsOnGpsTab_WithSatellites() => Headless.Run(async () =>
         {
             App.Settings.GpsActive = true;
             var page = new GpsPage();
@@ -121,10 +121,10 @@ namespace BraroTec.Tests
             await WaitFor(() => Texts(page).Contains(Units.ToStringCoo(fix)));
             Assert.Contains(Units.ToStringAlt(574), Texts(page));
             Assert.Contains(Texts(page), t => t != null && t.Contains("07      045"));
-        }
+        });
 
         [Fact]
-        public async Task WeatherAndSunTimes_ShowForMyLastPosition()
+        public Task WeatherAndSunTimes_ShowForMyLastPosition() => Headless.Run(async () =>
         {
             var weather = new WeatherControl();
             weather.InitView();
@@ -140,10 +140,10 @@ namespace BraroTec.Tests
             var sunrise = new DateTime(2024, 3, 20, 5, 8, 0, DateTimeKind.Utc).ToLocalTime();
             var shown = Texts(astro).Where(t => t != null && t.Length == 5 && t[2] == ':').Select(t => sunrise.Date + TimeSpan.Parse(t));
             Assert.Contains(shown, t => Math.Abs((t - sunrise).TotalMinutes) <= 2);
-        }
+        });
 
         [Fact]
-        public async Task SharingOnWithAName_SendsMyPositionToTheService()
+        public Task SharingOnWithAName_SendsMyPositionToTheService() => Headless.Run(async () =>
         {
             var share = (ShareControl)new LivePage().Children[0];
             All(share).OfType<Switch>().Single().IsToggled = true;
@@ -158,10 +158,10 @@ namespace BraroTec.Tests
             Assert.True(App.Settings.ShareMyLocation);
             Assert.Equal("Anna", sent.Name);
             Assert.Equal(Berlin.Latitude, sent.Coordinate.Latitude, 5);
-        }
+        });
 
         [Fact]
-        public async Task FollowingAKey_ListsThePositionSharedWithIt()
+        public Task FollowingAKey_ListsThePositionSharedWithIt() => Headless.Run(async () =>
         {
             await new AzureRestClient().ShareMyLocation("", new Coordinate(46.95, 7.45), "Bea", "abcd6789", null, "on tour");
             var live = new LivePage();
@@ -177,6 +177,6 @@ namespace BraroTec.Tests
             var row = (SharedListviewItem)((ITemplatedItemsView<Cell>)list).TemplatedItems[0];
             Assert.Contains(Texts(row.View), t => t.StartsWith("Bea "));
             Assert.Contains(Texts(row.View), t => t.Contains("on tour"));
-        }
+        });
     }
 }

@@ -83,7 +83,7 @@ namespace BraroTec.Tests
         }
 
         [Fact]
-        public async Task NoLicence_BasicAllowsItsFunctions_RefusedFunctionOffersTheShopOncePerStart()
+        public Task NoLicence_BasicAllowsItsFunctions_RefusedFunctionOffersTheShopOncePerStart() => Headless.Run(async () =>
         {
             Assert.True(await AccountManager.IsAllowed(Function.Search));
             Assert.True(await AccountManager.IsAllowed(Function.Navi));
@@ -97,10 +97,10 @@ namespace BraroTec.Tests
 
             Assert.False(await AccountManager.IsAllowed(Function.Tracklogs));
             Assert.Single(Headless.Dialogs, d => d.Message != null && d.Message.Contains(nameof(Function.Tracklogs)));
-        }
+        });
 
         [Fact]
-        public async Task TrialActivation_RefusedByTheLicenceServer_VersionStaysBasic()
+        public Task TrialActivation_RefusedByTheLicenceServer_VersionStaysBasic() => Headless.Run(async () =>
         {
             await AccountManager.CheckMyGarrarelLicense();
 
@@ -108,10 +108,10 @@ namespace BraroTec.Tests
             Assert.Empty(AccountManager.PersonalData.Modules);
             Assert.Contains("403", GarviVel.Report.CrashReport.CrashMessage);
             Assert.False(await AccountManager.IsAllowed(Function.Tracklogs, false));
-        }
+        });
 
         [Fact]
-        public async Task Store_ListsTheProducts_PurchaseFails_APurchaseTheStoreHoldsUnlocksStandard()
+        public Task Store_ListsTheProducts_PurchaseFails_APurchaseTheStoreHoldsUnlocksStandard() => Headless.Run(async () =>
         {
             // the page connects to the store once per app start (static); start afresh
             typeof(MyAccountDialogIOS).GetField("shop", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
@@ -138,6 +138,6 @@ namespace BraroTec.Tests
             await WaitFor(() => AccountManager.ActualVersion.GetType() == typeof(GarrarelStandard));
             Assert.True(await AccountManager.IsAllowed(Function.Tracklogs, false));
             Assert.False(await AccountManager.IsAllowed(Function.Trip, false));
-        }
+        });
     }
 }

@@ -130,7 +130,7 @@ namespace BraroTec.Tests
         }
 
         [Fact]
-        public async Task OpensWithTheMarksOfTheDatabaseAtTheSavedCenter_AndDrawsThem()
+        public Task OpensWithTheMarksOfTheDatabaseAtTheSavedCenter_AndDrawsThem() => Headless.Run(async () =>
         {
             await OpenMap();
 
@@ -139,12 +139,12 @@ namespace BraroTec.Tests
             Assert.True(Coordinate.IsCoordinatesClose(Center, MapPage.MapControl.Center));
             var canvas = All(MapPage.MapControl.UIControl).OfType<SKCanvasView>().Single();
             canvas.Layout(new Rectangle(0, 0, 400, 600));
-            using (var picture = canvas.Snapshot())
-                Assert.True(picture.Pixels.Distinct().Count() > 1);
-        }
+            // the map renders in the background and paints what it has rendered
+            await Until(() => { using (var picture = canvas.Snapshot()) return picture.Pixels.Distinct().Count() > 1; });
+        });
 
         [Fact]
-        public async Task ZoomInTwiceHalvesTheVisibleArea()
+        public Task ZoomInTwiceHalvesTheVisibleArea() => Headless.Run(async () =>
         {
             var map = await OpenMap();
             double before = MapPage.CurrentVisibleMapDetail.WidthInDegrees;
@@ -154,10 +154,10 @@ namespace BraroTec.Tests
 
             Assert.Equal(13, MapPage.MapControl.Zoom);
             Assert.Equal(before / 2, MapPage.CurrentVisibleMapDetail.WidthInDegrees, 6);
-        }
+        });
 
         [Fact]
-        public async Task GpsFixWithFollowOnMovesTheCenter()
+        public Task GpsFixWithFollowOnMovesTheCenter() => Headless.Run(async () =>
         {
             await OpenMap();
             Assert.True(App.Settings.AutoCenterLocation);
@@ -165,10 +165,10 @@ namespace BraroTec.Tests
             Fix(47.01, 11.02);
 
             Assert.True(Coordinate.IsCoordinatesClose(new Coordinate(47.01, 11.02), MapPage.MapControl.Center));
-        }
+        });
 
         [Fact]
-        public async Task SaveMyPositionCreatesAWaypointInTheGpsLogs()
+        public Task SaveMyPositionCreatesAWaypointInTheGpsLogs() => Headless.Run(async () =>
         {
             var map = await OpenMap();
             Fix(47.02, 11.03);
@@ -180,10 +180,10 @@ namespace BraroTec.Tests
             var saved = _logs.GetCategories(EnumsConsts.eDatatypes.Waypoint)
                 .SelectMany(c => _logs.GetCategorieRecords(EnumsConsts.eDatatypes.Waypoint, c.Id)).Cast<Waypoint>().Single();
             Assert.True(Coordinate.IsCoordinatesClose(new Coordinate(47.02, 11.03), saved.Coordinate));
-        }
+        });
 
         [Fact]
-        public async Task ThreeTappedPointsSaveAsARoute()
+        public Task ThreeTappedPointsSaveAsARoute() => Headless.Run(async () =>
         {
             var map = await OpenMap();
             App.Settings.NaviOptions = (int)(OptionFlags.EngineOffroad | OptionFlags.VehicleShortest);
@@ -196,6 +196,8 @@ namespace BraroTec.Tests
             foreach (var lon in new[] { 11.0, 11.01, 11.02 })
                 tap.Invoke(map, new object[] { new Coordinate(47.0, lon) });
             Assert.Equal(3, cursorInfo.CursorRoute.PointsCount);
+            // a route is not saved while it is calculated: wait for the calculation over all three points
+            await Until(() => !cursorInfo.CursorRoute.IsBusyRecalc && cursorInfo.CursorRoute.Navi.ResultDirectons?.Count == 3);
 
             Click(cursorInfo, "btnSave");
             var editor = await Until(() => HelperXF.CurrentPage as MarkInfoPage);
@@ -204,10 +206,10 @@ namespace BraroTec.Tests
             var route = await Until(() => (Route)_db.FindFirstMark("Cursor Route", EnumsConsts.eDatatypes.Route));
             await Until(() => _db.GetRouteWaypoints(route).Count == 3);
             await Until(() => !cursorInfo.Routemode);
-        }
+        });
 
         [Fact]
-        public async Task TappingAVectorMapPoiOffersItAsAWaypoint()
+        public Task TappingAVectorMapPoiOffersItAsAWaypoint() => Headless.Run(async () =>
         {
             var map = await OpenMap(withVectorMap: true);
             map.Layout(new Rectangle(0, 0, 400, 600));
@@ -226,10 +228,10 @@ namespace BraroTec.Tests
             {
                 Headless.OnDialog = null;
             }
-        }
+        });
 
         [Fact]
-        public async Task NavigationToTheCursorStartsOffroad_AndAFixOnTheWayShortensTheDistance()
+        public Task NavigationToTheCursorStartsOffroad_AndAFixOnTheWayShortensTheDistance() => Headless.Run(async () =>
         {
             var map = await OpenMap();
             App.Settings.NaviOptions = (int)(OptionFlags.EngineOffroad | OptionFlags.VehicleShortest);
@@ -249,6 +251,6 @@ namespace BraroTec.Tests
             Fix(47.0, 11.0997); // 23 m before the destination, at the last point of the straight offroad track
 
             await Until(() => navi.Status.DestDistMeter < start / 10);
-        }
+        });
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Reflection;
 using System.Threading;
 using BraroTec.Helper;
@@ -42,15 +43,15 @@ namespace BraroTec.Tests
         static IEnumerable<Element> All(Element root) =>
             new[] { root }.Concat(((IElementController)root).LogicalChildren.SelectMany(All));
 
-        static void WaitFor(Func<bool> condition)
+        static async Task WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 200 && !condition(); i++)
-                Thread.Sleep(10);
+                await Task.Delay(10);
             Assert.True(condition());
         }
 
         [Fact]
-        public void Settings_NewDistanceUnits_AreStoredAndFormatDistances()
+        public Task Settings_NewDistanceUnits_AreStoredAndFormatDistances() => Headless.Run(async () =>
         {
             StartServices();
             Units.Init(App.Settings.Units);
@@ -61,10 +62,10 @@ namespace BraroTec.Tests
 
             Assert.Equal(Units.eUnits.yard_mile, App.Settings.Units);
             Assert.Equal("1.00 mi", Units.ToStringDist(1609.344));
-        }
+        });
 
         [Fact]
-        public void HelpTile_Wiki_OpensTheManualInTheCurrentLanguage()
+        public Task HelpTile_Wiki_OpensTheManualInTheCurrentLanguage() => Headless.Run(async () =>
         {
             var app = StartApp();
             var help = All(app.MainPage).OfType<Button>().Single(b => b.Text == AppResources.HelpPageTitle);
@@ -72,11 +73,11 @@ namespace BraroTec.Tests
 
             ((IButtonController)help).SendClicked();
 
-            WaitFor(() => Headless.OpenedUrls.Any(u => u.Contains("id=" + AppResources.ResourceLanguage + ":start")));
-        }
+            await WaitFor(() => Headless.OpenedUrls.Any(u => u.Contains("id=" + AppResources.ResourceLanguage + ":start")));
+        });
 
         [Fact]
-        public void MenuInfo_ShowsReadmeWithTitleAndVersions()
+        public Task MenuInfo_ShowsReadmeWithTitleAndVersions() => Headless.Run(async () =>
         {
             var app = StartApp();
             var start = ((NavigationPage)app.MainPage).CurrentPage;
@@ -85,16 +86,16 @@ namespace BraroTec.Tests
 
             ((IMenuItemController)start.ToolbarItems.Single()).Activate();
 
-            WaitFor(() => Headless.Dialogs.Skip(shown).Any(d => d.Title == "Info"));
+            await WaitFor(() => Headless.Dialogs.Skip(shown).Any(d => d.Title == "Info"));
             var info = Headless.Dialogs.Skip(shown).Last(d => d.Title == "Info").Message;
             Assert.StartsWith("BraroTec 1.0", info);
             Assert.Contains("QuoVadis X Mobile\n", info.Replace("\r", ""));
             Assert.Contains("GPS maps and navigation", info);
             Assert.EndsWith("Free: 1000 MB", info);
-        }
+        });
 
         [Fact]
-        public void Flyout_MenuEntriesOpenTheirPages()
+        public Task Flyout_MenuEntriesOpenTheirPages() => Headless.Run(async () =>
         {
             StartServices();
             var flyout = new MainPageMasterDetail();
@@ -111,10 +112,10 @@ namespace BraroTec.Tests
             Assert.IsType<License.HelpPage>(Open(AppResources.HelpPageTitle));
             Assert.IsType<Maps.MapPage>(Open(AppResources.MapPageTitle));
             Assert.Equal(PageIds.MapPage, flyout.CurrentPageId);
-        }
+        });
 
         [Fact]
-        public void TaskSlider_ShowsItsTabsAndOpensTheLastOne()
+        public Task TaskSlider_ShowsItsTabsAndOpensTheLastOne() => Headless.Run(async () =>
         {
             StartServices();
             App.Settings.LastBottomMenu = "Dashboard";
@@ -125,6 +126,6 @@ namespace BraroTec.Tests
             var tabs = All(All(slider).OfType<TabControl>().First()).OfType<ImageButtonEx>().ToList();
             Assert.Equal(8, tabs.Count);
             Assert.Equal(new[] { 7 }, tabs.Select((t, i) => t.Selected ? i : -1).Where(i => i >= 0));
-        }
+        });
     }
 }
