@@ -170,7 +170,7 @@ namespace Brinorel.MapEngine
             _deviceScale = view.DeviceScale;
             Refresh(RenderLoopFlags.CamChanged);
 
-            if (old.Center.Latitude != view.Center.Latitude || old.Center.Longitude != view.Center.Longitude)
+            if (old.Center.Latitude != view.Center.Latitude || old.Center.Longitude != view.Center.Longitude || old.Zoom != view.Zoom)
                 OnMapCenterChanged?.Invoke();
             if (old.Rotation != view.Rotation)
                 OnMapHeadingChanged?.Invoke((360 - view.Rotation) % 360);

@@ -50,8 +50,13 @@ namespace Brinorel.MapEngine
 
         public void Dispose()
         {
-            Recording?.Dispose();
-            Recording = null;
+            // layers dispose a result they replace on their render thread while the main thread
+            // may draw it (SkiaRenderer.Draw locks it)
+            lock (this)
+            {
+                Recording?.Dispose();
+                Recording = null;
+            }
         }
     }
 }

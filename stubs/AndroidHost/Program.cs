@@ -17,16 +17,24 @@ namespace AndroidHost
 			Console.WriteLine($"[android] data folder: {Context.DataFolder}");
 			Console.WriteLine("[android] web services: " + (Environment.GetEnvironmentVariable("LANRAVIA_WEBSERVICES") ?? "(not set)"));
 
-			var activity = new LanmeTra.App();
+			LanmeTra.App activity = null;
 			var display = new ConsoleDisplay(Console.In, Console.Out)
 			{
 				Echo = Console.IsInputRedirected,
 				Gps = (latitude, longitude, altitude) => LocationManager.Device.DeliverFix(latitude, longitude, altitude),
-				Back = activity.OnBackPressed,
-				Quit = activity.PerformFinish
+				Back = () => activity.OnBackPressed(),
+				Quit = () => activity.PerformFinish()
 			};
-			display.Run(() => activity.PerformStart(new Intent(Intent.ActionMain), null));
+			display.Run(() => activity = StartActivity());
 			return 0;
+		}
+
+		/// <summary>What Android does at the launcher tap: creates the activity and runs create, start, resume (on the main thread).</summary>
+		public static LanmeTra.App StartActivity()
+		{
+			var activity = new LanmeTra.App();
+			activity.PerformStart(new Intent(Intent.ActionMain), null);
+			return activity;
 		}
 	}
 }

@@ -47,11 +47,14 @@ namespace Android.OS
     {
         public static int MyPid() => Environment.ProcessId;
 
+        /// <summary>What killing the app's own process does: the program ends (a test may set it to watch instead).</summary>
+        public static Action Killed { get; set; } = () => Environment.Exit(0);
+
         /// <summary>Android ends the app's process; here the program ends.</summary>
         public static void KillProcess(int pid)
         {
             if (pid == MyPid())
-                Environment.Exit(0);
+                Killed();
         }
     }
 

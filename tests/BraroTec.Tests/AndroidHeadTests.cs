@@ -1,20 +1,56 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Android.Locations;
 using LanmeTra.Db;
 using LanraVia;
 using LanraVia.Db.DefaultDbs;
+using LanraVia.Localization;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace BraroTec.Tests
 {
     /// <summary>
-    /// The Android head's databases (AllMyData) over a temp data folder, as App.InitQVM opens them.
+    /// The Android head over a temp data folder: its start as the host stand-in plays Android, and its
+    /// databases (AllMyData) as App.InitQVM opens them.
     /// </summary>
     public class AndroidHeadTests : IDisposable
     {
         readonly string _folder = Path.Combine(Path.GetTempPath(), "androidhead-" + Guid.NewGuid().ToString("N"));
         AllMyData _data;
+
+        // What the start sets for the whole process, put back after each test.
+        readonly string _dataSetting = Environment.GetEnvironmentVariable(Android.Content.Context.DataFolderVariable);
+        readonly Action _killed = Android.OS.Process.Killed;
+        readonly List<(PropertyInfo, object)> _statics = new[] { typeof(App), typeof(LanmeTra.App), typeof(PlatformDependant) }
+            .SelectMany(t => t.GetProperties(BindingFlags.Public | BindingFlags.Static))
+            .Where(p => p.CanRead && p.SetMethod?.IsPublic == true).Select(p => (p, p.GetValue(null))).ToList();
+
+        /// <summary>Android starts the app as the host stand-in does; its UI loads once the GPS service is bound.</summary>
+        async Task<LanmeTra.App> Start()
+        {
+            Environment.SetEnvironmentVariable(Android.Content.Context.DataFolderVariable, _folder);
+            var activity = AndroidHost.Program.StartActivity();
+            await Until(() => activity.LoadedApplication);
+            return activity;
+        }
+
+        static async Task<T> Until<T>(Func<T> value)
+        {
+            for (int i = 0; i < 250; i++)
+            {
+                var v = value();
+                if (v is bool b ? b : v != null)
+                    return v;
+                await Task.Delay(20);
+            }
+            throw new TimeoutException();
+        }
 
         AllMyData Open(string active = "")
         {
@@ -25,8 +61,60 @@ namespace BraroTec.Tests
         public void Dispose()
         {
             _data?.Dispose();
+            Environment.SetEnvironmentVariable(Android.Content.Context.DataFolderVariable, _dataSetting);
+            Android.OS.Process.Killed = _killed;
+            foreach (var (property, value) in _statics)
+                property.SetValue(null, value);
+            MyHttpClient.InitNative(null);
+            HelperWeb.InitNetStuff(null);
+            Headless.Answers.Clear();
             Directory.Delete(_folder, true);
         }
+
+        [Fact]
+        public Task Start_LoadsTheAppWithTheStartPageShowingDatabaseAndStatus() => Headless.Run(async () =>
+        {
+            var activity = await Start();
+
+            var start = ((NavigationPage)activity.LoadedApplication.MainPage).CurrentPage;
+            Assert.IsType<App>(activity.LoadedApplication);
+            Assert.IsType<MainPage>(start);
+            var labels = ((Layout<View>)((ContentPage)start).Content).Children.OfType<Label>().Select(l => l.Text).ToList();
+            Assert.Equal(new[] { "MyData", AppResources.TextOff + " 1 min" }, labels.Skip(1));
+            Assert.EndsWith(" - " + AppResources.TextOn, labels[0]);
+            Assert.True(App.GpsListener.GpsActive);
+            activity.PerformFinish();
+        });
+
+        [Fact]
+        public Task GpsFixFromTheDevice_ReachesTheAppsLocation() => Headless.Run(async () =>
+        {
+            var activity = await Start();
+
+            LocationManager.Device.DeliverFix(47.5, 8.25, 410);
+
+            var fix = App.GpsListener.MyLocation.Location;
+            Assert.Equal((47.5, 8.25, 410.0), (fix.Latitude, fix.Longitude, fix.Altitude));
+            activity.PerformFinish();
+        });
+
+        [Fact]
+        public Task Back_AsksToCloseAndClosingDisposesTheDatabases() => Headless.Run(async () =>
+        {
+            var activity = await Start();
+            var data = App.AllMyData;
+            // A fresh start has no flyout page (another test may have left one).
+            typeof(MainPageMasterDetail).GetProperty(nameof(MainPageMasterDetail.Instance)).SetValue(null, null);
+            bool killed = false;
+            Android.OS.Process.Killed = () => killed = true;
+            Headless.Answers.Enqueue(AppResources.DialogYes);
+
+            activity.OnBackPressed();
+
+            await Until(() => killed);
+            Assert.Equal(AppResources.MessageCloseQvm, Headless.Dialogs.Last().Message);
+            Assert.All(data.AllDBs, db => Assert.Null(db.GetConenction().Handle));
+        });
 
         [Fact]
         public void FirstStartCreatesTheStandardDatabasesAndActivatesMyData()

@@ -73,18 +73,58 @@ namespace BraroTec.Tests
         {
             var db = _data.CreateStandardDb("Old", eDatatypes.Waypoint);
             _data.SelectedDb = db;
+            var rows = ((ITemplatedItemsView<Cell>)Lists(_page).First()).TemplatedItems;
+            Assert.Equal(db, rows[1].BindingContext);
 
             Headless.Answers.Enqueue(AppResources.RenameText);
             Tap("Menu");
             await EnterName("New");
             var renamed = await Until(() => _data.AllDBs.FirstOrDefault(d => d.Name == "New"));
             Assert.True(File.Exists(renamed.Path));
+            // The row shows the renamed database, not the closed one.
+            Assert.Equal(renamed, rows[1].BindingContext);
 
             Headless.Answers.Enqueue(AppResources.DatabaseDelete);
             Headless.Answers.Enqueue(AppResources.DialogYes);
             Tap("Menu");
             await Until(() => _data.AllDBs.Count == 1);
             Assert.False(File.Exists(renamed.Path));
+        });
+
+        [Fact]
+        public Task ActivatesDatabase() => Headless.Run(async () =>
+        {
+            var trips = _data.CreateStandardDb("Trips", eDatatypes.Waypoint);
+            _page.UpdateDbList();
+            var list = Lists(_page).First();
+            list.SelectedItem = trips;
+            var cell = new Func<ViewCell>(() => (ViewCell)((ITemplatedItemsView<Cell>)list).TemplatedItems[Items<ViewModel>(list).IndexOf(trips)]);
+            Assert.DoesNotContain(Descendants(cell().View).OfType<Label>(), l => l.Text == "(active)");
+
+            Headless.Answers.Enqueue(AppResources.DbActivate);
+            Tap("Menu");
+            await Until(() => _data.ActiveDb == trips);
+            // The list marks the new active database.
+            Assert.Contains(Descendants(cell().View).OfType<Label>(), l => l.Text == "(active)");
+        });
+
+        [Fact]
+        public Task RenamesAndDeletesTable() => Headless.Run(async () =>
+        {
+            OpenTab(AppResources.TextDbWps, "Well");
+            var cat = _data.ActiveDb.GetCategories(eDatatypes.Waypoint).Single();
+
+            Headless.Answers.Enqueue(AppResources.RenameText);
+            Tap("Menu");
+            await EnterName("Springs");
+            await Until(() => _data.ActiveDb.GetCategorie(cat.Id).Name == "Springs");
+            Assert.Equal("Springs", ((Categorie)Lists(_page.CurrentPage).First().SelectedItem).Name);
+
+            Headless.Answers.Enqueue(AppResources.TableDelete);
+            Headless.Answers.Enqueue(AppResources.DialogYes);
+            Tap("Menu");
+            await Until(() => _data.ActiveDb.GetCategories(eDatatypes.Waypoint).Count == 0);
+            Assert.Null(_data.ActiveDb.FindFirstMark("Well", eDatatypes.Waypoint));
         });
 
         [Fact]
@@ -136,7 +176,7 @@ namespace BraroTec.Tests
         });
 
         [Fact]
-        public Task CopiesRecordIntoAnotherTable() => Headless.Run(async () =>
+        public Task CopiesAndCutsRecordIntoAnotherTable() => Headless.Run(async () =>
         {
             var second = _data.ActiveDb.SaveCategorie(new Categorie { Name = "Second", Datatype = eDatatypes.Waypoint });
             var records = OpenTab(AppResources.TextDbWps, "Well");
@@ -155,6 +195,42 @@ namespace BraroTec.Tests
             Assert.Equal("Well", copy.Name);
             // A copy leaves the record in its table.
             Assert.Single(Items<IMark>(records), m => m.Name == "Well");
+
+            // A cut takes it out.
+            await SelectAll();
+            Headless.Answers.Enqueue(AppResources.AppBarCut);
+            Tap("Menu");
+            Headless.Answers.Enqueue(AppResources.UnSelectAll);
+            Tap("Menu");
+            await Until(() => _page.ToolbarItems.Any(t => t.Text == AppResources.AppBarPaste));
+            Lists(_page.CurrentPage).First().SelectedItem = _data.ActiveDb.GetCategorie(second);
+            Tap(AppResources.AppBarPaste);
+            await Until(() => _data.ActiveDb.GetCategorieRecords(eDatatypes.Waypoint, second).Count == 2);
+            Assert.Empty(_data.ActiveDb.GetCategorieRecords(eDatatypes.Waypoint, _data.ActiveDb.NewItemCategorieId(eDatatypes.Waypoint)));
+        });
+
+        [Fact]
+        public Task ShowsAndHidesRecordsOnMap() => Headless.Run(async () =>
+        {
+            App.Settings = new DictSettings { GpsActive = false };
+            App.HelperOS = Platform.Create<LanraVia.IHelperOS>();
+            App.GpsListener = Platform.Create<LanraVia.Gps.IGpsListener>(("MyLocation", new LanraVia.Geo.CurrentLocation(App.Settings)));
+            // one map page per process, as in the app: a map page of another test belongs to its navigation
+            typeof(Maps.MapPage).GetField("_instance", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
+            OpenTab(AppResources.TextDbWps, "Well");
+            var onMap = new Func<bool>(() => Maps.MapPage.GetLoadedMarks(eDatatypes.Waypoint).Any(m => m.Mark.Name == "Well"));
+
+            await SelectAll();
+            Tap(AppResources.TextShowInMap);
+            await Until(() => Top is Maps.MapPage && onMap());
+            Assert.True(_data.ActiveDb.FindFirstMark("Well", eDatatypes.Waypoint).Visible);
+
+            await Application.Current.MainPage.Navigation.PopAsync();
+            await SelectAll();
+            Headless.Answers.Enqueue(AppResources.HideAll);
+            Tap("Menu");
+            await Until(() => !_data.ActiveDb.FindFirstMark("Well", eDatatypes.Waypoint).Visible);
+            Assert.False(onMap());
         });
 
         [Fact]
@@ -204,9 +280,19 @@ namespace BraroTec.Tests
         {
             var db = _data.ActiveDb;
             foreach (var name in waypoints)
-                db.SaveMark(new Waypoint { Name = name, IdCat = db.NewItemCategorieId(eDatatypes.Waypoint) });
+                db.SaveMark(new Waypoint { Name = name, Lat = 47, Lon = 11, IdCat = db.NewItemCategorieId(eDatatypes.Waypoint) });
             _page.CurrentPage = _page.Children.First(p => p.Title == title);
             return Lists(_page.CurrentPage).Last();
+        }
+
+        /// <summary>
+        /// Flags all records of the tab through its menu.
+        /// </summary>
+        async Task SelectAll()
+        {
+            Headless.Answers.Enqueue(AppResources.SelectAll);
+            Tap("Menu");
+            await Until(() => _page.ToolbarItems.Any(t => t.Text == AppResources.AppBarDeleteButtonText));
         }
 
         void Tap(string text) => ((IMenuItemController)_page.ToolbarItems.First(t => t.Text == text)).Activate();

@@ -80,6 +80,18 @@ namespace BraroTec.Tests
         });
 
         [Fact]
+        public Task AddressSearchWorldwideSortsByName_AroundMeNeedsAFix() => Headless.Run(async () =>
+        {
+            var tab = OpenTab(0);
+            Search(tab, "am Main");
+            Assert.Equal(new[] { "Frankfurt am Main", "Offenbach am Main" }, (await Hits(tab)).Select(h => h.Mark.Name));
+
+            App.Settings.FindRegionFilter = eSearchRegion.RadiusAroundMyLocation;
+            Search(tab, "am Main");
+            await Until(() => Descendants(tab).OfType<Label>().Any(l => l.Text == AppResources.TextNoGpsPosition));
+        });
+
+        [Fact]
         public Task EmptyAddressSearchAsksForText() => Headless.Run(async () =>
         {
             var tab = OpenTab(0);
@@ -109,6 +121,29 @@ namespace BraroTec.Tests
             Search(tab, "oak");
 
             Assert.Equal("Old oak", (await Hits(tab)).Single().Mark.Name);
+        });
+
+        [Fact]
+        public Task DatabaseSearchFiltersFavouritesDestinationsAndCursorRegion() => Headless.Run(async () =>
+        {
+            var db = _data.ActiveDb;
+            db.SaveMark(new Waypoint { Name = "Inn A", Lat = 50.1, Lon = 8.77, IdCat = db.NewItemCategorieId(eDatatypes.Waypoint) });
+            db.SaveMark(new Waypoint { Name = "Inn B", Lat = 50.2, Lon = 8.77, Rating = 3, Flags = (int)eFlags.IsDestiny, IdCat = db.NewItemCategorieId(eDatatypes.Waypoint) });
+            db.SaveMark(new Waypoint { Name = "Inn C", Lat = 40, Lon = 0, Rating = 5, IdCat = db.NewItemCategorieId(eDatatypes.Waypoint) });
+            var tab = OpenTab(1);
+            var list = Descendants(tab).OfType<ListView>().First();
+            async Task Expect(string picker, int index, params string[] names)
+            {
+                Descendants(tab).OfType<Picker>().First(p => p.Title == picker).SelectedIndex = index;
+                Search(tab, "Inn");
+                await Until(() => Items<IMarkEx>(list).Select(h => h.Mark.Name).SequenceEqual(names));
+            }
+
+            // favourites: rated ones, best first; destinations: flagged ones
+            await Expect("Types", 2, "Inn C", "Inn B");
+            await Expect("Types", 1, "Inn B");
+            // a region narrows the search to all waypoints, by distance from the cursor
+            await Expect("Region", 1, "Inn A", "Inn B");
         });
 
         [Fact]
@@ -155,6 +190,28 @@ namespace BraroTec.Tests
 
             var editor = await Until(() => Top as Db.MarkInfoPage);
             Assert.Equal("Offenbach am Main", editor.Title);
+        });
+
+        [Fact]
+        public Task HitNavigatedToStartsTheRouteOnTheMap() => Headless.Run(async () =>
+        {
+            App.Settings.NaviOptions = (int)(LanraVia.Navi.Profiles.OptionFlags.EngineOffroad | LanraVia.Navi.Profiles.OptionFlags.VehicleShortest);
+            LanraVia.Db.Style.DefaultStyles.InitDefaultStyles(null);
+            _data.GpsOnlineLogs = _data.CreateStandardDb("Logs", StandardDb.Tables(DbType.GpsOnlineLogs));
+            App.NaviHelper = new LanraVia.Navi.ActiveNavi(App.Settings, _data.GpsOnlineLogs);
+            App.Settings.GpsActive = true;
+            var me = App.GpsListener.MyLocation;
+            me.Location = new Coordinate(50.11, 8.68);
+            me.Status = CurrentLocation.eStatus.Ok;
+
+            await ActOnHit(AppResources.NaviTextDest);
+            // the route options: OK once the route is calculated
+            var ok = await Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is ContentPage m
+                ? Descendants(m).OfType<Button>().FirstOrDefault(b => b.Text == AppResources.DialogOk && b.IsEnabled) : null);
+            Click(ok);
+
+            await Until(() => App.NaviHelper.IsNavigating && Top is Maps.MapPage);
+            Assert.Equal("Offenbach am Main", App.NaviHelper.ActiveRoute.RWPs.Last().Name);
         });
 
         [Fact]

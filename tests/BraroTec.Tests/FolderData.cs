@@ -25,7 +25,7 @@ namespace BraroTec.Tests
         public ViewModel ActiveDb { get; set; }
         public ViewModel SelectedDb { get; set; }
         public Categorie SelectedCat { get; set; }
-        public ViewModel GpsOnlineLogs => null;
+        public ViewModel GpsOnlineLogs { get; set; }
         public ViewModel SharedLocations => null;
         public ViewModel OnlineMapsAndPois => null;
         public void Dispose() => AllDBs.ForEach(db => db.Dispose());
@@ -34,7 +34,7 @@ namespace BraroTec.Tests
         public string RootFolderGpx => Path.Combine(RootFolder, "GPX");
         public string RootFolderMaps => Path.Combine(RootFolder, "Maps");
         public string RootFolderPic => Path.Combine(RootFolder, "Pictures");
-        public string RootFolderRouting => Path.Combine(RootFolder, "Routing");
+        public string RootFolderRouting => Directory.CreateDirectory(Path.Combine(RootFolder, "Routing")).FullName;
         public string RootFolderPackages => Path.Combine(RootFolder, "Packages");
         public string DownloadDir => Path.Combine(RootFolder, "Download");
 

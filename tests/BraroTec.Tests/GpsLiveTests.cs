@@ -13,6 +13,7 @@ using LanraVia.Geo;
 using LanraVia.Gps;
 using LanraVia.Live.Azure;
 using LanraVia.Localization;
+using LanraVia.Portal.Weather;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using LanraVia.Tests;
@@ -32,10 +33,10 @@ namespace BraroTec.Tests
             public CurrentLocation MyLocation { get; set; }
             public bool GpsActive { get; set; }
             public bool IsSimulating { get; set; }
-            public Action<string> Satellites;
+            public Action<string> Satellites, Nmea;
             public void SimulatorNewLocation(Coordinate location) => MyLocation.Location = location;
             public void RequestSatStatus(bool request, Action<string> sat_action) => Satellites = request ? sat_action : null;
-            public void RequestNmea(bool request, Action<string> nmea_action) { }
+            public void RequestNmea(bool request, Action<string> nmea_action) => Nmea = request ? nmea_action : null;
         }
 
 
@@ -124,6 +125,50 @@ namespace BraroTec.Tests
         });
 
         [Fact]
+        public Task NmeaSwitch_ShowsTheReceiversSentences() => Headless.Run(async () =>
+        {
+            App.Settings.GpsActive = true;
+            var page = new GpsPage();
+            ((IPageController)page).SendAppearing();
+            Assert.Null(_gps.Nmea);
+
+            All(page.Children[0]).OfType<Switch>().Last().IsToggled = true;
+            _gps.Nmea("$GPGGA,120000,5231.200,N,01324.300,E,1,08,0.9,34.0,M,,,,*47\r\n");
+
+            await WaitFor(() => Texts(page).Contains("$GPGGA,120000,5231.200,N,01324.300,E,1,08,0.9,34.0,M,,,,*47"));
+            ((IPageController)page).SendDisappearing();
+            await WaitFor(() => _gps.Nmea == null);
+        });
+
+        [Fact]
+        public Task TracklogTab_ListsTheLogTrackOfMyFixes() => Headless.Run(async () =>
+        {
+            App.Settings.GpsActive = true;
+            var page = new GpsPage();
+            page.CurrentPage = page.Children[1];
+            All(page.Children[1]).OfType<Switch>().First().IsToggled = true;
+            _gps.MyLocation.Status = CurrentLocation.eStatus.Ok;
+            _gps.MyLocation.Location = new Coordinate(47.1, 11.1);
+
+            page.CurrentPage = page.Children[0];
+            page.CurrentPage = page.Children[1];
+
+            var list = All(page.Children[1]).OfType<ListView>().Single();
+            await WaitFor(() => list.ItemsSource?.Cast<Track>().Count() == 1);
+        });
+
+        [Fact]
+        public Task TidesTab_ShowsTheTidesAtMyLastPosition() => Headless.Run(async () =>
+        {
+            var page = new GpsPage();
+            page.CurrentPage = page.Children[4];
+
+            var tides = All(page.Children[4]).OfType<ListView>().Single();
+            await WaitFor(() => tides.ItemsSource is IList list && list.Count > 0);
+            Assert.Contains(" TIDE ", ((IList)tides.ItemsSource).Cast<RequestedWeather.Forecast>().First().Full);
+        });
+
+        [Fact]
         public Task WeatherAndSunTimes_ShowForMyLastPosition() => Headless.Run(async () =>
         {
             var weather = new WeatherControl();
@@ -161,10 +206,31 @@ namespace BraroTec.Tests
         });
 
         [Fact]
+        public Task SharingOn_SendsMyNewPositionsByItself() => Headless.Run(async () =>
+        {
+            App.Settings.GpsActive = true;
+            var share = (ShareControl)new LivePage().Children[0];
+            All(share).OfType<Switch>().Single().IsToggled = true;
+            All(share).OfType<Entry>().ToList()[1].Text = "Cem";
+
+            _gps.MyLocation.Status = CurrentLocation.eStatus.Ok;
+            _gps.MyLocation.Location = new Coordinate(48.2, 16.37);
+
+            await WaitFor(() => App.Settings.ShareMyUID != "");
+            var sent = await new AzureRestClient().GetRecord(App.Settings.ShareMyUID);
+            Assert.Equal("Cem", sent.Name);
+            Assert.Equal(48.2, sent.Coordinate.Latitude, 5);
+        });
+
+        [Fact]
         public Task FollowingAKey_ListsThePositionSharedWithIt() => Headless.Run(async () =>
         {
-            await new AzureRestClient().ShareMyLocation("", new Coordinate(46.95, 7.45), "Bea", "abcd6789", null, "on tour");
+            var bea = new AzureRestClient();
+            string id = null;
+            await bea.ShareMyLocation("", new Coordinate(46.95, 7.45), "Bea", "abcd6789", r => id = r.NewRecordId, "on tour");
             var live = new LivePage();
+            var nav = new NavigationPage(live);
+            Application.Current = new Application { MainPage = nav };
             live.CurrentPage = live.Children[1];
             var shared = live.Children[1];
 
@@ -177,6 +243,17 @@ namespace BraroTec.Tests
             var row = (SharedListviewItem)((ITemplatedItemsView<Cell>)list).TemplatedItems[0];
             Assert.Contains(Texts(row.View), t => t.StartsWith("Bea "));
             Assert.Contains(Texts(row.View), t => t.Contains("on tour"));
+
+            // Update all brings her newest position
+            await bea.ShareMyLocation(id, new Coordinate(47.0, 7.5), "Bea", "abcd6789", null, "arrived");
+            Tap(shared, "+");
+            Tap(shared, AppResources.SharedUpdateAll);
+            await WaitFor(() => list.ItemsSource?.Cast<Waypoint>().Any(w => w.Info == "arrived" && w.Coordinate.Latitude == 47.0) == true);
+
+            // a chosen position offers its info, which opens it in the mark editor
+            list.SelectedItem = list.ItemsSource.Cast<Waypoint>().Single();
+            ((IMenuItemController)live.ToolbarItems.Single()).Activate();
+            await WaitFor(() => nav.CurrentPage.Title == "Bea");
         });
     }
 }

@@ -49,12 +49,8 @@ namespace BraroTec.Tests
         public LicenseTests()
         {
             Forms.Init();
-            // The module catalogue the app keeps in its data folder (names of the shop articles).
+            // The app's data folder, where it keeps its module catalogue.
             PlatformDependant.AppDataRootFolder ??= Directory.CreateTempSubdirectory("licensetests").FullName;
-            var catalogue = Path.Combine(PlatformDependant.AppDataRootFolder, "allmodulesdata.json");
-            if (!File.Exists(catalogue))
-                File.WriteAllText(catalogue, "{\"AllModules\":[{\"QvArticleNo\":\"S00460\",\"Name\":\"Standard\",\"ImportStatus\":3},"
-                    + "{\"QvArticleNo\":\"S00462\",\"Name\":\"Poweruser\",\"ImportStatus\":3}],\"Datetime\":\"2024-01-01T00:00:00\"}");
             App.Settings = new DictSettings();
             App.HelperOS = new OnlineOS();
             AccountManager.OemConfig = new BelviVo.Oem.Garrarel();

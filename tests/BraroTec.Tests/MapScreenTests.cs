@@ -29,6 +29,7 @@ namespace BraroTec.Tests
     /// The map screen as the start page's Map tile opens it, over a test database, driven through
     /// its buttons and handlers.
     /// </summary>
+    [Collection("WebServices")]
     public class MapScreenTests : IDisposable
     {
 
@@ -41,6 +42,7 @@ namespace BraroTec.Tests
         public void Dispose()
         {
             _map?.SendDisappearing();
+            typeof(DatabasePage).GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             _db?.Dispose();
             _logs?.Dispose();
             Directory.Delete(_folder, true);
@@ -77,8 +79,8 @@ namespace BraroTec.Tests
             var track = new Track { Name = "Walk", Visible = true };
             _db.SetDefaultCategorieIfNull(track);
             _db.SaveMark(track);
-            App.AllMyData = Platform.Create<IAllDatatabases>(("AllDBs", new List<ViewModel> { _db }), ("ActiveDb", _db), ("GpsOnlineLogs", _logs), ("RootFolder", _folder), ("GetFiles", new List<string>()));
-            App.HelperOS = Platform.Create<IHelperOS>();
+            App.AllMyData = Platform.Create<IAllDatatabases>(("AllDBs", new List<ViewModel> { _db }), ("ActiveDb", _db), ("SelectedDb", _db), ("GpsOnlineLogs", _logs), ("RootFolder", _folder), ("GetFiles", new List<string>()));
+            App.HelperOS = Platform.Create<IHelperOS>(("IsConnectedInternet", true));
             App.GpsListener = Platform.Create<IGpsListener>(("MyLocation", new CurrentLocation(App.Settings) { Viewmodel = _logs }), ("GpsActive", true));
             App.NaviHelper = new ActiveNavi(App.Settings, _logs);
 
@@ -117,6 +119,17 @@ namespace BraroTec.Tests
             var gps = App.GpsListener.MyLocation;
             gps.Status = CurrentLocation.eStatus.Ok;
             gps.Location = new Coordinate(lat, lon);
+        }
+
+        static void Tap(MapPage map, Coordinate c) =>
+            typeof(MapPage).GetMethod("_map_OnMapClicked", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(map, new object[] { c });
+
+        /// <summary>A tap on a mark of the map, its action sheet answered with answer.</summary>
+        static void TapMark(MapPage map, IMarkEx markex, string answer)
+        {
+            Headless.Answers.Enqueue(answer);
+            typeof(MapPage).GetMethod("_map_OnMarkClicked", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(map, new object[] { markex, markex.BoundingBox.Center, 0, 0.0, 0.0, null });
         }
 
         static Page Modal => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault();
@@ -193,8 +206,10 @@ namespace BraroTec.Tests
             Click(cursorInfo, "btnRoutemode");
             await ConfirmRouteOptions();
             var tap = typeof(MapPage).GetMethod("_map_OnMapClicked", BindingFlags.Instance | BindingFlags.NonPublic);
-            foreach (var lon in new[] { 11.0, 11.01, 11.02 })
+            foreach (var lon in new[] { 11.0, 11.01, 11.03, 11.02 })
                 tap.Invoke(map, new object[] { new Coordinate(47.0, lon) });
+            Assert.Equal(4, cursorInfo.CursorRoute.PointsCount);
+            Click(cursorInfo, "btnRouteUndo");
             Assert.Equal(3, cursorInfo.CursorRoute.PointsCount);
             // a route is not saved while it is calculated: wait for the calculation over all three points
             await Until(() => !cursorInfo.CursorRoute.IsBusyRecalc && cursorInfo.CursorRoute.Navi.ResultDirectons?.Count == 3);
@@ -234,7 +249,7 @@ namespace BraroTec.Tests
         public Task NavigationToTheCursorStartsOffroad_AndAFixOnTheWayShortensTheDistance() => Headless.Run(async () =>
         {
             var map = await OpenMap();
-            App.Settings.NaviOptions = (int)(OptionFlags.EngineOffroad | OptionFlags.VehicleShortest);
+            // the settings hold no engine yet: the route options take the first offered, offroad
             Fix(47.0, 11.0);
             MapPage.SetCursorAndCenter(new Coordinate(47.0, 11.1), false);
             MapPage.SetInfoVisible(true, false, false);
@@ -247,10 +262,285 @@ namespace BraroTec.Tests
             Assert.IsType<NaviOffroad>(navi);
             double start = navi.ProcessNewLocation(App.GpsListener.MyLocation.Location).DestDistMeter;
 
-            Thread.Sleep(800); // fixes closer than 750 ms apart are not passed on
+            await Task.Delay(800); // fixes closer than 750 ms apart are not passed on
             Fix(47.0, 11.0997); // 23 m before the destination, at the last point of the straight offroad track
 
             await Until(() => navi.Status.DestDistMeter < start / 10);
+        });
+
+        [Fact]
+        public Task MyLocationCentersOnTheFixAfterPanning_AndBackLeavesTheMap() => Headless.Run(async () =>
+        {
+            var map = await OpenMap();
+            Fix(47.01, 11.02);
+            MapPage.CenterAtLoacion(Center); // the user pans away
+
+            Click(map, "btnMyLocation");
+            Assert.True(Coordinate.IsCoordinatesClose(new Coordinate(47.01, 11.02), MapPage.MapControl.Center));
+
+            Click(map, "btnBack");
+            await Until(() => HelperXF.CurrentPage.Title == "Start");
+        });
+
+        [Fact]
+        public Task CursorPanelShowsTheDistanceFromMe_CentersTheCursor_AndSavesItAsAWaypoint() => Headless.Run(async () =>
+        {
+            var map = await OpenMap();
+            var cursorInfo = Field<CursorInfoControl>(map, "_cursorInfo");
+            Fix(47.0, 11.0);
+
+            Tap(map, new Coordinate(47.0, 11.01));
+            var meters = Calculations.CalcDistanceMeter(new Coordinate(47.0, 11.0), new Coordinate(47.0, 11.01));
+            Assert.StartsWith(AppResources.NaviDistance + ": " + Units.ToStringDist(meters), Field<Label>(cursorInfo, "txtDist").Text);
+            var panel = All(cursorInfo).OfType<Grid>().First(g => g.GestureRecognizers.Count > 0);
+            ((TapGestureRecognizer)panel.GestureRecognizers[0]).SendTapped(panel); // centers the map on the cursor
+            Assert.True(Coordinate.IsCoordinatesClose(new Coordinate(47.0, 11.01), MapPage.MapControl.Center));
+
+            Click(cursorInfo, "btnSave");
+            var editor = await Until(() => HelperXF.CurrentPage as MarkInfoPage);
+            Field<Entry>(editor.Children[0], "txtName").Text = "Spot";
+            Assert.True(await editor.SaveChangesIfNessecary(true));
+            Assert.True(Coordinate.IsCoordinatesClose(new Coordinate(47.0, 11.01), ((Waypoint)_db.FindFirstMark("Spot", EnumsConsts.eDatatypes.Waypoint)).Coordinate));
+        });
+
+        [Fact]
+        public Task ADrawnRouteLosesATappedPoint_AndIsNavigated() => Headless.Run(async () =>
+        {
+            var map = await OpenMap();
+            App.Settings.NaviOptions = (int)(OptionFlags.EngineOffroad | OptionFlags.VehicleShortest);
+            Fix(47.0, 11.0);
+            var cursorInfo = Field<CursorInfoControl>(map, "_cursorInfo");
+            Click(cursorInfo, "btnRoutemode");
+            await ConfirmRouteOptions();
+            foreach (var c in new[] { new Coordinate(47.0, 11.01), new Coordinate(47.02, 11.0), new Coordinate(47.01, 11.01) })
+                Tap(map, c);
+            var route = cursorInfo.CursorRoute;
+
+            // tapped route point: delete it; tapped route line: undo that, then delete it again
+            TapMark(map, new RouteWaypointEx(route.RWPs[1], route), AppResources.AppBarDeleteButtonText);
+            Assert.Equal(2, route.PointsCount);
+            TapMark(map, route, "Undo");
+            Assert.Equal(3, route.PointsCount);
+            TapMark(map, new RouteWaypointEx(route.RWPs[1], route), AppResources.AppBarDeleteButtonText);
+            await Until(() => !route.IsBusyRecalc && route.Navi.ResultDirectons?.Count == 2);
+
+            Click(cursorInfo, "btnGoto");
+            await ConfirmRouteOptions();
+
+            await Until(() => App.NaviHelper.IsNavigating);
+            Assert.False(cursorInfo.Routemode);
+            Assert.True(Coordinate.IsCoordinatesClose(new Coordinate(47.01, 11.01), App.NaviHelper.ActiveRoute.RWPs.Last().Coordinate));
+        });
+
+        [Fact]
+        public Task TappedWaypointOffersInfo_Navigation_AndHiding() => Headless.Run(async () =>
+        {
+            var map = await OpenMap();
+            App.Settings.NaviOptions = (int)(OptionFlags.EngineOffroad | OptionFlags.VehicleShortest);
+            Fix(47.0, 11.0);
+            var hut = MapPage.GetLoadedMarks(EnumsConsts.eDatatypes.Waypoint, false).Single();
+
+            TapMark(map, hut, "Info");
+            var editor = await Until(() => HelperXF.CurrentPage as MarkInfoPage);
+            Assert.Equal("Hut", editor.Title);
+            await editor.SaveChangesIfNessecary(true);
+            await Until(() => HelperXF.CurrentPage == map);
+
+            TapMark(map, hut, "Start " + AppResources.NaviPageTitle);
+            await ConfirmRouteOptions();
+            await Until(() => App.NaviHelper.IsNavigating);
+            Assert.True(Coordinate.IsCoordinatesClose(new Coordinate(47.001, 11.001), App.NaviHelper.ActiveRoute.RWPs.Last().Coordinate));
+
+            TapMark(map, hut, string.Format(AppResources.HideMark, DbHelper.DatatypeToString(EnumsConsts.eDatatypes.Waypoint)));
+            Assert.Empty(MapPage.GetLoadedMarks(EnumsConsts.eDatatypes.Waypoint, false).Where(m => m.Mark.Name == "Hut"));
+            Assert.False(_db.FindFirstMark("Hut", EnumsConsts.eDatatypes.Waypoint).Visible);
+        });
+
+        [Fact]
+        public Task OnlineRouteOfTheStandIn_FeedsTheNaviPanel_IsRecalculatedOffTheRoute_AndStops() => Headless.Run(async () =>
+        {
+            var map = await OpenMap();
+            App.Settings.NaviOptions = (int)(OptionFlags.EngineOnroadGoogle | OptionFlags.VehicleCar | OptionFlags.VehicleFastest);
+            Fix(47.0, 11.0);
+            MapPage.SetCursorAndCenter(new Coordinate(47.02, 11.0), false);
+            Click(Field<CursorInfoControl>(map, "_cursorInfo"), "btnGoto");
+            await ConfirmRouteOptions();
+            await Until(() => App.NaviHelper.IsNavigating);
+            var route = App.NaviHelper.ActiveRoute;
+            Assert.IsType<NaviGoogle>(route.Navi);
+
+            // navigation shows the navigation panel in place of the cursor panel
+            var dashboard = Field<NaviInfoDashboard>(Assert.IsType<NaviInfoControl>(Field<ContentView>(map, "_infoView").Content), "_dashboard");
+            await Until(() => !string.IsNullOrEmpty(Field<Label>(dashboard, "txtInfo_2_2").Text));
+
+            foreach (var lon in new[] { 11.01, 11.011 }) // off the route
+            {
+                await Task.Delay(800); // fixes closer than 750 ms apart are not passed on
+                Fix(47.01, lon);
+            }
+            await Until(() => App.NaviHelper.ActiveRoute != route);
+            Assert.True(Coordinate.IsCoordinatesClose(new Coordinate(47.01, 11.011), App.NaviHelper.ActiveRoute.RWPs[0].Coordinate));
+
+            // a tap on the panel offers to stop
+            var next = Field<Label>(dashboard, "txtInfo_2_1");
+            Headless.Answers.Enqueue(AppResources.NaviStop);
+            Headless.Answers.Enqueue(AppResources.DialogYes);
+            ((TapGestureRecognizer)next.GestureRecognizers[0]).SendTapped(next);
+            await Until(() => !App.NaviHelper.IsNavigating);
+        });
+
+        [Fact]
+        public Task SearchFromTheMapPanel_MovesToACoordinate_FindsAWaypoint_AndLeadsThere() => Headless.Run(async () =>
+        {
+            var map = await OpenMap();
+            Click(map, "btnFindInfo");
+            var panel = Field<FindInfoControl>(map, "_findInfo");
+            var text = All(panel).OfType<Entry>().Single();
+            var find = All(panel).OfType<Button>().First(b => b.Text == AppResources.TextFind);
+
+            text.Text = "47.5 11.5";
+            ((IButtonController)find).SendClicked();
+            Assert.True(Coordinate.IsCoordinatesClose(new Coordinate(47.5, 11.5), MapPage.MapControl.Center));
+
+            MapPage.CenterAtLoacion(Center);
+            text.Text = "Hut";
+            ((IButtonController)find).SendClicked();
+            var hits = All(panel).OfType<ListView>().Single();
+            var hut = await Until(() => (hits.ItemsSource as IEnumerable<IMarkEx>)?.FirstOrDefault(m => m.Mark.Name == "Hut"));
+            hits.NotifyRowTapped(((IEnumerable<IMarkEx>)hits.ItemsSource).ToList().IndexOf(hut), null);
+            Assert.True(Coordinate.IsCoordinatesClose(new Coordinate(47.001, 11.001), App.Settings.CursorLocation));
+
+            App.Settings.NaviOptions = (int)(OptionFlags.EngineOffroad | OptionFlags.VehicleShortest);
+            Fix(47.0, 11.0);
+            Click(panel, "btnGoto");
+            await ConfirmRouteOptions();
+            await Until(() => App.NaviHelper.IsNavigating);
+            Assert.True(Coordinate.IsCoordinatesClose(new Coordinate(47.001, 11.001), App.NaviHelper.ActiveRoute.RWPs.Last().Coordinate));
+        });
+
+        [Fact]
+        public Task TheLiveTracklogIsDrawn_AndTheScaleBarFollowsTheZoom() => Headless.Run(async () =>
+        {
+            var map = await OpenMap();
+            map.Layout(new Rectangle(0, 0, 400, 600));
+            Fix(47.0, 11.0);
+            await Until(() => MapPage.GetLoadedMarks(EnumsConsts.eDatatypes.Track, true).Count == 2); // the walk and the live track
+
+            var bar = Field<MapScaleBar>(map, "_scaleBar");
+            Click(map, "btnZoomIn");
+            double width = bar.WidthRequest;
+            Click(map, "btnZoomIn");
+            Assert.True(bar.IsVisible);
+            Assert.InRange(bar.WidthRequest, 10, 400);
+            Assert.NotEqual(width, bar.WidthRequest);
+        });
+
+        [Fact]
+        public Task HomeIsSetAtMyPosition_AndRoutedToFromElsewhere() => Headless.Run(async () =>
+        {
+            await OpenMap();
+            App.Settings.NaviOptions = (int)(OptionFlags.EngineOffroad | OptionFlags.VehicleShortest);
+            Fix(47.0, 11.0);
+            var home = (BraroTec.Navi.HomePage)BraroTec.Navi.HomePage.Instance();
+            var navigation = Application.Current.MainPage.Navigation;
+            await navigation.PushAsync(home);
+
+            Headless.Answers.Enqueue(AppResources.DialogYes);
+            Click(home, "btnSetHome");
+            await Until(() => _logs.FindFirstMark("Home", EnumsConsts.eDatatypes.Waypoint));
+
+            await Task.Delay(800);
+            Fix(47.01, 11.0);
+            await navigation.PopAsync();
+            await navigation.PushAsync(home);
+            await Until(() => Field<Button>(home, "btnGoHome").IsEnabled);
+            Headless.Answers.Enqueue(AppResources.DialogYes);
+            Click(home, "btnGoHome");
+
+            await Until(() => App.NaviHelper.IsNavigating);
+            Assert.True(Coordinate.IsCoordinatesClose(new Coordinate(47.0, 11.0), App.NaviHelper.ActiveRoute.RWPs.Last().Coordinate));
+        });
+
+        [Fact]
+        public Task SimulatorStepsAlongTheRoute() => Headless.Run(async () =>
+        {
+            var map = await OpenMap();
+            App.Settings.NaviOptions = (int)(OptionFlags.EngineOffroad | OptionFlags.VehicleShortest);
+            Fix(47.0, 11.0);
+            MapPage.SetCursorAndCenter(new Coordinate(47.02, 11.0), false);
+            Click(Field<CursorInfoControl>(map, "_cursorInfo"), "btnGoto");
+            await ConfirmRouteOptions();
+            await Until(() => App.NaviHelper.IsNavigating);
+            var simulator = new Simulator(App.NaviHelper.ActiveRoute, App.GpsListener.MyLocation.Location);
+            Coordinate simulated = null;
+            simulator.OnSimulatedLocation += c => simulated = c;
+            var control = new BraroTec.Navi.SimulatiorControl(simulator);
+
+            ((IButtonController)All(control).OfType<Button>().Single(b => b.Text == "Oneshot")).SendClicked();
+            Assert.Equal(Simulator.BaseSpeedKmh / 3.6, Calculations.CalcDistanceMeter(new Coordinate(47.0, 11.0), simulated), 1);
+            All(control).OfType<Slider>().Last().Value = simulator.CountPoints - 1; // the position slider: to the end
+            Assert.True(Coordinate.IsCoordinatesClose(new Coordinate(47.02, 11.0), simulated));
+            await Until(() => All(control).OfType<Label>().First().Text.StartsWith("Simulator "));
+        });
+
+        [Fact]
+        public Task MapContentHidesAMark_TheDatabaseOpens_AndTheCompassFollowsItsSetting() => Headless.Run(async () =>
+        {
+            var map = await OpenMap();
+            App.Settings.MapSettingCompass = true;
+
+            Click(map, "btnMapContent");
+            var content = await Until(() => HelperXF.CurrentPage as MapContentPage);
+            var hut = All(content).OfType<StackLayout>().Single(r => r.Children.OfType<Label>().Any(l => l.Text == "Hut"));
+            hut.Children.OfType<Switch>().Single().IsToggled = false;
+            Assert.Empty(MapPage.GetLoadedMarks(EnumsConsts.eDatatypes.Waypoint, false));
+            await map.Navigation.PopAsync();
+            Assert.True(Field<CompassControl>(map, "_compass").Active);
+
+            Click(map, "btnDatabase");
+            await Until(() => HelperXF.CurrentPage is DatabasePage);
+        });
+
+        [Fact]
+        public Task RouteOptionsOfferTheLocalRoutingFiles() => Headless.Run(async () =>
+        {
+            var map = await OpenMap();
+            App.Settings.NaviOptions = (int)(OptionFlags.EngineOffroad | OptionFlags.VehicleShortest);
+            Fix(47.0, 11.0);
+            Click(Field<CursorInfoControl>(map, "_cursorInfo"), "btnGoto");
+            var options = await Until(() => (Modal as ContentPage)?.Content);
+
+            All(options).OfType<Picker>().Single(p => p.Title == "Routing").SelectedIndex = 3;
+            var files = All(options).OfType<Picker>().Single(p => p.Title == "Routing file");
+            Assert.True(((View)files.Parent).IsVisible);
+            var buttons = All(options).OfType<Button>().ToList();
+            // no routing file engine is in this build: no route to accept
+            await Until(() => !buttons.Single(b => b.Text == AppResources.DialogOk).IsEnabled);
+            ((IButtonController)buttons.Single(b => b.Text == AppResources.DialogCancel)).SendClicked();
+            await Until(() => Modal == null);
+            Assert.False(App.NaviHelper.IsNavigating);
+        });
+
+        [Fact]
+        public Task TappedWaypointMovesWhereItsHandleIsDropped() => Headless.Run(async () =>
+        {
+            var map = await OpenMap();
+            ((Layout)map.Content).ForceLayout(); // the map's views get their sizes (they may not have yet)
+            var control = (Brinorel.MapEngine.MapControl)MapPage.MapControl;
+            await Until(() => control.CurrentView.IsValid);
+            var hut = MapPage.GetLoadedMarks(EnumsConsts.eDatatypes.Waypoint, false).Single();
+            Headless.Answers.Enqueue(AppResources.TextMove);
+            typeof(MapPage).GetMethod("_map_OnMarkClicked", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(map, new object[] { hut, Center, 0, 0.0, 0.0, new Brinorel.MapEngine.MapControl.MarkDrag(control, hut) });
+
+            var handle = await Until(() => All(map).OfType<Brinorel.MapEngine.DragButton>().SingleOrDefault());
+            var pan = (PanGestureRecognizer)handle.GestureRecognizers[0];
+            pan.SendPanStarted(handle, 1);
+            pan.SendPan(handle, 100, 0, 1); // to the east
+            pan.SendPanCompleted(handle, 1);
+
+            var moved = await Until(() => ((Waypoint)_db.FindFirstMark("Hut", EnumsConsts.eDatatypes.Waypoint)).Coordinate is var c && c.Longitude > 11.001 ? c : null);
+            Assert.Equal(47.001, moved.Latitude, 4);
         });
     }
 }

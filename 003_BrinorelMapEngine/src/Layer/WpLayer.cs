@@ -76,7 +76,8 @@ namespace Brinorel.MapEngine.Layer
 
         public override void Remove( IMarkEx markex)
         {
-            if (_markexs.Remove(markex))
+            // Callers hand a new object for the same mark (as Contains), so the held one is removed.
+            if (_markexs.Remove(_markexs.FirstOrDefault(m => m.IsSame(markex))))
             {
                 // The extents are built again from the marks still held, since a join cannot be
                 // undone.

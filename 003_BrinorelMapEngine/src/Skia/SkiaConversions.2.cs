@@ -185,7 +185,8 @@ namespace Brinorel.MapEngine.Skia
             // Reached both after a fresh recording and when the stored recording is reused.
             if (renderresult.Recording != null)
             {
-                renderresult.DrawPicture(_canvas, _viewport);
+                lock (renderresult)
+                    renderresult.DrawPicture(_canvas, _viewport);
 
 
 

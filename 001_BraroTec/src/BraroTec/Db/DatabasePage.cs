@@ -203,6 +203,7 @@ namespace BraroTec.Db
                             break;
                         case var @case when @case == AppResources.DbActivate:
                             App.AllMyData.ActiveDb = db;
+                            UpdateDbList();
                             break;
                         case var case1 when case1 == AppResources.TextImExport:
                             // From a table tab, that tab opens the files page itself.
@@ -221,6 +222,7 @@ namespace BraroTec.Db
                                     var narenamed = App.AllMyData.RenameDb(db, d);
                                     if (narenamed != null)
                                         App.AllMyData.SelectedDb = narenamed;
+                                    UpdateDbList();
                                 }
 
                                 break;

@@ -233,10 +233,10 @@ namespace BraroTec.Live
 
                     if (bfound)
                     {
-                        // New waypoints get the shared category, which is created on first use.
-                        // They are added to the displayed list, but only existing matches are
-                        // saved here.
+                        // New waypoints get the shared category, which is created on first use,
+                        // and are saved, so Update all finds them again.
                         newwp.IdCat = App.AllMyData.SharedLocations.GetOrCreateCategorieId(AppResources.TextShared, EnumsConsts.eDatatypes.Waypoint);
+                        App.AllMyData.SharedLocations.SaveWaypoint(newwp);
                         existingwps.Add(newwp);
                         ctr++;
                     }

@@ -101,6 +101,13 @@ namespace BraroTec.Navi
 			pickEngine.ValueLabels = new List<string>() { "Offroad", "Google (online)", "Bing (online)", "Local routing file" };
 			pickEngine.Values = new List<LanraVia.Db.EnumsConsts.eFlags>() { LanraVia.Db.EnumsConsts.eFlags.NAVIENGINE_OFFROAD, LanraVia.Db.EnumsConsts.eFlags.NAVIENGINE_GOOGLE, LanraVia.Db.EnumsConsts.eFlags.NAVIENGINE_BING, LanraVia.Db.EnumsConsts.eFlags.NAVIENGINE_ROUTINGFILE };
 			pickEngine.SelectedItem = _engine;
+			// Options without an engine (the settings' default) show the first one: the route takes that one.
+			if (_engine == 0)
+			{
+				_engine = pickEngine.SelectedItem;
+				_naviRoute.NaviOptions = (int)(_flags | _profile | _engine);
+				pickProfile.Enabled = (_engine != LanraVia.Db.EnumsConsts.eFlags.NAVIENGINE_OFFROAD);
+			}
 			pickEngine.OnNewValue += (newvalue) =>
 				{
 					_engine = newvalue;

@@ -1085,7 +1085,7 @@ namespace LanraVia.Db
 						{
 							_navi = new NaviOsrm(Mark as Route, RWPs);
 						}
-						else if (Profile.HasFlag(OptionFlags.EngineOnroadQMR))
+						else if (Profile.HasFlag(OptionFlags.EngineOnroadQMR) && PlatformDependant.CreateQmrNavi != null) // no routing file engine in this build: none
 						{
 							_navi = PlatformDependant.CreateQmrNavi(Mark as Route, RWPs, QmrFile);
 						}

@@ -107,7 +107,8 @@ namespace LanraVia.Portal
                     return new SearchResults { ErrorMessage = AppResources.TextNoGpsPosition };
             }
             // Suche in Umgebend eines Mapshowitems "Gesamt Suche", alle Grenzen sind erlaubt
-            else
+            // (destinations and favourites keep their own order)
+            else if (sort == eSortResult.None)
             {
                 sort = eSortResult.Name;
             }

@@ -40,7 +40,7 @@ namespace LanmeTra.Db
             if (active == null || active == GpsOnlineLogs || active == SharedLocations)
                 active = AllDBs.FirstOrDefault(db => db != GpsOnlineLogs && db != SharedLocations && db != OnlineMapsAndPois)
                     ?? CreateStandardDb(DbType.MyData.ToString(), StandardDb.Tables(DbType.MyData));
-            _activeDb = active;
+            ActiveDb = active;
         }
 
         public List<ViewModel> AllDBs { get; }
@@ -69,8 +69,8 @@ namespace LanmeTra.Db
         public string RootFolderPic => Folder("Pictures");
         public string RootFolderRouting => Folder("Routing");
         public string RootFolderPackages => Folder("Packages");
-        /// <summary>Downloads go to the removable storage when there is one.</summary>
-        public string DownloadDir => string.IsNullOrEmpty(_deletable) ? Folder("Download") : Directory.CreateDirectory(Path.Combine(_deletable, "Download")).FullName;
+        /// <summary>Downloads go to the removable storage when there is one and the settings say so.</summary>
+        public string DownloadDir => string.IsNullOrEmpty(_deletable) || App.Settings?.AndroidUseExternalForDownloads != true ? Folder("Download") : Directory.CreateDirectory(Path.Combine(_deletable, "Download")).FullName;
 
         string Folder(string name) => Directory.CreateDirectory(Path.Combine(_root, name)).FullName;
 
