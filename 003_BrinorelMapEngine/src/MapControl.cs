@@ -403,7 +403,11 @@ namespace Brinorel.MapEngine
             public void StartDrag(Action<double, double, bool> moved)
             {
                 var coo = (_markex.Mark as IMarkPoint).Coordinate;
-                _map.InitDrag(_map._layout, coo, (c, status) => moved(c.Latitude, c.Longitude, status == DragButton.DragButtonStatus.Finished));
+                _map.InitDrag(_map._layout, coo, (c, status) =>
+                {
+                    moved(c.Latitude, c.Longitude, status == DragButton.DragButtonStatus.Finished);
+                    _map.UpdateMark(_markex, WhatsChanging.Coordinate); // drawn where it is now
+                });
             }
         }
 

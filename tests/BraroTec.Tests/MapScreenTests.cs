@@ -541,6 +541,7 @@ namespace BraroTec.Tests
 
             var moved = await Until(() => ((Waypoint)_db.FindFirstMark("Hut", EnumsConsts.eDatatypes.Waypoint)).Coordinate is var c && c.Longitude > 11.001 ? c : null);
             Assert.Equal(47.001, moved.Latitude, 4);
+            Assert.True(control.LayerManager.FindLayer(hut).LayerExtentsWgs.East > 11.001); // and drawn there
         });
     }
 }
