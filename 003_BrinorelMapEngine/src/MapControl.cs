@@ -461,6 +461,8 @@ namespace Brinorel.MapEngine
             {
                 var wp = new Waypoint { Coordinate = coo, Visible = true };
                 DefaultStyles.ApplyDefaultStyle(style, wp);
+                if (flag == iMark.EInternal.IsMyLocation && !string.IsNullOrEmpty(Settings?.NaviMyLocationSymbol))
+                    wp.Symbol = Settings.NaviMyLocationSymbol; // the symbol chosen in the settings
                 wp.Flags = iMark.EInternal.ID | flag;
                 markex = new WaypointEx(wp);
                 LayerManager.Add(markex);

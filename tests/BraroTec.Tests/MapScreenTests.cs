@@ -174,10 +174,12 @@ namespace BraroTec.Tests
         {
             await OpenMap();
             Assert.True(App.Settings.AutoCenterLocation);
+            App.Settings.NaviMyLocationSymbol = "arrow_red_white";
 
             Fix(47.01, 11.02);
 
             Assert.True(Coordinate.IsCoordinatesClose(new Coordinate(47.01, 11.02), MapPage.MapControl.Center));
+            Assert.Equal("arrow_red_white", ((Waypoint)Field<IMarkEx>(MapPage.MapControl, "_myLocationMark").Mark).Symbol); // the settings' symbol
         });
 
         [Fact]
