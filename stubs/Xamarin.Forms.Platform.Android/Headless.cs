@@ -229,8 +229,22 @@ namespace Xamarin.Forms.Platform.Android
 			};
 			app.PropertyChanged += (s, e) =>
 			{
-				if (e.PropertyName == nameof(Application.MainPage) && app.MainPage != null)
-					Show(app.MainPage);
+				if (e.PropertyName != nameof(Application.MainPage) || app.MainPage == null)
+					return;
+				// On Android a new main page appears once its view is attached, after the step that set it
+				// (the activity's start, a service callback): on a main loop it appears after the current step.
+				var page = app.MainPage;
+				if (MainContext is MainLoop loop && Thread.CurrentThread.ManagedThreadId == loop.ThreadId)
+				{
+					Layout(page);
+					loop.Post(_ =>
+					{
+						if (app.MainPage == page)
+							Appear(page);
+					}, null);
+				}
+				else
+					Show(page);
 			};
 		}
 
@@ -296,10 +310,15 @@ namespace Xamarin.Forms.Platform.Android
 		/// </summary>
 		public static void Show(Page page)
 		{
+			Layout(page);
+			Appear(page);
+		}
+
+		static void Layout(Page page)
+		{
 			Enable(page);
 			var screen = Device.Info.ScaledScreenSize;
 			page.Layout(new Rectangle(0, 0, screen.Width, screen.Height));
-			Appear(page);
 		}
 
 		/// <summary>

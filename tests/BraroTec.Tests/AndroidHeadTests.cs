@@ -80,8 +80,7 @@ namespace BraroTec.Tests
             Assert.IsType<App>(activity.LoadedApplication);
             Assert.IsType<MainPage>(start);
             var labels = ((Layout<View>)((ContentPage)start).Content).Children.OfType<Label>().Select(l => l.Text).ToList();
-            Assert.Equal(new[] { "MyData", AppResources.TextOff + " 1 min" }, labels.Skip(1));
-            Assert.EndsWith(" - " + AppResources.TextOn, labels[0]);
+            Assert.Equal(new[] { AppResources.TextOn + " - " + AppResources.TextOn, "MyData", AppResources.TextOff + " 1 min" }, labels);
             Assert.True(App.GpsListener.GpsActive);
             activity.PerformFinish();
         });

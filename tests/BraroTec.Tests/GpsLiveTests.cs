@@ -86,6 +86,7 @@ namespace BraroTec.Tests
             var app = new App(App.AllMyData, App.Settings, App.HelperOS, _gps, null);
             var nav = (NavigationPage)app.MainPage;
             var start = nav.CurrentPage;
+            await Task.Yield(); // the start page comes on screen
             async Task SwitchGpsAndTracklog(bool on)
             {
                 Tap(start, "GPS");
