@@ -12,6 +12,7 @@ using LanraVia.Localization;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
+using static BraroTec.Tests.Screen;
 
 namespace BraroTec.Tests
 {
@@ -38,18 +39,6 @@ namespace BraroTec.Tests
             var activity = AndroidHost.Program.StartActivity();
             await Until(() => activity.LoadedApplication);
             return activity;
-        }
-
-        static async Task<T> Until<T>(Func<T> value)
-        {
-            for (int i = 0; i < 250; i++)
-            {
-                var v = value();
-                if (v is bool b ? b : v != null)
-                    return v;
-                await Task.Delay(20);
-            }
-            throw new TimeoutException();
         }
 
         AllMyData Open(string active = "")

@@ -13,6 +13,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using LanraVia.Tests;
 using Xunit;
+using static BraroTec.Tests.Screen;
 using static LanraVia.Db.EnumsConsts;
 
 namespace BraroTec.Tests
@@ -99,13 +100,13 @@ namespace BraroTec.Tests
             var list = Lists(_page).First();
             list.SelectedItem = trips;
             var cell = new Func<ViewCell>(() => (ViewCell)((ITemplatedItemsView<Cell>)list).TemplatedItems[Items<ViewModel>(list).IndexOf(trips)]);
-            Assert.DoesNotContain(Descendants(cell().View).OfType<Label>(), l => l.Text == "(active)");
+            Assert.DoesNotContain(All(cell().View).OfType<Label>(), l => l.Text == "(active)");
 
             Headless.Answers.Enqueue(AppResources.DbActivate);
             Tap("Menu");
             await Until(() => _data.ActiveDb == trips);
             // The list marks the new active database.
-            Assert.Contains(Descendants(cell().View).OfType<Label>(), l => l.Text == "(active)");
+            Assert.Contains(All(cell().View).OfType<Label>(), l => l.Text == "(active)");
         });
 
         [Fact]
@@ -137,7 +138,7 @@ namespace BraroTec.Tests
 
             Tap(AppResources.TextNewWp);
             var editor = await Until(() => Top as MarkInfoPage);
-            Descendants(editor.Children[0]).OfType<Entry>().First().Text = "Oak";
+            All(editor.Children[0]).OfType<Entry>().First().Text = "Oak";
             Assert.True(await editor.DoCommand(eTabbedPageCommand.Close));
 
             // After saving, the tab lists its first table again.
@@ -154,7 +155,7 @@ namespace BraroTec.Tests
 
             var result = MarkInfo.EditMark(wp, _data.ActiveDb);
             var editor = await Until(() => Top as MarkInfoPage);
-            Descendants(editor.Children[0]).OfType<Entry>().First().Text = "Mountain hut";
+            All(editor.Children[0]).OfType<Entry>().First().Text = "Mountain hut";
             await editor.DoCommand(eTabbedPageCommand.Close);
 
             Assert.Equal(eMarkInfoResult.Saved, await result);
@@ -182,7 +183,7 @@ namespace BraroTec.Tests
             var records = OpenTab(AppResources.TextDbWps, "Well");
             // The row's check box flags the record and switches the toolbar.
             var cell = (ViewCell)((ITemplatedItemsView<Cell>)records).TemplatedItems[0];
-            Descendants(cell.View).OfType<CheckBox>().First().IsChecked = true;
+            All(cell.View).OfType<CheckBox>().First().IsChecked = true;
             Tap(AppResources.AppBarCopy);
             Headless.Answers.Enqueue(AppResources.UnSelectAll);
             Tap("Menu");
@@ -306,35 +307,16 @@ namespace BraroTec.Tests
         static async Task<Button> EnterName(string name)
         {
             var dialog = await Until(() => Modal);
-            Descendants(dialog).OfType<Entry>().First().Text = name;
+            All(dialog).OfType<Entry>().First().Text = name;
             var ok = Buttons(dialog).First(b => b.Text == AppResources.DialogOk);
             if (ok.IsEnabled)
                 ((IButtonController)ok).SendClicked();
             return ok;
         }
 
-        static IEnumerable<Button> Buttons(Element root) => Descendants(root).OfType<Button>();
-        static List<ListView> Lists(Element root) => Descendants(root).OfType<ListView>().ToList();
+        static IEnumerable<Button> Buttons(Element root) => All(root).OfType<Button>();
+        static List<ListView> Lists(Element root) => All(root).OfType<ListView>().ToList();
         static List<T> Items<T>(ListView list) => (list.ItemsSource as IEnumerable)?.OfType<T>().ToList() ?? new List<T>();
-
-        static IEnumerable<Element> Descendants(Element root) =>
-            ((IElementController)root).LogicalChildren.SelectMany(c => new[] { c }.Concat(Descendants(c)));
-
-        /// <summary>
-        /// Waits for the handlers (async) until the value is there.
-        /// </summary>
-        static async Task<T> Until<T>(Func<T> value)
-        {
-            for (int i = 0; i < 250; i++)
-            {
-                var v = value();
-                if (v is bool b ? b : v != null)
-                    return v;
-                await Task.Delay(20);
-            }
-            throw new TimeoutException();
-        }
-
 
         /// <summary>
         /// The platform's file listing (IHelperOS.GetFileList) over the real folders; other members answer defaults.

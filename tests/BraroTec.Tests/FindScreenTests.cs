@@ -17,6 +17,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using LanraVia.Tests;
 using Xunit;
+using static BraroTec.Tests.Screen;
 using static LanraVia.Db.EnumsConsts;
 
 namespace BraroTec.Tests
@@ -61,11 +62,11 @@ namespace BraroTec.Tests
 
         static void Search(Page tab, string text)
         {
-            Descendants(tab).OfType<Entry>().First().Text = text;
-            Click(Descendants(tab).OfType<Button>().First(b => b.Text == AppResources.TextFind));
+            All(tab).OfType<Entry>().First().Text = text;
+            Click(All(tab).OfType<Button>().First(b => b.Text == AppResources.TextFind));
         }
 
-        static Task<List<IMarkEx>> Hits(Page tab) => Until(() => Items<IMarkEx>(Descendants(tab).OfType<ListView>().First()) is var l && l.Count > 0 ? l : null);
+        static Task<List<IMarkEx>> Hits(Page tab) => Until(() => Items<IMarkEx>(All(tab).OfType<ListView>().First()) is var l && l.Count > 0 ? l : null);
 
         [Fact]
         public Task AddressSearchAroundCursorListsPlacesByDistance() => Headless.Run(async () =>
@@ -88,7 +89,7 @@ namespace BraroTec.Tests
 
             App.Settings.FindRegionFilter = eSearchRegion.RadiusAroundMyLocation;
             Search(tab, "am Main");
-            await Until(() => Descendants(tab).OfType<Label>().Any(l => l.Text == AppResources.TextNoGpsPosition));
+            await Until(() => All(tab).OfType<Label>().Any(l => l.Text == AppResources.TextNoGpsPosition));
         });
 
         [Fact]
@@ -97,8 +98,8 @@ namespace BraroTec.Tests
             var tab = OpenTab(0);
             Search(tab, "");
 
-            await Until(() => Descendants(tab).OfType<Label>().Any(l => l.Text == AppResources.FindSpecFilter));
-            Assert.Null(Descendants(tab).OfType<ListView>().First().ItemsSource);
+            await Until(() => All(tab).OfType<Label>().Any(l => l.Text == AppResources.FindSpecFilter));
+            Assert.Null(All(tab).OfType<ListView>().First().ItemsSource);
         });
 
         [Fact]
@@ -106,7 +107,7 @@ namespace BraroTec.Tests
         {
             var tab = OpenTab(0);
             Headless.Answers.Enqueue(Units.ToStringDist(5000));
-            Click(Descendants(tab).OfType<Button>().First(b => b.Text == "Radius"));
+            Click(All(tab).OfType<Button>().First(b => b.Text == "Radius"));
 
             await Until(() => App.Settings.FindRadiusMeter == 5000);
         });
@@ -131,10 +132,10 @@ namespace BraroTec.Tests
             db.SaveMark(new Waypoint { Name = "Inn B", Lat = 50.2, Lon = 8.77, Rating = 3, Flags = (int)eFlags.IsDestiny, IdCat = db.NewItemCategorieId(eDatatypes.Waypoint) });
             db.SaveMark(new Waypoint { Name = "Inn C", Lat = 40, Lon = 0, Rating = 5, IdCat = db.NewItemCategorieId(eDatatypes.Waypoint) });
             var tab = OpenTab(1);
-            var list = Descendants(tab).OfType<ListView>().First();
+            var list = All(tab).OfType<ListView>().First();
             async Task Expect(string picker, int index, params string[] names)
             {
-                Descendants(tab).OfType<Picker>().First(p => p.Title == picker).SelectedIndex = index;
+                All(tab).OfType<Picker>().First(p => p.Title == picker).SelectedIndex = index;
                 Search(tab, "Inn");
                 await Until(() => Items<IMarkEx>(list).Select(h => h.Mark.Name).SequenceEqual(names));
             }
@@ -167,7 +168,7 @@ namespace BraroTec.Tests
             var tab = OpenTab(0);
             Search(tab, "Offenbach");
             var hit = (await Hits(tab)).Single();
-            Tap(Descendants(tab).OfType<ListView>().First(), hit);
+            Tap(All(tab).OfType<ListView>().First(), hit);
             ((IMenuItemController)((Page)tab.Parent).ToolbarItems.First(t => t.Text == action)).Activate();
             return hit;
         }
@@ -207,7 +208,7 @@ namespace BraroTec.Tests
             await ActOnHit(AppResources.NaviTextDest);
             // the route options: OK once the route is calculated
             var ok = await Until(() => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault() is ContentPage m
-                ? Descendants(m).OfType<Button>().FirstOrDefault(b => b.Text == AppResources.DialogOk && b.IsEnabled) : null);
+                ? All(m).OfType<Button>().FirstOrDefault(b => b.Text == AppResources.DialogOk && b.IsEnabled) : null);
             Click(ok);
 
             await Until(() => App.NaviHelper.IsNavigating && Top is Maps.MapPage);
@@ -218,7 +219,7 @@ namespace BraroTec.Tests
         public Task PackageDownloadsInstallsAndDeletes() => Headless.Run(async () =>
         {
             var packages = (PackagesControl)OpenTab(3);
-            var list = Descendants(packages).OfType<ListView>().First();
+            var list = All(packages).OfType<ListView>().First();
             var file = (await Until(() => Items<QvFiles.File>(list).FirstOrDefault(f => f.Name == "Testland")));
             Assert.Equal(PackageManager.eNewPackageStatus.NEW, file.VersionInfo);
 
@@ -238,21 +239,6 @@ namespace BraroTec.Tests
         static void Tap(ListView list, object item) => list.NotifyRowTapped(Items<object>(list).IndexOf(item), null);
         static void Click(Button button) => ((IButtonController)button).SendClicked();
         static List<T> Items<T>(ListView list) => (list.ItemsSource as IEnumerable)?.OfType<T>().ToList() ?? new List<T>();
-        static IEnumerable<Element> Descendants(Element root) =>
-            ((IElementController)root).LogicalChildren.SelectMany(c => new[] { c }.Concat(Descendants(c)));
-
-        static async Task<T> Until<T>(Func<T> value)
-        {
-            for (int i = 0; i < 500; i++)
-            {
-                var v = value();
-                if (v is bool b ? b : v != null)
-                    return v;
-                await Task.Delay(20);
-            }
-            throw new TimeoutException();
-        }
-
 
     }
 }

@@ -18,6 +18,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using LanraVia.Tests;
 using Xunit;
+using static BraroTec.Tests.Screen;
 
 namespace BraroTec.Tests
 {
@@ -38,7 +39,6 @@ namespace BraroTec.Tests
             public void RequestSatStatus(bool request, Action<string> sat_action) => Satellites = request ? sat_action : null;
             public void RequestNmea(bool request, Action<string> nmea_action) => Nmea = request ? nmea_action : null;
         }
-
 
         static readonly Coordinate Berlin = new Coordinate(52.52, 13.405);
         readonly string _folder = Path.Combine(Path.GetTempPath(), "gpslive_" + Guid.NewGuid().ToString("N"));
@@ -65,20 +65,10 @@ namespace BraroTec.Tests
             Directory.Delete(_folder, true);
         }
 
-        static IEnumerable<Element> All(Element root) =>
-            new[] { root }.Concat(((IElementController)root).LogicalChildren.SelectMany(All));
-
         static IEnumerable<string> Texts(Element root) => All(root).OfType<Label>().Select(l => l.Text);
 
         static void Tap(Element root, string text) =>
             ((IButtonController)All(root).OfType<Button>().First(b => b.Text == text)).SendClicked();
-
-        static async Task WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 500 && !condition(); i++)
-                await Task.Delay(10);
-            Assert.True(condition());
-        }
 
         [Fact]
         public Task GpsAndTracklogSwitches_ChangeSettingsAndStartPageStatus() => Headless.Run(async () =>
@@ -90,7 +80,7 @@ namespace BraroTec.Tests
             async Task SwitchGpsAndTracklog(bool on)
             {
                 Tap(start, "GPS");
-                await WaitFor(() => nav.CurrentPage is GpsPage);
+                await Until(() => nav.CurrentPage is GpsPage);
                 var page = (GpsPage)nav.CurrentPage;
                 page.CurrentPage = page.Children[0];
                 All(page.Children[0]).OfType<Switch>().First().IsToggled = on;
@@ -120,7 +110,7 @@ namespace BraroTec.Tests
             _gps.MyLocation.Location = fix;
             _gps.Satellites("Prn     Azim     Elev    Snr\n07      045        60       =====");
 
-            await WaitFor(() => Texts(page).Contains(Units.ToStringCoo(fix)));
+            await Until(() => Texts(page).Contains(Units.ToStringCoo(fix)));
             Assert.Contains(Units.ToStringAlt(574), Texts(page));
             Assert.Contains(Texts(page), t => t != null && t.Contains("07      045"));
         });
@@ -136,9 +126,9 @@ namespace BraroTec.Tests
             All(page.Children[0]).OfType<Switch>().Last().IsToggled = true;
             _gps.Nmea("$GPGGA,120000,5231.200,N,01324.300,E,1,08,0.9,34.0,M,,,,*47\r\n");
 
-            await WaitFor(() => Texts(page).Contains("$GPGGA,120000,5231.200,N,01324.300,E,1,08,0.9,34.0,M,,,,*47"));
+            await Until(() => Texts(page).Contains("$GPGGA,120000,5231.200,N,01324.300,E,1,08,0.9,34.0,M,,,,*47"));
             ((IPageController)page).SendDisappearing();
-            await WaitFor(() => _gps.Nmea == null);
+            await Until(() => _gps.Nmea == null);
         });
 
         [Fact]
@@ -155,7 +145,7 @@ namespace BraroTec.Tests
             page.CurrentPage = page.Children[1];
 
             var list = All(page.Children[1]).OfType<ListView>().Single();
-            await WaitFor(() => list.ItemsSource?.Cast<Track>().Count() == 1);
+            await Until(() => list.ItemsSource?.Cast<Track>().Count() == 1);
         });
 
         [Fact]
@@ -165,7 +155,7 @@ namespace BraroTec.Tests
             page.CurrentPage = page.Children[4];
 
             var tides = All(page.Children[4]).OfType<ListView>().Single();
-            await WaitFor(() => tides.ItemsSource is IList list && list.Count > 0);
+            await Until(() => tides.ItemsSource is IList list && list.Count > 0);
             Assert.Contains(" TIDE ", ((IList)tides.ItemsSource).Cast<RequestedWeather.Forecast>().First().Full);
         });
 
@@ -175,7 +165,7 @@ namespace BraroTec.Tests
             var weather = new WeatherControl();
             weather.InitView();
             var forecasts = All(weather).OfType<ListView>().Single();
-            await WaitFor(() => forecasts.ItemsSource is IList list && list.Count > 0);
+            await Until(() => forecasts.ItemsSource is IList list && list.Count > 0);
             Assert.Contains("°C", ((IList)forecasts.ItemsSource).Cast<object>().First().ToString());
 
             var astro = new AstroControl();
@@ -199,7 +189,7 @@ namespace BraroTec.Tests
 
             Tap(share, AppResources.ShareNow);
 
-            await WaitFor(() => App.Settings.ShareMyUID != "");
+            await Until(() => App.Settings.ShareMyUID != "");
             var sent = await new AzureRestClient().GetRecord(App.Settings.ShareMyUID);
             Assert.True(App.Settings.ShareMyLocation);
             Assert.Equal("Anna", sent.Name);
@@ -217,7 +207,7 @@ namespace BraroTec.Tests
             _gps.MyLocation.Status = CurrentLocation.eStatus.Ok;
             _gps.MyLocation.Location = new Coordinate(48.2, 16.37);
 
-            await WaitFor(() => App.Settings.ShareMyUID != "");
+            await Until(() => App.Settings.ShareMyUID != "");
             var sent = await new AzureRestClient().GetRecord(App.Settings.ShareMyUID);
             Assert.Equal("Cem", sent.Name);
             Assert.Equal(48.2, sent.Coordinate.Latitude, 5);
@@ -240,7 +230,7 @@ namespace BraroTec.Tests
             Tap(shared, AppResources.SharedAddId);
 
             var list = All(shared).OfType<ListView>().Single();
-            await WaitFor(() => list.ItemsSource?.Cast<Waypoint>().Any(w => w.Name == "Bea") == true);
+            await Until(() => list.ItemsSource?.Cast<Waypoint>().Any(w => w.Name == "Bea") == true);
             var row = (SharedListviewItem)((ITemplatedItemsView<Cell>)list).TemplatedItems[0];
             Assert.Contains(Texts(row.View), t => t.StartsWith("Bea "));
             Assert.Contains(Texts(row.View), t => t.Contains("on tour"));
@@ -249,12 +239,12 @@ namespace BraroTec.Tests
             await bea.ShareMyLocation(id, new Coordinate(47.0, 7.5), "Bea", "abcd6789", null, "arrived");
             Tap(shared, "+");
             Tap(shared, AppResources.SharedUpdateAll);
-            await WaitFor(() => list.ItemsSource?.Cast<Waypoint>().Any(w => w.Info == "arrived" && w.Coordinate.Latitude == 47.0) == true);
+            await Until(() => list.ItemsSource?.Cast<Waypoint>().Any(w => w.Info == "arrived" && w.Coordinate.Latitude == 47.0) == true);
 
             // a chosen position offers its info, which opens it in the mark editor
             list.SelectedItem = list.ItemsSource.Cast<Waypoint>().Single();
             ((IMenuItemController)live.ToolbarItems.Single()).Activate();
-            await WaitFor(() => nav.CurrentPage.Title == "Bea");
+            await Until(() => nav.CurrentPage.Title == "Bea");
         });
     }
 }

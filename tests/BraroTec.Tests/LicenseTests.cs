@@ -17,6 +17,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using LanraVia.Tests;
 using Xunit;
+using static BraroTec.Tests.Screen;
 
 namespace BraroTec.Tests
 {
@@ -71,13 +72,6 @@ namespace BraroTec.Tests
                 .Concat(((IElementController)element).LogicalChildren.SelectMany(Labels));
         }
 
-        static async Task WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 200 && !condition(); i++)
-                await Task.Delay(50);
-            Assert.True(condition());
-        }
-
         [Fact]
         public Task NoLicence_BasicAllowsItsFunctions_RefusedFunctionOffersTheShopOncePerStart() => Headless.Run(async () =>
         {
@@ -114,13 +108,13 @@ namespace BraroTec.Tests
             var page = new MyAccountDialogIOS();
             await Application.Current.MainPage.Navigation.PushAsync(page);
             var list = Find<ListView>(page);
-            await WaitFor(() => list.ItemsSource != null);
+            await Until(() => list.ItemsSource != null);
             var products = ((IEnumerable<InAppBillingProduct>)list.ItemsSource).Select(p => p.ProductId).ToList();
             Assert.Equal(AccountManager.OemConfig.ShopProductIds, products);
 
             Headless.Answers.Enqueue(AppResources.DialogYes);
             list.NotifyRowTapped(0, cell: null);
-            await WaitFor(() => Labels(page).Any(l => l.Text != null && l.Text.Contains("failed")));
+            await Until(() => Labels(page).Any(l => l.Text != null && l.Text.Contains("failed")));
             Assert.IsType<GarrarelBasic>(AccountManager.ActualVersion);
             Assert.Empty(AccountManager.PersonalData.Modules);
 
@@ -131,7 +125,7 @@ namespace BraroTec.Tests
             });
             Headless.Answers.Enqueue(AppResources.DialogYes);
             list.NotifyRowTapped(0, cell: null);
-            await WaitFor(() => AccountManager.ActualVersion.GetType() == typeof(GarrarelStandard));
+            await Until(() => AccountManager.ActualVersion.GetType() == typeof(GarrarelStandard));
             Assert.True(await AccountManager.IsAllowed(Function.Tracklogs, false));
             Assert.False(await AccountManager.IsAllowed(Function.Trip, false));
         });

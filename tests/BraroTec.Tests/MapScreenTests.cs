@@ -22,6 +22,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using LanraVia.Tests;
 using Xunit;
+using static BraroTec.Tests.Screen;
 
 namespace BraroTec.Tests
 {
@@ -32,7 +33,6 @@ namespace BraroTec.Tests
     [Collection("WebServices")]
     public class MapScreenTests : IDisposable
     {
-
 
         static readonly Coordinate Center = new Coordinate(47.0, 11.0);
         readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mapscreen-" + Guid.NewGuid().ToString("N"))).FullName;
@@ -93,21 +93,6 @@ namespace BraroTec.Tests
             await Until(() => MapPage.GetLoadedMarks(EnumsConsts.eDatatypes.Waypoint, true).Count > 0);
             return _map;
         }
-
-        static async Task<T> Until<T>(Func<T> value)
-        {
-            for (int i = 0; i < 250; i++)
-            {
-                var v = value();
-                if (v is bool b ? b : v != null)
-                    return v;
-                await Task.Delay(20);
-            }
-            throw new TimeoutException();
-        }
-
-        static IEnumerable<Element> All(Element root) =>
-            new[] { root }.Concat(((IElementController)root).LogicalChildren.SelectMany(All));
 
         static T Field<T>(object owner, string name) =>
             (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);

@@ -14,12 +14,12 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using LanraVia.Tests;
 using Xunit;
+using static BraroTec.Tests.Screen;
 
 namespace BraroTec.Tests
 {
     public class StartPageTests
     {
-
 
         static void StartServices()
         {
@@ -39,16 +39,6 @@ namespace BraroTec.Tests
         {
             StartServices();
             return new App(App.AllMyData, App.Settings, App.HelperOS, null, null);
-        }
-
-        static IEnumerable<Element> All(Element root) =>
-            new[] { root }.Concat(((IElementController)root).LogicalChildren.SelectMany(All));
-
-        static async Task WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 200 && !condition(); i++)
-                await Task.Delay(10);
-            Assert.True(condition());
         }
 
         [Fact]
@@ -81,14 +71,14 @@ namespace BraroTec.Tests
             var nav = (NavigationPage)new App(App.AllMyData, App.Settings, App.HelperOS, null, null).MainPage;
             Headless.Answers.Enqueue(AppResources.MainSettingsPageTitle);
             ((IMenuItemController)nav.CurrentPage.ToolbarItems.Single()).Activate();
-            await WaitFor(() => nav.CurrentPage is MainSettingsPage);
+            await Until(() => nav.CurrentPage is MainSettingsPage);
             var page = nav.CurrentPage;
             void Pick(string item) { var p = All(page).OfType<Picker>().Single(x => x.Items.Contains(item)); p.SelectedIndex = p.Items.IndexOf(item); }
             void Tap(Element root, string text) => ((IButtonController)All(root).OfType<Button>().First(b => b.Text == text)).SendClicked();
             async Task<List<Entry>> Dialog(string button)
             {
                 Tap(page, button);
-                await WaitFor(() => nav.Navigation.ModalStack.Count == 1);
+                await Until(() => nav.Navigation.ModalStack.Count == 1);
                 return All(nav.Navigation.ModalStack[0]).OfType<Entry>().ToList();
             }
             try
@@ -111,17 +101,17 @@ namespace BraroTec.Tests
                 Assert.Equal(App.Settings.QmzKey, key.Text);
                 key.Text = "mapkey42";
                 Tap(nav.Navigation.ModalStack[0], AppResources.DialogOk);
-                await WaitFor(() => nav.Navigation.ModalStack.Count == 0 && App.Settings.QmzKey == "mapkey42");
+                await Until(() => nav.Navigation.ModalStack.Count == 0 && App.Settings.QmzKey == "mapkey42");
 
                 // easyROUTES: user and password are kept together and offered again
                 var login = await Dialog("easyROUTES-Portal");
                 login[0].Text = "anna";
                 login[1].Text = "secret";
                 Tap(nav.Navigation.ModalStack[0], AppResources.DialogOk);
-                await WaitFor(() => nav.Navigation.ModalStack.Count == 0 && App.Settings.FindEasyroutesAbos == "anna\tsecret");
+                await Until(() => nav.Navigation.ModalStack.Count == 0 && App.Settings.FindEasyroutesAbos == "anna\tsecret");
                 Assert.Equal(new[] { "anna", "secret" }, (await Dialog("easyROUTES-Portal")).Select(e => e.Text));
                 Tap(nav.Navigation.ModalStack[0], AppResources.DialogCancel);
-                await WaitFor(() => nav.Navigation.ModalStack.Count == 0);
+                await Until(() => nav.Navigation.ModalStack.Count == 0);
 
                 // numbered waypoint names: next number and format show and name the next waypoint
                 Pick(AppResources.ParamNumber);
@@ -156,7 +146,7 @@ namespace BraroTec.Tests
 
             ((IButtonController)help).SendClicked();
 
-            await WaitFor(() => Headless.OpenedUrls.Any(u => u.Contains("id=" + AppResources.ResourceLanguage + ":start")));
+            await Until(() => Headless.OpenedUrls.Any(u => u.Contains("id=" + AppResources.ResourceLanguage + ":start")));
         });
 
         [Fact]
@@ -169,7 +159,7 @@ namespace BraroTec.Tests
 
             ((IMenuItemController)start.ToolbarItems.Single()).Activate();
 
-            await WaitFor(() => Headless.Dialogs.Skip(shown).Any(d => d.Title == "Info"));
+            await Until(() => Headless.Dialogs.Skip(shown).Any(d => d.Title == "Info"));
             var info = Headless.Dialogs.Skip(shown).Last(d => d.Title == "Info").Message;
             Assert.StartsWith("BraroTec 1.0", info);
             Assert.Contains("QuoVadis X Mobile\n", info.Replace("\r", ""));
