@@ -5,6 +5,11 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Android.Locations;
+using BraroTec.Db;
+using BraroTec.Find;
+using BraroTec.Live;
+using BraroTec.Maps;
+using LanmeTra.Helper;
 using LanmeTra.Db;
 using LanraVia;
 using LanraVia.Db.DefaultDbs;
@@ -41,6 +46,13 @@ namespace BraroTec.Tests
             return activity;
         }
 
+        /// <summary>The single pages the tiles open, made anew (another test's pages hang on its screen and data).</summary>
+        static void NewPages()
+        {
+            foreach (var page in new[] { typeof(MapPage), typeof(FindPage), typeof(DatabasePage), typeof(LivePage) })
+                page.GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        }
+
         AllMyData Open(string active = "")
         {
             _data?.Dispose();
@@ -57,6 +69,7 @@ namespace BraroTec.Tests
             MyHttpClient.InitNative(null);
             HelperWeb.InitNetStuff(null);
             Headless.Answers.Clear();
+            NewPages();
             Directory.Delete(_folder, true);
         }
 
@@ -71,20 +84,93 @@ namespace BraroTec.Tests
             var labels = ((Layout<View>)((ContentPage)start).Content).Children.OfType<Label>().Select(l => l.Text).ToList();
             Assert.Equal(new[] { AppResources.TextOn + " - " + AppResources.TextOn, "MyData", AppResources.TextOff + " 1 min" }, labels);
             Assert.True(App.GpsListener.GpsActive);
+            Assert.NotNull(((Android.App.Service)App.GpsListener).ForegroundNotification);
             activity.PerformFinish();
         });
 
         [Fact]
-        public Task GpsFixFromTheDevice_ReachesTheAppsLocation() => Headless.Run(async () =>
+        public Task StartPageTiles_OpenTheMap_Find_TheDatabases_AndLive() => Headless.Run(async () =>
+        {
+            NewPages();
+            var activity = await Start();
+            var nav = (NavigationPage)activity.LoadedApplication.MainPage;
+            async Task<Page> Open(string tile)
+            {
+                ((IButtonController)All(nav.RootPage).OfType<Button>().Single(b => b.Text == tile)).SendClicked();
+                var page = await Until(() => nav.Navigation.NavigationStack.Count == 2 ? nav.CurrentPage : null);
+                await nav.PopAsync();
+                return page;
+            }
+
+            Assert.IsType<MapPage>(await Open(AppResources.MapPageTitle));
+            Assert.IsType<FindPage>(await Open(AppResources.TextFind));
+            Assert.IsType<DatabasePage>(await Open(AppResources.DatabaseText));
+            Assert.IsType<LivePage>(await Open(AppResources.LivePageTitle));
+            activity.PerformFinish();
+        });
+
+        [Fact]
+        public Task GpsService_HandsOnTheDevicesFixesAndNmea_UntilTheAppEnds() => Headless.Run(async () =>
         {
             var activity = await Start();
+            var gps = App.GpsListener;
+            string nmea = null;
+            gps.RequestNmea(true, s => nmea = s);
 
             LocationManager.Device.DeliverFix(47.5, 8.25, 410);
 
-            var fix = App.GpsListener.MyLocation.Location;
+            var fix = gps.MyLocation.Location;
             Assert.Equal((47.5, 8.25, 410.0), (fix.Latitude, fix.Longitude, fix.Altitude));
+            Assert.StartsWith("$GPGGA", nmea);
+            gps.RequestNmea(false, null);
             activity.PerformFinish();
+            Assert.False(gps.GpsActive);
+            LocationManager.Device.DeliverFix(48.5, 9.25);
+            Assert.Equal(47.5, gps.MyLocation.Location.Latitude);
         });
+
+        [Fact]
+        public Task MulticastLock_IsHeldOnlyWhileTheAppIsInTheForeground() => Headless.Run(async () =>
+        {
+            var activity = await Start();
+            var multicast = (Android.Net.Wifi.WifiManager.MulticastLock)typeof(LanmeTra.App)
+                .GetField("multicastLock", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(activity);
+
+            Assert.True(multicast.IsHeld);
+            activity.PerformFinish();
+            Assert.False(multicast.IsHeld);
+        });
+
+        [Fact]
+        public Task Crash_RecordsItsTextAndClosesGpsAndDatabases() => Headless.Run(async () =>
+        {
+            var activity = await Start();
+            var data = App.AllMyData;
+
+            typeof(LanmeTra.App).GetMethod("HandleUnhandledException", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(activity, new object[] { null, new UnhandledExceptionEventArgs(new IOException("disk gone"), true) });
+
+            Assert.Equal("IOException: disk gone", GarviVel.Report.CrashReport.CrashMessage);
+            Assert.False(App.GpsListener.GpsActive);
+            Assert.All(data.AllDBs, db => Assert.Null(db.GetConenction().Handle));
+        });
+
+        [Fact]
+        public async Task CameraAnswer_EndsTheWaitingPhotoRequest()
+        {
+            var activity = new LanmeTra.App();
+            var photo = Path.Combine(Directory.CreateDirectory(_folder).FullName, "photo.jpg");
+            var cancelled = CameraTakePic.TakePic(activity, photo);
+            activity.PerformActivityResult(CameraTakePic.RequestCode, Android.App.Result.Canceled, null);
+            var taken = CameraTakePic.TakePic(activity, photo);
+
+            activity.PerformActivityResult(99, Android.App.Result.Ok, null);
+            Assert.False(taken.IsCompleted);
+            activity.PerformActivityResult(CameraTakePic.RequestCode, Android.App.Result.Ok, null);
+
+            Assert.False(await cancelled);
+            Assert.True(await taken);
+        }
 
         [Fact]
         public Task Back_AsksToCloseAndClosingDisposesTheDatabases() => Headless.Run(async () =>

@@ -99,6 +99,8 @@ namespace BraroTec.Tests
             _page.UpdateDbList();
             var list = Lists(_page).First();
             list.SelectedItem = trips;
+            // The selection shows only the tabs of the data the database holds.
+            Assert.Equal(new[] { AppResources.DatabasesText, AppResources.TextDbWps }, _page.Children.Select(p => p.Title));
             var cell = new Func<ViewCell>(() => (ViewCell)((ITemplatedItemsView<Cell>)list).TemplatedItems[Items<ViewModel>(list).IndexOf(trips)]);
             Assert.DoesNotContain(All(cell().View).OfType<Label>(), l => l.Text == "(active)");
 
@@ -107,6 +109,55 @@ namespace BraroTec.Tests
             await Until(() => _data.ActiveDb == trips);
             // The list marks the new active database.
             Assert.Contains(All(cell().View).OfType<Label>(), l => l.Text == "(active)");
+        });
+
+        [Fact]
+        public Task ExportsWholeDatabaseToDropbox() => Headless.Run(async () =>
+        {
+            var datasetting = Environment.GetEnvironmentVariable(Android.Content.Context.DataFolderVariable);
+            Environment.SetEnvironmentVariable(Android.Content.Context.DataFolderVariable, _folder);
+            // the Android head registers its cloud account with the app's services
+            DependencyService.Register<LanraVia.Db.ICloudServices, LanmeTra.Cloud.CloudServices>();
+            App.Settings = new DictSettings { ExportDest = (int)LanraVia.Declares.Clouds.eExportDest.dropbox };
+            try
+            {
+                Headless.Answers.Enqueue(AppResources.TextImExport);
+                Tap("Menu");
+                var files = await Until(() => Top as FilesPage);
+                ((IButtonController)Buttons(files).First(b => b.Text == "Start Export")).SendClicked();
+
+                await Until(() => Directory.GetFiles(_folder, Path.GetFileName(_data.ActiveDb.Path), SearchOption.AllDirectories).Length == 2);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(Android.Content.Context.DataFolderVariable, datasetting);
+            }
+        });
+
+        [Fact]
+        public Task BrowsesTablesWithRecordsByName_SideBySideInLandscape() => Headless.Run(async () =>
+        {
+            var second = _data.ActiveDb.SaveCategorie(new Categorie { Name = "Second", Datatype = eDatatypes.Waypoint });
+            foreach (var name in new[] { "Pond", "Ash" })
+                _data.ActiveDb.SaveMark(new Waypoint { Name = name, Lat = 47, Lon = 11, IdCat = second });
+            var records = OpenTab(AppResources.TextDbWps, "Well");
+            var tables = Lists(_page.CurrentPage).First();
+            Assert.Equal(new[] { "Well" }, Items<IMark>(records).Select(m => m.Name));
+
+            tables.SelectedItem = Items<Categorie>(tables).Single(c => c.Id == second);
+            Assert.Equal(new[] { "Ash", "Pond" }, Items<IMark>(records).Select(m => m.Name));
+
+            var view = (StackLayout)((ContentPage)_page.CurrentPage).Content;
+            Assert.Equal(StackOrientation.Vertical, view.Orientation);
+            Headless.Rotate();
+            try
+            {
+                await Until(() => view.Orientation == StackOrientation.Horizontal);
+            }
+            finally
+            {
+                Headless.Rotate();
+            }
         });
 
         [Fact]
@@ -147,18 +198,17 @@ namespace BraroTec.Tests
         });
 
         [Fact]
-        public Task EditorSavesChangedName() => Headless.Run(async () =>
+        public Task TappedRecordOpensEditorThatSavesChangedName() => Headless.Run(async () =>
         {
-            var wp = new Waypoint { Name = "Hut", Lat = 47, Lon = 11 };
-            _data.ActiveDb.SetDefaultCategorieIfNull(wp);
-            _data.ActiveDb.SaveMark(wp);
+            var records = OpenTab(AppResources.TextDbWps, "Hut");
+            var wp = Items<IMark>(records).Single();
 
-            var result = MarkInfo.EditMark(wp, _data.ActiveDb);
+            ((IListViewController)records).NotifyRowTapped(0, 0, null);
             var editor = await Until(() => Top as MarkInfoPage);
             All(editor.Children[0]).OfType<Entry>().First().Text = "Mountain hut";
             await editor.DoCommand(eTabbedPageCommand.Close);
 
-            Assert.Equal(eMarkInfoResult.Saved, await result);
+            Assert.Equal(eMarkInfoResult.Saved, await editor.Result);
             Assert.Equal("Mountain hut", _data.ActiveDb.GetMark(wp.Id, eDatatypes.Waypoint).Name);
         });
 
@@ -174,6 +224,22 @@ namespace BraroTec.Tests
             Tap(AppResources.AppBarDeleteButtonText);
             await Until(() => Items<IMark>(records).Count == 0);
             Assert.Null(_data.ActiveDb.FindFirstMark("A", eDatatypes.Waypoint));
+        });
+
+        [Fact]
+        public Task DeletesMapRecordAndAfterAskingItsFile() => Headless.Run(async () =>
+        {
+            var file = Path.Combine(Directory.CreateDirectory(_data.RootFolderMaps).FullName, "alps.mbtiles");
+            File.WriteAllText(file, "tiles");
+            _data.ActiveDb.SaveMark(new MapItem { Name = "Alps", Url = file, IdCat = _data.ActiveDb.NewItemCategorieId(eDatatypes.Map) });
+            _page.CurrentPage = _page.Children.First(p => p.Title == AppResources.TextDbMaps);
+            await SelectAll();
+
+            Headless.Answers.Enqueue(AppResources.DialogYes);   // delete the record
+            Headless.Answers.Enqueue(AppResources.DialogYes);   // and its map file
+            Tap(AppResources.AppBarDeleteButtonText);
+            await Until(() => !File.Exists(file));
+            Assert.Null(_data.ActiveDb.FindFirstMark("Alps", eDatatypes.Map));
         });
 
         [Fact]
@@ -253,6 +319,27 @@ namespace BraroTec.Tests
 
             await Until(() => _data.ActiveDb.FindFirstMark("Bridge", eDatatypes.Waypoint));
             Assert.Equal(2, _data.ActiveDb.GetCategorieRecords(eDatatypes.Waypoint, _data.ActiveDb.NewItemCategorieId(eDatatypes.Waypoint)).Count);
+        });
+
+        [Fact]
+        public Task ImportsMapFileIntoMapTable() => Headless.Run(async () =>
+        {
+            var import = Directory.CreateDirectory(Path.Combine(_folder, "Import")).FullName;
+            using (var tiles = new LanraVia.Tiles.MapBoxTileManager(new SQLiteConnectionEx(Path.Combine(import, "alps.mbtiles"), false), null))
+                tiles.WriteMetas(new MapItem { Name = "Alps" });
+            App.Settings = new DictSettings { LastImportPath = import };
+            App.HelperOS = FolderOS.Create();
+            _page.CurrentPage = _page.Children.First(p => p.Title == AppResources.TextDbMaps);
+
+            Headless.Answers.Enqueue("Import");
+            Tap("Menu");
+            var files = await Until(() => Top as FilesPage);
+            var list = Lists(files).Single();
+            ((IListViewController)list).NotifyRowTapped(0, Items<object>(list).Count - 1, null);
+            ((IButtonController)Buttons(files).First(b => b.Text == "Start Import")).SendClicked();
+
+            var map = (MapItem)await Until(() => _data.ActiveDb.FindFirstMark("Alps", eDatatypes.Map));
+            Assert.Equal(Path.Combine(import, "alps.mbtiles"), map.Url);
         });
 
         [Fact]

@@ -161,6 +161,25 @@ namespace BraroTec.Tests
             Assert.DoesNotContain(hits, h => h.Mark.Name.StartsWith("Aral"));
         });
 
+        [Fact]
+        public Task OnlineToursAreLoadedInFullForTheMap() => Headless.Run(async () =>
+        {
+            var tab = OpenTab(2);
+            foreach (var server in new[] { OnlinePortal.eServer.GPSies, OnlinePortal.eServer.easyROUTES })
+            {
+                All(tab).OfType<Picker>().First(p => p.Title == "Server").SelectedIndex = (int)server;
+                Search(tab, "Offenbach");
+                var tour = (IMarkWithPointsEx)(await Hits(tab)).Single();
+                Tap(All(tab).OfType<ListView>().First(), tour);
+                ((IMenuItemController)((Page)tab.Parent).ToolbarItems.First(t => t.Text == AppResources.TextShowInMap)).Activate();
+
+                // the hit holds only its summary: the tour's points are downloaded before it is shown
+                await Until(() => Top is Maps.MapPage && Maps.MapPage.GetLoadedMarks(tour.Datatype).Contains(tour));
+                Assert.True(tour.CountPoints() > 10);
+                await Application.Current.MainPage.Navigation.PopAsync();
+            }
+        });
+
         /// <summary>Finds Offenbach anywhere, taps the hit and chooses the toolbar action.</summary>
         static async Task<IMarkEx> ActOnHit(string action)
         {
@@ -229,11 +248,24 @@ namespace BraroTec.Tests
             await Until(() => file.VersionInfo == PackageManager.eNewPackageStatus.INSTALLED);
             Assert.NotNull(_data.ActiveDb.GetConenction().Table<MapItem>().FirstOrDefault());
 
+            // an installed package's info is its map in the editor
+            Headless.Answers.Enqueue("Info");
+            Tap(list, file);
+            var editor = await Until(() => Top as Db.MarkInfoPage);
+            Assert.IsType<MapItem>(((ITabbedPageControl)editor.Children[0]).Markex.Mark);
+            await editor.DoCommand(eTabbedPageCommand.Close);
+
             Headless.Answers.Enqueue(AppResources.AppBarDeleteButtonText);
             Headless.Answers.Enqueue(AppResources.DialogYes);
             Tap(list, file);
             await Until(() => file.VersionInfo == PackageManager.eNewPackageStatus.NEW);
             Assert.False(Directory.Exists(Path.Combine(_data.RootFolderPackages, "Testland")));
+
+            // an entry without size is a link to the package's web page
+            file.SizeMB = 0;
+            Headless.Answers.Enqueue(AppResources.OpenWebpage);
+            Tap(list, file);
+            await Until(() => Headless.OpenedUrls.Contains(file.Url));
         });
 
         static void Tap(ListView list, object item) => list.NotifyRowTapped(Items<object>(list).IndexOf(item), null);

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using BraroTec.Db;
+using BraroTec.Helper;
 using BraroTec.Maps;
 using LanraVia;
 using LanraVia.Db;
@@ -115,6 +116,16 @@ namespace BraroTec.Tests
             Headless.Answers.Enqueue(answer);
             typeof(MapPage).GetMethod("_map_OnMarkClicked", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(map, new object[] { markex, markex.BoundingBox.Center, 0, 0.0, 0.0, null });
+        }
+
+        /// <summary>The drag handle shown on the map, dragged 100 pixels to the east and let go.</summary>
+        static async Task DragHandle(MapPage map)
+        {
+            var handle = await Until(() => All(map).OfType<Brinorel.MapEngine.DragButton>().SingleOrDefault());
+            var pan = (PanGestureRecognizer)handle.GestureRecognizers[0];
+            pan.SendPanStarted(handle, 1);
+            pan.SendPan(handle, 100, 0, 1);
+            pan.SendPanCompleted(handle, 1);
         }
 
         static Page Modal => Application.Current.MainPage.Navigation.ModalStack.LastOrDefault();
@@ -520,15 +531,58 @@ namespace BraroTec.Tests
             typeof(MapPage).GetMethod("_map_OnMarkClicked", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(map, new object[] { hut, Center, 0, 0.0, 0.0, new Brinorel.MapEngine.MapControl.MarkDrag(control, hut) });
 
-            var handle = await Until(() => All(map).OfType<Brinorel.MapEngine.DragButton>().SingleOrDefault());
-            var pan = (PanGestureRecognizer)handle.GestureRecognizers[0];
-            pan.SendPanStarted(handle, 1);
-            pan.SendPan(handle, 100, 0, 1); // to the east
-            pan.SendPanCompleted(handle, 1);
+            await DragHandle(map);
 
             var moved = await Until(() => ((Waypoint)_db.FindFirstMark("Hut", EnumsConsts.eDatatypes.Waypoint)).Coordinate is var c && c.Longitude > 11.001 ? c : null);
             Assert.Equal(47.001, moved.Latitude, 4);
             Assert.True(control.LayerManager.FindLayer(hut).LayerExtentsWgs.East > 11.001); // and drawn there
+        });
+
+        [Fact]
+        public Task TappedRouteTakesAPointInsertedByItsHandle_AndNewFirstAndLastPoints() => Headless.Run(async () =>
+        {
+            var map = await OpenMap();
+            ((Layout)map.Content).ForceLayout();
+            await Until(() => ((Brinorel.MapEngine.MapControl)MapPage.MapControl).CurrentView.IsValid);
+            var tour = new RouteEx(new Route { Name = "Tour", Visible = true, Profile = new Profile(OptionFlags.EngineOffroad) }, _db);
+            tour.AddRouteWp(new RouteWaypoint { Coordinate = new Coordinate(47.0, 11.0) }, false);
+            tour.AddRouteWp(new RouteWaypoint { Coordinate = new Coordinate(47.0, 11.1) }, false);
+            _db.SetDefaultCategorieIfNull(tour.Mark);
+            await tour.Save(true);
+            MapPage.AddMark(tour);
+
+            TapMark(map, tour, AppResources.InsertRwp); // on the line of the first leg
+            await DragHandle(map);
+            await Until(() => tour.PointsCount == 3);
+            TapMark(map, new RouteWaypointEx(tour.RWPs[0], tour), AppResources.AddNewRwpFirst);
+            await DragHandle(map);
+            await Until(() => tour.PointsCount == 4);
+            TapMark(map, new RouteWaypointEx(tour.RWPs[3], tour), AppResources.AddNewRwpEnd);
+            await DragHandle(map);
+            await Until(() => tour.PointsCount == 5);
+
+            // each new point lies east of where its handle appeared: the first point, the leg's middle, the last point
+            var lon = tour.RWPs.Select(r => r.Coordinate.Longitude).ToList();
+            Assert.True(lon[0] > 11.0 && lon[1] == 11.0 && lon[2] > 11.05 && lon[2] < 11.1 && lon[3] == 11.1 && lon[4] > 11.1, string.Join(" ", lon));
+            await Until(() => _db.GetRouteWaypoints((Route)tour.Mark).Count == 5);
+        });
+
+        [Fact]
+        public Task SettingsChangedOnTheWay_LetTheScreenOff_StopFollowing_AndShowTheCenterWithBiggerButtons() => Headless.Run(async () =>
+        {
+            var map = await OpenMap();
+            var settings = new MainSettingsPage();
+            await map.Navigation.PushAsync(settings);
+            foreach (var text in new[] { AppResources.SettingsScreenOn, AppResources.SettingsAutoCenter, AppResources.MapSettingsDisplayCenterCoords })
+                ((IButtonController)All(settings).OfType<Button>().First(b => b.Text == text)).SendClicked();
+            All(settings).OfType<OptionPicker<float>>().First().Children.OfType<Picker>().Single().SelectedIndex = 4; // navigation font size XL
+            await map.Navigation.PopAsync();
+
+            Assert.Equal(false, ((Platform)(object)App.HelperOS).Values["KeepScreenOn"]); // on by default, as the map set it when it opened
+            Assert.Contains("Center " + Coordinatesystems.ToStringCoo(Center), Field<Label>(map, "lblZoom").Text);
+            Assert.Equal(HelperXF.ButtonSize * 2.2f * 0.7f, Field<Grid>(map, "gridBottom").RowDefinitions[0].Height.Value, 3);
+            Fix(47.01, 11.02);
+            Assert.True(Coordinate.IsCoordinatesClose(Center, MapPage.MapControl.Center)); // no longer follows my position
         });
     }
 }

@@ -19,6 +19,11 @@ namespace BraroTec.Tests
 
         protected override object Invoke(MethodInfo method, object[] args)
         {
+            if (method.Name.StartsWith("set_"))
+            {
+                Values[method.Name.Substring(4)] = args[0]; // a set property answers its value from then on
+                return null;
+            }
             var name = method.Name.StartsWith("get_") ? method.Name.Substring(4) : method.Name;
             if (Values.TryGetValue(name, out var v))
                 return v;

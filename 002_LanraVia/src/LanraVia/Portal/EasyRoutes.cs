@@ -17,7 +17,7 @@ namespace LanraVia.Portal
         const string UrlApi = "https://www.tourenfahrer.de/easyroutes/api/tours?";
 
         public string Description => "Online easyROUTES tours (tourenfahrer.de)";
-        public List<Category> Categories { get; } = new List<Category>();
+        public List<Category> Categories { get; } = new List<Category> { new Category { Key = null, Label = "All" } };
         public List<Category> Categories2 => null;
         public string Label2 => string.Empty;
 

@@ -134,7 +134,8 @@ namespace LanraVia.Portal
 
             if (string.IsNullOrEmpty(resultstr))
             {
-                await (markex as RouteEx).CalculateAsync(progress, false);
+                if (markex is RouteEx route)    // a track (GPSies) has its points and needs no calculation
+                    await route.CalculateAsync(progress, false);
                 progress?.Invoke("", eReportStatus.Done, 0);
                 return true;
             }
