@@ -300,6 +300,17 @@ namespace BraroTec.Tests
             Assert.False(onMap());
         });
 
+        /// <summary>Menu, Import: the last file of the import folder chosen and imported into the current tab's table.</summary>
+        async Task ImportTheLastFile()
+        {
+            Headless.Answers.Enqueue("Import");
+            Tap("Menu");
+            var files = await Until(() => Top as FilesPage);
+            var list = Lists(files).Single();
+            ((IListViewController)list).NotifyRowTapped(0, Items<object>(list).Count - 1, null);
+            ((IButtonController)Buttons(files).First(b => b.Text == "Start Import")).SendClicked();
+        }
+
         [Fact]
         public Task ImportsGpxFileIntoTable() => Headless.Run(async () =>
         {
@@ -310,12 +321,7 @@ namespace BraroTec.Tests
             App.HelperOS = FolderOS.Create();
             var records = OpenTab(AppResources.TextDbWps);
 
-            Headless.Answers.Enqueue("Import");
-            Tap("Menu");
-            var files = await Until(() => Top as FilesPage);
-            var list = Lists(files).Single();
-            ((IListViewController)list).NotifyRowTapped(0, Items<object>(list).Count - 1, null);
-            ((IButtonController)Buttons(files).First(b => b.Text == "Start Import")).SendClicked();
+            await ImportTheLastFile();
 
             await Until(() => _data.ActiveDb.FindFirstMark("Bridge", eDatatypes.Waypoint));
             Assert.Equal(2, _data.ActiveDb.GetCategorieRecords(eDatatypes.Waypoint, _data.ActiveDb.NewItemCategorieId(eDatatypes.Waypoint)).Count);
@@ -331,12 +337,7 @@ namespace BraroTec.Tests
             App.HelperOS = FolderOS.Create();
             _page.CurrentPage = _page.Children.First(p => p.Title == AppResources.TextDbMaps);
 
-            Headless.Answers.Enqueue("Import");
-            Tap("Menu");
-            var files = await Until(() => Top as FilesPage);
-            var list = Lists(files).Single();
-            ((IListViewController)list).NotifyRowTapped(0, Items<object>(list).Count - 1, null);
-            ((IButtonController)Buttons(files).First(b => b.Text == "Start Import")).SendClicked();
+            await ImportTheLastFile();
 
             var map = (MapItem)await Until(() => _data.ActiveDb.FindFirstMark("Alps", eDatatypes.Map));
             Assert.Equal(Path.Combine(import, "alps.mbtiles"), map.Url);
