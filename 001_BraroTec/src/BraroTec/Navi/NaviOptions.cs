@@ -51,6 +51,12 @@ namespace BraroTec.Navi
 			// other options; each picker then ORs one new engine or profile back in with these
 			// flags.
 			_flags = (LanraVia.Db.EnumsConsts.eFlags)(_naviRoute.NaviOptions ^ (int)(_profile | _engine));
+			// Options without an engine (the settings' default) take the first engine offered, offroad.
+			if (_engine == 0)
+			{
+				_engine = LanraVia.Db.EnumsConsts.eFlags.NAVIENGINE_OFFROAD;
+				_naviRoute.NaviOptions = (int)(_flags | _profile | _engine);
+			}
 
 			string[] profiles = AppResources.NaviProfile.Split('|');
 			const int labelSize = 80;
@@ -101,13 +107,6 @@ namespace BraroTec.Navi
 			pickEngine.ValueLabels = new List<string>() { "Offroad", "Google (online)", "Bing (online)", "Local routing file" };
 			pickEngine.Values = new List<LanraVia.Db.EnumsConsts.eFlags>() { LanraVia.Db.EnumsConsts.eFlags.NAVIENGINE_OFFROAD, LanraVia.Db.EnumsConsts.eFlags.NAVIENGINE_GOOGLE, LanraVia.Db.EnumsConsts.eFlags.NAVIENGINE_BING, LanraVia.Db.EnumsConsts.eFlags.NAVIENGINE_ROUTINGFILE };
 			pickEngine.SelectedItem = _engine;
-			// Options without an engine (the settings' default) show the first one: the route takes that one.
-			if (_engine == 0)
-			{
-				_engine = pickEngine.SelectedItem;
-				_naviRoute.NaviOptions = (int)(_flags | _profile | _engine);
-				pickProfile.Enabled = (_engine != LanraVia.Db.EnumsConsts.eFlags.NAVIENGINE_OFFROAD);
-			}
 			pickEngine.OnNewValue += (newvalue) =>
 				{
 					_engine = newvalue;
