@@ -1,6 +1,7 @@
 // Stand-in for Android: plays what the OS does with the app. It starts the launcher activity LanmeTra.App
 // (create, start, resume), shows the screen as a console (ConsoleDisplay on Console.In/Out), hands `gps` fixes to
 // the GPS device (LocationManager) and the back key to the activity, and on quit pauses and destroys it.
+// `photo` pictures go to the camera app (CameraApp).
 // Settings (environment variables): LANMETRA_DATA, the app's data folder (default: a folder under the temp
 // folder); LANRAVIA_WEBSERVICES, the address of the web services stand-in (stubs/WebServices).
 using System;
@@ -22,6 +23,7 @@ namespace AndroidHost
 			{
 				Echo = Console.IsInputRedirected,
 				Gps = (latitude, longitude, altitude) => LocationManager.Device.DeliverFix(latitude, longitude, altitude),
+				Photo = file => Android.Provider.CameraApp.Device.Answer(file),
 				Back = () => activity.OnBackPressed(),
 				Quit = () => activity.PerformFinish()
 			};

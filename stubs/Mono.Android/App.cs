@@ -82,6 +82,8 @@ namespace Android.App
         /// <summary>Starts another app for an answer (camera, picker); the answer comes back through OnActivityResult (PerformActivityResult).</summary>
         public virtual void StartActivityForResult(Intent intent, int requestCode)
         {
+            if (Android.Provider.CameraApp.Device.Start(this, intent, requestCode))
+                return;
             Console.WriteLine($"[start-activity-for-result {requestCode}] {intent}");
         }
 

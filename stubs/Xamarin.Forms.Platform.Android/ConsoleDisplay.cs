@@ -1,7 +1,8 @@
 // Stand-in for the phone's display and touch screen: after every step it prints the current page (title, tabs,
 // toolbar items, its views as numbered lines, the open dialog) and reads commands from a TextReader:
 // tap N, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate,
-// draw N FILE.png, gps LAT LON [ALT], quit. Plain text, no styling; Xamarin.Forms does the layout.
+// draw N FILE.png, gps LAT LON [ALT], pan N X1 Y1 X2 Y2 ..., photo [FILE.png], quit. Plain text, no styling;
+// Xamarin.Forms does the layout.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -37,6 +38,9 @@ namespace Xamarin.Forms.Platform.Android
 
 		/// <summary>`gps LAT LON [ALT]` hands the fix on to this (the Android host's GPS device).</summary>
 		public Action<double, double, double?> Gps { get; set; }
+
+		/// <summary>`photo [FILE.png]` hands the picture on to this (the Android host's camera app); no file cancels.</summary>
+		public Action<string> Photo { get; set; }
 
 		/// <summary>`back` calls this (the activity's OnBackPressed); without it the pages get the back key.</summary>
 		public Action Back { get; set; }
@@ -166,8 +170,10 @@ namespace Xamarin.Forms.Platform.Android
 					case "rotate": Rotate(); break;
 					case "draw": Draw(Line(parts), parts.Length > 2 ? parts[2] : "screen.png"); break;
 					case "gps": SendGps(rest); break;
+					case "pan": Pan(Line(parts), rest); break;
+					case "photo": (Photo ?? throw new InvalidOperationException("no camera here"))(rest); break;
 					case "quit": DoQuit(); break;
-					default: _out.WriteLine("commands: tap N, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate, draw N FILE.png, gps LAT LON [ALT], quit"); break;
+					default: _out.WriteLine("commands: tap N, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate, draw N FILE.png, gps LAT LON [ALT], pan N X1 Y1 X2 Y2 ..., photo [FILE.png], quit"); break;
 				}
 			}
 			catch (Exception e) when (e is ArgumentException || e is FormatException || e is InvalidOperationException)
@@ -696,6 +702,26 @@ namespace Xamarin.Forms.Platform.Android
 			Gps(values[0], values[1], values.Length > 2 ? values[2] : (double?)null);
 		}
 
+		/// <summary>
+		/// A finger over the view's renderer: down at the first point, moving through the others, up at the last
+		/// (points in the view's units).
+		/// </summary>
+		static void Pan(object target, string args)
+		{
+			var values = args.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Skip(1)
+				.Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+			if (values.Length < 4 || values.Length % 2 != 0)
+				throw new ArgumentException("pan N X1 Y1 X2 Y2 [X3 Y3 ...]");
+			var view = Platform.GetRenderer(target as VisualElement)?.View ?? throw new ArgumentException("that line takes no finger");
+			for (int i = 0; i < values.Length; i += 2)
+			{
+				var action = i == 0 ? global::Android.Views.MotionEventActions.Down : global::Android.Views.MotionEventActions.Move;
+				view.OnTouchEvent(global::Android.Views.MotionEvent.Obtain(0, i, action, values[i], values[i + 1], 0));
+			}
+			view.OnTouchEvent(global::Android.Views.MotionEvent.Obtain(0, values.Length, global::Android.Views.MotionEventActions.Up,
+				values[values.Length - 2], values[values.Length - 1], 0));
+		}
+
 		/// <summary>Writes what a canvas view shows (its Snapshot) or an image's picture to a PNG file.</summary>
 		void Draw(object target, string file)
 		{
@@ -709,6 +735,8 @@ namespace Xamarin.Forms.Platform.Android
 				png = EncodePng(bitmap);
 				(bitmap as IDisposable)?.Dispose();
 			}
+			else if (Platform.GetRenderer(target as VisualElement) is IVisualElementRenderer renderer)
+				png = RendererPng(renderer);
 			else if (target is Image image)
 				png = ImageBytes(image.Source);
 			else if (target is ImageButton imageButton)
@@ -717,6 +745,21 @@ namespace Xamarin.Forms.Platform.Android
 				throw new ArgumentException("that line is no canvas or image");
 			File.WriteAllBytes(file, png);
 			_out.WriteLine($"[drawn] {Path.GetFullPath(file)} ({png.Length} bytes)");
+		}
+
+		/// <summary>What the element's renderer draws, at the element's size, as a PNG file.</summary>
+		static byte[] RendererPng(IVisualElementRenderer renderer)
+		{
+			int w = (int)Math.Round(renderer.Element.Width), h = (int)Math.Round(renderer.Element.Height);
+			if (w <= 0 || h <= 0)
+				throw new InvalidOperationException("the view has no size yet");
+			var bitmap = global::Android.Graphics.Bitmap.CreateBitmap(w, h, global::Android.Graphics.Bitmap.Config.Argb8888);
+			renderer.View.Draw(new global::Android.Graphics.Canvas(bitmap));
+			using (var ms = new MemoryStream())
+			{
+				bitmap.Compress(global::Android.Graphics.Bitmap.CompressFormat.Png, 100, ms);
+				return ms.ToArray();
+			}
 		}
 
 		/// <summary>SKBitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray(), called by name (SkiaSharp is the app's).</summary>

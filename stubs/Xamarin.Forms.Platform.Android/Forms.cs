@@ -1,5 +1,7 @@
 // Stand-in for Xamarin.Forms.Platform.Android's Forms class: Init installs the headless platform services
-// (HeadlessPlatformServices, HeadlessDeviceInfo, HeadlessResourcesProvider) into the real Xamarin.Forms.
+// (HeadlessPlatformServices, HeadlessDeviceInfo, HeadlessResourcesProvider) into the real Xamarin.Forms and
+// registers the renderers the app's assemblies export.
+using System;
 using System.Threading;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Platform.Android;
@@ -11,10 +13,16 @@ namespace Xamarin.Forms
 		public static bool IsInitialized { get; private set; }
 
 		/// <summary>
-		/// The Android form: Forms.Init(activity, bundle). Activity and bundle are not used headless.
+		/// The activity given to Forms.Init: the context of the renderers.
+		/// </summary>
+		public static global::Android.Content.Context Context { get; private set; }
+
+		/// <summary>
+		/// The Android form: Forms.Init(activity, bundle). The bundle is not used headless.
 		/// </summary>
 		public static void Init(object activity, object bundle)
 		{
+			Context = activity as global::Android.Content.Context;
 			Init();
 		}
 
@@ -33,6 +41,9 @@ namespace Xamarin.Forms
 			Device.SetIdiom(TargetIdiom.Phone);
 			DependencyService.RegisterSingleton<ISystemResourcesProvider>(new HeadlessResourcesProvider());
 			Headless.SubscribeDialogs();
+			AppDomain.CurrentDomain.AssemblyLoad += (s, e) => Platform.Android.Platform.RegisterRenderers(e.LoadedAssembly);
+			foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+				Platform.Android.Platform.RegisterRenderers(assembly);
 			IsInitialized = true;
 		}
 	}

@@ -289,13 +289,15 @@ namespace Xamarin.Forms.Platform.Android
 
 		/// <summary>
 		/// Marks the element and everything below it platform-enabled (what a renderer does on Android),
-		/// so that alerts arrive, views get sizes and layout runs; a page keeps enabling what is added later.
+		/// so that alerts arrive, views get sizes and layout runs, and creates the renderers the app exports
+		/// for them; a page keeps enabling what is added later.
 		/// </summary>
 		public static void Enable(Element element)
 		{
 			if (element is VisualElement ve && !ve.IsPlatformEnabledInternal())
 			{
 				IsPlatformEnabledProperty.SetValue(ve, true);
+				Platform.CreateRendererWithContext(ve, Forms.Context);
 				if (element is Page page && page.RealParentIsNull())
 					page.DescendantAdded += (s, e) => Enable(e.Element);
 				if (element is NavigationPage nav)
