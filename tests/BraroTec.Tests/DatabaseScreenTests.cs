@@ -4,10 +4,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Android.Views;
 using BraroTec.Db;
+using BraroTec.Helper;
 using LanraVia.Db;
 using LanraVia.Db.DefaultDbs;
 using LanraVia.Localization;
+using SkiaSharp;
 using SQLite;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
@@ -210,6 +213,41 @@ namespace BraroTec.Tests
 
             Assert.Equal(eMarkInfoResult.Saved, await editor.Result);
             Assert.Equal("Mountain hut", _data.ActiveDb.GetMark(wp.Id, eDatatypes.Waypoint).Name);
+        });
+
+        [Fact]
+        public Task EditorSketchTab_DrawsOverACameraPhoto_AndLeavingSavesItIntoTheWaypoint() => Headless.Run(async () =>
+        {
+            App.Settings = new DictSettings();
+            Forms.Init(new LanmeTra.App(), null);   // the activity: the context of the renderers, answers the camera
+            var photo = Path.Combine(_folder, "photo.png");
+            using (var red = new SKBitmap(400, 300))
+            {
+                red.Erase(SKColors.Red);
+                File.WriteAllBytes(photo, red.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+            }
+            var records = OpenTab(AppResources.TextDbWps, "Hut");
+            var wp = Items<IMark>(records).Single();
+            ((IListViewController)records).NotifyRowTapped(0, 0, null);
+            var editor = await Until(() => Top as MarkInfoPage);
+            editor.CurrentPage = editor.Children.OfType<SketchControl>().Single();
+
+            ((IButtonController)Buttons(editor.CurrentPage).Single(b => b.Text.Trim() == "Photo")).SendClicked();
+            Android.Provider.CameraApp.Device.Answer(photo);
+            var image = All(editor.CurrentPage).OfType<SketchImage>().Single();
+            await Until(() => image.Renderer.BackgroundImage != null && image.Width > 0);
+            // A finger across the middle of the view, that is across the middle of the photo.
+            var view = Xamarin.Forms.Platform.Android.Platform.GetRenderer(image).View;
+            float x = (float)image.Width / 2, y = (float)image.Height / 2;
+            view.OnTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, x - 60, y, 0));
+            view.OnTouchEvent(MotionEvent.Obtain(0, 1, MotionEventActions.Move, x + 60, y, 0));
+            view.OnTouchEvent(MotionEvent.Obtain(0, 2, MotionEventActions.Up, x + 60, y, 0));
+            await editor.DoCommand(eTabbedPageCommand.Close);
+
+            using var saved = SKBitmap.Decode(((Waypoint)_data.ActiveDb.GetMark(wp.Id, eDatatypes.Waypoint)).Sketch);
+            Assert.Equal((400, 300), (saved.Width, saved.Height));
+            Assert.Equal(SKColors.Black, saved.GetPixel(200, 150));
+            Assert.Equal(SKColors.Red, saved.GetPixel(10, 10));
         });
 
         [Fact]
