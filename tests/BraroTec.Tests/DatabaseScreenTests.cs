@@ -231,11 +231,13 @@ namespace BraroTec.Tests
             ((IListViewController)records).NotifyRowTapped(0, 0, null);
             var editor = await Until(() => Top as MarkInfoPage);
             editor.CurrentPage = editor.Children.OfType<SketchControl>().Single();
+            // Xamarin.Forms' own layout pass of the new tab may be left pending by an earlier test's ended main loop.
+            ((Layout)((ContentPage)editor.CurrentPage).Content).ForceLayout();
 
             ((IButtonController)Buttons(editor.CurrentPage).Single(b => b.Text.Trim() == "Photo")).SendClicked();
             Android.Provider.CameraApp.Device.Answer(photo);
             var image = All(editor.CurrentPage).OfType<SketchImage>().Single();
-            await Until(() => image.Renderer.BackgroundImage != null && image.Width > 0);
+            await Until(() => image.Renderer.BackgroundImage != null);
             // A finger across the middle of the view, that is across the middle of the photo.
             var view = Xamarin.Forms.Platform.Android.Platform.GetRenderer(image).View;
             float x = (float)image.Width / 2, y = (float)image.Height / 2;
