@@ -36,8 +36,6 @@ namespace Android.App
 
         public IWindowManager WindowManager { get; } = new Window();
 
-        public bool IsFinishing { get; private set; }
-
         protected virtual void OnCreate(Bundle savedInstanceState)
         {
         }
@@ -87,7 +85,6 @@ namespace Android.App
 
         public virtual void Finish()
         {
-            IsFinishing = true;
         }
 
         /// <summary>What Android does to a new activity (the host plays it): create, start, resume.</summary>
@@ -167,11 +164,6 @@ namespace Android.App
         {
             ForegroundNotification = notification;
             NotificationManager.Device.Notify(id, notification);
-        }
-
-        public void StopForeground(bool removeNotification)
-        {
-            ForegroundNotification = null;
         }
     }
 

@@ -50,8 +50,6 @@ namespace Android.Content
 
         public virtual Java.IO.File NoBackupFilesDir => Folder("no_backup");
 
-        public virtual Java.IO.File CacheDir => Folder("cache");
-
         /// <summary>The app's folder on the removable storage (here a folder beside the others).</summary>
         public virtual Java.IO.File GetExternalFilesDir(string type) => Folder(type == null ? "external" : System.IO.Path.Combine("external", type));
 
@@ -260,8 +258,6 @@ namespace Android.Content
         public Intent PutExtra(string name, string[] value) => PutExtra(name, string.Join(", ", value));
 
         public Intent PutExtra(string name, Android.Net.Uri value) => PutExtra(name, value?.ToString());
-
-        public string GetStringExtra(string name) => _extras.TryGetValue(name, out var value) ? value : null;
 
         public override string ToString()
         {

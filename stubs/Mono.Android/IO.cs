@@ -14,14 +14,6 @@ namespace Java.IO
 
         public bool Exists() => System.IO.Directory.Exists(AbsolutePath) || System.IO.File.Exists(AbsolutePath);
 
-        public bool Mkdirs()
-        {
-            if (Exists())
-                return false;
-            System.IO.Directory.CreateDirectory(AbsolutePath);
-            return true;
-        }
-
         public override string ToString() => AbsolutePath;
     }
 }

@@ -103,7 +103,6 @@ namespace Android.Locations
     public class LocationManager : Java.Lang.Object
     {
         public const string GpsProvider = "gps";
-        public const string NetworkProvider = "network";
 
         /// <summary>The device's one location manager.</summary>
         public static LocationManager Device { get; } = new LocationManager();

@@ -14,15 +14,6 @@ namespace Android.Net
 
         public static Uri FromFile(Java.IO.File file) => new Uri("file://" + file.AbsolutePath);
 
-        public string Scheme
-        {
-            get
-            {
-                var i = _text.IndexOf("://", System.StringComparison.Ordinal);
-                return i > 0 ? _text.Substring(0, i) : null;
-            }
-        }
-
         /// <summary>The path part; the whole text for a plain path.</summary>
         public string Path
         {

@@ -37,10 +37,6 @@ namespace Android.OS
 
             public static string Release => "13";
         }
-
-        public static string Manufacturer => "Stand-in";
-
-        public static string Model => Environment.MachineName;
     }
 
     public static class Process

@@ -19,8 +19,6 @@ namespace Plugin.InAppBilling
 
 	public enum PurchaseState { Unknown, Purchased, Canceled, Refunded, Pending, Failed, Restored, Deferred, PaymentPending, Purchasing, FreeTrial }
 
-	public enum PurchaseError { GeneralError, BillingUnavailable, UserCancelled, ItemUnavailable, ServiceUnavailable }
-
 	public class InAppBillingProduct
 	{
 		public string ProductId { get; set; }
@@ -40,11 +38,8 @@ namespace Plugin.InAppBilling
 
 	public class InAppBillingPurchaseException : Exception
 	{
-		public PurchaseError PurchaseError { get; }
-
-		public InAppBillingPurchaseException(PurchaseError error, string message) : base(message)
+		public InAppBillingPurchaseException(string message) : base(message)
 		{
-			PurchaseError = error;
 		}
 	}
 }

@@ -61,7 +61,7 @@ namespace Plugin.InAppBilling
 			CheckConnected();
 			var purchase = _testPurchases.FirstOrDefault(p => p.ProductId == productId);
 			if (purchase == null)
-				throw new InAppBillingPurchaseException(PurchaseError.BillingUnavailable, "The store stand-in sells nothing: purchase of " + productId + " failed");
+				throw new InAppBillingPurchaseException("The store stand-in sells nothing: purchase of " + productId + " failed");
 			return Task.FromResult(purchase);
 		}
 
@@ -75,7 +75,7 @@ namespace Plugin.InAppBilling
 		void CheckConnected()
 		{
 			if (!_connected)
-				throw new InAppBillingPurchaseException(PurchaseError.ServiceUnavailable, "Not connected to the store");
+				throw new InAppBillingPurchaseException("Not connected to the store");
 		}
 
 		public void Dispose()

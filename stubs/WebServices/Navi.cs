@@ -1,4 +1,4 @@
-// Stands in for the online services the app calls: routing (GraphHopper, Google, OSRM, Bing), live location sharing, Dropbox upload, licence server.
+// Stands in for the online services the app calls: routing (GraphHopper, Google, OSRM, Bing), live location sharing, licence server.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -23,8 +23,6 @@ namespace WebServices
                 return Bing(r);
             if (r.HostIs("lanravia-live.azurewebsites.net") && r.Path.StartsWith("/api/locations"))
                 return Live(r);
-            if (r.HostIs("content.dropboxapi.com", "api.dropboxapi.com") && r.Path.StartsWith("/2/files/"))
-                return Dropbox(r);
             // The licence and device server (GarviVel LicManager) refuses every request.
             if (r.HostIs("lic.navigator.example"))
                 return Reply.Json(new { error = "licence refused", message = "No licence or device registration on this server" }, 403);
@@ -211,7 +209,7 @@ namespace WebServices
             return Reply.Json(new { statusCode = 200, statusDescription = "OK", resourceSets = new[] { new { estimatedTotal = 1, resources = new[] { route } } } });
         }
 
-        #region Live locations and Dropbox: kept in memory
+        #region Live locations: kept in memory
         static readonly ConcurrentDictionary<string, JsonObject> Records = new ConcurrentDictionary<string, JsonObject>();
 
         /// <summary>
@@ -244,45 +242,6 @@ namespace WebServices
             var key = r["key"] ?? "";
             var shared = Records.Values.Where(v => key.Length > 0 && ((string)v["keys"] ?? "").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries).Contains(key));
             return Reply.Text(new JsonArray(shared.Select(v => v.DeepClone()).ToArray()).ToJsonString(), 200, "application/json");
-        }
-
-        static readonly ConcurrentDictionary<string, (byte[] data, DateTime time)> Uploads = new ConcurrentDictionary<string, (byte[], DateTime)>(StringComparer.OrdinalIgnoreCase);
-
-        static object Metadata(string path, byte[] data, DateTime time) => new Dictionary<string, object>
-        {
-            [".tag"] = "file", ["name"] = path.Substring(path.LastIndexOf('/') + 1), ["path_lower"] = path.ToLowerInvariant(), ["path_display"] = path,
-            ["id"] = "id:" + Math.Abs(path.ToLowerInvariant().GetHashCode()), ["size"] = data.Length,
-            ["client_modified"] = time.ToString("yyyy-MM-ddTHH:mm:ssZ"), ["server_modified"] = time.ToString("yyyy-MM-ddTHH:mm:ssZ"), ["rev"] = time.Ticks.ToString("x"),
-        };
-
-        /// <summary>
-        /// Dropbox API v2: upload (path in header Dropbox-API-Arg), download, list_folder, delete_v2.
-        /// </summary>
-        static Reply Dropbox(Request r)
-        {
-            if (!r.Headers.TryGetValue("Authorization", out var auth) || !auth.StartsWith("Bearer "))
-                return Reply.Json(new { error_summary = "missing_authorization/", error = new { tag = "missing_authorization" } }, 401);
-            var arg = r.Headers.TryGetValue("Dropbox-API-Arg", out var a) ? a : r.BodyText;
-            string path;
-            try { path = (string)JsonNode.Parse(string.IsNullOrWhiteSpace(arg) ? "{}" : arg)?["path"] ?? ""; }
-            catch (JsonException) { return Reply.Text("Error in call: invalid argument", 400); }
-            switch (r.Path)
-            {
-                case "/2/files/upload":
-                    var now = DateTime.UtcNow;
-                    Uploads[path] = (r.Body, now);
-                    return Reply.Json(Metadata(path, r.Body, now));
-                case "/2/files/download":
-                    return Uploads.TryGetValue(path, out var f) ? Reply.Bytes(f.data, "application/octet-stream")
-                        : Reply.Json(new { error_summary = "path/not_found/", error = new { tag = "path" } }, 409);
-                case "/2/files/list_folder":
-                    var prefix = path.TrimEnd('/') + "/";
-                    return Reply.Json(new { entries = Uploads.Where(u => u.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)).Select(u => Metadata(u.Key, u.Value.data, u.Value.time)).ToList(), cursor = "", has_more = false });
-                case "/2/files/delete_v2":
-                    return Uploads.TryRemove(path, out var d) ? Reply.Json(new { metadata = Metadata(path, d.data, d.time) })
-                        : Reply.Json(new { error_summary = "path_lookup/not_found/", error = new { tag = "path_lookup" } }, 409);
-            }
-            return null;
         }
         #endregion
     }

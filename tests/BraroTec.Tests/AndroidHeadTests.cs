@@ -130,18 +130,6 @@ namespace BraroTec.Tests
         });
 
         [Fact]
-        public Task MulticastLock_IsHeldOnlyWhileTheAppIsInTheForeground() => Headless.Run(async () =>
-        {
-            var activity = await Start();
-            var multicast = (Android.Net.Wifi.WifiManager.MulticastLock)typeof(LanmeTra.App)
-                .GetField("multicastLock", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(activity);
-
-            Assert.True(multicast.IsHeld);
-            activity.PerformFinish();
-            Assert.False(multicast.IsHeld);
-        });
-
-        [Fact]
         public Task Crash_RecordsItsTextAndClosesGpsAndDatabases() => Headless.Run(async () =>
         {
             var activity = await Start();

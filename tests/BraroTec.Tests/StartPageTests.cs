@@ -25,7 +25,7 @@ namespace BraroTec.Tests
         {
             Forms.Init();
             Headless.Answers.Clear();
-            PlatformDependant.ApplicationTitle = "QuoVadis X Mobile";
+            PlatformDependant.ApplicationTitle = "Test Title";
             PlatformDependant.FileSuffix = "garrarel";
             PlatformDependant.BackcolorHex = "888E82";
             PlatformDependant.Readme = "readme_garrarel_a3.txt";
@@ -162,7 +162,7 @@ namespace BraroTec.Tests
             await Until(() => Headless.Dialogs.Skip(shown).Any(d => d.Title == "Info"));
             var info = Headless.Dialogs.Skip(shown).Last(d => d.Title == "Info").Message;
             Assert.StartsWith("BraroTec 1.0", info);
-            Assert.Contains("QuoVadis X Mobile\n", info.Replace("\r", ""));
+            Assert.Contains("Test Title\n", info.Replace("\r", ""));
             Assert.Contains("GPS maps and navigation", info);
             Assert.EndsWith("Free: 1000 MB", info);
         });

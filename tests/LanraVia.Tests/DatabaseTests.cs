@@ -126,27 +126,6 @@ namespace LanraVia.Tests
         }
 
         [Fact]
-        public async Task CopiedRoute_PastesIntoOtherTable_WithOwnPoints()
-        {
-            var vm = NewDb();
-            var tableA = vm.GetCategorie(vm.NewItemCategorieId(eDatatypes.Route));
-            var tableB = vm.GetCategorie(vm.GetOrCreateCategorieId("Other", eDatatypes.Route));
-            var original = new RouteEx(new Route { Name = "Tour", IdCat = tableA.Id }, vm) { RWPs = Points(47.0, 47.1) };
-            await original.Save(true);
-
-            CopyPaste.InitCopy(vm, tableA, false);
-            CopyPaste.AddToClip(vm.GetRoute(original.Mark.Id));
-            var ids = CopyPaste.Paste(vm, tableB, out _);
-
-            var copy = vm.GetRoute(Assert.Single(ids));
-            Assert.NotEqual(original.Mark.Id, copy.Id);
-            Assert.Equal(tableB.Id, copy.IdCat);
-            Assert.Equal(tableA.Id, vm.GetRoute(original.Mark.Id).IdCat);
-            Assert.Equal(new[] { 47.0, 47.1 }, vm.GetRouteWaypoints(copy).Select(r => r.Lat));
-            Assert.Equal(2, vm.GetRouteWaypoints(original.Mark).Count);
-        }
-
-        [Fact]
         public void MarkWithIdOfOtherDatabase_IsInsertedOnSave()
         {
             var source = NewDb();

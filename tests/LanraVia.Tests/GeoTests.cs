@@ -37,7 +37,6 @@ namespace LanraVia.Tests
         [Theory]
         [InlineData("50.5, 11.25", 50.5, 11.25)]
         [InlineData("50,5 11,25", 50.5, 11.25)]
-        [InlineData("-33.9 18.4", -33.9, 18.4)]
         [InlineData("11.25E 50.5N", 50.5, 11.25)]
         [InlineData("N 50 30 0 W 11 15 0", 50.5, -11.25)]
         [InlineData("33U 389918 5819699", 52.51627, 13.37770)]

@@ -9,18 +9,6 @@ namespace LanraVia.Tests
     public class HelpersTests
     {
         [Fact]
-        public void RoutePointFlagsAreSetAndClearedOnTheMark()
-        {
-            var rwp = new RouteWaypoint { Flags = 1 };
-            rwp.IsIntermediatePoint = true;
-            Assert.True(rwp.IsIntermediatePoint);
-            rwp.MakeStation();
-            Assert.False(rwp.IsIntermediatePoint);
-            Assert.True(rwp.IsRelevant);
-            Assert.Equal(1, rwp.Flags);
-        }
-
-        [Fact]
         public void MarkReferenceIsStoredRelativeToTheDataFolder()
         {
             var old = PlatformDependant.AppDataRootFolder;

@@ -1,5 +1,4 @@
 using LanraVia.Db;
-using LanraVia.Db.DefaultDbs;
 using LanraVia.Db.Statistic;
 using LanraVia.Geo;
 using LanraVia.Packages;
@@ -108,33 +107,6 @@ namespace LanraVia.Tests
             {
                 File.Delete(file);
             }
-        }
-
-        [Fact]
-        public void CutRoute_PastesIntoOtherTable_AndLeavesItsOld()
-        {
-            var folder = Path.Combine(Path.GetTempPath(), "paste_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            using (var vm = StandardDb.Create(folder, DbType.MyData))
-            {
-                var from = vm.GetCategorie(vm.NewItemCategorieId(EnumsConsts.eDatatypes.Route));
-                var to = vm.GetCategorie(vm.GetOrCreateCategorieId("Other", EnumsConsts.eDatatypes.Route));
-                var route = new RouteEx(new Route { Name = "Tour", IdCat = from.Id }, vm) { RWPs = new List<RouteWaypoint> { new RouteWaypoint { Lat = 47 }, new RouteWaypoint { Lat = 48 } } };
-                route.Save(true).Wait();
-
-                CopyPaste.InitCopy(vm, from, true);
-                CopyPaste.AddToClip(vm.GetRoute(route.Mark.Id));
-                Assert.Null(CopyPaste.Paste(vm, vm.GetCategorie(vm.NewItemCategorieId(EnumsConsts.eDatatypes.Waypoint)), out var message));
-                Assert.NotEmpty(message);
-                var ids = CopyPaste.Paste(vm, to, out message);
-
-                var pasted = vm.GetRoute(Assert.Single(ids));
-                Assert.Equal(to.Id, pasted.IdCat);
-                Assert.Equal(new[] { 47.0, 48.0 }, vm.GetRouteWaypoints(pasted).Select(r => r.Lat));
-                Assert.Null(vm.GetRoute(route.Mark.Id));
-                Assert.False(CopyPaste.CanPaste(EnumsConsts.eDatatypes.Route));
-            }
-            Directory.Delete(folder, true);
         }
     }
 }

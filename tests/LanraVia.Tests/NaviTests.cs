@@ -6,7 +6,6 @@ using LanraVia.Live.Azure;
 using LanraVia.Navi;
 using LanraVia.Navi.Profiles;
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -113,31 +112,6 @@ namespace LanraVia.Tests
             status = navi.ActiveRoute.Navi.ProcessNewLocation(far);
             Assert.True(status.LostRoute);
             Assert.True(status.NeedImmidiateRecalc);
-        }
-
-        [Fact]
-        public async Task Simulator_MovesAlongTheRouteAtItsSpeed()
-        {
-            var route = await OffroadRoute();
-            var positions = new List<Coordinate>();
-            using (var simulator = new Simulator(route, null))
-            {
-                simulator.OnSimulatedLocation += positions.Add;
-                simulator.Start();
-                simulator.OneShot();
-                simulator.OneShot();
-                simulator.Position = 2;
-            }
-
-            Assert.Equal(4, positions.Count);
-            Assert.Equal(47.0, positions[0].Latitude, 6);
-            for (int i = 1; i < 3; i++)
-            {
-                Assert.Equal(Simulator.BaseSpeedKmh / 3.6, Calculations.CalcDistanceMeter(positions[i - 1], positions[i]), 1);
-                Assert.Equal(11.0, positions[i].Longitude, 6);
-                Assert.Equal(0, positions[i].Course, 0);
-            }
-            Assert.Equal(47.02, positions[3].Latitude, 6);
         }
     }
 

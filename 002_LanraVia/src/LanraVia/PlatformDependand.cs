@@ -46,7 +46,7 @@ namespace LanraVia
     public static bool IsAndroid { get { return OS_Platform == OS.Android || OS_Platform == OS.AndroidXF || OS_Platform == OS.Androind; } }
     public static bool IsIOS { get { return OS_Platform == OS.IOS; } }
     public static bool IsUWP { get { return OS_Platform == OS.WindowsUwpXF; } }
-    /// <summary>Set by the head: the QuoVadis X Mobile build.</summary>
+    /// <summary>Set by the head: the mobile build.</summary>
     public static bool IsQVM { get; set; }
     /// <summary>Set by the head: the partner (ERX) build.</summary>
     public static bool IsERX { get; set; }
