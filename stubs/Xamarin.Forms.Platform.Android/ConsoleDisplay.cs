@@ -158,7 +158,7 @@ namespace Xamarin.Forms.Platform.Android
 					case "toggle": Toggle(Line(parts)); break;
 					case "pick": Pick(Line(parts), parts.Length > 2 ? int.Parse(parts[2], CultureInfo.InvariantCulture) : -1); break;
 					case "menu": ((IMenuItemController)Item(_toolbar, parts, "toolbar item")).Activate(); break;
-					case "tab": _tabbedPage.CurrentPage = Item(_tabs, parts, "tab"); break;
+					case "tab": SelectTab(Item(_tabs, parts, "tab")); break;
 					case "flyout": ToggleFlyout(); break;
 					case "answer": AnswerDialog(rest); break;
 					case "back": DoBack(); break;
@@ -590,6 +590,18 @@ namespace Xamarin.Forms.Platform.Android
 			if (index < -1 || index >= PickerItems(picker).Count)
 				throw new ArgumentException("no item " + index);
 			picker.SelectedIndex = index;
+		}
+
+		/// <summary>As Android's tab bar: the tab left disappears, the chosen one becomes the current page and appears.</summary>
+		void SelectTab(Page tab)
+		{
+			var left = _tabbedPage.CurrentPage;
+			if (left == tab)
+				return;
+			if (left != null)
+				((IPageController)left).SendDisappearing();
+			_tabbedPage.CurrentPage = tab;
+			((IPageController)tab).SendAppearing();
 		}
 
 		void ToggleFlyout()

@@ -143,6 +143,8 @@ namespace BraroTec.Tests
             var records = OpenTab(AppResources.TextDbWps, "Well");
             var tables = Lists(_page.CurrentPage).First();
             Assert.Equal(new[] { "Well" }, Items<IMark>(records).Select(m => m.Name));
+            // Each table shows how many records it holds.
+            Assert.Equal(new[] { 1, 2 }, Items<Categorie>(tables).Select(c => c.CountRecords));
 
             tables.SelectedItem = Items<Categorie>(tables).Single(c => c.Id == second);
             Assert.Equal(new[] { "Ash", "Pond" }, Items<IMark>(records).Select(m => m.Name));
@@ -177,6 +179,17 @@ namespace BraroTec.Tests
             Tap("Menu");
             await Until(() => _data.ActiveDb.GetCategories(eDatatypes.Waypoint).Count == 0);
             Assert.Null(_data.ActiveDb.FindFirstMark("Well", eDatatypes.Waypoint));
+        });
+
+        [Fact]
+        public Task ExistingTableNameIsRefused() => Headless.Run(async () =>
+        {
+            OpenTab(AppResources.TextDbWps);
+            Tap(AppResources.TextNewTable);
+            var ok = await EnterName(_data.ActiveDb.GetCategories(eDatatypes.Waypoint).Single().Name);
+
+            Assert.False(ok.IsEnabled);
+            Assert.Contains(All(Modal).OfType<Label>(), l => l.Text == AppResources.MessageFileExists);
         });
 
         [Fact]
@@ -325,6 +338,78 @@ namespace BraroTec.Tests
 
             await Until(() => _data.ActiveDb.FindFirstMark("Bridge", eDatatypes.Waypoint));
             Assert.Equal(2, _data.ActiveDb.GetCategorieRecords(eDatatypes.Waypoint, _data.ActiveDb.NewItemCategorieId(eDatatypes.Waypoint)).Count);
+        });
+
+        [Fact]
+        public Task ImportsGpxRouteWithItsPointsIntoRoutesTable() => Headless.Run(async () =>
+        {
+            var import = Directory.CreateDirectory(Path.Combine(_folder, "Import")).FullName;
+            File.WriteAllText(Path.Combine(import, "ridge.gpx"), "<?xml version=\"1.0\"?><gpx version=\"1.1\" creator=\"t\" xmlns=\"http://www.topografix.com/GPX/1/1\"><rte><name>Ridge</name>"
+                + "<rtept lat=\"47.1\" lon=\"11.2\"/><rtept lat=\"47.2\" lon=\"11.3\"/><rtept lat=\"47.3\" lon=\"11.4\"/></rte></gpx>");
+            App.Settings = new DictSettings { LastImportPath = import };
+            App.HelperOS = FolderOS.Create();
+            _page.CurrentPage = _page.Children.First(p => p.Title == AppResources.TextDbRoutes);
+
+            await ImportTheLastFile();
+
+            var message = string.Format(AppResources.ImportSuccessful, DbHelper.CountRecords(eDatatypes.Route, 1));
+            await Until(() => All(Top).OfType<Label>().Any(l => l.Text == message));
+            var route = _data.ActiveDb.FindFirstMark("Ridge", eDatatypes.Route);
+            Assert.Equal(_data.ActiveDb.NewItemCategorieId(eDatatypes.Route), route.IdCat);
+            Assert.Equal(3, _data.ActiveDb.GetRouteWaypoints(route).Count);
+        });
+
+        [Fact]
+        public Task ImportGoesToTheTableOfTheTabShown() => Headless.Run(async () =>
+        {
+            App.Settings = new DictSettings { LastImportPath = _folder };
+            App.HelperOS = FolderOS.Create();
+            OpenTab(AppResources.TextDbWps);
+            OpenTab(AppResources.TextDbMaps);
+            OpenTab(AppResources.TextDbWps);
+
+            Headless.Answers.Enqueue("Import");
+            Tap("Menu");
+            var files = await Until(() => Top as FilesPage);
+            var table = _data.ActiveDb.GetCategorie(_data.ActiveDb.NewItemCategorieId(eDatatypes.Waypoint));
+            Assert.Contains(All(files).OfType<Label>(), l => l.Text == FilesPage.GetDestInfo(_data.ActiveDb, table));
+        });
+
+        [Fact]
+        public Task ImportBrowserGoesUpAndToTheRoot() => Headless.Run(async () =>
+        {
+            App.Settings = new DictSettings { LastImportPath = Directory.CreateDirectory(Path.Combine(_folder, "Import")).FullName };
+            App.HelperOS = new LanmeTra.HelperAndroid();
+            OpenTab(AppResources.TextDbWps);
+            Headless.Answers.Enqueue("Import");
+            Tap("Menu");
+            var list = Lists(await Until(() => Top as FilesPage)).Single();
+            var rows = new Func<List<string>>(() => ((ITemplatedItemsView<Cell>)list).TemplatedItems.Select(c => All(((ViewCell)c).View).OfType<Label>().First().Text).ToList());
+            Assert.Equal(new[] { "/", ".." }, rows());
+
+            ((IListViewController)list).NotifyRowTapped(0, 1, null);
+            Assert.Contains(rows(), r => Path.GetFileName(r) == "Import");
+
+            ((IListViewController)list).NotifyRowTapped(0, 0, null);
+            Assert.DoesNotContain("..", rows());
+            Assert.Contains(rows(), r => _folder.StartsWith(r + "/"));
+        });
+
+        [Fact]
+        public Task RoutePointsTabChosenOnTheConsoleListsThePoints() => Headless.Run(async () =>
+        {
+            var db = _data.ActiveDb;
+            var route = new RouteEx(new Route { Name = "Ridge", IdCat = db.NewItemCategorieId(eDatatypes.Route) }, db);
+            foreach (var lat in new[] { 47.1, 47.2, 47.3 })
+                route.AddRouteWp(new RouteWaypoint { Lat = lat, Lon = 11 }, false);
+            await route.Save(true);
+            ((IListViewController)OpenTab(AppResources.TextDbRoutes)).NotifyRowTapped(0, 0, null);
+            var editor = await Until(() => Top as MarkInfoPage);
+
+            var console = new ConsoleDisplay(TextReader.Null, TextWriter.Null);
+            console.Print();
+            console.Execute("tab " + (editor.Children.IndexOf(editor.Children.OfType<RouteWPsControl>().Single()) + 1));
+            Assert.Equal(3, Items<object>(Lists(editor.CurrentPage).Single()).Count);
         });
 
         [Fact]

@@ -89,7 +89,11 @@ namespace LanmeTra
             if (!Directory.Exists(folder))
                 return new string[0];
             if (directories)
-                return Directory.GetDirectories(folder).OrderBy(d => d, StringComparer.OrdinalIgnoreCase).ToArray();
+            {
+                var dirs = Directory.GetDirectories(folder).OrderBy(d => d, StringComparer.OrdinalIgnoreCase);
+                // Below the root the file browser goes to the root by "/" and one folder up by "..".
+                return Path.GetDirectoryName(folder) == null ? dirs.ToArray() : new[] { "/", ".." }.Concat(dirs).ToArray();
+            }
             return Directory.GetFiles(folder)
                 .Where(f => filter == null || filter.Count == 0 || filter.Any(ext => f.EndsWith(ext, StringComparison.OrdinalIgnoreCase)))
                 .OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToArray();

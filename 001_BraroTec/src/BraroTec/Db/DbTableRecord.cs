@@ -507,7 +507,7 @@ namespace BraroTec.Db
         internal async Task OpenFilesPage()
         {
             var list = this.GetSelected();
-            FilesPage filesPage = new FilesPage(App.AllMyData.SelectedDb, App.AllMyData.SelectedCat, list);
+            FilesPage filesPage = new FilesPage(App.AllMyData.SelectedDb, this._cat, list);
             await this.Navigation.PushAsync(filesPage);
         }
         #endregion

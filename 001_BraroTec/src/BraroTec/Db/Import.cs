@@ -418,7 +418,7 @@ namespace BraroTec.Db
             }
 
             int catid_wp = _cat != null ? _cat.Id : _destViewmodel.NewItemCategorieId(eDatatypes.Waypoint);
-            int catid_rt = _cat != null ? _cat.Id : _destViewmodel.NewItemCategorieId(eDatatypes.Track);
+            int catid_rt = _cat != null ? _cat.Id : _destViewmodel.NewItemCategorieId(eDatatypes.Route);
             int catid_tr = _cat != null ? _cat.Id : _destViewmodel.NewItemCategorieId(eDatatypes.Track);
             int cnt_wp = 0, cnt_tr = 0, cnt_rt = 0;
 
@@ -437,7 +437,7 @@ namespace BraroTec.Db
                             markex.Mark.IdCat = catid_wp;
                             cnt_wp++;
                         }
-                        else if (markex.Datatype == eDatatypes.Track)
+                        else if (markex.Datatype == eDatatypes.Route)
                         {
                             markex.Mark.IdCat = catid_rt;
                             cnt_rt++;
@@ -458,7 +458,7 @@ namespace BraroTec.Db
             DatabasePage.UpdateListsIfChanges(markexupdate);
             string count = "";
             if (cnt_wp > 0) HelperX.AddToString(ref count, ", ", DbHelper.CountRecords(eDatatypes.Waypoint, cnt_wp));
-            if (cnt_rt > 0) HelperX.AddToString(ref count, ", ", DbHelper.CountRecords(eDatatypes.Track, cnt_rt));
+            if (cnt_rt > 0) HelperX.AddToString(ref count, ", ", DbHelper.CountRecords(eDatatypes.Route, cnt_rt));
             if (cnt_tr > 0) HelperX.AddToString(ref count, ", ", DbHelper.CountRecords(eDatatypes.Track, cnt_tr));
             if (!string.IsNullOrEmpty(count))
             {

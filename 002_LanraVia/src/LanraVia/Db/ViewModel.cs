@@ -76,7 +76,16 @@ namespace LanraVia.Db
 
         public List<Categorie> GetCategories(EnumsConsts.eDatatypes datatype)
         {
-            return _conn.Table<Categorie>().Where(c => c.Datatype == datatype && !c.Deleted).OrderBy(c => c.Id).ToList();
+            var cats = _conn.Table<Categorie>().Where(c => c.Datatype == datatype && !c.Deleted).OrderBy(c => c.Id).ToList();
+            var type = TableType(datatype);
+            if (type != null)
+            {
+                var map = _conn.GetMapping(type);
+                var query = HelperSql.InjectDeletedCondition($"SELECT COUNT(*) FROM [{map.TableName}] WHERE IdCat=?", false, map.TableName);
+                foreach (var cat in cats)
+                    cat.CountRecords = _conn.ExecuteScalar<int>(query, cat.Id);
+            }
+            return cats;
         }
 
         public int GetOrCreateCategorieId(string name, EnumsConsts.eDatatypes datatype)
@@ -103,7 +112,7 @@ namespace LanraVia.Db
             if (mark.IdCat == 0) mark.IdCat = NewItemCategorieId(DbHelper.Datatype(mark));
         }
 
-        public List<string> GetCategoriesNames(EnumsConsts.eDatatypes datatype) => GetCategories(datatype).Select(c => c.Name).ToList();
+        public List<string> GetCategoriesNames(EnumsConsts.eDatatypes datatype) => GetCategories(datatype).Select(c => c.Name.ToLower()).ToList();
 
         /// <summary>
         /// Inserts or updates a table; returns its id.
