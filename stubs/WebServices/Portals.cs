@@ -291,9 +291,12 @@ namespace WebServices
             double w = Math.Min(corners[0][0], corners[1][0]), e = Math.Max(corners[0][0], corners[1][0]);
             double s = Math.Min(corners[0][1], corners[1][1]), n = Math.Max(corners[0][1], corners[1][1]);
             var lm = Regex.Match(query, @"LIMIT (\d+)");
+            // FILTER CONTAINS(lcase(?placeLabel), '...'): the text with \' and \\ escaped
+            var fm = Regex.Match(query, @"FILTER CONTAINS\(lcase\(\?placeLabel\), '((?:\\.|[^\\'])*)'\)");
+            var label = Regex.Replace(fm.Groups[1].Value, @"\\(.)", "$1");
             var items = Data.Places.Where(p => p.wikidata != null).Select(p => (p.name, p.lat, p.lon, id: p.wikidata, desc: p.type + " in " + Data.CountryName(p.country)))
                 .Concat(Data.Pois.Where(p => p.Tag("wikidata") != null).Select(p => (p.name, p.lat, p.lon, id: p.Tag("wikidata"), desc: p.tags.Values.First())))
-                .Where(i => InBox(i.lat, i.lon, s, w, n, e)).Take(lm.Success ? int.Parse(lm.Groups[1].Value) : 1000);
+                .Where(i => InBox(i.lat, i.lon, s, w, n, e) && i.name.ToLowerInvariant().Contains(label)).Take(lm.Success ? int.Parse(lm.Groups[1].Value) : 1000);
             return Reply.Json(new
             {
                 head = new { vars = new[] { "place", "location", "article", "placeLabel", "placeDescription" } },

@@ -180,6 +180,47 @@ namespace BraroTec.Tests
             }
         });
 
+        [Fact]
+        public Task StoredGoogleServerOpensTheTabAndSearches() => Headless.Run(async () =>
+        {
+            // Google, a geocoder, has no categories
+            App.Settings.OnlineSearchPortalServer = (int)OnlinePortal.eServer.Google;
+            var tab = OpenTab(2);
+            Search(tab, "Offenbach");
+
+            Assert.Equal("Offenbach am Main", (await Hits(tab)).Single().Mark.Name);
+        });
+
+        [Fact]
+        public Task WikidataFindsOnlyPlacesOfTheName() => Headless.Run(async () =>
+        {
+            App.Settings.CursorLocation = new Coordinate(52.52, 13.405);
+            App.Settings.FindRadiusMeter = 5000;
+            App.Settings.OnlineSearchPortalServer = (int)OnlinePortal.eServer.Wikidata;
+            var tab = OpenTab(2);
+            Search(tab, "Charité");
+
+            Assert.Equal("Charité Campus Mitte", (await Hits(tab)).Single().Mark.Name);
+        });
+
+        [Fact]
+        public Task HitToolbarActsOnTheHitOfTheShownTab() => Headless.Run(async () =>
+        {
+            App.Settings.FindRegionFilter = eSearchRegion.World;
+            var address = OpenTab(0);
+            Search(address, "Offenbach");
+            Tap(All(address).OfType<ListView>().First(), (await Hits(address)).Single());
+            var find = (TabbedPage)address.Parent;
+            var tours = find.CurrentPage = find.Children[2];
+            Search(tours, "Offenbach");
+            var tour = (await Hits(tours)).Single();
+            Tap(All(tours).OfType<ListView>().First(), tour);
+            ((IMenuItemController)find.ToolbarItems.First(t => t.Text == "Info")).Activate();
+
+            var editor = await Until(() => Top as Db.MarkInfoPage);
+            Assert.Equal(tour.Mark.Name, editor.Title);
+        });
+
         /// <summary>Finds Offenbach anywhere, taps the hit and chooses the toolbar action.</summary>
         static async Task<IMarkEx> ActOnHit(string action)
         {

@@ -217,7 +217,8 @@ namespace BraroTec.Find
                                     c = i;
                                 }
                             }
-                            pickCategory.SelectedItem = pickCategory.Values[c];
+                            if (pickCategory.Values.Count > 0)    // a geocoder (Google) has no categories
+                                pickCategory.SelectedItem = pickCategory.Values[c];
                         };
                         // Assigning the stored server here raises OnNewValue, which creates
                         // _server and fills the categories before the page is shown.

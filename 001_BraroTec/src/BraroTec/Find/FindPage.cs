@@ -44,6 +44,8 @@ namespace BraroTec.Find
         private void Page_CurrentPageChanged(object sender, System.EventArgs e)
         {
             (CurrentPage as ITabbedPageControl).InitView();
+            // The hit toolbar acts on the tab that built it; the shown tab builds its own at a tap on a hit.
+            ToolbarItems.Clear();
             // Remembers the tab so the next construction opens on it.
             App.Settings.FindPageLastPivot = Children.IndexOf(CurrentPage);
         }
