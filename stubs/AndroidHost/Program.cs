@@ -1,6 +1,7 @@
 // Stand-in for Android: plays what the OS does with the app. It starts the launcher activity LanmeTra.App
 // (create, start, resume), shows the screen as a console (ConsoleDisplay on Console.In/Out), hands `gps` fixes to
-// the GPS device (LocationManager) and the back key to the activity, and on quit pauses and destroys it.
+// the GPS device (LocationManager), `compass` headings to the compass and the back key to the activity, and on quit
+// pauses and destroys it.
 // Settings (environment variables): LANMETRA_DATA, the app's data folder (default: a folder under the temp
 // folder); LANRAVIA_WEBSERVICES, the address of the web services stand-in (stubs/WebServices).
 using System;
@@ -21,7 +22,8 @@ namespace AndroidHost
 			var display = new ConsoleDisplay(Console.In, Console.Out)
 			{
 				Echo = Console.IsInputRedirected,
-				Gps = (latitude, longitude, altitude) => LocationManager.Device.DeliverFix(latitude, longitude, altitude),
+				Gps = (latitude, longitude, altitude, satellites) => LocationManager.Device.DeliverFix(latitude, longitude, altitude, satellites),
+				Compass = heading => Xamarin.Essentials.Compass.DeliverReading(heading),
 				Back = () => activity.OnBackPressed(),
 				Quit = () => activity.PerformFinish()
 			};

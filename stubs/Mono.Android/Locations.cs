@@ -1,6 +1,6 @@
 // Stands in for Mono.Android's Android.Locations. LocationManager is the GPS device of this machine: it has
 // no receiver, and delivers a fix to the registered listeners when told one (DeliverFix, the console's
-// `gps LAT LON [ALT]`).
+// `gps LAT LON [ALT [SATS]]`), with the satellite status of the satellites used in it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -111,6 +111,7 @@ namespace Android.Locations
         readonly List<ILocationListener> _listeners = new List<ILocationListener>();
         readonly List<GpsStatus.IListener> _statusListeners = new List<GpsStatus.IListener>();
         readonly List<GpsStatus.INmeaListener> _nmeaListeners = new List<GpsStatus.INmeaListener>();
+        List<GpsSatellite> _satellites = new List<GpsSatellite>();
 
         LocationManager()
         {
@@ -159,12 +160,23 @@ namespace Android.Locations
                 _nmeaListeners.Remove(listener);
         }
 
-        /// <summary>No satellites here: the fixes come from DeliverFix.</summary>
-        public GpsStatus GetGpsStatus(GpsStatus status) => new GpsStatus(Enumerable.Empty<GpsSatellite>());
+        /// <summary>The satellites used in the last fix.</summary>
+        public GpsStatus GetGpsStatus(GpsStatus status) => new GpsStatus(_satellites);
 
-        /// <summary>A fix from the GPS receiver: handed to every listener registered for updates.</summary>
-        public void DeliverFix(double latitude, double longitude, double? altitude = null)
+        /// <summary>
+        /// A fix from the GPS receiver: handed to every listener registered for updates, then its satellite
+        /// status (the satellites used, 8 unless told, numbered from 1, spread round the sky) to the status listeners.
+        /// </summary>
+        public void DeliverFix(double latitude, double longitude, double? altitude = null, int? used = null)
         {
+            int satellites = used ?? 8;
+            _satellites = Enumerable.Range(0, satellites).Select(i => new GpsSatellite
+            {
+                Prn = i + 1,
+                Azimuth = 360f * i / satellites,
+                Elevation = 15 + 60 * (i % 3) / 2,
+                Snr = 25 + 5 * (i % 4)
+            }).ToList();
             var now = DateTimeOffset.UtcNow;
             var location = new Location(GpsProvider)
             {
@@ -187,14 +199,20 @@ namespace Android.Locations
                 nmeaListeners = _nmeaListeners.ToArray();
             if (nmeaListeners.Length > 0)
             {
-                var gga = Gga(now, latitude, longitude, altitude ?? 0);
+                var gga = Gga(now, latitude, longitude, altitude ?? 0, satellites);
                 foreach (var listener in nmeaListeners)
                     listener.OnNmeaReceived(location.Time, gga);
             }
+
+            GpsStatus.IListener[] statusListeners;
+            lock (_statusListeners)
+                statusListeners = _statusListeners.ToArray();
+            foreach (var listener in statusListeners)
+                listener.OnGpsStatusChanged(GpsEvent.SatelliteStatus);
         }
 
         /// <summary>The NMEA GGA sentence a receiver sends for the fix.</summary>
-        static string Gga(DateTimeOffset time, double latitude, double longitude, double altitude)
+        static string Gga(DateTimeOffset time, double latitude, double longitude, double altitude, int satellites)
         {
             string Angle(double value, string format)
             {
@@ -203,8 +221,8 @@ namespace Android.Locations
                 return degrees.ToString(format, System.Globalization.CultureInfo.InvariantCulture)
                     + ((value - degrees) * 60).ToString("00.0000", System.Globalization.CultureInfo.InvariantCulture);
             }
-            var body = string.Format(System.Globalization.CultureInfo.InvariantCulture, "GPGGA,{0:HHmmss.ff},{1},{2},{3},{4},1,08,1.0,{5:0.0},M,0.0,M,,",
-                time.UtcDateTime, Angle(latitude, "00"), latitude < 0 ? "S" : "N", Angle(longitude, "000"), longitude < 0 ? "W" : "E", altitude);
+            var body = string.Format(System.Globalization.CultureInfo.InvariantCulture, "GPGGA,{0:HHmmss.ff},{1},{2},{3},{4},1,{6:00},1.0,{5:0.0},M,0.0,M,,",
+                time.UtcDateTime, Angle(latitude, "00"), latitude < 0 ? "S" : "N", Angle(longitude, "000"), longitude < 0 ? "W" : "E", altitude, satellites);
             var checksum = body.Aggregate(0, (sum, c) => sum ^ c);
             return "$" + body + "*" + checksum.ToString("X2");
         }

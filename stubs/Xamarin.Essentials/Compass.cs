@@ -1,5 +1,5 @@
 // Stand-in for Xamarin.Essentials' Compass: there is no sensor here, so Start and Stop print what they
-// would do and no reading arrives.
+// would do, and a reading arrives when the host tells one (DeliverReading, the console's `compass DEGREES`).
 using System;
 
 namespace Xamarin.Essentials
@@ -48,6 +48,13 @@ namespace Xamarin.Essentials
 		{
 			Console.WriteLine("[compass] stop");
 			IsMonitoring = false;
+		}
+
+		/// <summary>A heading from the sensor: raised to the readers while the compass is monitoring.</summary>
+		public static void DeliverReading(double headingMagneticNorth)
+		{
+			if (IsMonitoring)
+				ReadingChanged?.Invoke(null, new CompassChangedEventArgs(new CompassData(headingMagneticNorth)));
 		}
 	}
 }

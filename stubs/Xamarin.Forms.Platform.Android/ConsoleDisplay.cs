@@ -1,7 +1,7 @@
 // Stand-in for the phone's display and touch screen: after every step it prints the current page (title, tabs,
 // toolbar items, its views as numbered lines, the open dialog) and reads commands from a TextReader:
 // tap N, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate,
-// draw N FILE.png, gps LAT LON [ALT], quit. Plain text, no styling; Xamarin.Forms does the layout.
+// draw N FILE.png, gps LAT LON [ALT [SATS]], compass DEGREES, quit. Plain text, no styling; Xamarin.Forms does the layout.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -35,8 +35,11 @@ namespace Xamarin.Forms.Platform.Android
 			_out = output;
 		}
 
-		/// <summary>`gps LAT LON [ALT]` hands the fix on to this (the Android host's GPS device).</summary>
-		public Action<double, double, double?> Gps { get; set; }
+		/// <summary>`gps LAT LON [ALT [SATS]]` hands the fix and the satellites used in it on to this (the Android host's GPS device).</summary>
+		public Action<double, double, double?, int?> Gps { get; set; }
+
+		/// <summary>`compass DEGREES` hands the heading on to this (the device's compass).</summary>
+		public Action<double> Compass { get; set; }
 
 		/// <summary>`back` calls this (the activity's OnBackPressed); without it the pages get the back key.</summary>
 		public Action Back { get; set; }
@@ -164,10 +167,11 @@ namespace Xamarin.Forms.Platform.Android
 					case "back": DoBack(); break;
 					case "up": DoUp(); break;
 					case "rotate": Rotate(); break;
-					case "draw": Draw(Line(parts), parts.Length > 2 ? parts[2] : "screen.png"); break;
+					case "draw": Draw(Item(_lines, parts, "line"), parts.Length > 2 ? parts[2] : "screen.png"); break;
 					case "gps": SendGps(rest); break;
+					case "compass": SendCompass(rest); break;
 					case "quit": DoQuit(); break;
-					default: _out.WriteLine("commands: tap N, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate, draw N FILE.png, gps LAT LON [ALT], quit"); break;
+					default: _out.WriteLine("commands: tap N, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate, draw N FILE.png, gps LAT LON [ALT [SATS]], compass DEGREES, quit"); break;
 				}
 			}
 			catch (Exception e) when (e is ArgumentException || e is FormatException || e is InvalidOperationException)
@@ -180,7 +184,22 @@ namespace Xamarin.Forms.Platform.Android
 			}
 		}
 
-		object Line(string[] parts) => Item(_lines, parts, "line");
+		/// <summary>The element of a numbered line, for a touch: none comes through to a disabled one or one inside a disabled parent (as Android's renderers hold the touch back).</summary>
+		object Line(string[] parts)
+		{
+			var target = Item(_lines, parts, "line");
+			if (IsOff(target as Element ?? (target as ListRow)?.List))
+				throw new InvalidOperationException("(off)");
+			return target;
+		}
+
+		static bool IsOff(Element element)
+		{
+			for (var e = element; e != null; e = e.Parent)
+				if (e is VisualElement v && !v.IsEnabled)
+					return true;
+			return false;
+		}
 
 		static T Item<T>(List<T> list, string[] parts, string what)
 		{
@@ -322,7 +341,7 @@ namespace Xamarin.Forms.Platform.Android
 				return;
 			var view = element as View;
 			var tap = view != null && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any() ? " (tap)" : "";
-			string off = element is VisualElement v && !v.IsEnabled ? " (off)" : "";
+			string off = IsOff(element) ? " (off)" : "";
 			switch (element)
 			{
 				case Label label:
@@ -374,7 +393,7 @@ namespace Xamarin.Forms.Platform.Android
 						Add(depth, busy, "busy...");
 					return;
 				case Image image:
-					Add(depth, image, "image: " + FileName(image.Source) + tap);
+					Add(depth, image, "image: " + FileName(image.Source) + (image.Rotation != 0 ? $" (turned {image.Rotation:0.#}°)" : "") + tap);
 					return;
 				case ListView list:
 					WalkList(list, depth);
@@ -690,10 +709,17 @@ namespace Xamarin.Forms.Platform.Android
 			var values = args.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
 				.Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
 			if (values.Length < 2)
-				throw new ArgumentException("gps LAT LON [ALT]");
+				throw new ArgumentException("gps LAT LON [ALT [SATS]]");
 			if (Gps == null)
 				throw new InvalidOperationException("no GPS device here");
-			Gps(values[0], values[1], values.Length > 2 ? values[2] : (double?)null);
+			Gps(values[0], values[1], values.Length > 2 ? values[2] : (double?)null, values.Length > 3 ? (int)values[3] : (int?)null);
+		}
+
+		void SendCompass(string args)
+		{
+			if (Compass == null)
+				throw new InvalidOperationException("no compass here");
+			Compass(double.Parse(args, CultureInfo.InvariantCulture));
 		}
 
 		/// <summary>Writes what a canvas view shows (its Snapshot) or an image's picture to a PNG file.</summary>
