@@ -129,6 +129,8 @@ namespace BraroTec.GPS
 
         public void Show()
         {
+            if (Content != null)
+                UpdateWeather();
         }
 
         public void Help()
