@@ -38,5 +38,15 @@ namespace BraroTec.Live
                 App.Settings.LivePageLastPivot = Children.IndexOf(CurrentPage);
             };
         }
+
+        /// <summary>
+        /// Sharing and following need the ShareLocation function: without it the page is disabled.
+        /// </summary>
+        protected override async void OnAppearing()
+        {
+            base.OnAppearing();
+            if (!await License.AccountManager.IsAllowed(GarviVel.User.SpecificVersion.Function.ShareLocation, true))
+                IsEnabled = false;
+        }
     }
 }
