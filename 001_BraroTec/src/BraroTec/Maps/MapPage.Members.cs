@@ -176,8 +176,8 @@ namespace BraroTec.Maps
         }
 
         /// <summary>
-        /// Navigation starts: the map follows my position again and the navigation panel binds to
-        /// the active route.
+        /// Navigation starts: the map follows my position again, and the navigation panel takes the
+        /// navigation settings (voice ...) and binds to the active route.
         /// </summary>
         internal static void PrepareForNavi()
         {
@@ -190,6 +190,7 @@ namespace BraroTec.Maps
             {
                 _instance._map.Center = App.GpsListener.MyLocation.Location;
             }
+            _instance._naviInfo?.UpdateNaviSettings();
             _instance._naviInfo?.NotifyNaviRouteChanges();
             SetNaviAutoZoom();
         }

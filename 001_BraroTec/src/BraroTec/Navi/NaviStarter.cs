@@ -103,6 +103,7 @@ namespace BraroTec.Navi
 				App.NaviHelper.ActiveRoute = naviroute;
 				MapPage.ShowMark(App.NaviHelper.ActiveRoute, false);
 				MapPage.SetInfoVisible();
+				MapPage.PrepareForNavi();
 			};
 
 			if (choose_options == true)
