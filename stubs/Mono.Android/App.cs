@@ -34,7 +34,9 @@ namespace Android.App
         /// <summary>The intent the activity was started with.</summary>
         public Intent Intent { get; set; }
 
-        public IWindowManager WindowManager { get; } = new Window();
+        public IWindowManager WindowManager { get; } = new Manager();
+
+        public Window Window { get; } = new Window();
 
         public bool IsFinishing { get; private set; }
 
@@ -112,7 +114,7 @@ namespace Android.App
 
         public void PerformActivityResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
 
-        class Window : IWindowManager
+        class Manager : IWindowManager
         {
             public Display DefaultDisplay { get; } = new Display();
         }

@@ -1,4 +1,5 @@
-// Stands in for Mono.Android's Android.Views: the window manager's display and the soft input modes.
+// Stands in for Mono.Android's Android.Views: the window manager's display, the soft input modes, and the
+// activity's window with its flags (a change is printed, as the screen would show it).
 using System;
 using Android.Util;
 
@@ -20,5 +21,34 @@ namespace Android.Views
     public interface IWindowManager
     {
         Display DefaultDisplay { get; }
+    }
+
+    [Flags]
+    public enum WindowManagerFlags
+    {
+        KeepScreenOn = 128,
+        Fullscreen = 1024
+    }
+
+    public class WindowManagerLayoutParams
+    {
+        public WindowManagerFlags Flags { get; internal set; }
+    }
+
+    public class Window
+    {
+        public WindowManagerLayoutParams Attributes { get; } = new WindowManagerLayoutParams();
+
+        public void AddFlags(WindowManagerFlags flags) => SetFlags(Attributes.Flags | flags);
+
+        public void ClearFlags(WindowManagerFlags flags) => SetFlags(Attributes.Flags & ~flags);
+
+        void SetFlags(WindowManagerFlags flags)
+        {
+            if (flags == Attributes.Flags)
+                return;
+            Attributes.Flags = flags;
+            Console.WriteLine("[window] flags: " + (flags == 0 ? "none" : flags.ToString()));
+        }
     }
 }

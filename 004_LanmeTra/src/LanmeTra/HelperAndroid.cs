@@ -6,6 +6,7 @@ using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Threading;
 using Android.Content;
+using Android.Views;
 using LanraVia;
 using LanraVia.Db;
 using LanraVia.Live.Cloud;
@@ -22,8 +23,19 @@ namespace LanmeTra
         CancellationTokenSource _speaking;
 
         /// <summary>Android's window flag KEEP_SCREEN_ON.</summary>
-        public bool KeepScreenOn { get; set; }
-        public bool StatusBarHidden { get; set; }
+        public bool KeepScreenOn { get => IsSet(WindowManagerFlags.KeepScreenOn); set => SetFlag(WindowManagerFlags.KeepScreenOn, value); }
+        /// <summary>The window flag FULLSCREEN hides the status bar.</summary>
+        public bool StatusBarHidden { get => IsSet(WindowManagerFlags.Fullscreen); set => SetFlag(WindowManagerFlags.Fullscreen, value); }
+
+        static bool IsSet(WindowManagerFlags flag) => App.Instance != null && App.Instance.Window.Attributes.Flags.HasFlag(flag);
+
+        static void SetFlag(WindowManagerFlags flag, bool on)
+        {
+            if (on)
+                App.Instance?.Window.AddFlags(flag);
+            else
+                App.Instance?.Window.ClearFlags(flag);
+        }
 
         public float DisplayDensity => Android.App.Application.Context.Resources.DisplayMetrics.Density;
 
