@@ -5,8 +5,10 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Android.Locations;
+using Android.Views;
 using BraroTec.Db;
 using BraroTec.Find;
+using BraroTec.GPS;
 using BraroTec.Live;
 using BraroTec.Maps;
 using LanmeTra.Helper;
@@ -49,7 +51,7 @@ namespace BraroTec.Tests
         /// <summary>The single pages the tiles open, made anew (another test's pages hang on its screen and data).</summary>
         static void NewPages()
         {
-            foreach (var page in new[] { typeof(MapPage), typeof(FindPage), typeof(DatabasePage), typeof(LivePage) })
+            foreach (var page in new[] { typeof(MapPage), typeof(FindPage), typeof(DatabasePage), typeof(LivePage), typeof(GpsPage) })
                 page.GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         }
 
@@ -127,6 +129,37 @@ namespace BraroTec.Tests
             Assert.False(gps.GpsActive);
             LocationManager.Device.DeliverFix(48.5, 9.25);
             Assert.Equal(47.5, gps.MyLocation.Location.Latitude);
+        });
+
+        [Fact]
+        public Task GpsPage_ListsTheSatellitesUsedInTheDevicesFix() => Headless.Run(async () =>
+        {
+            NewPages();
+            var activity = await Start();
+            var nav = (NavigationPage)activity.LoadedApplication.MainPage;
+            ((IButtonController)All(nav.RootPage).OfType<Button>().Single(b => b.Text == "GPS")).SendClicked();
+            var page = await Until(() => nav.CurrentPage as GpsPage);
+
+            LocationManager.Device.DeliverFix(47.5, 8.25, 410, 5);
+
+            // the heading and one row for each satellite
+            await Until(() => All(page).OfType<Label>().Any(l => l.Text != null && l.Text.StartsWith("Prn") && l.Text.Trim().Split('\n').Length == 6));
+            activity.PerformFinish();
+        });
+
+        [Fact]
+        public Task MapPage_KeepsTheScreenOnAndHidesTheStatusBarAsSet_UntilItIsLeft() => Headless.Run(async () =>
+        {
+            NewPages();
+            var activity = await Start();
+            App.Settings.StatusBarVisible = false;
+            var nav = (NavigationPage)activity.LoadedApplication.MainPage;
+            ((IButtonController)All(nav.RootPage).OfType<Button>().Single(b => b.Text == AppResources.MapPageTitle)).SendClicked();
+
+            await Until(() => activity.Window.Attributes.Flags == (WindowManagerFlags.KeepScreenOn | WindowManagerFlags.Fullscreen));
+            await nav.PopAsync();
+            await Until(() => activity.Window.Attributes.Flags == 0);
+            activity.PerformFinish();
         });
 
         [Fact]

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using BraroTec.GPS;
+using BraroTec.License;
 using BraroTec.Live;
 using LanraVia;
 using LanraVia.Db;
@@ -116,6 +117,19 @@ namespace BraroTec.Tests
         });
 
         [Fact]
+        public Task CompassReading_TurnsTheRoseOfTheGpsTab() => Headless.Run(() =>
+        {
+            var page = new GpsPage();
+            ((IPageController)page).SendAppearing();
+
+            Xamarin.Essentials.Compass.DeliverReading(90);
+
+            Assert.Contains(All(page).OfType<Image>(), i => i.Rotation == 270);
+            ((IPageController)page).SendDisappearing();
+            return Task.CompletedTask;
+        });
+
+        [Fact]
         public Task NmeaSwitch_ShowsTheReceiversSentences() => Headless.Run(async () =>
         {
             App.Settings.GpsActive = true;
@@ -176,6 +190,36 @@ namespace BraroTec.Tests
             var sunrise = new DateTime(2024, 3, 20, 5, 8, 0, DateTimeKind.Utc).ToLocalTime();
             var shown = Texts(astro).Where(t => t != null && t.Length == 5 && t[2] == ':').Select(t => sunrise.Date + TimeSpan.Parse(t));
             Assert.Contains(shown, t => Math.Abs((t - sunrise).TotalMinutes) <= 2);
+        });
+
+        [Fact]
+        public Task WeatherTabOpenedBeforeAFix_ShowsTheForecastWhenShownAfterIt() => Headless.Run(async () =>
+        {
+            App.Settings.GpsActive = true;
+            App.Settings.MyLastLocation = null;
+            var page = new GpsPage();
+            page.CurrentPage = page.Children[2];
+            Assert.Contains(AppResources.TextNoGpsPosition, Texts(page.Children[2]));
+
+            _gps.MyLocation.Status = CurrentLocation.eStatus.Ok;
+            _gps.MyLocation.Location = Berlin;
+            page.CurrentPage = page.Children[0];
+            page.CurrentPage = page.Children[2];
+
+            var forecasts = All(page.Children[2]).OfType<ListView>().Single();
+            await Until(() => forecasts.ItemsSource is IList list && list.Count > 0);
+        });
+
+        [Fact]
+        public Task LivePage_ShownWithoutTheShareLocationFunction_IsDisabled() => Headless.Run(async () =>
+        {
+            AccountManager.OemConfig = new BelviVo.Oem.Garrarel();
+            AccountManager.ActualVersion = AccountManager.OemConfig.None;
+            var live = new LivePage();
+            Application.Current = new Application { MainPage = new NavigationPage(live) };
+            Headless.Show(Application.Current.MainPage);
+
+            await Until(() => !live.IsEnabled);
         });
 
         [Fact]

@@ -355,6 +355,22 @@ namespace BraroTec.Tests
         });
 
         [Fact]
+        public Task StartedNavigation_SpeaksItsInstruction_WithTheVoiceSettingOn() => Headless.Run(async () =>
+        {
+            var map = await OpenMap();
+            var spoken = new List<string>();
+            App.HelperOS = Platform.Create<IHelperOS>(("IsConnectedInternet", true), ("Speak", (Action<string, bool>)((text, now) => spoken.Add(text))));
+            App.Settings.NaviOptions = (int)(OptionFlags.EngineOnroadGoogle | OptionFlags.VehicleCar | OptionFlags.VehicleFastest);
+            Assert.True(App.Settings.NaviVoice);
+            Fix(47.0, 11.0);
+            MapPage.SetCursorAndCenter(new Coordinate(47.02, 11.0), false);
+            Click(Field<CursorInfoControl>(map, "_cursorInfo"), "btnGoto");
+            await ConfirmRouteOptions();
+
+            await Until(() => spoken.Any(t => !string.IsNullOrEmpty(t)));
+        });
+
+        [Fact]
         public Task OnlineRouteOfTheStandIn_FeedsTheNaviPanel_IsRecalculatedOffTheRoute_AndStops() => Headless.Run(async () =>
         {
             var map = await OpenMap();

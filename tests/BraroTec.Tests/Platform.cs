@@ -4,7 +4,7 @@ using System.Reflection;
 
 namespace BraroTec.Tests
 {
-    /// <summary>The platform's services (IHelperOS, IAllDatatabases): named properties answer the given values, the rest defaults (test helper).</summary>
+    /// <summary>The platform's services (IHelperOS, IAllDatatabases): named properties answer the given values, named methods call the given delegates, the rest defaults (test helper).</summary>
     public class Platform : DispatchProxy
     {
         public Dictionary<string, object> Values = new Dictionary<string, object>();
@@ -26,7 +26,7 @@ namespace BraroTec.Tests
             }
             var name = method.Name.StartsWith("get_") ? method.Name.Substring(4) : method.Name;
             if (Values.TryGetValue(name, out var v))
-                return v;
+                return v is Delegate call && !method.Name.StartsWith("get_") ? call.DynamicInvoke(args) : v; // a method given as a delegate is called
             return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
         }
     }
