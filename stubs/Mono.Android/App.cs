@@ -34,9 +34,9 @@ namespace Android.App
         /// <summary>The intent the activity was started with.</summary>
         public Intent Intent { get; set; }
 
-        public IWindowManager WindowManager { get; } = new Window();
+        public IWindowManager WindowManager { get; } = new Manager();
 
-        public bool IsFinishing { get; private set; }
+        public Window Window { get; } = new Window();
 
         protected virtual void OnCreate(Bundle savedInstanceState)
         {
@@ -89,7 +89,6 @@ namespace Android.App
 
         public virtual void Finish()
         {
-            IsFinishing = true;
         }
 
         /// <summary>What Android does to a new activity (the host plays it): create, start, resume.</summary>
@@ -114,7 +113,7 @@ namespace Android.App
 
         public void PerformActivityResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
 
-        class Window : IWindowManager
+        class Manager : IWindowManager
         {
             public Display DefaultDisplay { get; } = new Display();
         }
@@ -169,11 +168,6 @@ namespace Android.App
         {
             ForegroundNotification = notification;
             NotificationManager.Device.Notify(id, notification);
-        }
-
-        public void StopForeground(bool removeNotification)
-        {
-            ForegroundNotification = null;
         }
     }
 

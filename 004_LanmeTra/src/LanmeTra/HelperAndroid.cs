@@ -6,6 +6,7 @@ using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Threading;
 using Android.Content;
+using Android.Views;
 using LanraVia;
 using LanraVia.Db;
 using LanraVia.Live.Cloud;
@@ -22,8 +23,19 @@ namespace LanmeTra
         CancellationTokenSource _speaking;
 
         /// <summary>Android's window flag KEEP_SCREEN_ON.</summary>
-        public bool KeepScreenOn { get; set; }
-        public bool StatusBarHidden { get; set; }
+        public bool KeepScreenOn { get => IsSet(WindowManagerFlags.KeepScreenOn); set => SetFlag(WindowManagerFlags.KeepScreenOn, value); }
+        /// <summary>The window flag FULLSCREEN hides the status bar.</summary>
+        public bool StatusBarHidden { get => IsSet(WindowManagerFlags.Fullscreen); set => SetFlag(WindowManagerFlags.Fullscreen, value); }
+
+        static bool IsSet(WindowManagerFlags flag) => App.Instance != null && App.Instance.Window.Attributes.Flags.HasFlag(flag);
+
+        static void SetFlag(WindowManagerFlags flag, bool on)
+        {
+            if (on)
+                App.Instance?.Window.AddFlags(flag);
+            else
+                App.Instance?.Window.ClearFlags(flag);
+        }
 
         public float DisplayDensity => Android.App.Application.Context.Resources.DisplayMetrics.Density;
 
@@ -89,7 +101,11 @@ namespace LanmeTra
             if (!Directory.Exists(folder))
                 return new string[0];
             if (directories)
-                return Directory.GetDirectories(folder).OrderBy(d => d, StringComparer.OrdinalIgnoreCase).ToArray();
+            {
+                var dirs = Directory.GetDirectories(folder).OrderBy(d => d, StringComparer.OrdinalIgnoreCase);
+                // Below the root the file browser goes to the root by "/" and one folder up by "..".
+                return Path.GetDirectoryName(folder) == null ? dirs.ToArray() : new[] { "/", ".." }.Concat(dirs).ToArray();
+            }
             return Directory.GetFiles(folder)
                 .Where(f => filter == null || filter.Count == 0 || filter.Any(ext => f.EndsWith(ext, StringComparison.OrdinalIgnoreCase)))
                 .OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToArray();

@@ -35,7 +35,7 @@ namespace LanmeTra.Db
         /// </summary>
         public async void TakePhoto(string name, Action<byte[]> callback)
         {
-            var file = Path.Combine(Context.CacheDir.AbsolutePath, "sketch_" + string.Concat(name.Split(Path.GetInvalidFileNameChars())) + ".jpg");
+            var file = Path.Combine(Context.GetExternalFilesDir("Pictures").AbsolutePath, "sketch_" + string.Concat(name.Split(Path.GetInvalidFileNameChars())) + ".jpg");
             File.Delete(file);
             bool taken = await CameraTakePic.TakePic((Activity)Context, file);
             callback(taken && File.Exists(file) ? File.ReadAllBytes(file) : null);
