@@ -190,5 +190,37 @@ namespace LanraVia.Tests
             Assert.Equal(SKColors.Red, At(bitmap, view, 50.0, 10.01));
             Assert.Equal(SKColors.White, At(bitmap, view, 50.003, 10.0));
         }
+
+        [Fact]
+        public async Task PackageVectorMap_ShownInMap_DrawsItsAreaRoadsAndPois_AndATapFindsThePoi()
+        {
+            // the map of the package Testland, installed as Import reads it: the map item stored in the file
+            var file = Path.Combine(_folder, "testland.qmv");
+            using (var res = typeof(WebServices.WebServicesHost).Assembly.GetManifestResourceStream("data/packages/testland/testland.qmv"))
+            using (var f = File.Create(file))
+                res.CopyTo(f);
+            MapItem map;
+            using (var vecmap = new VectorMap(new SQLiteConnectionEx(file, true)))
+            {
+                vecmap.OpenForRead(null);
+                map = vecmap.Map;
+            }
+            var layers = new LayerManager(null, null);
+            var markex = new MapEx(map, null);
+            layers.Add(markex);
+            // "Show in map" centres on the map's area
+            var view = new CurrentView(markex.BoundingBox.Center, 15, 800, 600);
+
+            var bitmap = await Render(layers, view);
+
+            Assert.IsType<QmvLayer>(layers.MainLayer);
+            Assert.Equal(new SKColor(0xe0, 0x60, 0x10), At(bitmap, view, 50.1095, 8.6750));   // Mainzer Landstraße
+            Assert.Equal(new SKColor(0xa0, 0xd8, 0x90), At(bitmap, view, 50.1150, 8.6640));   // the park
+            Assert.Equal(new SKColor(220, 30, 30), At(bitmap, view, 50.1078, 8.6650));        // the fuel station's symbol
+            Assert.Equal(new SKColor(30, 80, 220), At(bitmap, view, 50.1112, 8.6737));        // the hotel's symbol
+            // a tap near the hotel asks the map's POIs there, as the map page does
+            var pois = await markex.VectorMap.GetClosestPoisAsync(50.1113, 8.6738, 15f, 0.001);
+            Assert.Equal("Steigenberger Frankfurter Hof", QmvHelper.BuildNameFromLabel(pois.Single(), ""));
+        }
     }
 }

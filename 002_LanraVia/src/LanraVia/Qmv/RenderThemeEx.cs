@@ -134,14 +134,13 @@ namespace LanraVia.Qmv
                             ImageSrc = src,
                             Image = src != null ? MapsforgeLoadImage(src) : null,
                             K = rulekey,
-                            Key = "i" + n,
                         });
                     }
                     if (attr("stroke") != null)
-                        list.Add(NewLine(SingleStyle.FLAG_OUTLINEDAREA, n, stroke, strokewidth, x, rulekey, "o" + n));
+                        list.Add(NewLine(SingleStyle.FLAG_OUTLINEDAREA, n, stroke, strokewidth, x, rulekey));
                     break;
                 case "line":
-                    list.Add(NewLine(SingleStyle.FLAG_LINE, n, stroke, strokewidth, x, rulekey, "i" + n));
+                    list.Add(NewLine(SingleStyle.FLAG_LINE, n, stroke, strokewidth, x, rulekey));
                     break;
                 case "caption":
                 case "pathText":
@@ -158,7 +157,6 @@ namespace LanraVia.Qmv
                         Dy = ParseFloat(attr("dy"), 0),
                         TextAlign = attr("position") == "left" ? 1 : attr("position") == "right" ? 2 : 0,
                         AllowMultipleLabelCopies = x.Name.LocalName == "pathText",
-                        Key = "i" + n,
                     });
                     break;
                 case "symbol":
@@ -172,14 +170,13 @@ namespace LanraVia.Qmv
                         Size = (int)Math.Round(ParseFloat(attr("symbol-width"), 20)),
                         ImageOnPoint = true,
                         K = rulekey,
-                        Key = "i" + n,
                     });
                     break;
             }
             return list;
         }
 
-        private SingleStyle NewLine(int flag, int n, int color, float width, XElement x, string rulekey, string key)
+        private SingleStyle NewLine(int flag, int n, int color, float width, XElement x, string rulekey)
         {
             var dash = (string)x.Attribute("stroke-dasharray");
             var cap = (string)x.Attribute("stroke-linecap");
@@ -194,7 +191,6 @@ namespace LanraVia.Qmv
                 Dashes = string.IsNullOrEmpty(dash) ? null : dash.Split(',').Select(d => ParseFloat(d, 1)).ToArray(),
                 Linecap = cap == "round" ? 1 : cap == "square" ? 2 : 0,
                 K = rulekey,
-                Key = key,
             };
         }
 

@@ -164,7 +164,7 @@ namespace LanraVia.Qmv
         /// </summary>
         public string Key
         {
-            get { return _key ?? $"{Flagstyle}_{Color}_{Color2}_{Size}_{Factor}_{Bold}_{ImageSrc}_{(Dashes == null ? "" : string.Join(",", Dashes))}"; }
+            get { return _key ?? $"{Flagstyle}_{Color}_{Color2}_{Size}_{Factor}_{Bold}_{Linecap}_{ImageSrc}_{Image?.Length}_{(Dashes == null ? "" : string.Join(",", Dashes))}"; }
             set { _key = value; }
         }
 

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Serialization;
 
 namespace LanraVia.Qmv
 {
@@ -28,7 +30,17 @@ namespace LanraVia.Qmv
         /// Keys (PoiGroup names) of the POI categories shown; null until a POI source sets the
         /// defaults.
         /// </summary>
+        [XmlIgnore]
         public List<string> VisiblePoiCategories { get; set; }
+        /// <summary>
+        /// VisiblePoiCategories as stored: unlike a list, an array stays null when the XML has none.
+        /// </summary>
+        [XmlArray("VisiblePoiCategories")]
+        public string[] VisiblePoiCategoriesXml
+        {
+            get { return VisiblePoiCategories?.ToArray(); }
+            set { VisiblePoiCategories = value?.ToList(); }
+        }
         /// <summary>
         /// Resource folder of the POI category icons of online POI maps.
         /// </summary>
