@@ -77,8 +77,8 @@ def png(r, g, b, size=24):
 def icons():
     mem = io.BytesIO()
     with zipfile.ZipFile(mem, "w") as z:
-        z.writestr("fuel.png", png(220, 30, 30))
-        z.writestr("hotel.png", png(30, 80, 220))
+        z.writestr(zipfile.ZipInfo("fuel.png", (2026, 1, 1, 0, 0, 0)), png(220, 30, 30))
+        z.writestr(zipfile.ZipInfo("hotel.png", (2026, 1, 1, 0, 0, 0)), png(30, 80, 220))
     return mem.getvalue()
 
 
