@@ -1,6 +1,6 @@
 // Stand-in for the phone's display and touch screen: after every step it prints the current page (title, tabs,
 // toolbar items, its views as numbered lines, the open dialog) and reads commands from a TextReader:
-// tap N, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate,
+// tap N, tap N X Y (a canvas), text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate,
 // draw N FILE.png, gps LAT LON [ALT], quit. Plain text, no styling; Xamarin.Forms does the layout.
 using System;
 using System.Collections;
@@ -153,7 +153,7 @@ namespace Xamarin.Forms.Platform.Android
 			{
 				switch (parts[0].ToLowerInvariant())
 				{
-					case "tap": Tap(Line(parts)); break;
+					case "tap": if (parts.Length > 2) TouchCanvas(Line(parts), parts[2]); else Tap(Line(parts)); break;
 					case "text": SetText(Line(parts), parts.Length > 2 ? parts[2] : ""); break;
 					case "toggle": Toggle(Line(parts)); break;
 					case "pick": Pick(Line(parts), parts.Length > 2 ? int.Parse(parts[2], CultureInfo.InvariantCulture) : -1); break;
@@ -167,7 +167,7 @@ namespace Xamarin.Forms.Platform.Android
 					case "draw": Draw(Line(parts), parts.Length > 2 ? parts[2] : "screen.png"); break;
 					case "gps": SendGps(rest); break;
 					case "quit": DoQuit(); break;
-					default: _out.WriteLine("commands: tap N, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate, draw N FILE.png, gps LAT LON [ALT], quit"); break;
+					default: _out.WriteLine("commands: tap N, tap N X Y, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate, draw N FILE.png, gps LAT LON [ALT], quit"); break;
 				}
 			}
 			catch (Exception e) when (e is ArgumentException || e is FormatException || e is InvalidOperationException)
@@ -537,6 +537,21 @@ namespace Xamarin.Forms.Platform.Android
 				return;
 			}
 			_out.WriteLine("(nothing to tap there)");
+		}
+
+		/// <summary>A finger pressed and released at pixel X,Y of a canvas view, as the touch screen delivers it (its SendTouch).</summary>
+		static void TouchCanvas(object target, string xy)
+		{
+			var send = target?.GetType().GetMethod("SendTouch");
+			var at = xy.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+			if (send == null || at.Length != 2)
+				throw new ArgumentException("tap N X Y: a canvas line and a pixel of it");
+			// SKTouchEventArgs(id, SKTouchAction, SKPoint), called by name (SkiaSharp is the app's)
+			var ctor = send.GetParameters()[0].ParameterType.GetConstructors().Single(c => c.GetParameters().Length == 3);
+			var types = ctor.GetParameters().Select(p => p.ParameterType).ToArray();
+			var point = Activator.CreateInstance(types[2], at[0], at[1]);
+			foreach (var action in new[] { "Pressed", "Released" })
+				send.Invoke(target, new[] { ctor.Invoke(new[] { 1L, Enum.Parse(types[1], action), point }) });
 		}
 
 		static void SetText(object target, string value)

@@ -156,6 +156,10 @@ namespace Brinorel.MapEngine.Layer
 			if (layer != null)
 				return layer;
 
+			// A mark without a style of its own is drawn with the default style of its type.
+			if (markex.Mark is IMarkStyle)
+				LanraVia.Db.Style.DefaultStyles.ApplyDefaultStyleIfMissing(markex);
+
 			layer = Create(markex);
 			if (layer == null)
 				return null;

@@ -1008,6 +1008,7 @@ namespace LanraVia.Db
 				if (!_route.Profile.EqualsFull(value))
 				{
 					_route.Profile = value;
+					_route.Navitrack = null; // the last result is not the new engine's
 					NeedRecalc = true;
 					Navi = null;//new version, so re-create Navi
 				}
@@ -1085,7 +1086,7 @@ namespace LanraVia.Db
 						{
 							_navi = new NaviOsrm(Mark as Route, RWPs);
 						}
-						else if (Profile.HasFlag(OptionFlags.EngineOnroadQMR) && PlatformDependant.CreateQmrNavi != null) // no routing file engine in this build: none
+						else if (Profile.HasFlag(OptionFlags.EngineOnroadQMR))
 						{
 							_navi = PlatformDependant.CreateQmrNavi(Mark as Route, RWPs, QmrFile);
 						}

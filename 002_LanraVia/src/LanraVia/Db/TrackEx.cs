@@ -218,10 +218,11 @@ namespace LanraVia.Db
                 _busySavingTrps = true;
 
                 // All stored points are deleted and then rewritten, renumbered in their current
-                // order, so order changes from inserts and removals survive.
+                // order, so order changes from inserts and removals survive. Points not loaded
+                // yet are read before they are deleted.
+                var tps = Track.GetRenumberedList(Mark.Id);
                 Viewmodel.DeleteTrackpoints(Mark.Id, DeleteMode.Delete);
 
-                var tps = Track.GetRenumberedList(Mark.Id);
                 Viewmodel.SavePointsAdd<Trackpoint>(tps);
 
                 _busySavingTrps = false;
