@@ -69,7 +69,7 @@ namespace LanraVia.Tests
         }
 
         [Fact]
-        public void Track_PointsCarryTotals_AndGoWithTheTrack()
+        public async Task Track_PointsCarryTotals_AndGoWithTheTrack()
         {
             var vm = NewDb(DbType.GpsOnlineLogs);
             var track = vm.GetOrCreateTrack("log", true, 0, 0);
@@ -84,6 +84,8 @@ namespace LanraVia.Tests
             var reloaded = vm.GetTrack(track.Id);
             Assert.Equal(3, reloaded.CountPoints);
             Assert.Equal(3, new TrackEx(reloaded, vm).Track.CountPoints);
+            await new TrackEx(reloaded, vm).Save(true); // a full save of a track whose points are not loaded yet keeps them
+            Assert.Equal(3, vm.GetTrackPoints(track).Count);
 
             vm.DeleteItem(reloaded);
             Assert.Null(vm.GetTrack(track.Id));
