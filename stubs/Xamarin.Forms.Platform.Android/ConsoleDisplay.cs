@@ -1,6 +1,6 @@
 // Stand-in for the phone's display and touch screen: after every step it prints the current page (title, tabs,
 // toolbar items, its views as numbered lines, the open dialog) and reads commands from a TextReader:
-// tap N, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate,
+// tap N, tap N X Y (a canvas), text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate,
 // draw N FILE.png, gps LAT LON [ALT [SATS]], compass DEGREES, pan N X1 Y1 X2 Y2 ..., photo [FILE.png], quit. Plain
 // text, no styling; Xamarin.Forms does the layout.
 using System;
@@ -160,7 +160,7 @@ namespace Xamarin.Forms.Platform.Android
 			{
 				switch (parts[0].ToLowerInvariant())
 				{
-					case "tap": Tap(Line(parts)); break;
+					case "tap": if (parts.Length > 2) TouchCanvas(Line(parts), parts[2]); else Tap(Line(parts)); break;
 					case "text": SetText(Line(parts), parts.Length > 2 ? parts[2] : ""); break;
 					case "toggle": Toggle(Line(parts)); break;
 					case "pick": Pick(Line(parts), parts.Length > 2 ? int.Parse(parts[2], CultureInfo.InvariantCulture) : -1); break;
@@ -177,7 +177,7 @@ namespace Xamarin.Forms.Platform.Android
 					case "pan": Pan(Line(parts), rest); break;
 					case "photo": (Photo ?? throw new InvalidOperationException("no camera here"))(rest); break;
 					case "quit": DoQuit(); break;
-					default: _out.WriteLine("commands: tap N, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate, draw N FILE.png, gps LAT LON [ALT [SATS]], compass DEGREES, pan N X1 Y1 X2 Y2 ..., photo [FILE.png], quit"); break;
+					default: _out.WriteLine("commands: tap N, tap N X Y, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate, draw N FILE.png, gps LAT LON [ALT [SATS]], compass DEGREES, pan N X1 Y1 X2 Y2 ..., photo [FILE.png], quit"); break;
 				}
 			}
 			catch (Exception e) when (e is ArgumentException || e is FormatException || e is InvalidOperationException)
@@ -562,6 +562,21 @@ namespace Xamarin.Forms.Platform.Android
 				return;
 			}
 			_out.WriteLine("(nothing to tap there)");
+		}
+
+		/// <summary>A finger pressed and released at pixel X,Y of a canvas view, as the touch screen delivers it (its SendTouch).</summary>
+		static void TouchCanvas(object target, string xy)
+		{
+			var send = target?.GetType().GetMethod("SendTouch");
+			var at = xy.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+			if (send == null || at.Length != 2)
+				throw new ArgumentException("tap N X Y: a canvas line and a pixel of it");
+			// SKTouchEventArgs(id, SKTouchAction, SKPoint), called by name (SkiaSharp is the app's)
+			var ctor = send.GetParameters()[0].ParameterType.GetConstructors().Single(c => c.GetParameters().Length == 3);
+			var types = ctor.GetParameters().Select(p => p.ParameterType).ToArray();
+			var point = Activator.CreateInstance(types[2], at[0], at[1]);
+			foreach (var action in new[] { "Pressed", "Released" })
+				send.Invoke(target, new[] { ctor.Invoke(new[] { 1L, Enum.Parse(types[1], action), point }) });
 		}
 
 		static void SetText(object target, string value)
