@@ -46,6 +46,9 @@ namespace Brinorel.MapEngine
 
         public double MeterPerPixel => WorldMeters / (TilePixels * Math.Pow(2, Zoom) * DeviceScale);
 
+        /// <summary>Meters per device-independent pixel: the resolution of the web tile zoom.</summary>
+        public double ResolutionMeterPerPixel => MeterPerPixel * DeviceScale;
+
         /// <summary>Degrees of longitude per pixel.</summary>
         public double ResolutionDegreePerPixel => MeterPerPixel * 360 / WorldMeters;
 

@@ -219,7 +219,7 @@ namespace Brinorel.MapEngine.Layer
 						newlayer = new PoisLayer(markex) { RenderGroup = LayerRenderGroup.Internal };
 
 					else if (mapitem.IsOnlineMap)
-						newlayer = new WebTileLayer(markex) { RenderGroup = LayerRenderGroup.Maps };
+						newlayer = new WebTileLayer_mapsui(markex) { RenderGroup = LayerRenderGroup.Maps };
 					
 					else if(MercatorTileLayer.IsTileLayer(markex, _settings.QmzKey))
 						newlayer = new MercatorTileLayer(markex, _settings.QmzKey) { RenderGroup = LayerRenderGroup.Maps };
@@ -315,9 +315,11 @@ namespace Brinorel.MapEngine.Layer
 
 		void CheckMainLayer()
 		{
-			// A vector map becomes the main layer. Otherwise an empty world layer is used, so
+			// Online tile maps win over vector maps. Otherwise an empty world layer is used, so
 			// MainLayer is never null.
-			ILayer newmain = _layers.FirstOrDefault(l => l is QmvLayer);
+			ILayer newmain = _layers.FirstOrDefault(l => l is WebTileLayer_mapsui);
+			if (newmain == null)
+				newmain = _layers.FirstOrDefault(l => l is QmvLayer);
 
 			MainLayer = newmain ?? new EmptyWorldLayer();
 		}

@@ -1,7 +1,6 @@
 using Mapsui;
 using Mapsui.Fetcher;
 using Mapsui.Layers;
-using Mapsui.Rendering;
 using Mapsui.Tiling.Fetcher;
 using Mapsui.Tiling.Rendering;
 using LanraVia;

@@ -191,18 +191,19 @@ namespace LanraVia.Db
         }
 
         /// <summary>
-        /// The tile cache of a map, created on first use; one open cache per map.
+        /// The tile cache of a map, created on first use; one open cache per map, opened again
+        /// after its user has disposed it (e.g. a removed web tile layer).
         /// </summary>
         public static ViewModel GetMapCache(string mapname, EnumsConsts.eDatatypes datatype)
         {
             lock (_mapCaches)
             {
                 var file = GetMapCacheName(mapname, out _);
-                if (!_mapCaches.TryGetValue(file, out var cache))
+                if (!_mapCaches.TryGetValue(file, out var cache) || cache.GetConenction().Handle == null)
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(file));
                     cache = new ViewModel(new SQLiteConnectionEx(file), file, mapname, datatype);
-                    _mapCaches.Add(file, cache);
+                    _mapCaches[file] = cache;
                 }
                 return cache;
             }
