@@ -29,6 +29,10 @@ namespace BraroTec
 			LanraVia.Db.Style.DefaultStyles.InitDefaultStyles(settings.UserStyles);
 			License.AccountManager.OemConfig = new BelviVo.Oem.Garrarel();
 			PlatformDependant.WikiBase = License.AccountManager.OemConfig.WikiBase;
+			// The edition's online maps and POI layers, shown at once in a database that had none yet.
+			var onlinedb = allmydata.OnlineMapsAndPois;
+			if (onlinedb != null)
+				License.AccountManager.OemConfig.CheckCreateContentMaps(onlinedb, onlinedb.GetConenction().Table<MapItem>().Count() == 0, out _);
 
 			// Animation is on for iOS only; Android and other platforms navigate without it.
 			Animate = Device.OnPlatform<bool>(true, false, false);
