@@ -133,8 +133,8 @@ namespace WebServices
         static readonly Regex TilePath = new Regex(@"/(\d{1,2})/(\d+)/(\d+)(@2x)?\.(png|jpg|jpeg)$");
 
         /// <summary>
-        /// Any .../zoom/x/y.png of any tile server: a blank tile of 256 (or 512 for @2x or
-        /// tilesize=512) pixels, shaded by zoom level.
+        /// Any .../zoom/x/y.png of any tile server: a tile of 256 (or 512 for @2x or tilesize=512)
+        /// pixels, shaded by zoom level, that shows its border and its zoom/x/y.
         /// </summary>
         static Reply Tile(Request r)
         {
@@ -148,7 +148,7 @@ namespace WebServices
             if (size < 1 || size > 1024)
                 return Reply.NotFound("tile size " + size);
             var gray = 250 - z * 4;
-            return Reply.Bytes(Png.Blank(size, size, gray << 16 | gray << 8 | gray), "image/png");
+            return Reply.Bytes(Png.Tile(size, z + "/" + m.Groups[2].Value + "/" + m.Groups[3].Value, gray << 16 | gray << 8 | gray), "image/png");
         }
     }
 
@@ -165,13 +165,43 @@ namespace WebServices
             return c;
         }).ToArray();
 
-        public static byte[] Blank(int width, int height, int rgb)
+        public static byte[] Blank(int width, int height, int rgb) => Image(width, height, (x, y) => rgb);
+
+        /// <summary>
+        /// Digits and '/' of 3 x 5 pixels, row by row.
+        /// </summary>
+        static readonly string[] Font = { "111101101101111", "010110010010111", "111001111100111", "111001111001111", "101101111001001",
+            "111100111001111", "111100111101111", "111001001001001", "111101111101111", "111101111001111", "001001010100100" };
+
+        /// <summary>
+        /// A square tile with a dark border (the tile grid) and the label in its middle.
+        /// </summary>
+        public static byte[] Tile(int size, string label, int rgb)
+        {
+            int scale = Math.Max(1, Math.Min(size / 64, (size - 4) / (label.Length * 4)));
+            int left = (size - (label.Length * 4 - 1) * scale) / 2, top = (size - 5 * scale) / 2;
+            return Image(size, size, (x, y) =>
+            {
+                if (x == 0 || y == 0 || x == size - 1 || y == size - 1)
+                    return 0x404040;
+                int cx = (x - left) / scale, cy = (y - top) / scale;
+                if (x >= left && y >= top && cy < 5 && cx / 4 < label.Length && cx % 4 < 3)
+                {
+                    var glyph = label[cx / 4] == '/' ? Font[10] : Font[label[cx / 4] - '0'];
+                    if (glyph[cy * 3 + cx % 4] == '1')
+                        return 0x202020;
+                }
+                return rgb;
+            });
+        }
+
+        static byte[] Image(int width, int height, Func<int, int, int> pixel)
         {
             var raw = new byte[(width * 3 + 1) * height];
             for (int y = 0; y < height; y++)
                 for (int x = 0; x < width; x++)
                 {
-                    int o = y * (width * 3 + 1) + 1 + x * 3;
+                    int o = y * (width * 3 + 1) + 1 + x * 3, rgb = pixel(x, y);
                     raw[o] = (byte)(rgb >> 16); raw[o + 1] = (byte)(rgb >> 8); raw[o + 2] = (byte)rgb;
                 }
             byte[] idat;
