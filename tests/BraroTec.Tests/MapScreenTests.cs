@@ -37,7 +37,7 @@ namespace BraroTec.Tests
 
         static readonly Coordinate Center = new Coordinate(47.0, 11.0);
         readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mapscreen-" + Guid.NewGuid().ToString("N"))).FullName;
-        ViewModel _db, _logs;
+        ViewModel _db, _logs, _online;
         MapPage _map;
 
         public void Dispose()
@@ -46,14 +46,16 @@ namespace BraroTec.Tests
             typeof(DatabasePage).GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             _db?.Dispose();
             _logs?.Dispose();
+            _online?.Dispose();
             Directory.Delete(_folder, true);
         }
 
         /// <summary>
         /// The map opened from the start page over a database holding one visible waypoint and one
-        /// visible track, GPS on without a fix yet.
+        /// visible track, GPS on without a fix yet; with online maps, after the app's start has
+        /// filled a new OnlineMapsAndPois database.
         /// </summary>
-        async Task<MapPage> OpenMap(bool withVectorMap = false)
+        async Task<MapPage> OpenMap(bool withVectorMap = false, bool withOnlineMaps = false)
         {
             Forms.Init();
             Headless.Answers.Clear();
@@ -80,10 +82,16 @@ namespace BraroTec.Tests
             var track = new Track { Name = "Walk", Visible = true };
             _db.SetDefaultCategorieIfNull(track);
             _db.SaveMark(track);
-            App.AllMyData = Platform.Create<IAllDatatabases>(("AllDBs", new List<ViewModel> { _db }), ("ActiveDb", _db), ("SelectedDb", _db), ("GpsOnlineLogs", _logs), ("RootFolder", _folder), ("GetFiles", new List<string>()));
+            _online = withOnlineMaps ? StandardDb.Create(_folder, DbType.OnlineMapsAndPois) : null;
+            App.AllMyData = Platform.Create<IAllDatatabases>(("AllDBs", new List<ViewModel> { _db, _online }.Where(db => db != null).ToList()), ("OnlineMapsAndPois", _online), ("ActiveDb", _db), ("SelectedDb", _db), ("GpsOnlineLogs", _logs), ("RootFolder", _folder), ("GetFiles", new List<string>()));
             App.HelperOS = Platform.Create<IHelperOS>(("IsConnectedInternet", true));
             App.GpsListener = Platform.Create<IGpsListener>(("MyLocation", new CurrentLocation(App.Settings) { Viewmodel = _logs }), ("GpsActive", true));
             App.NaviHelper = new ActiveNavi(App.Settings, _logs);
+            if (withOnlineMaps)
+            {
+                PlatformDependant.BackcolorHex = "888E82";
+                new App(App.AllMyData, App.Settings, App.HelperOS, App.GpsListener, App.NaviHelper);
+            }
 
             // one map page per process, as in the app: start each test with a new one
             typeof(MapPage).GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
@@ -150,6 +158,29 @@ namespace BraroTec.Tests
             canvas.Layout(new Rectangle(0, 0, 400, 600));
             // the map renders in the background and paints what it has rendered
             await Until(() => { using (var picture = canvas.Snapshot()) return picture.Pixels.Distinct().Count() > 1; });
+        });
+
+        [Fact]
+        public Task OnlineMapsMadeAtTheFirstStartDrawTheTilesOfTheView_FromTheServerIntoTheirCache() => Headless.Run(async () =>
+        {
+            var root = PlatformDependant.AppDataRootFolder;
+            PlatformDependant.AppDataRootFolder = _folder; // the maps' tile caches
+            try
+            {
+                await OpenMap(withOnlineMaps: true);
+                var canvas = All(MapPage.MapControl.UIControl).OfType<SKCanvasView>().Single();
+                canvas.Layout(new Rectangle(0, 0, 400, 600));
+
+                // at zoom 12 the center 47/11 lies in tile 12/2173/1440, 40 pixels right of its left edge
+                var cache = DbHelper.GetMapCache("OpenTopoMap", EnumsConsts.eDatatypes.MapTile);
+                await Until(() => cache.GetMapTile(12, 2173, 1440) != null);
+                // the stand-in's tiles of zoom 12 are grey 202 inside a dark border
+                await Until(() => { using (var p = canvas.Snapshot()) return p.GetPixel(120, 100).Red == 202 && Enumerable.Range(157, 6).Any(x => p.GetPixel(x, 100).Red < 128); });
+            }
+            finally
+            {
+                PlatformDependant.AppDataRootFolder = root;
+            }
         });
 
         [Fact]

@@ -183,27 +183,4 @@ namespace LanraVia.Tests
             public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest();
         }
     }
-
-    [Collection("WebServices")]
-    public class MapControlWebMapTests
-    {
-        [Fact]
-        public async Task OnlineMapIsDrawnFromItsTiles()
-        {
-            MapControlTests.TestPlatform.Init();
-            var map = new MapControl(null, null);
-            var ready = new TaskCompletionSource<bool>();
-            map.OnMapEngineIsReady += (s, e) => ready.TrySetResult(true);
-            map.Center = new Coordinate(47.2692, 11.4041);
-            map.Zoom = 10;
-            await map.AddMap(new MapEx(new MapItem { Name = "Online", Url = "https://tiles.example.org/{0}/{1}/{2}.png", Visible = true }, null));
-
-            var canvas = ((RelativeLayout)map.UIControl).Children.OfType<SKCanvasView>().Single();
-            canvas.Layout(new Rectangle(0, 0, 400, 300));
-            await ready.Task.WaitAsync(TimeSpan.FromSeconds(20));
-
-            // the stand-in's tiles of zoom 10 are grey 210 all over
-            Assert.Equal(new SKColor(210, 210, 210), canvas.Snapshot().GetPixel(200, 150));
-        }
-    }
 }
