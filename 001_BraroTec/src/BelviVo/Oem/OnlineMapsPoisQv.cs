@@ -55,15 +55,11 @@ namespace BelviVo.Oem
             {
                 if (sources.Contains(where.ToString()) || !HasPoiCategories(where))
                     continue;
-                var layer = new MapItem()
-                {
-                    Name = where.ToString(),
-                    Source = where.ToString(),
-                    Visible = didntexistbefore,
-                    IdCat = vm.NewItemCategorieId(EnumsConsts.eDatatypes.Map),
-                    Created = DateTime.Now,
-                    Modified = DateTime.Now
-                };
+                // the portal's own layer where it has one (name, render theme, categories shown)
+                var layer = where == eSearchWhere.OsmOverpass ? (MapItem)OsmPoisOverpass.Map.Clone : new MapItem() { Name = where.ToString(), Source = where.ToString() };
+                layer.Visible = didntexistbefore;
+                layer.IdCat = vm.NewItemCategorieId(EnumsConsts.eDatatypes.Map);
+                layer.Created = layer.Modified = DateTime.Now;
                 vm.SaveMap(layer);
                 HelperX.AddLine(ref addeditems, layer.Name);
             }
