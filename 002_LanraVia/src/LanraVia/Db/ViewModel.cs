@@ -68,15 +68,24 @@ namespace LanraVia.Db
         public void CreateStandardTables(IEnumerable<EnumsConsts.eDatatypes> datatypes)
         {
             foreach (var datatype in datatypes)
-                if (GetCategories(datatype).Count == 0)
+                if (Categories(datatype).Count == 0)
                     SaveMark(new Categorie { Name = DbHelper.DatatypesToString(datatype), Datatype = datatype });
         }
 
         public Categorie GetCategorie(int id) => _conn.Find<Categorie>(id);
 
+        /// <summary>
+        /// The tables of a datatype, without their record counts (for lookups that need none).
+        /// </summary>
+        List<Categorie> Categories(EnumsConsts.eDatatypes datatype) =>
+            _conn.Table<Categorie>().Where(c => c.Datatype == datatype && !c.Deleted).OrderBy(c => c.Id).ToList();
+
+        /// <summary>
+        /// The tables of a datatype with their record counts, as the table list shows them.
+        /// </summary>
         public List<Categorie> GetCategories(EnumsConsts.eDatatypes datatype)
         {
-            var cats = _conn.Table<Categorie>().Where(c => c.Datatype == datatype && !c.Deleted).OrderBy(c => c.Id).ToList();
+            var cats = Categories(datatype);
             var type = TableType(datatype);
             if (type != null)
             {
@@ -90,7 +99,7 @@ namespace LanraVia.Db
 
         public int GetOrCreateCategorieId(string name, EnumsConsts.eDatatypes datatype)
         {
-            var cat = GetCategories(datatype).FirstOrDefault(c => c.Name == name);
+            var cat = Categories(datatype).FirstOrDefault(c => c.Name == name);
             if (cat != null) return cat.Id;
             return SaveMark(new Categorie { Name = name, Datatype = datatype });
         }
@@ -100,7 +109,7 @@ namespace LanraVia.Db
         /// </summary>
         public int NewItemCategorieId(EnumsConsts.eDatatypes datatype)
         {
-            var cat = GetCategories(datatype).FirstOrDefault();
+            var cat = Categories(datatype).FirstOrDefault();
             if (cat != null) return cat.Id;
             return SaveMark(new Categorie { Name = DbHelper.DatatypesToString(datatype), Datatype = datatype });
         }
@@ -112,7 +121,7 @@ namespace LanraVia.Db
             if (mark.IdCat == 0) mark.IdCat = NewItemCategorieId(DbHelper.Datatype(mark));
         }
 
-        public List<string> GetCategoriesNames(EnumsConsts.eDatatypes datatype) => GetCategories(datatype).Select(c => c.Name.ToLower()).ToList();
+        public List<string> GetCategoriesNames(EnumsConsts.eDatatypes datatype) => Categories(datatype).Select(c => c.Name.ToLower()).ToList();
 
         /// <summary>
         /// Inserts or updates a table; returns its id.
@@ -185,10 +194,10 @@ namespace LanraVia.Db
         public List<Waypoint> VisibleWaypoints() => VisibleRecords<Waypoint>();
 
         // The database holds a datatype when it has a table of it.
-        public bool HasWps => GetCategories(EnumsConsts.eDatatypes.Waypoint).Count > 0;
-        public bool HasRoutes => GetCategories(EnumsConsts.eDatatypes.Route).Count > 0;
-        public bool HasTracks => GetCategories(EnumsConsts.eDatatypes.Track).Count > 0;
-        public bool HasMaps => GetCategories(EnumsConsts.eDatatypes.Map).Count > 0;
+        public bool HasWps => Categories(EnumsConsts.eDatatypes.Waypoint).Count > 0;
+        public bool HasRoutes => Categories(EnumsConsts.eDatatypes.Route).Count > 0;
+        public bool HasTracks => Categories(EnumsConsts.eDatatypes.Track).Count > 0;
+        public bool HasMaps => Categories(EnumsConsts.eDatatypes.Map).Count > 0;
 
         #endregion
 
