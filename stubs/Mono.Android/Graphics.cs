@@ -1,9 +1,8 @@
 // Stands in for Mono.Android's Android.Graphics: ARGB bitmaps in memory, a canvas that draws one bitmap
 // into another (nearest pixel), colours, paints and rectangles; a bitmap compresses to PNG.
 using System;
-using System.Buffers.Binary;
 using System.IO;
-using System.IO.Compression;
+using SkiaSharp;
 
 namespace Android.Graphics
 {
@@ -77,53 +76,14 @@ namespace Android.Graphics
 
         public void SetPixel(int x, int y, int color) => _pixels[y * Width + x] = color;
 
-        /// <summary>Writes the bitmap as a PNG file (8-bit RGBA) to stream; PNG is the one format here.</summary>
+        /// <summary>Writes the bitmap as a PNG file to stream (SkiaSharp encodes it, as Android's Skia does); PNG is the one format here.</summary>
         public bool Compress(CompressFormat format, int quality, Stream stream)
         {
-            var rows = new MemoryStream();
-            using (var zlib = new ZLibStream(rows, CompressionLevel.Fastest, true))
+            using (var bitmap = new SKBitmap(new SKImageInfo(Width, Height, SKColorType.Rgba8888, SKAlphaType.Unpremul)))
             {
-                var row = new byte[1 + Width * 4];
-                for (int y = 0; y < Height; y++)
-                {
-                    for (int x = 0; x < Width; x++)
-                    {
-                        int c = _pixels[y * Width + x];
-                        row[1 + x * 4] = (byte)(c >> 16);
-                        row[2 + x * 4] = (byte)(c >> 8);
-                        row[3 + x * 4] = (byte)c;
-                        row[4 + x * 4] = (byte)(c >> 24);
-                    }
-                    zlib.Write(row);
-                }
+                bitmap.Pixels = Array.ConvertAll(_pixels, c => (SKColor)(uint)c);
+                return bitmap.Encode(stream, SKEncodedImageFormat.Png, quality);
             }
-            var header = new byte[13];
-            BinaryPrimitives.WriteInt32BigEndian(header, Width);
-            BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), Height);
-            header[8] = 8;
-            header[9] = 6;
-            stream.Write(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 });
-            WriteChunk(stream, "IHDR", header);
-            WriteChunk(stream, "IDAT", rows.ToArray());
-            WriteChunk(stream, "IEND", new byte[0]);
-            return true;
-        }
-
-        static void WriteChunk(Stream stream, string type, byte[] data)
-        {
-            var chunk = new byte[data.Length + 12];
-            BinaryPrimitives.WriteInt32BigEndian(chunk, data.Length);
-            System.Text.Encoding.ASCII.GetBytes(type, 0, 4, chunk, 4);
-            data.CopyTo(chunk, 8);
-            uint crc = 0xffffffff;
-            for (int i = 4; i < data.Length + 8; i++)
-            {
-                crc ^= chunk[i];
-                for (int k = 0; k < 8; k++)
-                    crc = (crc >> 1) ^ (0xedb88320 & (uint)-(int)(crc & 1));
-            }
-            BinaryPrimitives.WriteUInt32BigEndian(chunk.AsSpan(data.Length + 8), ~crc);
-            stream.Write(chunk);
         }
 
         public sealed class CompressFormat
