@@ -2,7 +2,8 @@
 // (create, start, resume), shows the screen as a console (ConsoleDisplay on Console.In/Out), hands `gps` fixes to
 // the GPS device (LocationManager), `compass` headings to the compass and the back key to the activity, and on quit
 // pauses and destroys it.
-// `photo` pictures go to the camera app (CameraApp).
+// `photo` pictures go to the camera app (CameraApp); `open FILE` hands the file to the running activity as a view
+// intent with the file's address (OnNewIntent), as another app opening it with this one does.
 // Settings (environment variables): LANMETRA_DATA, the app's data folder (default: a folder under the temp
 // folder); LANRAVIA_WEBSERVICES, the address of the web services stand-in (stubs/WebServices).
 using System;
@@ -26,6 +27,7 @@ namespace AndroidHost
 				Gps = (latitude, longitude, altitude, satellites) => LocationManager.Device.DeliverFix(latitude, longitude, altitude, satellites),
 				Compass = heading => Xamarin.Essentials.Compass.DeliverReading(heading),
 				Photo = file => Android.Provider.CameraApp.Device.Answer(file),
+				Open = file => activity.PerformNewIntent(new Intent(Intent.ActionView, Android.Net.Uri.FromFile(new Java.IO.File(file)))),
 				Back = () => activity.OnBackPressed(),
 				Quit = () => activity.PerformFinish()
 			};

@@ -1,7 +1,8 @@
 // Stand-in for the phone's display and touch screen: after every step it prints the current page (title, tabs,
 // toolbar items, its views as numbered lines, the open dialog) and reads commands from a TextReader:
 // tap N, tap N X Y (a canvas), text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate,
-// draw N FILE.png, gps LAT LON [ALT [SATS]], compass DEGREES, pan N X1 Y1 X2 Y2 ..., photo [FILE.png], quit. Plain
+// draw N FILE.png, gps LAT LON [ALT [SATS]], compass DEGREES, pan N X1 Y1 X2 Y2 ..., photo [FILE.png], open FILE, quit.
+// While a dialog is open, the commands that touch the page are refused, as a modal dialog does. Plain
 // text, no styling; Xamarin.Forms does the layout.
 using System;
 using System.Collections;
@@ -44,6 +45,9 @@ namespace Xamarin.Forms.Platform.Android
 
 		/// <summary>`photo [FILE.png]` hands the picture on to this (the Android host's camera app); no file cancels.</summary>
 		public Action<string> Photo { get; set; }
+
+		/// <summary>`open FILE` hands the file on to this (another app opening it with this one).</summary>
+		public Action<string> Open { get; set; }
 
 		/// <summary>`back` calls this (the activity's OnBackPressed); without it the pages get the back key.</summary>
 		public Action Back { get; set; }
@@ -158,6 +162,8 @@ namespace Xamarin.Forms.Platform.Android
 			string rest = line.Trim().Length > parts[0].Length ? line.Trim().Substring(parts[0].Length).Trim() : "";
 			try
 			{
+				if (Array.IndexOf(PageCommands, parts[0].ToLowerInvariant()) >= 0 && DialogOpen())
+					throw new InvalidOperationException("a dialog is open: the page under it takes no touch; answer it first");
 				switch (parts[0].ToLowerInvariant())
 				{
 					case "tap": if (parts.Length > 2) TouchCanvas(Line(parts), parts[2]); else Tap(Line(parts)); break;
@@ -176,8 +182,9 @@ namespace Xamarin.Forms.Platform.Android
 					case "compass": SendCompass(rest); break;
 					case "pan": Pan(Line(parts), rest); break;
 					case "photo": (Photo ?? throw new InvalidOperationException("no camera here"))(rest); break;
+					case "open": (Open ?? throw new InvalidOperationException("no other app here"))(rest); break;
 					case "quit": DoQuit(); break;
-					default: _out.WriteLine("commands: tap N, tap N X Y, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate, draw N FILE.png, gps LAT LON [ALT [SATS]], compass DEGREES, pan N X1 Y1 X2 Y2 ..., photo [FILE.png], quit"); break;
+					default: _out.WriteLine("commands: tap N, tap N X Y, text N VALUE, toggle N, pick N INDEX, menu N, tab N, flyout, answer TEXT, back, up, rotate, draw N FILE.png, gps LAT LON [ALT [SATS]], compass DEGREES, pan N X1 Y1 X2 Y2 ..., photo [FILE.png], open FILE, quit"); break;
 				}
 			}
 			catch (Exception e) when (e is ArgumentException || e is FormatException || e is InvalidOperationException)
@@ -187,6 +194,18 @@ namespace Xamarin.Forms.Platform.Android
 			catch (Exception e)
 			{
 				_out.WriteLine("[error] " + (e is TargetInvocationException t && t.InnerException != null ? t.InnerException : e));
+			}
+		}
+
+		/// <summary>The commands that touch the page; an open dialog (modal, as on Android) refuses them.</summary>
+		static readonly string[] PageCommands = { "tap", "text", "toggle", "pick", "menu", "tab", "flyout", "up", "pan" };
+
+		bool DialogOpen()
+		{
+			lock (_dialogs)
+			{
+				_dialogs.RemoveAll(d => d.IsAnswered);
+				return _dialogs.Count > 0;
 			}
 		}
 
