@@ -353,6 +353,22 @@ namespace BraroTec.Tests
             Assert.False(onMap());
         });
 
+        [Fact]
+        public Task EditorShowInMapKeepsTheMarkVisible() => Headless.Run(async () =>
+        {
+            App.Settings = new DictSettings { GpsActive = false };
+            App.HelperOS = Platform.Create<LanraVia.IHelperOS>();
+            App.GpsListener = Platform.Create<LanraVia.Gps.IGpsListener>(("MyLocation", new LanraVia.Geo.CurrentLocation(App.Settings)));
+            typeof(Maps.MapPage).GetField("_instance", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
+            var records = OpenTab(AppResources.TextDbWps, "Well");
+            ((IListViewController)records).NotifyRowTapped(0, 0, null);
+            var editor = await Until(() => Top as MarkInfoPage);
+
+            Assert.True(await editor.DoCommand(eTabbedPageCommand.Showinmap));
+            await Until(() => Top is Maps.MapPage);
+            Assert.True(_data.ActiveDb.FindFirstMark("Well", eDatatypes.Waypoint).Visible);
+        });
+
         /// <summary>Menu, Import: the last file of the import folder chosen and imported into the current tab's table.</summary>
         async Task ImportTheLastFile()
         {

@@ -138,9 +138,9 @@ namespace BraroTec.Db
 		/// <summary>
 		/// Writes every tab into the mark and saves it when a stored column changed (a new mark
 		/// always). False when a tab refuses its input (e.g. an empty name); nothing is saved then.
-		/// With close the editor is left afterwards.
+		/// With close the editor is left afterwards; with showinmap the mark is saved as visible in the map.
 		/// </summary>
-		public async Task<bool> SaveChangesIfNessecary(bool close)
+		public async Task<bool> SaveChangesIfNessecary(bool close, bool showinmap = false)
 		{
 			foreach (var page in Children.OfType<ITabbedPageControl>())
 			{
@@ -148,6 +148,8 @@ namespace BraroTec.Db
 				if ((page as ContentPage)?.Content != null && !page.Save())
 					return false;
 			}
+			if (showinmap)
+				_markex.Mark.Visible = true;
 			var now = Columns(_markex.Mark);
 			if (!_markex.IsReadOnly && (_saved == null || !now.SequenceEqual(_saved)))
 			{
@@ -171,8 +173,7 @@ namespace BraroTec.Db
 				case eTabbedPageCommand.Close:
 					return await SaveChangesIfNessecary(true);
 				case eTabbedPageCommand.Showinmap:
-					_markex.Mark.Visible = true;
-					if (!await SaveChangesIfNessecary(true))
+					if (!await SaveChangesIfNessecary(true, true))
 						return false;
 					MapPage.ShowMarks(new List<IMarkEx> { _markex }, true);
 					return true;
