@@ -184,6 +184,16 @@ namespace BraroTec.Tests
         });
 
         [Fact]
+        public Task OnlinePoiLayersMadeAtTheFirstStartHaveTheirRenderTheme() => Headless.Run(async () =>
+        {
+            await OpenMap(withOnlineMaps: true);
+
+            var layers = _online.GetConenction().Table<MapItem>().ToList().Where(m => !string.IsNullOrEmpty(m.Source)).ToList();
+            Assert.Contains(layers, l => l.Name == LanraVia.Portal.OsmPoisOverpass.Map.Name);
+            Assert.All(layers, l => Assert.NotNull(l.Vecmapsettings?.RenderTheme));
+        });
+
+        [Fact]
         public Task ZoomInTwiceHalvesTheVisibleArea() => Headless.Run(async () =>
         {
             var map = await OpenMap();

@@ -8,8 +8,8 @@ using LanraVia.Portal;
 namespace BelviVo.Oem
 {
     /// <summary>
-    /// The online content of the edition's maps and POIs database: the online tile maps, and an
-    /// online POI layer for each search portal that offers POI categories with icons.
+    /// The online content of the edition's maps and POIs database: the online tile maps, and the
+    /// online layer of OpenStreetMap POIs.
     /// </summary>
     static class OnlineMapsPoisQv
     {
@@ -23,8 +23,8 @@ namespace BelviVo.Oem
         };
 
         /// <summary>
-        /// Adds the tile maps that vm has under no name yet and the layers whose portal no map of
-        /// vm has as its source yet, and names them in addeditems, one a line. In a database that didn't exist before they are shown at once.
+        /// Adds the tile maps that vm has under no name yet and the POI layer when no map of vm has
+        /// its portal as its source yet, and names them in addeditems, one a line. In a database that didn't exist before they are shown at once.
         /// </summary>
         public static void CheckCreateContent(ViewModel vm, bool didntexistbefore, out string addeditems)
         {
@@ -50,33 +50,15 @@ namespace BelviVo.Oem
                 vm.SaveMap(map);
                 HelperX.AddLine(ref addeditems, map.Name);
             }
-            var sources = maps.Select(m => m.Source).ToList();
-            foreach (eSearchWhere where in Enum.GetValues(typeof(eSearchWhere)))
-            {
-                if (sources.Contains(where.ToString()) || !HasPoiCategories(where))
-                    continue;
-                // the portal's own layer where it has one (name, render theme, categories shown)
-                var layer = where == eSearchWhere.OsmOverpass ? (MapItem)OsmPoisOverpass.Map.Clone : new MapItem() { Name = where.ToString(), Source = where.ToString() };
-                layer.Visible = didntexistbefore;
-                layer.IdCat = vm.NewItemCategorieId(EnumsConsts.eDatatypes.Map);
-                layer.Created = layer.Modified = DateTime.Now;
-                vm.SaveMap(layer);
-                HelperX.AddLine(ref addeditems, layer.Name);
-            }
-        }
-
-        static bool HasPoiCategories(eSearchWhere where)
-        {
-            try
-            {
-                var categories = MultiSearch.CreateServer(new SearchJob(where))?.Categories;
-                return categories != null && categories.Any(c => !string.IsNullOrEmpty(c.Icon));
-            }
-            catch (Exception)
-            {
-                // a portal that can't be created offers no layer
-                return false;
-            }
+            // the OpenStreetMap POI portal's own layer (name, render theme, categories shown)
+            var layer = (MapItem)OsmPoisOverpass.Map.Clone;
+            if (maps.Any(m => m.Source == layer.Source))
+                return;
+            layer.Visible = didntexistbefore;
+            layer.IdCat = vm.NewItemCategorieId(EnumsConsts.eDatatypes.Map);
+            layer.Created = layer.Modified = DateTime.Now;
+            vm.SaveMap(layer);
+            HelperX.AddLine(ref addeditems, layer.Name);
         }
     }
 }
