@@ -194,6 +194,23 @@ namespace BraroTec.Tests
         });
 
         [Fact]
+        public Task FindPanelListsAVectorMapPoiOnce() => Headless.Run(async () =>
+        {
+            var map = await OpenMap(withVectorMap: true);
+            map.Layout(new Rectangle(0, 0, 400, 600));
+            await Until(() => MapPage.GetLoadedMarks(EnumsConsts.eDatatypes.Map, true).Cast<MapEx>().FirstOrDefault()?.VectorMap);
+
+            Click(map, "btnFindInfo");
+            var panel = Field<FindInfoControl>(map, "_findInfo");
+            All(panel).OfType<Entry>().First().Text = "Inn";
+            ((IButtonController)All(panel).OfType<Button>().First(b => b.Text == AppResources.TextFind)).SendClicked();
+
+            var list = All(panel).OfType<ListView>().First();
+            var hits = await Until(() => (list.ItemsSource as System.Collections.IEnumerable)?.OfType<IMarkEx>().ToList() is List<IMarkEx> l && l.Count > 0 ? l : null);
+            Assert.Single(hits, h => h.Mark.Name == "Inn" && h.Datatype == EnumsConsts.eDatatypes.Waypoint);
+        });
+
+        [Fact]
         public Task ZoomInTwiceHalvesTheVisibleArea() => Headless.Run(async () =>
         {
             var map = await OpenMap();

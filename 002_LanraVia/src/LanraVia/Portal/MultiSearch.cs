@@ -110,10 +110,18 @@ namespace LanraVia.Portal
 
         /// <summary>
         /// Searches the POIs of a vector map; with vectormap null, the vector maps listed in the
-        /// databases given to the constructor.
+        /// databases given to the constructor. A search of the same map, text and place joins its
+        /// fields to the earlier one, so an item that both find is listed once.
         /// </summary>
         public void AddVectormapSearch(VectorMap vectormap, string text, Coordinate center, int radiusmeter, LocationArea area, eSearchDbFieldsFlags fields)
         {
+            var same = _jobs.FirstOrDefault(j => j.Kind == eJobKind.Vectormap && j.SearchJob.Vectormap == vectormap && j.SearchJob.Phrase == text
+                && Equals(j.SearchJob.Center, center) && j.SearchJob.Radius_meter == radiusmeter && j.SearchJob.PointsInArea == area);
+            if (same != null)
+            {
+                same.Fields |= fields;
+                return;
+            }
             var job = new SearchJob
             {
                 Vectormap = vectormap,
@@ -374,7 +382,7 @@ namespace LanraVia.Portal
         static async Task<List<IMarkEx>> SearchVectormap(VectorMap vectormap, SearchJob job, eSearchDbFieldsFlags fields)
         {
             var kinds = new List<string>();
-            if (fields.HasFlag(eSearchDbFieldsFlags.Name) || !fields.HasFlag(eSearchDbFieldsFlags.Info))
+            if (fields.HasFlag(eSearchDbFieldsFlags.Name) || !fields.HasFlag(eSearchDbFieldsFlags.Info) && !fields.HasFlag(eSearchDbFieldsFlags.Ways))
                 kinds.Add("pois_name");
             if (fields.HasFlag(eSearchDbFieldsFlags.Info))
                 kinds.Add("pois_info");
