@@ -1,11 +1,14 @@
 # Stands in for the online services: makes the vector map of the test package Testland
 # (data/packages/testland/testland.qmv) in the form LanraVia.Qmv.VectorMap reads: its MapInfo (map
-# item with area, zooms and render theme), styles, a render theme with its icons, roads, a park and POIs.
+# item with area, zooms and render theme), styles, a render theme with its icons, roads, a park and POIs;
+# and its routing file (testland.qmr) for the routing file stand-in (stubs/QmrRouting): the roads as GPX
+# tracks, with a point every 100 m at most and a shared point where two roads cross.
 # Run: python3 stubs/WebServices/make_testland.py
-import io, os, sqlite3, struct, zipfile, zlib
+import io, math, os, sqlite3, struct, zipfile, zlib
 from xml.sax.saxutils import escape
 
 FILE = os.path.join(os.path.dirname(os.path.abspath(__file__)), "data", "packages", "testland", "testland.qmv")
+ROUTING = os.path.join(os.path.dirname(FILE), "testland.qmr")
 NORTH, SOUTH, EAST, WEST = 50.125, 50.095, 8.705, 8.640
 THEME = "testland.xml"
 
@@ -82,7 +85,42 @@ def icons():
     return mem.getvalue()
 
 
+def crossing(a, b, c, d):
+    """The point where the segments a-b and c-d cross, or None."""
+    den = (b[0] - a[0]) * (d[1] - c[1]) - (b[1] - a[1]) * (d[0] - c[0])
+    if den == 0:
+        return None
+    t = ((c[0] - a[0]) * (d[1] - c[1]) - (c[1] - a[1]) * (d[0] - c[0])) / den
+    u = ((c[0] - a[0]) * (b[1] - a[1]) - (c[1] - a[1]) * (b[0] - a[0])) / den
+    return (round(a[0] + t * (b[0] - a[0]), 6), round(a[1] + t * (b[1] - a[1]), 6)) if 0 < t < 1 and 0 < u < 1 else None
+
+
+def routing():
+    """The roads as GPX tracks: crossings put into both roads, then a point every 100 m at most."""
+    roads = [(label.split("\n")[0][5:], list(rings[0])) for style, zoom, label, rings in LINES if STYLES[style].startswith("highway")]
+    for i, (_, r) in enumerate(roads):
+        for _, s in roads[i + 1:]:
+            for j in range(len(r) - 1):
+                for k in range(len(s) - 1):
+                    x = crossing(r[j], r[j + 1], s[k], s[k + 1])
+                    if x:
+                        r.insert(j + 1, x)
+                        s.insert(k + 1, x)
+    gpx = ['<?xml version="1.0" encoding="utf-8"?>\n<gpx version="1.1" creator="make_testland.py" xmlns="http://www.topografix.com/GPX/1/1">']
+    for name, r in roads:
+        points = [r[0]]
+        for a, b in zip(r, r[1:]):
+            n = math.ceil(math.hypot((b[0] - a[0]) * 111320, (b[1] - a[1]) * 111320 * math.cos(math.radians(a[0]))) / 100)
+            points += [(a[0] + (b[0] - a[0]) * i / n, a[1] + (b[1] - a[1]) * i / n) for i in range(1, n)] + [b]
+        gpx.append(" <trk><name>%s</name><trkseg>" % escape(name))
+        gpx += ['  <trkpt lat="%.6f" lon="%.6f"/>' % p for p in points]
+        gpx.append(" </trkseg></trk>")
+    with open(ROUTING, "w", encoding="utf-8") as f:
+        f.write("\n".join(gpx + ["</gpx>", ""]))
+
+
 def main():
+    routing()
     if os.path.exists(FILE):
         os.remove(FILE)
     db = sqlite3.connect(FILE)

@@ -592,22 +592,27 @@ namespace BraroTec.Tests
         });
 
         [Fact]
-        public Task RouteOptionsOfferTheLocalRoutingFiles() => Headless.Run(async () =>
+        public Task RouteOptionsRouteOnTheTestlandRoutingFile_AlongItsRoads() => Headless.Run(async () =>
         {
             var map = await OpenMap();
+            PlatformDependant.CreateQmrNavi = (route, rwps, qmrfile) => new QmrRouting.NaviQmr(route, rwps, qmrfile); // as the head does
+            var file = Path.Combine(_folder, "testland.qmr");
+            using (var qmr = typeof(WebServices.WebServicesHost).Assembly.GetManifestResourceStream("data/packages/testland/testland.qmr"))
+            using (var copy = File.Create(file))
+                qmr.CopyTo(copy);
+            ((Platform)(object)App.AllMyData).Values["GetFiles"] = new List<string> { file }; // the routing folder
             App.Settings.NaviOptions = (int)(OptionFlags.EngineOffroad | OptionFlags.VehicleShortest);
-            Fix(47.0, 11.0);
+            Fix(50.1085, 8.6600); // on Mainzer Landstraße
+            MapPage.SetCursorAndCenter(new Coordinate(50.1200, 8.6794), false); // on Eschersheimer Landstraße
             Click(Field<CursorInfoControl>(map, "_cursorInfo"), "btnGoto");
             var options = await Until(() => (Modal as ContentPage)?.Content);
 
-            // no routing file engine in this edition (PlatformDependant.CreateQmrNavi is assigned by nothing): it fails
-            Assert.Throws<NullReferenceException>(() => All(options).OfType<Picker>().Single(p => p.Title == "Routing").SelectedIndex = 3);
-            var files = All(options).OfType<Picker>().Single(p => p.Title == "Routing file");
-            Assert.True(((View)files.Parent).IsVisible);
-            var buttons = All(options).OfType<Button>().ToList();
-            ((IButtonController)buttons.Single(b => b.Text == AppResources.DialogCancel)).SendClicked();
-            await Until(() => Modal == null);
-            Assert.False(App.NaviHelper.IsNavigating);
+            All(options).OfType<Picker>().Single(p => p.Title == "Routing").SelectedIndex = 3; // Local routing file
+            await ConfirmRouteOptions();
+            await Until(() => App.NaviHelper.IsNavigating);
+            var navi = Assert.IsType<QmrRouting.NaviQmr>(App.NaviHelper.ActiveRoute.Navi);
+            Assert.Contains(navi.ResultTrack, p => p.Lat == 50.109606 && p.Lon == 8.6803); // turning where the roads cross
+            Assert.InRange(navi.Status.LengthMeters, 1.1 * Calculations.CalcDistanceMeter(new Coordinate(50.1085, 8.6600), new Coordinate(50.1200, 8.6794)), 4000);
         });
 
         [Fact]

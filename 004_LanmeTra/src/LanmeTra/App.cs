@@ -267,6 +267,7 @@ namespace LanmeTra
                 LanraVia.PlatformDependant.OS_Platform = LanraVia.PlatformDependant.OS.Androind;
                 LanraVia.PlatformDependant.AppNameShort = "GARRAREL-A";
                 LanraVia.PlatformDependant.IsQVM = true;
+                LanraVia.PlatformDependant.CreateQmrNavi = (route, rwps, qmrfile) => new QmrRouting.NaviQmr(route, rwps, qmrfile);
 
 
                 LanraVia.MyHttpClient.InitNative(new MyHttpClient.CreateHttpClientDelegate(CreateNative));

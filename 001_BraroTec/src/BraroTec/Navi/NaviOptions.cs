@@ -97,10 +97,12 @@ namespace BraroTec.Navi
 			pickRoutingfile.ValueLabels = RoutingFiles.AllNames;
 			pickRoutingfile.Values = RoutingFiles.AllFiles;
 			pickRoutingfile.SelectedItem = RoutingFiles.CurrentRoutingFileLocal;
+			// the route is calculated on the file shown (the engine changes keep it)
+			_naviRoute.QmrFile = pickRoutingfile.SelectedItem;
 			// The file picker only matters for the local routing-file engine and is hidden for the
 			// others.
 			pickRoutingfile.IsVisible = (_engine == LanraVia.Db.EnumsConsts.eFlags.NAVIENGINE_ROUTINGFILE);
-			pickRoutingfile.OnNewValue += (newvalue) => { RoutingFiles.CurrentRoutingFileLocal = newvalue; CalcRoute(); return; };
+			pickRoutingfile.OnNewValue += (newvalue) => { RoutingFiles.CurrentRoutingFileLocal = newvalue; _naviRoute.QmrFile = newvalue; CalcRoute(); return; };
 
 			// Engine:			
 			var pickEngine = new OptionPicker<LanraVia.Db.EnumsConsts.eFlags>("Routing", labelSize, pickerSize);

@@ -108,7 +108,7 @@ namespace LanraVia.Navi
             progress?.Invoke(status.ResultSummary, eReportStatus.Done, 0);
         }
 
-        static double SpeedMeterPerSecond(Profile profile)
+        public static double SpeedMeterPerSecond(Profile profile)
         {
             if (profile == null) return 50 / 3.6;
             if (profile.IsWalking) return 5 / 3.6;
