@@ -197,7 +197,8 @@ namespace Brinorel.MapEngine
 
         /// <summary>
         /// Lets the layers render for the current view, then draws. A new call cancels the pass
-        /// still running; the flags stay pending until a pass has finished with them.
+        /// still running, but a redraw alone lets it go on and draw when it is done; the flags stay
+        /// pending until a pass has finished with them.
         /// </summary>
         public void Refresh(RenderLoopFlags mode)
         {
@@ -205,6 +206,8 @@ namespace Brinorel.MapEngine
             {
                 _pendingFlags |= mode;
                 if (_closed || LayerManager.IsPaused)
+                    return;
+                if (mode == RenderLoopFlags.Render && !_renderTask.IsCompleted)
                     return;
 
                 _renderCancel?.Cancel();

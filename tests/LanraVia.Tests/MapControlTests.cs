@@ -147,6 +147,62 @@ namespace LanraVia.Tests
             Assert.True(map.ContainsMark(hut));
         }
 
+        [Fact]
+        public async Task AfterARestart_OnlineMapWithTheTilesOfTheViewCached_LetsEveryVisibleLayerRenderWithoutAChangeOfView()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mapcontrol_" + Guid.NewGuid().ToString("N"))).FullName;
+            byte[] green, noise;
+            using (var bitmap = new SKBitmap(256, 256))
+            {
+                bitmap.Erase(SKColors.Green);
+                green = SKImage.FromBitmap(bitmap).Encode().ToArray();
+                var random = new Random(1);
+                bitmap.Pixels = bitmap.Pixels.Select(_ => new SKColor((uint)random.Next() | 0xff000000)).ToArray();
+                noise = SKImage.FromBitmap(bitmap).Encode().ToArray(); // slow to decode
+            }
+            // an imported map around Innsbruck at zoom 12
+            var file = Path.Combine(folder, "inn.mbtiles");
+            using (var db = new SQLite.SQLiteConnection(file))
+            {
+                db.Execute(LanraVia.Tiles.MapBoxTile.CreateTableCommand);
+                for (int x = 2171; x <= 2184; x++)
+                    for (int y = 1430; y <= 1442; y++)
+                        db.Execute("INSERT INTO tiles (zoom_level, tile_column, tile_row, tile_data) VALUES (?, ?, ?, ?)", 12, x, 4095 - y, noise);
+            }
+            TestPlatform.Init();
+            var map = new MapControl(new DictSettings(), null);
+            ((RelativeLayout)map.UIControl).Children.OfType<SKCanvasView>().Single().Layout(new Rectangle(0, 0, 400, 300));
+            map.Center = Innsbruck;
+            map.Zoom = 10;
+
+            // the online map with its tiles of the view cached by the last start, then the imported map and a waypoint
+            var online = new MapItem { Name = "Osm", Url = "https://tile.example.org/{0}/{1}/{2}.png", UseCache = true };
+            var root = PlatformDependant.AppDataRootFolder;
+            PlatformDependant.AppDataRootFolder = folder; // the tile cache's place
+            try
+            {
+                for (int x = 542; x <= 546; x++)
+                    for (int y = 357; y <= 361; y++)
+                        DbHelper.GetMapCache(online.Name, EnumsConsts.eDatatypes.MapTile).SaveMapTile(10, x, y, green);
+                await map.AddMap(new MapEx(online, null));
+            }
+            finally
+            {
+                PlatformDependant.AppDataRootFolder = root;
+            }
+            await map.AddMap(new MapEx(new MapItem { Name = "Inn", Url = file }, null));
+            map.AddWaypoint(new WaypointEx(new Waypoint { Name = "Hut", Coordinate = new Coordinate(47.28, 11.42), Visible = true }));
+            map.UpdateMapParams(); // as the map page does when it is shown
+
+            var layers = map.LayerManager.VisibleOrderedLayer();
+            for (int i = 0; i < 500 && layers.Any(l => l.RenderResult == null); i++)
+                await Task.Delay(20);
+            Assert.Equal(3, layers.Count);
+            Assert.All(layers, l => Assert.NotNull(l.RenderResult));
+            map.Close();
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
+
         private static void Tap(SKCanvasView canvas, float x, float y)
         {
             canvas.SendTouch(new SKTouchEventArgs(1, SKTouchAction.Pressed, new SKPoint(x, y)));
