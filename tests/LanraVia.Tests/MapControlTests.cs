@@ -175,7 +175,8 @@ namespace LanraVia.Tests
             map.Center = Innsbruck;
             map.Zoom = 10;
 
-            // the online map with its tiles of the view cached by the last start, then the imported map and a waypoint
+            // the imported map (file maps over web tile maps), the online map with its tiles of the view cached by the last start, and a waypoint
+            await map.AddMap(new MapEx(new MapItem { Name = "Inn", Url = file, Layer = 10 }, null));
             var online = new MapItem { Name = "Osm", Url = "https://tile.example.org/{0}/{1}/{2}.png", UseCache = true };
             var root = PlatformDependant.AppDataRootFolder;
             PlatformDependant.AppDataRootFolder = folder; // the tile cache's place
@@ -190,14 +191,13 @@ namespace LanraVia.Tests
             {
                 PlatformDependant.AppDataRootFolder = root;
             }
-            await map.AddMap(new MapEx(new MapItem { Name = "Inn", Url = file }, null));
             map.AddWaypoint(new WaypointEx(new Waypoint { Name = "Hut", Coordinate = new Coordinate(47.28, 11.42), Visible = true }));
             map.UpdateMapParams(); // as the map page does when it is shown
 
             var layers = map.LayerManager.VisibleOrderedLayer();
             for (int i = 0; i < 500 && layers.Any(l => l.RenderResult == null); i++)
                 await Task.Delay(20);
-            Assert.Equal(3, layers.Count);
+            Assert.Equal(new[] { "Osm", "Inn", "Hut" }, layers.Select(l => l.MarkEx.Mark.Name));
             Assert.All(layers, l => Assert.NotNull(l.RenderResult));
             map.Close();
             try { Directory.Delete(folder, true); } catch (IOException) { }

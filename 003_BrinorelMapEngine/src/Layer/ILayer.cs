@@ -495,6 +495,7 @@ namespace Brinorel.MapEngine.Layer
 				_flags = _map.Flags;
 				_tileLoader = CreateTileLoader(markex, qmzkey);
 				LayerExtentsWgs = LanraVia.Maps.Projection.WebMercator.World;
+				DrawOrder = _map.Layer;
 
 				InitMercatorCalibration();
 			}
