@@ -83,8 +83,9 @@ namespace BraroTec.Tests
             var start = ((NavigationPage)activity.LoadedApplication.MainPage).CurrentPage;
             Assert.IsType<App>(activity.LoadedApplication);
             Assert.IsType<MainPage>(start);
-            var labels = ((Layout<Xamarin.Forms.View>)((ContentPage)start).Content).Children.OfType<Label>().Select(l => l.Text).ToList();
-            Assert.Equal(new[] { AppResources.TextOn + " - " + AppResources.TextOn, "MyData", AppResources.TextOff + " 1 min" }, labels);
+            var expected = new[] { AppResources.TextOn + " - " + AppResources.TextOn, "MyData", AppResources.TextOff + " 1 min" };
+            List<string> Labels() => ((Layout<Xamarin.Forms.View>)((ContentPage)start).Content).Children.OfType<Label>().Select(l => l.Text).ToList();
+            await Until(() => Labels().SequenceEqual(expected)); // the status comes in after the start
             Assert.True(App.GpsListener.GpsActive);
             Assert.NotNull(((Android.App.Service)App.GpsListener).ForegroundNotification);
             activity.PerformFinish();
