@@ -1,5 +1,6 @@
 // Stand-in for the routing library the Android head hands in for local routing files (.qmr): the engine
-// (LanraVia.Navi.INavi) with the members RouteEx, the route options and the navigation call. Its routing
+// (LanraVia.Navi.INavi) with the members RouteEx, the route options and the navigation call; it computes the
+// route itself and lets NaviOnline make the track, directions, summary and guidance of it. Its routing
 // file is its own plain format: a GPX 1.1 file whose tracks are the roads; roads meet where they share a
 // point. A route runs from the road point nearest each station along the roads, the shortest way
 // (Dijkstra), to the road point nearest the next station.
@@ -13,41 +14,28 @@ using System.Xml.Linq;
 using LanraVia;
 using LanraVia.Db;
 using LanraVia.Geo;
-using LanraVia.Localization;
 using LanraVia.Navi;
 using LanraVia.Navi.Profiles;
 
 namespace QmrRouting
 {
-    public class NaviQmr : INavi
+    public class NaviQmr : NaviOnline
     {
         /// <summary>A station farther than this from every road point has no road near it.</summary>
         const double MaxMetersToRoad = 500;
 
         readonly string _file;
-        NaviStatus _status = new NaviStatus() { ResultOk = false };
-        List<RouteWaypoint> _resultDirectons;
-        Segment _resultTrack;
-        IDirections _directions;
 
-        public Action<NaviStatus> StatusAction { get; set; }
-        public NaviStatus Status => _status;
-        public OptionFlags Engine => OptionFlags.EngineOnroadQMR;
+        public override OptionFlags Engine => OptionFlags.EngineOnroadQMR;
+        protected override string ServiceName => Path.GetFileName(_file);
+        protected override int MaxStations => int.MaxValue;
 
-        public NaviQmr(Route route, List<RouteWaypoint> rwps, string qmrfile)
+        public NaviQmr(Route route, List<RouteWaypoint> rwps, string qmrfile) : base(route, rwps)
         {
             _file = qmrfile;
-            // a stored route brings its track and directions along
-            if (route != null && route.Navitrack != null)
-            {
-                _status.ResultOk = true;
-                _status.ResultSummary = route.Summary;
-                _resultDirectons = rwps;
-                _resultTrack = new Segment(route.Navitrack);
-            }
         }
 
-        public List<Profile> GetSupportedProfiles()
+        public override List<Profile> GetSupportedProfiles()
         {
             return new List<Profile>
             {
@@ -57,85 +45,31 @@ namespace QmrRouting
             };
         }
 
-        public List<MoreOptionFlags> GetSupportedOptions(Profile profile) => new List<MoreOptionFlags>();
+        public override List<MoreOptionFlags> GetSupportedOptions(Profile profile) => new List<MoreOptionFlags>();
 
-        public NaviStatus ProcessNewLocation(Coordinate newlocation)
+        /// <summary>The way along the roads through the stations, one step for each leg (its station).</summary>
+        protected override Task<List<OnlineRoute>> Request(List<RouteWaypoint> stations, Profile profile, NaviStatus status)
         {
-            if (_status.ResultOk)
+            var roads = new Roads(_file);
+            var ends = stations.Select((s, i) => roads.Nearest(s.Coordinate, MaxMetersToRoad)
+                ?? throw new Exception(string.Format("No road within {0} of station {1} in the routing file {2}", MaxMetersToRoad.ToStringDist(), i + 1, Path.GetFileName(_file)))).ToList();
+            double speed = NaviOffroad.SpeedMeterPerSecond(profile);
+            var route = new OnlineRoute();
+            route.Points.Add(roads.Points[ends[0]]);
+            for (int i = 1; i < stations.Count; i++)
             {
-                if (_directions == null) _directions = new DirectionsOnroad(ResultTrack, ResultDirectons, _status);
-                _directions.NewLocation(newlocation);
-            }
-            return _status;
-        }
-
-        public void NewLocation(Coordinate newlocation, Action<NaviStatus> locationaction)
-        {
-            locationaction(ProcessNewLocation(newlocation));
-        }
-
-        public void CalcRoute(List<RouteWaypoint> rwps, Profile profile)
-        {
-            var status = CalcRouteAsync(rwps, profile, null).Result;
-            StatusAction?.Invoke(status);
-        }
-
-        public Task<NaviStatus> CalcRouteAsync(List<RouteWaypoint> rwps, Profile profile, ReportProgressDelegate progress)
-        {
-            _directions = null;
-            _resultDirectons = null;
-            _resultTrack = null;
-            _status = new NaviStatus() { ResultOk = false };
-            var stations = RouteEx.JustStations(rwps ?? new List<RouteWaypoint>());
-            try
-            {
-                var roads = new Roads(_file);
-                var ends = stations.Select((s, i) => roads.Nearest(s.Coordinate, MaxMetersToRoad)
-                    ?? throw new Exception(string.Format("No road within {0} of station {1} in the routing file {2}", MaxMetersToRoad.ToStringDist(), i + 1, Path.GetFileName(_file)))).ToList();
-                double speed = NaviOffroad.SpeedMeterPerSecond(profile);
-                var track = new Segment();
-                var directions = new List<RouteWaypoint>();
+                var way = roads.ShortestWay(ends[i - 1], ends[i])
+                    ?? throw new Exception(string.Format("No road connects station {0} with station {1} in the routing file {2}", i, i + 1, Path.GetFileName(_file)));
                 double meters = 0;
-                for (int i = 0; i < stations.Count; i++)
-                {
-                    var way = i == 0 ? new List<int> { ends[0] } : roads.ShortestWay(ends[i - 1], ends[i])
-                        ?? throw new Exception(string.Format("No road connects station {0} with station {1} in the routing file {2}", i, i + 1, Path.GetFileName(_file)));
-                    foreach (var node in way.Skip(i == 0 ? 0 : 1))
-                    {
-                        if (track.Count > 0) meters += Calculations.CalcDistanceMeter(track[track.Count - 1].Coordinate, roads.Points[node]);
-                        track.Add(new Trackpoint() { Lat = roads.Points[node].Latitude, Lon = roads.Points[node].Longitude, TotalMeters = meters, TotalSeconds = meters / speed });
-                    }
-                    var rwp = (RouteWaypoint)stations[i].Clone;
-                    rwp.TotalMeters = meters;
-                    rwp.TotalSeconds = meters / speed;
-                    rwp.ManeuverType = i == 0 ? eManeuver.Start : i == stations.Count - 1 ? eManeuver.Destination : eManeuver.IntermidiateDest;
-                    directions.Add(rwp);
-                }
-                _status = new NaviStatus()
-                {
-                    ResultOk = true,
-                    LengthMeters = meters,
-                    DurationSeconds = meters / speed,
-                    CountPoints = stations.Count,
-                    ResultSummary = string.Format(AppResources.TextRouteSummary, meters.ToStringDist(), TimeSpan.FromSeconds(meters / speed).ToStringDuration(), stations.Count),
-                };
-                _resultDirectons = directions;
-                _resultTrack = track;
+                for (int n = 1; n < way.Count; n++)
+                    meters += Calculations.CalcDistanceMeter(roads.Points[way[n - 1]], roads.Points[way[n]]);
+                route.Points.AddRange(way.Skip(1).Select(n => roads.Points[n]));
+                route.Steps.Add(new OnlineStep() { Leg = i - 1, Lat = stations[i - 1].Lat, Lon = stations[i - 1].Lon, Meters = meters, Seconds = meters / speed });
+                route.Meters += meters;
+                route.Seconds += meters / speed;
             }
-            catch (Exception ex)
-            {
-                _status.ResultSummary = ex.Message;
-            }
-            progress?.Invoke(_status.ResultSummary, _status.ResultOk ? eReportStatus.Done : eReportStatus.Error, 0);
-            return Task.FromResult(_status);
+            return Task.FromResult(new List<OnlineRoute> { route });
         }
-
-        public void SetAlternativeRoute(int index) { }
-        public Segments AlternativeSegments => new Segments();
-        public Segment ResultTrack => _resultTrack ?? new Segment();
-        public List<RouteWaypoint> ResultDirectons => _resultDirectons ?? new List<RouteWaypoint>();
-
-        public void Dispose() { }
 
         /// <summary>
         /// The road network of a routing file: its points (the same position in two roads is one
