@@ -162,7 +162,7 @@ namespace Xamarin.Forms.Platform.Android
 			string rest = line.Trim().Length > parts[0].Length ? line.Trim().Substring(parts[0].Length).Trim() : "";
 			try
 			{
-				if (Array.IndexOf(PageCommands, parts[0].ToLowerInvariant()) >= 0 && DialogOpen())
+				if (Array.IndexOf(PageCommands, parts[0].ToLowerInvariant()) >= 0 && OldestDialog() != null)
 					throw new InvalidOperationException("a dialog is open: the page under it takes no touch; answer it first");
 				switch (parts[0].ToLowerInvariant())
 				{
@@ -200,12 +200,13 @@ namespace Xamarin.Forms.Platform.Android
 		/// <summary>The commands that touch the page; an open dialog (modal, as on Android) refuses them.</summary>
 		static readonly string[] PageCommands = { "tap", "text", "toggle", "pick", "menu", "tab", "flyout", "up", "pan" };
 
-		bool DialogOpen()
+		/// <summary>The oldest dialog still open, or null.</summary>
+		HeadlessDialog OldestDialog()
 		{
 			lock (_dialogs)
 			{
 				_dialogs.RemoveAll(d => d.IsAnswered);
-				return _dialogs.Count > 0;
+				return _dialogs.FirstOrDefault();
 			}
 		}
 
@@ -679,12 +680,7 @@ namespace Xamarin.Forms.Platform.Android
 		/// </summary>
 		void AnswerDialog(string text)
 		{
-			HeadlessDialog dialog;
-			lock (_dialogs)
-			{
-				_dialogs.RemoveAll(d => d.IsAnswered);
-				dialog = _dialogs.FirstOrDefault();
-			}
+			var dialog = OldestDialog();
 			if (dialog == null)
 				throw new ArgumentException("no dialog open");
 			var choices = Choices(dialog);
