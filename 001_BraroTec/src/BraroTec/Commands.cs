@@ -300,6 +300,7 @@ namespace BraroTec
             // string; two commands with the same text (setstartpoint and addtoroute) always run
             // the same branch.
             string dobj = await HelperXF.CurrentPage.DisplayActionSheet(title, cancel_text, null, actions.ToArray());
+            if (Device.RuntimePlatform == Device.UWP && mapcontrol != null) mapcontrol.UwpGesturesPaused = false;
             // Used for move: during the drag the position is written to the trackpoint or point
             // and redrawn, and the route is recomputed only once at the end.
             Action<Coordinate, DragButton.DragButtonStatus> move_action = async (Coordinate newcoo, Brinorel.MapEngine.DragButton.DragButtonStatus status) =>
@@ -315,8 +316,8 @@ namespace BraroTec
                     await MapPage.UpdateRoute(markexwithpoints, null);
                 }
             };
-            // A null or empty answer and the cancel text both count as cancel; only here are UWP
-            // gestures resumed, so the other branches leave them paused.
+            // A null or empty answer and the cancel text both count as cancel; UWP gestures are
+            // resumed as soon as the sheet closes.
             if (string.IsNullOrEmpty(dobj) || dobj == LanraVia.Localization.AppResources.DialogCancel)
             {
                 if (Device.RuntimePlatform == Device.UWP && mapcontrol != null) mapcontrol.UwpGesturesPaused = false;
@@ -467,7 +468,7 @@ namespace BraroTec
             {
                 // The info panel is switched before measuring starts.
                 MapPage.SetInfoVisible(false, false, true);
-                await measureinfo.Measure((markex.Mark as IMarkPoint)?.Coordinate);
+                if (measureinfo != null) await measureinfo.Measure((markex.Mark as IMarkPoint)?.Coordinate);
             }
             else if (dobj == commandtostring(eCommands.measurenew))
             {
