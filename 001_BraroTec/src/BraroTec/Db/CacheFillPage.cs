@@ -177,6 +177,7 @@ namespace BraroTec.Db
             bool isBing = mapurl.ToLower().Contains("{4}");
 
             Busy(true);
+            txtRadius.IsEnabled = false;
             downloading = true;
             App.HelperOS.KeepScreenOn = true;
 
@@ -204,6 +205,7 @@ namespace BraroTec.Db
                 done++;
             }
             Busy(false);
+            txtRadius.IsEnabled = App.Settings.CacheFillMode == 1;
 
             // downloading is still true only if the loop ran to the end without being stopped.
             txtTiles.Text = (downloading ? AppResources.TextSuccess : AppResources.TextCancelled);
