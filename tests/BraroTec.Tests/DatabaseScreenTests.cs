@@ -313,10 +313,12 @@ namespace BraroTec.Tests
 
             var copy = await Until(() => _data.ActiveDb.GetCategorieRecords(eDatatypes.Waypoint, second).SingleOrDefault());
             Assert.Equal("Well", copy.Name);
-            // A copy leaves the record in its table.
+            // The table pasted into stays selected and shows the copy.
+            Assert.Equal(second, ((Categorie)Lists(_page.CurrentPage).First().SelectedItem).Id);
+            Assert.Equal(copy.Id, Items<IMark>(records).Single().Id);
+            // A copy leaves the record in its table; a cut takes it out.
+            Lists(_page.CurrentPage).First().SelectedItem = _data.ActiveDb.GetCategorie(_data.ActiveDb.NewItemCategorieId(eDatatypes.Waypoint));
             Assert.Single(Items<IMark>(records), m => m.Name == "Well");
-
-            // A cut takes it out.
             await SelectAll();
             Headless.Answers.Enqueue(AppResources.AppBarCut);
             Tap("Menu");

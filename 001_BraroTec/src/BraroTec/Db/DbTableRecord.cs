@@ -122,7 +122,7 @@ namespace BraroTec.Db
         /// </summary>
         private void TableHeight()
         {
-            if (this._orientationPortrait.Value && this.lstTables.ItemsSource != null)
+            if (this._orientationPortrait == true && this.lstTables.ItemsSource != null)
             {
                 double height = (this.lstTables.ItemsSource as ObservableCollection<Categorie>).Count + 2;
                 height = height * 50.0;
@@ -313,7 +313,7 @@ namespace BraroTec.Db
                         int id = await MarkInfo.NewMark(this._cat, this._datatype, App.AllMyData.SelectedDb);
                         if (id > 0)
                         {
-                            this.UpdateTables();
+                            this.UpdateTables(this._cat.Id);
                             this.UpdateRecords();
                             this.MakeRecordVisible(id);
                         }
@@ -332,7 +332,7 @@ namespace BraroTec.Db
                     var ids = CopyPaste.Paste(App.AllMyData.SelectedDb, this._cat, out messages);
                     if (ids != null)
                     {
-                        this.UpdateTables();
+                        this.UpdateTables(this._cat.Id);
                         this.UpdateRecords();
                         // With an empty id list FirstOrDefault gives 0, and no record matches.
                         this.MakeRecordVisible(ids.FirstOrDefault());
@@ -347,7 +347,15 @@ namespace BraroTec.Db
             var tbmore = new ToolbarItem { Icon = HelperXF.IconFileName("more"), Text = "Menu", Order = ToolbarItemOrder.Secondary };
             tbmore.Clicked += async (s, e) =>
             {
-                // Assumes a table is selected; with no tables _cat is null here.
+                // With no tables _cat is null here; only the import (of a database) is offered then.
+                if (this._cat == null)
+                {
+                    if (await this._page.DisplayActionSheet(null, AppResources.DialogCancel, null, "Import") == "Import")
+                    {
+                        await this.OpenFilesPage();
+                    }
+                    return;
+                }
                 string action = await this._page.DisplayActionSheet(this._cat.Name, AppResources.DialogCancel, AppResources.TableDelete, AppResources.SelectAll, AppResources.RenameText, "Import");
                 if (action == AppResources.SelectAll)
                 {
