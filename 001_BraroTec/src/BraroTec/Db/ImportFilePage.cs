@@ -111,6 +111,7 @@ namespace BraroTec.Db
 
         private void ImportFilePage_Appearing(object sender, EventArgs e)
         {
+            _cancel = false;
             // The size check runs on each appearing and is not awaited, so its result is appended
             // later.
             if (_needDownloading) UrlInfo();
