@@ -72,11 +72,11 @@ namespace BraroTec.Db
 				rwpex = new RouteWaypointEx (rwp, _routeEx);
 				optionsactions.Add ("Info");
 				title = rwp.Name;
-				// Up is offered only from position 2 on; Down only below the last position,
-				// PointsCount.
-				if (rwp.Pos > 1)
+				// The list's Pos is 0-based: Up is offered only from the second position on; Down only
+				// above the last position, PointsCount - 1. The move takes the route's own point.
+				if (rwp.Pos > 0)
 					optionsactions.Add (AppResources.RwpUp);
-				if (rwp.Pos < _routeEx.PointsCount)
+				if (rwp.Pos < _routeEx.PointsCount - 1)
 					optionsactions.Add (AppResources.RwpDown);
 				// Paste-before needs a selected waypoint. Plain paste is offered only when nothing
 				// is selected.
@@ -114,10 +114,10 @@ namespace BraroTec.Db
 				}
 				Recalc ();
 			} else if (answer == AppResources.RwpUp) {
-				_routeEx.MovePosition (rwp, -1);
+				_routeEx.MovePosition (_routeEx.RWPs [rwp.Pos], -1);
 				Recalc ();
 			} else if (answer == AppResources.RwpDown) {
-				_routeEx.MovePosition (rwp, 1);
+				_routeEx.MovePosition (_routeEx.RWPs [rwp.Pos], 1);
 				Recalc ();
 			} else if (answer == AppResources.RouteRevert) {
 				_routeEx.RevertPoints ();
