@@ -142,9 +142,8 @@ namespace BraroTec.Db {
       var retcol = await ColorGridPicker.Pick("Select " + btnColor1.Text, App.Settings.SketchColor, 1);
       if (retcol != App.Settings.SketchColor) {
         App.Settings.SketchColor = retcol;
-        // Show also reloads the background from the stored sketch bytes, not only the button
-        // color.
-        Show();
+        // Only the button color is refreshed; the current background stays as it is.
+        btnColor1.BackgroundColor = Color.FromUint((uint)App.Settings.SketchColor);
       }
     }
 
@@ -176,7 +175,9 @@ namespace BraroTec.Db {
     /// Refresh view, called if we switch over to this tab.
     /// </summary>
     public void Show() {
-      _image.Renderer.BackgroundImage = SketchBytes;
+      if (_image.Renderer != null) {
+        _image.Renderer.BackgroundImage = SketchBytes;
+      }
       btnColor1.BackgroundColor = Color.FromUint((uint)App.Settings.SketchColor);
     }
 
