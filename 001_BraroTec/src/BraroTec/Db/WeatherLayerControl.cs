@@ -89,9 +89,9 @@ namespace BraroTec.Db
 		private async void chkWind_OnCheckedChanged(bool value)
 		{
 			int f = _weatherMap.TempFlags;
-			// The handlers write index 10 for wind and 5 for rain, not the 2 and 1 read above, so
-			// a checkbox state may not survive a reopen.
-			LanraVia.HelperX.FlagSet(ref f, 10, chkWind.Checked);
+			// The handlers write the same bit values 2 for wind and 1 for rain as read above, so
+			// a checkbox state survives a reopen.
+			LanraVia.HelperX.FlagSet(ref f, 2, chkWind.Checked);
 
 			_weatherMap.TempFlags = f;
 			// Also saved as the default, so new weather maps start with the same layers.
@@ -102,7 +102,7 @@ namespace BraroTec.Db
 		private async void chkRain_OnCheckedChanged(bool value)
 		{
 			int f = _weatherMap.TempFlags;
-			LanraVia.HelperX.FlagSet(ref f, 5, chkRain.Checked);
+			LanraVia.HelperX.FlagSet(ref f, 1, chkRain.Checked);
 
 			_weatherMap.TempFlags = f;
 			App.Settings.DefaultWeatherFlags = f;
