@@ -31,10 +31,11 @@ namespace BraroTec.Helper
         /// </summary>
         public static Task<Color> Pick (string title, Color current, double default_alpha)
         {
-            // Set before the modal opens; every exit path clears it again before popping.
+            // Set before the modal opens; every exit path clears it again.
             MarkInfoPage.AnotherPageIsOpen = true;
             INavigation navigation = HelperXF.CurrentPage.Navigation;
             var tcs = new TaskCompletionSource<Color>();
+            bool picked = false;
 
             var lbl = new Label
             {
@@ -51,6 +52,8 @@ namespace BraroTec.Helper
             // modal already gone.
             btnNone.Clicked += async (object  s, EventArgs e) =>
             {
+                if (picked) return;
+                picked = true;
                 BraroTec.Db.MarkInfoPage.AnotherPageIsOpen = false;
                 await navigation.PopModalAsync(App.Animate);
                 tcs.SetResult (Color.Transparent);
@@ -63,6 +66,8 @@ namespace BraroTec.Helper
             };
             btnCancel.Clicked += async (object  s, EventArgs e) =>
             {
+                if (picked) return;
+                picked = true;
                 BraroTec.Db.MarkInfoPage.AnotherPageIsOpen = false;
                 await navigation.PopModalAsync(App.Animate);
                 tcs.SetResult (current);
@@ -110,6 +115,8 @@ namespace BraroTec.Helper
 
                     btn.Clicked += async (object  s2, EventArgs e2) =>
                     {
+                        if (picked) return;
+                        picked = true;
                         BraroTec.Db.MarkInfoPage.AnotherPageIsOpen = false;
                         await navigation.PopModalAsync(App.Animate);
                         // The result is read from the tapped button, so the grey row returns its
@@ -143,7 +150,18 @@ namespace BraroTec.Helper
             {
                 Content = stack
             };
-            // Not awaited; the task returned below completes only when a button is tapped.
+            EventHandler<ModalPoppedEventArgs> onPopped = null;
+            onPopped = (object s3, ModalPoppedEventArgs e3) =>
+            {
+                if (e3.Modal != content) return;
+                Application.Current.ModalPopped -= onPopped;
+                if (picked) return;
+                picked = true;
+                BraroTec.Db.MarkInfoPage.AnotherPageIsOpen = false;
+                tcs.TrySetResult (current);
+            };
+            Application.Current.ModalPopped += onPopped;
+            // Not awaited; the task returned below completes when a button is tapped or the page is popped.
             navigation.PushModalAsync(content);
             return tcs.Task;
         }
