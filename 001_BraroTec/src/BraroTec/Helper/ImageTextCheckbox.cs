@@ -45,8 +45,8 @@ namespace BraroTec.Helper
 
         void btn_Clicked(object sender, EventArgs e)
         {
-            // Throws if the box was never given a value, since Checked starts as null.
-            chk1.Checked = !chk1.Checked.Value;
+            // A box never given a value counts as unchecked, since Checked starts as null.
+            chk1.Checked = !(chk1.Checked ?? false);
         }
 
         public bool Checked { get { return chk1.Checked.Value; } set { chk1.Checked = value; } }
