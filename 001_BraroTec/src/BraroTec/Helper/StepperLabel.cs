@@ -30,13 +30,10 @@ namespace BraroTec.Helper
                 Children.Add(lbl);
             }
 
-            _stepper = new Stepper
+            _stepper = new Stepper(min, max, 0d, increment)
             {
                 VerticalOptions = LayoutOptions.Center,
                 HorizontalOptions = LayoutOptions.Start,
-                Minimum = min,
-                Maximum = max,
-                Increment = increment,
             };
             _stepper.ValueChanged += _stepper_ValueChanged;
 
