@@ -21,6 +21,7 @@ namespace BraroTec.Helper
 
             var nav = HelperXF.CurrentPage.Navigation;
             var tcs = new TaskCompletionSource<string>();
+            bool done = false;
 
             var lblTitle = new Label { Text = title, Style=Styles.QvmTextTitleStyle};
             var btnCancel = new Button()
@@ -33,6 +34,8 @@ namespace BraroTec.Helper
             // resumes with the dialog gone.
             btnCancel.Clicked += async (s, e) =>
             {
+                if (done) return;
+                done = true;
                 MarkInfoPage.AnotherPageIsOpen = false;
                 await nav.PopModalAsync(App.Animate);
                 tcs.SetResult(current);
@@ -95,6 +98,8 @@ namespace BraroTec.Helper
                 btn.BorderRadius = (int)btn.BorderWidth;
                 btn.Clicked += async (sender, e) =>
                     {
+                        if (done) return;
+                        done = true;
                         MarkInfoPage.AnotherPageIsOpen = false;
                         await nav.PopModalAsync(App.Animate);
                         // StyleId holds the symbol name, so the handler needs no captured loop
@@ -132,10 +137,22 @@ namespace BraroTec.Helper
                     Content = stackPage
                 };
             
-            // Not awaited; the returned task completes only when a button is tapped.
+            EventHandler<ModalPoppedEventArgs> onPopped = null;
+            onPopped = (o, args) =>
+            {
+                if (args.Modal != dlg) return;
+                Application.Current.ModalPopped -= onPopped;
+                if (done) return;
+                done = true;
+                MarkInfoPage.AnotherPageIsOpen = false;
+                tcs.TrySetResult(current);
+            };
+            Application.Current.ModalPopped += onPopped;
+
+            // Not awaited; the returned task completes when a button is tapped or the dialog is dismissed.
             nav.PushModalAsync(dlg);
         
-            return tcs.Task; // Return a task that will be fulfilled when someone taps one of the buttons.
+            return tcs.Task; // Return a task that will be fulfilled when someone taps a button or dismisses the dialog.
         }
 
 
