@@ -60,6 +60,7 @@ namespace BraroTec
 
         public void NavigateToPage(Page page)
         {
+            this.CurrentPageId = PageIds.None;
             this.Detail = new NavigationPage(page);
             this.IsPresented = false;
         }
