@@ -77,6 +77,7 @@ namespace BraroTec.Maps
                 App.Settings.CacheFillMode = newvalue;
                 // The radius only applies to the around-marks mode (value 1).
                 txtRadius.IsEnabled = newvalue == 1;
+                if (btnOk != null) CalculateTiles();
             };
             pickWhere.SelectedItem = App.Settings.CacheFillMode;
             grid.Children.Add(pickWhere, 1, ++row);
@@ -148,6 +149,7 @@ namespace BraroTec.Maps
             if (mapurl.ToLower().Contains("service=wms")) _wms = new WMSTile(mapurl);
 
             Busy(true);
+            txtRadius.IsEnabled = false;
             downloading = true;
             App.HelperOS.KeepScreenOn = true;
             double c = 0;
@@ -164,6 +166,7 @@ namespace BraroTec.Maps
                 c++;
             }
             Busy(false);
+            txtRadius.IsEnabled = App.Settings.CacheFillMode == 1;
 
             // downloading is still true only if the loop was not cancelled, so it tells success
             // from cancellation.
