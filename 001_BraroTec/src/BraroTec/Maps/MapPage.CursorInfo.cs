@@ -167,7 +167,7 @@ namespace BraroTec.Maps
             }
             else
             {
-                arr = new List<string> { LanraVia.Localization.AppResources.AppBarNewText, LanraVia.Localization.AppResources.Properties };
+                arr = new List<string> { LanraVia.Localization.AppResources.AppBarNewText, LanraVia.Localization.AppResources.Properties, string.Format(LanraVia.Localization.AppResources.SaveAsNew, LanraVia.Localization.AppResources.TextDbRoute) };
             }
 
             var stopmeasurement = "Stop measurement";
