@@ -87,6 +87,7 @@ namespace BraroTec.Maps
             this.layoutnext.Padding = 10;
             this.layoutnext.IsVisible = App.Settings.NaviShowManoever;
 
+            this.UpdateNaviSettings();
 
             // The image loads at the end, after the button has been created and wired up. The
             // constructor does not wait for it, because InitUI is async void.
