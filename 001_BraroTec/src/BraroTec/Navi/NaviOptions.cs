@@ -35,6 +35,8 @@ namespace BraroTec.Navi
 			_naviRoute = naviroute;
 			var navigation = HelperXF.CurrentPage.Navigation;
 			var tcs = new TaskCompletionSource<bool>();
+			// A second tap on OK or Cancel before the page has closed does nothing.
+			bool done = false;
 
 			Label lblTitle = new Label { Text = AppResources.RouteOption, Style = Styles.QvmTextTitleStyle };
 			lblResult = new Label { Style = Styles.QvmTextLabelStyleAccent, HorizontalOptions = LayoutOptions.Start };
@@ -123,6 +125,8 @@ namespace BraroTec.Navi
 			btnOk = new Button { Text = AppResources.DialogOk, WidthRequest = 120, HorizontalOptions = LayoutOptions.End };
 			btnOk.Clicked += async (s, e) =>
 			{
+				if (done) return;
+				done = true;
 				MarkInfoPage.AnotherPageIsOpen = false;
 				await navigation.PopModalAsync(App.Animate);
 				// SetResult completes the task returned from Choose; a second call on the same
@@ -132,6 +136,8 @@ namespace BraroTec.Navi
 			Button btnCancel = new Button { Text = AppResources.DialogCancel, WidthRequest = 120, HorizontalOptions = LayoutOptions.Start };
 			btnCancel.Clicked += async (s, e) =>
 			{
+				if (done) return;
+				done = true;
 				MarkInfoPage.AnotherPageIsOpen = false;
 				// Errors from closing the page are swallowed so that the awaiting caller still
 				// gets false.
