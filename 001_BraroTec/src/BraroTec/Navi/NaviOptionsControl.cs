@@ -336,7 +336,7 @@ namespace BraroTec.Navi
 			// the user sees.
 			_naviRoute.QmrFile = _pickRoutingfile.SelectedItem;
 
-			FillOptions(_naviRoute.Profile.MoreOptions);
+			await FillOptions(_naviRoute.Profile.MoreOptions);
 			// Writes the options back after FillOptions has hidden the ones the new profile does
 			// not support.
 			SetOptions();
