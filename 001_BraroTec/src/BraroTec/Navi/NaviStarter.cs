@@ -29,9 +29,9 @@ namespace BraroTec.Navi
 				foreach (var s in url.Split('&'))
 				{
 					if (s.Contains("?destination.latitude"))
-						lat = s.Replace("?destination.latitude", "");
+						lat = s.Substring(s.IndexOf('=') + 1);
 					if (s.Contains("destination.longitude"))
-						lon = s.Replace("destination.longitude", "");
+						lon = s.Substring(s.IndexOf('=') + 1);
 					if (s.Contains("destination.name="))
 						name = s.Replace("destination.name=", "");
 				}
