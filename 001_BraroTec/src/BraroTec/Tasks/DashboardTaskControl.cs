@@ -47,9 +47,8 @@ namespace BraroTec.Tasks
             stack.Children.Add(chkAutocenter);
 
             stack.Children.Add(Styles.HeaderBar("Navigation"));
-            // chkAutocenter is added a second time, so the same view also goes under the
-            // Navigation header.
-            stack.Children.Add(chkAutocenter);
+            // The auto-hide buttons checkbox goes under the Navigation header.
+            stack.Children.Add(chkAutohideButtons);
             stack.Children.Add(chkShowTotaldist);
             stack.Children.Add(chkShowManoever);
             stack.Children.Add(chkNaviShortenedInstructions);
