@@ -30,7 +30,7 @@ namespace BraroTec.Tasks
         IMarkEx _original;
         ContentView _simulatorFrame;
         bool _cursorInfoVisible;
-        readonly object _lock = new object();
+        int _recalcRunning;
         TaskCancelButton _cancel;
         bool _manualRecalc;
         bool _invokeHideEvent;
@@ -269,12 +269,12 @@ namespace BraroTec.Tasks
         }
 
         /// <summary>
-        /// Only one recalc runs at a time; a call that arrives while another holds the lock returns
+        /// Only one recalc runs at a time; a call that arrives while another is running returns
         /// without doing anything.
         /// </summary>
         internal async Task Recalc(bool manual_recalc, IMarkEx insertnewnextpoint = null, bool backtostart = false, IMarkEx original = null)
         {
-            if (Monitor.TryEnter(_lock))
+            if (Interlocked.CompareExchange(ref _recalcRunning, 1, 0) == 0)
             {
                 try
                 {
@@ -318,7 +318,7 @@ namespace BraroTec.Tasks
                 catch (Exception ex)
                 {
                 }
-                finally { System.Threading.Monitor.Exit(_lock); }
+                finally { Interlocked.Exchange(ref _recalcRunning, 0); }
             }
         }
 
