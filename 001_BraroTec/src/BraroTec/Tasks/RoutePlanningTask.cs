@@ -140,8 +140,9 @@ namespace BraroTec.Tasks
             if ( RouteInPlanning == null)
             {
                 // NewRouteWith calls AddToRoute itself once the route exists, so this path returns
-                // here with RouteInPlanning set and then continues below.
+                // here with the point already added and ends.
                 await NewRouteWith(markex, false);
+                return;
             }
 
             // Before the point is added, a round trip's points are cleared, so a round trip here
