@@ -30,6 +30,7 @@ namespace BraroTec.Tasks
         SearchParameter parameter;
         Button optionFilter;
         bool _force;
+        int _searchId;
         LanraVia.Search.SearchParameter.eWhat _what = SearchParameter.eWhat.All;
         LanraVia.Search.SearchParameter.eWhere _where = SearchParameter.eWhere.All;
         /// <summary>
@@ -334,6 +335,7 @@ namespace BraroTec.Tasks
             if (!PrepareParameter())
                 return;
 
+            int searchid = ++_searchId;
             bool HidePopups = true;
             // The active-database setting limits both the databases searched and the name passed
             // to the worker.
@@ -343,7 +345,7 @@ namespace BraroTec.Tasks
                 "", 
                 parameter.Center,   
                 HidePopups );
-            worker.OnSearchFinished += Worker_OnSearchFinished;
+            worker.OnSearchFinished += (s, r) => { if (searchid == _searchId) Worker_OnSearchFinished(s, r); };
             await worker.Run(parameter);
         }
 
