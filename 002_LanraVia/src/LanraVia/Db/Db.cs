@@ -544,7 +544,7 @@ namespace LanraVia.Db
             }
             // Once the other has a category, the paths must match exactly, not just by
             // containment.
-            if (otheruid.IdCat != 0 && !otheruid.Path.Equals(Path)) return false; // other has categorie, so it has to be the right path
+            if (otheruid.IdCat != 0 && !string.Equals(otheruid.Path, Path)) return false; // other has categorie, so it has to be the right path
             // categorie additonally
             if (otheruid.IdCat != 0 && IdCat != 0 && otheruid.IdCat != IdCat) return false; // other has categorie, but the wrong one
             // parent ID, but not always available
@@ -554,10 +554,9 @@ namespace LanraVia.Db
 
         public bool IsEqual(UID otheruid)
         {
-            // The temporary ID is compared before the null check, so a null other with a non-zero
-            // IdTmp throws here.
-            if (IdTmp != 0 && otheruid.IdTmp == IdTmp) return true;
+            // A null other is never equal; the temporary ID is compared next.
             if (otheruid == null) return false;
+            if (IdTmp != 0 && otheruid.IdTmp == IdTmp) return true;
             // Paths compare case-insensitively with the current culture; all ids and the datatype
             // must match too.
             var equal = string.Equals(otheruid.Path, this.Path, StringComparison.CurrentCultureIgnoreCase);
