@@ -670,6 +670,7 @@ namespace LanraVia.Db
 			if (ContainsRwp(rwp) && newPos > 0 && newPos <= RWPs.Count)
 			{
 				Undo.SaveState(this);
+				rwp = FindRwp(rwp);
 				RWPs.Remove(rwp);
 				RWPs.Insert(newPos - 1, rwp);
 				NeedRecalc = true;
@@ -693,7 +694,7 @@ namespace LanraVia.Db
 			if (ContainsRwp(rwp))
 			{
 				Undo.SaveState(this);
-				RWPs.Remove(rwp);
+				RWPs.Remove(FindRwp(rwp));
 				SaveAndRenumberPoints();
 				NeedRecalc = true;
 				return true;
