@@ -309,7 +309,10 @@ namespace LanraVia.Db
                 // Trackpoints are added as they are. Other point types are converted and appended
                 // with their Info, Links and Flags, and a resolution of 0 goes to the position
                 // check.
-                if (point is Trackpoint)
+                // A position inside the track inserts the point there.
+                if (insert_at >= 0 && insert_at < Track.CountPoints)
+                    InsertPoint(trp, insert_at);
+                else if (point is Trackpoint)
                     Track.AddPoint(trp);
                 else AppendPoint(point.Coordinate, false, 0, false, copyinfolinksfrom:trp); 
             }
