@@ -89,7 +89,7 @@ namespace LanraVia.Geo
             // marks a negative value.
             int chunk = (int)Math.Round(coordinate);
             chunk <<= 1;
-            if (coordinate < 0)
+            if (chunk < 0)
             { // invert
                 chunk = ~chunk; // invert chunk
             }
