@@ -351,7 +351,7 @@ namespace LanraVia.Geo
 		/// <returns></returns>
 		public int ClosestPoint(Coordinate coo, out double dist_meter, out Coordinate closestpoint)
 		{
-			int closest = -1, pos;
+			int closest = -1, pos, idx = 0;
 			dist_meter = double.MaxValue;
 			closestpoint = null;
 
@@ -361,11 +361,12 @@ namespace LanraVia.Geo
 				if (pos >= 0 && dist < dist_meter)
 				{
 					dist_meter = dist;
-					// The index returned is local to the segment that holds the closest point, not
-					// a flattened index.
-					closest = pos;
+					// The segment-local index is turned into a flat index by adding the point
+					// counts of all earlier segments.
+					closest = idx + pos;
 					closestpoint = seg[pos].Coordinate;
 				}
+				idx += seg.Count;
 			}
 
 			return closest;
