@@ -120,24 +120,27 @@ namespace LanraVia.Maps.Source
 
         public async Task<byte[]> GetBitmap(LocationArea tile, int bmpwidth, int bmpheight)
         {
-            // These fields are shared state for RecreateScene and Project and are overwritten on
-            // each call.
-            _sizeW = bmpwidth;
-            _sizeH = bmpheight;
+            lock (_scene)
+            {
+                // These fields are shared state for RecreateScene and Project and are overwritten on
+                // each call.
+                _sizeW = bmpwidth;
+                _sizeH = bmpheight;
 
-            _tile = tile;
-            var projected = Tools.ProjectedArea(Projection, tile);
-            _tileL = projected.West;
-            _tileT = projected.North;
-            // Width and height here are in projection units despite the property names, and
-            // Project divides by them.
-            _tileW = projected.WidthInDegrees;
-            _tileH = projected.HeightInDegrees;
+                _tile = tile;
+                var projected = Tools.ProjectedArea(Projection, tile);
+                _tileL = projected.West;
+                _tileT = projected.North;
+                // Width and height here are in projection units despite the property names, and
+                // Project divides by them.
+                _tileW = projected.WidthInDegrees;
+                _tileH = projected.HeightInDegrees;
 
-            RecreateScene();
+                RecreateScene();
 
-            var bitmap = _scene.GetBitmap(_sizeW, _sizeH, _vmapSettings);
-            return bitmap;
+                var bitmap = _scene.GetBitmap(_sizeW, _sizeH, _vmapSettings);
+                return bitmap;
+            }
         }
 
         public float CurrentZoom { get { return _currentZoom; } }
@@ -237,9 +240,8 @@ namespace LanraVia.Maps.Source
 
                 if (!_cancel)
                 {
-                    // The query adds the zoom offset again on top of _currentZoom, which already
-                    // includes it.
-                    var lines = _vecMap.GetLinesInArea(_tile.North, _tile.South, _tile.East, _tile.West, _currentZoom + _vmapSettings.ZoomOffset, false, null, true);
+                    // The query uses _currentZoom, which already includes the zoom offset.
+                    var lines = _vecMap.GetLinesInArea(_tile.North, _tile.South, _tile.East, _tile.West, _currentZoom, false, null, true);
                     if (lines != null)
                     {
                         foreach (Line l in lines)
@@ -259,7 +261,7 @@ namespace LanraVia.Maps.Source
                     var filterpid = _renderTheme.GetStylePoiFilter((Style.PoiGroup)_vmapSettings.PoiGroupsVisible);
                     // POIs are fetched from a wider area (scale 1.9) than the tile.
                     LocationArea areaPoi = _tile.Scale(1.9);
-                    float currentzoom = _currentZoom + _vmapSettings.ZoomOffset;
+                    float currentzoom = _currentZoom;
                     var pois = _vecMap.GetPoisInArea(areaPoi.North, areaPoi.South, areaPoi.East, areaPoi.West, currentzoom, filterpid);
 
                     foreach (Poi p in pois)
