@@ -52,9 +52,10 @@ namespace LanraVia.Navi
       }
       set
       {
-        // The previous route, if it has a nonzero ID, is cleared from settings and deleted.
+        // The previous route, if it has a nonzero ID and is not the route being assigned, is
+        // cleared from settings and deleted.
         // Assigning null only does this and leaves nothing active.
-        if (_activeroute!=null && _activeroute.Mark.Id != 0)
+        if (_activeroute!=null && _activeroute.Mark.Id != 0 && (value == null || value.Mark.Id != _activeroute.Mark.Id))
         {
           _settings.NaviInfoVisible = false;
           _settings.ActiveRouteID = 0;
