@@ -358,6 +358,7 @@ namespace LanraVia.Navi {
                 var idxsel2 = -1;
                 dist2track = double.MaxValue;
                 Coordinate proj_coo = null;
+                Coordinate sel_proj = null;
                 for(tp = rmin; tp <= rmax; tp++) {
                     var clamp = 0;
 
@@ -368,6 +369,7 @@ namespace LanraVia.Navi {
                     if(clamp == 0 && distx < dist2track) {
                         idxsel2 = tp;
                         dist2track = distx;
+                        sel_proj = proj_coo;
                     }
                 }
 
@@ -377,6 +379,7 @@ namespace LanraVia.Navi {
                         if(distx < dist2track) {
                             idxsel2 = tp;
                             dist2track = distx;
+                            sel_proj = _track[tp].Coordinate;
                         }
 
                     }
@@ -385,7 +388,7 @@ namespace LanraVia.Navi {
                 // LostRoute is a counter. Setting it true only marks lost after a second
                 // consecutive miss, while false resets it.
                 if(idxsel2 == -1 || dist2track > Q__Settings__assi_gpsonline__offroutemeter) {
-                    _status.LostBackCourse = Calculations.CalcCourse(curpos, proj_coo);
+                    _status.LostBackCourse = Calculations.CalcCourse(curpos, sel_proj ?? proj_coo);
                     _status.LostBackDist = dist2track;
                     _status.LostRoute = true;
                 }
