@@ -347,6 +347,7 @@ namespace LanraVia.Navi
             _resultTrack = null;
             _alternativeRoute = index;
             _alternativeSegments = null;
+            _directions = null;
         }
 
         public Segments AlternativeSegments
@@ -355,6 +356,10 @@ namespace LanraVia.Navi
             {
                 if (_alternativeSegments == null)
                 {
+                    if (_googleResult?.routes == null)
+                    {
+                        return new Segments();
+                    }
                     int save = _alternativeRoute;
                     _alternativeSegments = new Segments();                    
                     // Uses the _alternativeRoute field itself as the loop counter, because
