@@ -169,6 +169,8 @@ namespace LanraVia.Navi
 
         public void CalcRoute(List<RouteWaypoint> rwps, Profile profile)
         {
+            _alternativeRoute = 0;
+            _alternativeSegments = null;
             _resultDirectons = null;
             _resultTrack = null;
             _directions = null;
@@ -213,6 +215,7 @@ namespace LanraVia.Navi
 
         public async Task<NaviStatus> CalcRouteAsync(List<RouteWaypoint> rwps, Profile profile, ReportProgressDelegate progress)
         {
+            _alternativeSegments = null;
             _resultDirectons = null;
             _resultTrack = null;
             _directions = null;
@@ -464,6 +467,7 @@ namespace LanraVia.Navi
         {
             _resultDirectons = null;
             _resultTrack = null;
+            _directions = null;
             _alternativeRoute = index;
             _alternativeSegments = null;
         }
