@@ -404,6 +404,8 @@ namespace LanraVia.Packages
                         // destdirectory. Entries with the same name in different archive folders
                         // overwrite each other.
                         var ename = Path.GetFileName(entry.Name.Replace("\\", "/"));
+                        if (string.IsNullOrEmpty(ename))
+                            continue;
                         var file = Path.Combine(destdirectory, ename);
                         if (!progress(string.Format(AppResources.TextUnpacking, ename), eReportStatus.Busy))
                             throw new Exception("cancelled");
@@ -792,7 +794,7 @@ namespace LanraVia.Packages
 
             PackageManager.eNewPackageStatus _version;
             [XmlIgnore]
-            public PackageManager.eNewPackageStatus VersionInfo { get { return _version; } set { if (Status == ZallaViaCommercialMaps.STATUSORDERED) value = PackageManager.eNewPackageStatus.ORDERED; Categories.Remove(_version.ToString()); Categories.Add(value.ToString()); if (value != _version) { _version = value; NotifyPropertyChanged(nameof(DateCatSize)); } } }
+            public PackageManager.eNewPackageStatus VersionInfo { get { return _version; } set { if (Status == ZallaViaCommercialMaps.STATUSORDERED) value = PackageManager.eNewPackageStatus.ORDERED; if (Categories == null) Categories = new List<string>(); Categories.Remove(_version.ToString()); Categories.Add(value.ToString()); if (value != _version) { _version = value; NotifyPropertyChanged(nameof(DateCatSize)); } } }
             public event PropertyChangedEventHandler PropertyChanged;
             private void NotifyPropertyChanged(string propertyName) { if (PropertyChanged != null) { PropertyChanged(this, new PropertyChangedEventArgs(propertyName)); } }
         }
