@@ -21,6 +21,10 @@ namespace LanraVia.Pois
         /// </summary>
         public static byte[] GetListIconAsByteArray(string iconname, LanraVia.Qmv.RenderThemeEx rendertheme, int size = 16)
         {
+            if (rendertheme == null)
+            {
+                return null;
+            }
             var rkey = iconname + "_" + rendertheme.Name + "_" + size.ToString();
             if (_listIconCache.TryGetValue(rkey, out byte[] bytes))
             {
