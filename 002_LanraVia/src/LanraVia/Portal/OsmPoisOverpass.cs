@@ -110,7 +110,7 @@ namespace LanraVia.Portal
                     geoarea += $"{osm_type}{queryparams}({Units.FormatDouble5US(thissearch.PointsInArea.South)},{Units.FormatDouble5US(thissearch.PointsInArea.West)},{Units.FormatDouble5US(thissearch.PointsInArea.North)},{Units.FormatDouble5US(thissearch.PointsInArea.East)});";
 
             // out center; awith center coordinates for polylines
-            var requestUri = UrlApi + $"data=({geoarea});out center{ (thissearch.MaxResults > 0 ? " "+thissearch.MaxResults.ToString() : "")};";
+            var requestUri = UrlApi + "data=" + Uri.EscapeDataString($"({geoarea});out center{ (thissearch.MaxResults > 0 ? " "+thissearch.MaxResults.ToString() : "")};");
             var response = await HelperWeb.DownloadAsyncResult(requestUri, HelperWeb.eWhat.xml);
             Parse(response, result, osm_types);
 
@@ -302,9 +302,9 @@ namespace LanraVia.Portal
                 case "Supermarket":
                     query = "[shop]"; break;
                 case "301":
-                    query = "[shop=food]"; break;
-                case "302":
                     query = "[shop=doityourself]"; break;
+                case "302":
+                    query = "[shop=food]"; break;
 
                 // Art 'oeffentliche Sicherheit/Gesundheit'
 
