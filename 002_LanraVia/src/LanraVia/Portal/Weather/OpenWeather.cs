@@ -173,8 +173,8 @@ namespace LanraVia.Portal.Weather
             if (result.IsOk == true)
             {
                 parsed = await ParseResultForecast(result.ResultAsString, what);
-                // Failed downloads are not cached, so the next call tries again.
-                _cacheForecast.AddItem(key, parsed);
+                // Failed downloads and empty results are not cached, so the next call tries again.
+                if (parsed.Marks.Count > 0) { _cacheForecast.AddItem(key, parsed); }
             }
             else { parsed = new SearchResults() { ErrorMessage = result.ErrorMessage }; };
             parsed.Tag = thissearch.Tag;
@@ -239,7 +239,7 @@ namespace LanraVia.Portal.Weather
             if (result.IsOk == true)
             {
                 parsed= await ParseResultCurrent(result.ResultAsString,what);
-                _cacheCurrent.AddItem(key, parsed.Marks[0].Mark as Waypoint);
+                if (parsed.Marks.Count > 0) { _cacheCurrent.AddItem(key, parsed.Marks[0].Mark as Waypoint); }
             }
             else { parsed = new SearchResults() { ErrorMessage = result.ErrorMessage }; };
             parsed.Tag = thissearch.Tag;
