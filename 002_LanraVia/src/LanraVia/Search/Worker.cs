@@ -221,7 +221,7 @@ namespace LanraVia.Search
                     return SearchParameter.eSearchResult.NoResults;
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { _status?.ReportProgress("Search failed: " + ex.Message, eReportStatus.Done); }
 
             return SearchParameter.eSearchResult.NoResults;
         }
