@@ -106,6 +106,8 @@ namespace LanraVia.Tiles
 			// cannot tell apart from missing metadata.
 			if (Monitor.TryEnter(_locker))
 			{
+				try
+				{
 				var sql = @"SELECT * FROM metadata";
 
 				foreach (var data in _connection.QueryVec<MapBoxMeta>(sql))
@@ -137,13 +139,14 @@ namespace LanraVia.Tiles
 				if (found)
 				{
 					//detect zoom range
+					bool minset = false;
 					for (int i = 0; i < 20; i++)
 					{
 						var sq = string.Format("SELECT COUNT(*) FROM tiles WHERE zoom_level={0}", i);
 						var z = _connection.ExecuteScalar<long>(sq);
-						if (z > 0 && map.MinZoomLevel == 0)
-							map.MinZoomLevel = i;
-						else if (z > 0 && map.MinZoomLevel != 0)
+						if (z > 0 && !minset)
+						{ map.MinZoomLevel = i; minset = true; }
+						if (z > 0)
 							map.MaxZoomLevel = i;
 					}
 					map.Info += string.Format("{0}:\t {1}\n", "MinZoomLevel", map.MinZoomLevel.ToString());
@@ -152,8 +155,11 @@ namespace LanraVia.Tiles
 					map.Layer = 10; //default order file-maps higher than web-tile maps
 				}
 				_map = map;
-
+				}
+				finally
+				{
 				Monitor.Exit(_locker);
+				}
 			}
 			return found;
 		}
@@ -224,8 +230,8 @@ namespace LanraVia.Tiles
 		/// <returns></returns>
 		public async Task<byte[]> GetTile(int x, int y, int zoom, CancellationToken cancellationtoken, bool fillcachemode = false)
 		{
-			// A concurrent caller gets null instead of waiting for the lock.
-			if (Monitor.TryEnter(_locker))
+			// A concurrent caller waits for the lock.
+			if (Monitor.TryEnter(_locker, Timeout.Infinite))
 			{
 				try
 				{
