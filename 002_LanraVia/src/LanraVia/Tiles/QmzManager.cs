@@ -204,9 +204,12 @@ namespace LanraVia.Tiles
 								using (var entryStream = _zip.GetInputStream(entry))
 								{
 									bytes = new byte[entry.Size];
-									// A single Read call may return fewer bytes than Size, and the
-									// rest of the buffer then stays zero.
-									entryStream.Read(bytes, 0, (int)entry.Size);
+									// Read repeatedly, since a single Read call may return fewer
+									// bytes than Size.
+									int total = 0;
+									int read;
+									while (total < bytes.Length && (read = entryStream.Read(bytes, total, bytes.Length - total)) > 0)
+										total += read;
 								}
 
 								if (_deCrypter != null)
