@@ -332,8 +332,8 @@ namespace LanraVia.Xml.Gpx
                         if (item.urlname != null) rt.Info += (rt.Info == "" ? "" : "\n") + item.urlname;
                         if (item.url != null) rt.Info += (rt.Info == "" ? "" : "\n") + item.url;
 
-                        // A route without rtept makes this loop throw. The catch then drops this
-                        // route and all the routes and tracks after it.
+                        // A route without rtept is kept with no points.
+                        if (item.rtept != null)
                         foreach (var wp in item.rtept)
                         {
                             RouteWaypoint rpw = new RouteWaypoint()
@@ -449,11 +449,11 @@ namespace LanraVia.Xml.Gpx
                         if (item.cmt != null) rt.Info += (rt.Info == "" ? "" : "\n") + item.cmt;
                         if (item.desc != null) rt.Info += (rt.Info == "" ? "" : "\n") + item.desc;
                         if (item.src != null) rt.Info += (rt.Info == "" ? "" : "\n") + item.src;
-                        // Like the 1.0 reader, a route without points, or a track without segments
-                        // or points, throws. The catch then drops the rest of the file's routes
-                        // and tracks.
+                        // A route without points, or a track without segments or points, is kept
+                        // with no points.
                         if (item.number != null) rt.Info += (rt.Info == "" ? "" : "\n") + item.number;
 
+                        if (item.rtept != null)
                         foreach (var wp in item.rtept)
                         {
                             RouteWaypoint rpw = new RouteWaypoint()
@@ -491,12 +491,14 @@ namespace LanraVia.Xml.Gpx
                         if (item.src != null) tr.Info += (tr.Info == "" ? "" : "\n") + item.src;
                         if (item.number != null) tr.Info += (tr.Info == "" ? "" : "\n") + item.number;
 
+                        if (item.trkseg != null)
                         foreach (var trkseg in item.trkseg)
                         {
                             // Fp is true only on the first point of each segment, so segment
                             // breaks survive the import. Export later rebuilds segments through
                             // GetSegments.
                             bool fp = true;
+                            if (trkseg.trkpt != null)
                             foreach (var wp in trkseg.trkpt)
                             {
                                 Trackpoint tpw = new Trackpoint()
