@@ -116,6 +116,7 @@ namespace LanraVia.Xml
                 try
                 {
                     this._viewmodel = _viewmodel;
+                    _modifySymbolName = null;
 
                     gpxType exportfile = new gpxType();
                     exportfile.creator = "TrailMap Pro, www.trailmap.example";
@@ -283,14 +284,7 @@ namespace LanraVia.Xml
             // no time element.
             gpx.timeSpecified = (trp.Datetime.Year > 2000);
             if (gpx.timeSpecified)
-                gpx.time =
-                    new DateTime(
-                        trp.Datetime.Year,
-                        trp.Datetime.Month,
-                        trp.Datetime.Day,
-                        trp.Datetime.Hour,
-                        trp.Datetime.Minute,
-                        trp.Datetime.Second);
+                gpx.time = trp.Datetime;
             return gpx;
         }
 
@@ -303,7 +297,7 @@ namespace LanraVia.Xml
                 cmt = wp.Info,
                 lat = (decimal)wp.Lat,
                 lon = (decimal)wp.Lon,
-                sym = _modifySymbolName?.Invoke(wp.Symbol)
+                sym = _modifySymbolName != null ? _modifySymbolName(wp.Symbol) : wp.Symbol
             };
 
             gpx.eleSpecified = (wp.Alt != 0);
@@ -323,7 +317,7 @@ namespace LanraVia.Xml
                 cmt = wp.Info,
                 lat = (decimal)wp.Lat,
                 lon = (decimal)wp.Lon,
-                sym = _modifySymbolName?.Invoke(wp.Symbol)
+                sym = _modifySymbolName != null ? _modifySymbolName(wp.Symbol) : wp.Symbol
             };
 
             // Intermediate points and points that are neither intermediate nor relevant both
@@ -573,7 +567,7 @@ namespace LanraVia.Xml
                                 if (gpx_trk.eleSpecified) trp.Alt = (double)gpx_trk.ele;
                                 if (gpx_trk.timeSpecified) trp.Datetime = gpx_trk.time;
                                 if (gpx_trk.courseSpecified) trp.Course = (double)gpx_trk.course;
-                                if (gpx_trk.speedSpecified) trp.Speed = (double)gpx_trk.speed;
+                                if (gpx_trk.speedSpecified) trp.Speed = (double)gpx_trk.speed * 3.6; // m/s
                                 trx.Track.AddPoint(trp);
                             }
                             // A track is added only when it has trkseg data. The 1.1 reader adds
