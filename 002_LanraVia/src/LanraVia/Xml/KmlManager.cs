@@ -314,7 +314,7 @@ namespace LanraVia.Xml
                         await ApplyLineStyle(tr, style, placemark.Styles);
                         var mulitgeo = placemark.Geometry as MultipleGeometry;
                         Segments track = new Segments();
-                        foreach (LineString segment in mulitgeo.Geometry)
+                        foreach (LineString segment in mulitgeo.Geometry.OfType<LineString>())
                         {
                             track.Add(ToSegment(segment.Coordinates));
                         }
