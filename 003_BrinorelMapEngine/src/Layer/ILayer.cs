@@ -36,8 +36,7 @@ namespace Brinorel.MapEngine.Layer
 		public ILayer ActiveRoute { get; private set; }
 
 		/// <summary>
-		/// Subscribes to the static data-change event; Dispose never unsubscribes, so the notifier
-		/// keeps this instance reachable.
+		/// Subscribes to the static data-change event; Dispose unsubscribes again.
 		/// </summary>
 		public LayerManager(AppSettings settings, IAllDatatabases allmydata)
 		{
@@ -408,6 +407,7 @@ namespace Brinorel.MapEngine.Layer
 		// *** IDISPOSBALE ***
 		public void Dispose()
 		{
+			DataChangedNotifier.OnDataChanged -= DataChangedNotifier_OnDataChanged;
 			foreach (ILayer l in _layers)
 			{
 				l.Dispose();
