@@ -244,7 +244,7 @@ namespace Brinorel.MapEngine.Layer
 							
 							// A key is stored only after a successful load. On failure the pass
 							// stops and is tried again with the next view change.
-							if (!searchresults.HasError && searchresults.HasResult)
+							if (!searchresults.HasError)
 							{
 								_poiCache.AddKey(tilekey);
 								_poiCache.AddPois(searchresults.Marks, cat);
