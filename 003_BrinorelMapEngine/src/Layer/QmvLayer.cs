@@ -24,11 +24,11 @@ namespace Brinorel.MapEngine.Layer
     public class QmvLayer : VectorLayer
     {
         /// <summary>
-        /// Static, so the cache of reduced way geometry is shared by every QmvLayer instance. It is
-        /// cleared whenever any layer sees a zoom change, because the reduction tolerance depends
+        /// Per instance, so each QmvLayer caches the reduced way geometry of its own map only. It is
+        /// cleared whenever this layer sees a zoom change, because the reduction tolerance depends
         /// on the resolution at that zoom.
         /// </summary>
-        private static ObjectCache<long, Line> _wayCache = new ObjectCache<long, Line>();
+        private ObjectCache<long, Line> _wayCache = new ObjectCache<long, Line>();
         private IPoiSource _poiSource;
         private MapItem og;
         private VectorMap _vectorMap;
