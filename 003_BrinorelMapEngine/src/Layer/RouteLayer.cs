@@ -114,7 +114,7 @@ namespace Brinorel.MapEngine.Layer
             }
             else // hittest region
             {
-                base.FindAt(parameter, hits); // Lets see what LayerEx knows about the topmost mark, often markex.Mark.Layer == 0
+                await base.FindAt(parameter, hits); // Lets see what LayerEx knows about the topmost mark, often markex.Mark.Layer == 0
             }
         }
 
