@@ -80,10 +80,18 @@ namespace Brinorel.MapEngine.Layer
                         // ending in the same name share one cached file.
                         localfile = System.IO.Path.Combine(tempdir, url.Split('/').Last());
                         // An existing file is reused without downloading again. A download that
-                        // failed halfway leaves a partial file that will be read next time.
+                        // fails halfway removes its partial file.
                         if (!System.IO.File.Exists(localfile))
-                            using (var stream = System.IO.File.Create(localfile))
-                                await HelperWeb.DownloadFile(url, stream);
+                            try
+                            {
+                                using (var stream = System.IO.File.Create(localfile))
+                                    await HelperWeb.DownloadFile(url, stream);
+                            }
+                            catch
+                            {
+                                System.IO.File.Delete(localfile);
+                                throw;
+                            }
                     }
                 }
 
