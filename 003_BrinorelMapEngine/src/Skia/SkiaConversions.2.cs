@@ -567,7 +567,7 @@ namespace Brinorel.MapEngine.Skia
                             {
                                 Symbol = style.ImageSrc,
                                 Color1 = style.Color,
-                                Color2 = style.Color2.Value,
+                                Color2 = style.Color2.GetValueOrDefault(),
                                 Size1 = symbolsize,
                             };
                             bitmap = SkiaHelper.StyleFactory.GetBitmap(symb, 0, "");
