@@ -72,9 +72,8 @@ namespace Brinorel.MapEngine.Skia
                     }
                     else
                     {
-                        // If scaling fails, the original is disposed while its reference is still
-                        // returned.
-                        bitmap.Dispose();
+                        // If scaling fails, the unscaled original is returned.
+                        newbitmap.Dispose();
                     }
                 }
                 return bitmap;
