@@ -188,7 +188,7 @@ namespace LanmeTra
                 var receivedUri = intent.Data;
                 var resolver = this.ContentResolver.GetType(receivedUri);
                 using var stream = this.ContentResolver.OpenInputStream(receivedUri);
-                System.Console.WriteLine(stream.Length);
+                System.Console.WriteLine(stream.CanSeek ? stream.Length : -1);
                 using var reader = new StreamReader(stream);
                 System.Console.WriteLine(reader.ReadToEnd());
 
