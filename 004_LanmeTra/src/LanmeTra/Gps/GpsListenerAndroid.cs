@@ -94,7 +94,7 @@ namespace LanmeTra.Gps {
                         GpsActive = false; 
                     }
                 }
-                else if (locMgr != null) {      // --> becomes inactive
+                else if (!value && locMgr != null) {      // --> becomes inactive
                     // Satellite status listening is dropped before locMgr is cleared, because
                     // RequestSatStatus does nothing once locMgr is null.
                     RequestSatStatus(false, null);
