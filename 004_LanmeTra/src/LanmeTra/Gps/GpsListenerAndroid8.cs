@@ -128,9 +128,8 @@ namespace LanmeTra.Gps
             get { return locMgr != null; }
             set
             {
-                // Enabling while already active falls through to the else branch, where locMgr is
-                // not null, so the existing updates are removed and the service turns off rather
-                // than staying on.
+                // Enabling while already active falls through to the else branch, which only tears
+                // down when disabling, so the existing updates are kept and the service stays on.
                 if (value == true && locMgr == null)
                 {
                     MyLocation.Viewmodel = App.AllMyData.GpsOnlineLogs;
@@ -154,7 +153,7 @@ namespace LanmeTra.Gps
                 }
                 else
                 {
-                    if (locMgr != null)
+                    if (value == false && locMgr != null)
                     {
                         // Satellite status is detached before locMgr is cleared, because
                         // RequestSatStatus does nothing once locMgr is null.
