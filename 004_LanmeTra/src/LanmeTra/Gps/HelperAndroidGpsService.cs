@@ -55,9 +55,12 @@ if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.O)
             if (locationServiceConnection != null) {
                 Android.Util.Log.Debug("App", "Unbinding from LocationService");
                 context.UnbindService(locationServiceConnection);
+                locationServiceConnection = null;
             }
             // gpsservice is null if Start was never called.
-            context.StopService(gpsservice);
+            if (gpsservice != null) {
+                context.StopService(gpsservice);
+            }
         }
 
 
