@@ -380,6 +380,7 @@ namespace LanraVia.Xml.Gpx
 
                         // Track points are read directly from each trkseg here, with no Fp flag
                         // set, unlike the 1.1 reader that marks segment starts.
+                        if (item.trkseg != null)
                         foreach (var wp in item.trkseg)
                         {
                             Trackpoint tpw = new Trackpoint()
