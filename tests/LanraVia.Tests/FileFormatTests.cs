@@ -97,6 +97,11 @@ namespace LanraVia.Tests
             Assert.Equal("c\nhttp://x.example/w", gpx.Marks[0].Mark.Info);
             Assert.Equal(new[] { 46.1, 46.2 }, ((RouteEx)gpx.Marks[1]).RWPs.Select(r => r.Lat));
             Assert.Equal(new[] { 700d, 0d }, gpx.Marks[2].Track.SelectMany(s => s).Select(p => p.Alt));
+
+            // a route or track without points is kept, and so are the marks after it
+            foreach (var v in new[] { "1/0", "1/1" })
+                Assert.Equal(new[] { "E", "U", "S", "T" }, new Gpx(ToStream($@"<gpx creator=""t"" xmlns=""http://www.topografix.com/GPX/{v}""><rte><name>E</name></rte>
+ <trk><name>U</name></trk><trk><name>S</name><trkseg/></trk><trk><name>T</name><trkseg><trkpt lat=""46.3"" lon=""7.3""/></trkseg></trk></gpx>")).Marks.Select(m => m.Mark.Name));
         }
 
         [Fact]
@@ -108,6 +113,7 @@ namespace LanraVia.Tests
  <StyleMap id=""m""><Pair><key>normal</key><styleUrl>#red</styleUrl></Pair></StyleMap>
  <Placemark><name>B line</name><styleUrl>#m</styleUrl><LineString><coordinates>8.1,47.1,400 8.2,47.2</coordinates></LineString></Placemark>
  <Folder><Placemark><name>A hut</name><description>Open</description><Point><coordinates>8.25,47.5,410</coordinates></Point></Placemark></Folder>
+ <Placemark><name>C walk</name><MultiGeometry><Point><coordinates>8.3,47.3</coordinates></Point><LineString><coordinates>8.3,47.3 8.4,47.4</coordinates></LineString></MultiGeometry></Placemark>
 </Document></kml>"), "t.kml");
 
             var wp = (Waypoint)kml.Marks[0].Mark;
@@ -115,6 +121,7 @@ namespace LanraVia.Tests
             var line = (Track)kml.Marks[1].Mark;
             Assert.Equal(HelperX.Argb2Color(255, 255, 0, 0), line.Color1);
             Assert.Equal(new[] { 47.1, 47.2 }, kml.Marks[1].Track[0].Select(p => p.Lat));
+            Assert.Equal(new[] { 47.3, 47.4 }, kml.Marks[2].Track.Single().Select(p => p.Lat));
         }
 
         [Fact]
