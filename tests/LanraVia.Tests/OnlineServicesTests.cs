@@ -43,6 +43,10 @@ namespace LanraVia.Tests
 
             Assert.False(result.HasError, result.ErrorMessage);
             Assert.Equal(new[] { "Aral Holzmarktstraße", "Shell Invalidenstraße" }, Names(result));
+
+            var frankfurt = new Coordinate(50.11, 8.68);
+            var diy = await SearchTools.SeachPortalOnline(null, eSearchRegion.Everywhere, 5000, frankfurt, frankfurt, null, "301", eSearchWhere.OsmOverpass);
+            Assert.Equal(new[] { "Hornbach Frankfurt" }, Names(diy));
         }
 
         [Fact]
