@@ -215,6 +215,7 @@ namespace LanraVia.Tests
             var qmp = Path.Combine(_folder, "pack.qmp");
             using (var zip = ZipFile.Open(qmp, ZipArchiveMode.Create))
             {
+                zip.CreateEntry("maps/");
                 foreach (var name in new[] { "maps/a.qmv", "pack.xml" })
                     using (var w = new StreamWriter(zip.CreateEntry(name).Open()))
                         w.Write(name);
