@@ -93,11 +93,10 @@ namespace LanraVia.Portal.Geonames
                 var p = new LocationArea(thissearch.Center, thissearch.Radius_meter);
                 userurl += string.Format(latlonfilter, LanraVia.Geo.Units.FormatDouble5US(p.North), LanraVia.Geo.Units.FormatDouble5US(p.South), LanraVia.Geo.Units.FormatDouble5US(p.West), LanraVia.Geo.Units.FormatDouble5US(p.East));
             }
-            // The phrase goes into the URL as is; EscapeUriString below then escapes the whole URL
-            // in one pass.
-            userurl += string.Format(parampart, thissearch.Phrase);
+            // The phrase goes into the URL as one escaped value.
+            userurl += string.Format(parampart, Uri.EscapeDataString(thissearch.Phrase ?? ""));
 
-            var result = await HelperWeb.DownloadAsyncResult(Uri.EscapeUriString(userurl));
+            var result = await HelperWeb.DownloadAsyncResult(userurl);
             if (result.IsOk)
             {
                 ret = ParseResult(result.ResultAsString, thissearch);
