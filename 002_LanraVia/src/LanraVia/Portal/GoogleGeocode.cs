@@ -20,7 +20,7 @@ namespace LanraVia.Portal
         {
 
             var url = string.Format("https://maps.google.com/maps/api/geocode/json?address={0}&language={1}&key={2}",
-                                        search.Phrase,
+                                        System.Uri.EscapeDataString(search.Phrase ?? ""),
                                         Localization.AppResources.ResourceLanguage,
                                         "YOUR_GOOGLE_API_KEY");
 
@@ -32,7 +32,7 @@ namespace LanraVia.Portal
 			}
 
 
-			var download = await DownloadAsyncResult(System.Uri.EscapeUriString(url), HelperWeb.eWhat.text);
+			var download = await DownloadAsyncResult(url, HelperWeb.eWhat.text);
 
 			SearchResults results;
 			if (download.IsOk)
