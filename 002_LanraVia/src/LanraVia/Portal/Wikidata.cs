@@ -79,10 +79,10 @@ namespace LanraVia.Portal
             thissearch.MaxResults = 1000;
             query = query + " LIMIT " + thissearch.MaxResults.ToString();
 
-            string address = "https://query.wikidata.org/sparql?format=json&query=" + query;
+            string address = "https://query.wikidata.org/sparql?format=json&query=" + Uri.EscapeDataString(query);
             // The escaped URL is kept on the job. The raw query contains spaces, newlines and
             // quotes.
-            thissearch.Url = Uri.EscapeUriString(address);
+            thissearch.Url = address;
 
             HelperWeb.DownloadResult result = await HelperWeb.DownloadAsyncResult(thissearch.Url, HelperWeb.eWhat.text);
             SearchResults searchresult;
