@@ -86,7 +86,7 @@ namespace LanraVia.Tests
                 Assert.True(mbtiles.ReadMetas(map));
                 Assert.Equal("Mbtest", map.Name);
                 Assert.Equal(new[] { 51d, 50d, 10d, 11d }, new[] { map.AreaNorth, map.AreaSouth, map.AreaWest, map.AreaEast });
-                Assert.Equal(12, map.MinZoomLevel);
+                Assert.Equal((12, 12), (map.MinZoomLevel, map.MaxZoomLevel));
             }
             using (var mbtiles = new MapBoxTileManager(map, new SQLiteConnectionEx(file, true)))
             {
