@@ -18,6 +18,7 @@ using Xunit;
 
 namespace LanraVia.Tests
 {
+    [Collection("WebServices")]
     public class MapEngineTests : IDisposable
     {
         readonly string _folder = Path.Combine(Path.GetTempPath(), "mapengine_" + Guid.NewGuid().ToString("N"));
@@ -42,7 +43,8 @@ namespace LanraVia.Tests
             public CurrentView View;
 
             protected override object Invoke(MethodInfo method, object[] args) =>
-                method.Name == "get_LayerManager" ? Layers : method.Name == "get_CurrentView" ? (object)View : null;
+                method.Name == "get_LayerManager" ? Layers : method.Name == "get_CurrentView" ? (object)View
+                : method.Name == "get_ReportProgress" ? new ReportProgressDelegate((m, s, p) => true) : null;
         }
 
         static ITheNewMapControl MapControl(LayerManager layers, CurrentView view)
@@ -221,6 +223,33 @@ namespace LanraVia.Tests
             // a tap near the hotel asks the map's POIs there, as the map page does
             var pois = await markex.VectorMap.GetClosestPoisAsync(50.1113, 8.6738, 15f, 0.001);
             Assert.Equal("Steigenberger Frankfurter Hof", QmvHelper.BuildNameFromLabel(pois.Single(), ""));
+        }
+
+        [Fact]
+        public async Task OnlinePoiLayer_DrawsThePoisOfACategory_ThoughAnotherHasNoneInTheView()
+        {
+            var root = PlatformDependant.AppDataRootFolder;
+            PlatformDependant.AppDataRootFolder = _folder; // the layer's POI cache
+            Directory.CreateDirectory(Path.Combine(_folder, "Cache"));
+            try
+            {
+                // petrol stations lie in Frankfurt, camp sites don't
+                var map = (MapItem)LanraVia.Portal.OsmPoisOverpass.Map.Clone;
+                var settings = map.Vecmapsettings;
+                settings.VisiblePoiCategories = new List<string> { "Camping", "Petrol" };
+                map.Vecmapsettings = settings;
+                var layers = new LayerManager(null, null);
+                layers.Add(new MapEx(map, null));
+                var view = new CurrentView(new Coordinate(50.108, 8.651), 15, 400, 300);
+
+                var bitmap = await Render(layers, view);
+
+                Assert.Contains(bitmap.Pixels, p => p != SKColors.White);   // Aral Mainzer Landstraße
+            }
+            finally
+            {
+                PlatformDependant.AppDataRootFolder = root;
+            }
         }
     }
 }
