@@ -110,6 +110,8 @@ namespace LanraVia.Navi
             _resultTrack = null;
             _directions = null;
             _googleResult = null;
+            _alternativeRoute = 0;
+            _alternativeSegments = null;
             // Resets all cached state so results from an earlier request are never mixed with this
             // one.
             _status = new NaviStatus() { ResultOk = false };
@@ -160,6 +162,8 @@ namespace LanraVia.Navi
             _resultTrack = null;
             _directions = null;
             _googleResult = null;
+            _alternativeRoute = 0;
+            _alternativeSegments = null;
             _status = new NaviStatus() { ResultOk = false };
 
             _stations = RouteEx.JustStations(rwps);
