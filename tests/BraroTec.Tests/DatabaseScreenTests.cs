@@ -182,6 +182,12 @@ namespace BraroTec.Tests
             Tap("Menu");
             await Until(() => _data.ActiveDb.GetCategories(eDatatypes.Waypoint).Count == 0);
             Assert.Null(_data.ActiveDb.FindFirstMark("Well", eDatatypes.Waypoint));
+
+            App.Settings = new DictSettings { LastImportPath = _folder };
+            App.HelperOS = FolderOS.Create();
+            Headless.Answers.Enqueue("Import");
+            Tap("Menu");
+            Assert.IsType<FilesImportSelectPage>(((FilesPage)await Until(() => Top as FilesPage)).CurrentPage);
         });
 
         [Fact]
