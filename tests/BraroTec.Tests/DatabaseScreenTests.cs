@@ -473,7 +473,13 @@ namespace BraroTec.Tests
             var console = new ConsoleDisplay(TextReader.Null, TextWriter.Null);
             console.Print();
             console.Execute("tab " + (editor.Children.IndexOf(editor.Children.OfType<RouteWPsControl>().Single()) + 1));
-            Assert.Equal(3, Items<object>(Lists(editor.CurrentPage).Single()).Count);
+            var list = Lists(editor.CurrentPage).Single();
+            Assert.Equal(3, Items<object>(list).Count);
+
+            list.SelectedItem = Items<object>(list)[1];
+            Headless.Answers.Enqueue(AppResources.RwpUp);
+            ((IButtonController)Buttons(editor.CurrentPage).Single(b => b.Text == "Edit RWPs")).SendClicked();
+            await Until(() => db.GetRouteWaypoints(route.Mark).First().Lat == 47.2);
         });
 
         [Fact]
