@@ -232,6 +232,18 @@ namespace BraroTec.Tests
 
             Assert.Equal(eMarkInfoResult.Saved, await editor.Result);
             Assert.Equal("Mountain hut", _data.ActiveDb.GetMark(wp.Id, eDatatypes.Waypoint).Name);
+
+            // A colour picker closed with the back key, then the editor left with it: the change is saved.
+            ((Waypoint)Items<IMark>(records).Single()).Symbol = "flag";
+            ((IListViewController)records).NotifyRowTapped(0, 0, null);
+            editor = await Until(() => Top as MarkInfoPage);
+            All(editor.Children[0]).OfType<Entry>().First().Text = "Old hut";
+            editor.CurrentPage = editor.Children.OfType<StyleControl>().Single();
+            ((IButtonController)Buttons(editor.CurrentPage).First(b => b.Text.Trim() == AppResources.ParameterColor)).SendClicked();
+            (await Until(() => Modal)).SendBackButtonPressed();
+            await Until(() => Modal == null);
+            await editor.Navigation.PopAsync();
+            await Until(() => _data.ActiveDb.GetMark(wp.Id, eDatatypes.Waypoint).Name == "Old hut");
         });
 
         [Fact]
