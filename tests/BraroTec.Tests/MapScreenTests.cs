@@ -344,6 +344,12 @@ namespace BraroTec.Tests
                 summaries.Add(route.Mark.Summary);
             }
             Assert.Equal(3, summaries.Distinct().Count());
+
+            // a second tap on OK before the page has closed does nothing
+            var ok = await Until(() => All(options).OfType<Button>().FirstOrDefault(b => b.Text == AppResources.DialogOk && b.IsEnabled));
+            ((IButtonController)ok).SendClicked();
+            ((IButtonController)ok).SendClicked();
+            await Until(() => App.NaviHelper.IsNavigating);
         });
 
         [Fact]
