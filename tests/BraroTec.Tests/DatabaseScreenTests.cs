@@ -182,6 +182,12 @@ namespace BraroTec.Tests
             Tap("Menu");
             await Until(() => _data.ActiveDb.GetCategories(eDatatypes.Waypoint).Count == 0);
             Assert.Null(_data.ActiveDb.FindFirstMark("Well", eDatatypes.Waypoint));
+
+            App.Settings = new DictSettings { LastImportPath = _folder };
+            App.HelperOS = FolderOS.Create();
+            Headless.Answers.Enqueue("Import");
+            Tap("Menu");
+            Assert.IsType<FilesImportSelectPage>(((FilesPage)await Until(() => Top as FilesPage)).CurrentPage);
         });
 
         [Fact]
@@ -226,6 +232,18 @@ namespace BraroTec.Tests
 
             Assert.Equal(eMarkInfoResult.Saved, await editor.Result);
             Assert.Equal("Mountain hut", _data.ActiveDb.GetMark(wp.Id, eDatatypes.Waypoint).Name);
+
+            // A colour picker closed with the back key, then the editor left with it: the change is saved.
+            ((Waypoint)Items<IMark>(records).Single()).Symbol = "flag";
+            ((IListViewController)records).NotifyRowTapped(0, 0, null);
+            editor = await Until(() => Top as MarkInfoPage);
+            All(editor.Children[0]).OfType<Entry>().First().Text = "Old hut";
+            editor.CurrentPage = editor.Children.OfType<StyleControl>().Single();
+            ((IButtonController)Buttons(editor.CurrentPage).First(b => b.Text.Trim() == AppResources.ParameterColor)).SendClicked();
+            (await Until(() => Modal)).SendBackButtonPressed();
+            await Until(() => Modal == null);
+            await editor.Navigation.PopAsync();
+            await Until(() => _data.ActiveDb.GetMark(wp.Id, eDatatypes.Waypoint).Name == "Old hut");
         });
 
         [Fact]
@@ -313,10 +331,12 @@ namespace BraroTec.Tests
 
             var copy = await Until(() => _data.ActiveDb.GetCategorieRecords(eDatatypes.Waypoint, second).SingleOrDefault());
             Assert.Equal("Well", copy.Name);
-            // A copy leaves the record in its table.
+            // The table pasted into stays selected and shows the copy.
+            Assert.Equal(second, ((Categorie)Lists(_page.CurrentPage).First().SelectedItem).Id);
+            Assert.Equal(copy.Id, Items<IMark>(records).Single().Id);
+            // A copy leaves the record in its table; a cut takes it out.
+            Lists(_page.CurrentPage).First().SelectedItem = _data.ActiveDb.GetCategorie(_data.ActiveDb.NewItemCategorieId(eDatatypes.Waypoint));
             Assert.Single(Items<IMark>(records), m => m.Name == "Well");
-
-            // A cut takes it out.
             await SelectAll();
             Headless.Answers.Enqueue(AppResources.AppBarCut);
             Tap("Menu");
@@ -465,7 +485,13 @@ namespace BraroTec.Tests
             var console = new ConsoleDisplay(TextReader.Null, TextWriter.Null);
             console.Print();
             console.Execute("tab " + (editor.Children.IndexOf(editor.Children.OfType<RouteWPsControl>().Single()) + 1));
-            Assert.Equal(3, Items<object>(Lists(editor.CurrentPage).Single()).Count);
+            var list = Lists(editor.CurrentPage).Single();
+            Assert.Equal(3, Items<object>(list).Count);
+
+            list.SelectedItem = Items<object>(list)[1];
+            Headless.Answers.Enqueue(AppResources.RwpUp);
+            ((IButtonController)Buttons(editor.CurrentPage).Single(b => b.Text == "Edit RWPs")).SendClicked();
+            await Until(() => db.GetRouteWaypoints(route.Mark).First().Lat == 47.2);
         });
 
         [Fact]

@@ -110,6 +110,8 @@ namespace LanraVia.Navi
             _resultTrack = null;
             _directions = null;
             _googleResult = null;
+            _alternativeRoute = 0;
+            _alternativeSegments = null;
             // Resets all cached state so results from an earlier request are never mixed with this
             // one.
             _status = new NaviStatus() { ResultOk = false };
@@ -160,6 +162,8 @@ namespace LanraVia.Navi
             _resultTrack = null;
             _directions = null;
             _googleResult = null;
+            _alternativeRoute = 0;
+            _alternativeSegments = null;
             _status = new NaviStatus() { ResultOk = false };
 
             _stations = RouteEx.JustStations(rwps);
@@ -347,6 +351,7 @@ namespace LanraVia.Navi
             _resultTrack = null;
             _alternativeRoute = index;
             _alternativeSegments = null;
+            _directions = null;
         }
 
         public Segments AlternativeSegments
@@ -355,6 +360,10 @@ namespace LanraVia.Navi
             {
                 if (_alternativeSegments == null)
                 {
+                    if (_googleResult?.routes == null)
+                    {
+                        return new Segments();
+                    }
                     int save = _alternativeRoute;
                     _alternativeSegments = new Segments();                    
                     // Uses the _alternativeRoute field itself as the loop counter, because
