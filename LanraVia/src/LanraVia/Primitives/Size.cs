@@ -1,16 +1,15 @@
 namespace LanraVia.Primitives
 {
-	/// <summary>
-	/// Width and height for, rectangle, bitmap, ...
-	/// </summary>
-    public class Size<T>
+    /// <summary>
+    /// Simple Size like in System.Drawing
+    /// </summary>
+    public class Size
     {
-        public T Width { get; set; }
-        public T Height { get; set; }
-        public Size(T width,T height) 
-        {
-            this.Width = width;
-            this.Height = height;
-        }
+        /// <summary>
+        /// No unit is fixed; the callers define what Width and Height mean.
+        /// </summary>
+        public double Width { get; set; }
+        public double Height { get; set; }
     }
+
 }
