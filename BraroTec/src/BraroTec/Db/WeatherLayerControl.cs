@@ -5,6 +5,7 @@ using BraroTec.Db;
 using BraroTec.Helper;
 using Xamarin.Forms;
 using LanraVia;
+using LanraVia.Portal.Weather;
 
 namespace BraroTec.Db
 {
@@ -63,10 +64,10 @@ namespace BraroTec.Db
 
 				chkWind = new ImageTextCheckbox("Wind");
 				// Bit value 2 marks the wind layer and 1 the rain layer.
-				chkWind.Checked = _weatherMap.TempFlags.IsFlagSet(2);
+				chkWind.Checked = _weatherMap.TempFlags.IsFlagSet((int)eWhatWeather.IconWind);
 				chkWind.OnCheckedChanged += chkWind_OnCheckedChanged;
 				chkRain = new ImageTextCheckbox("Rain");
-				chkRain.Checked = _weatherMap.TempFlags.IsFlagSet(1);
+				chkRain.Checked = _weatherMap.TempFlags.IsFlagSet((int)eWhatWeather.IconRain);
 				chkRain.OnCheckedChanged += chkRain_OnCheckedChanged;
 
 				var rowofbuttons = StandardLayouts.StackLayoutRow(btnMinus, btnNow, btnPlus, 40);
@@ -91,7 +92,7 @@ namespace BraroTec.Db
 			int f = _weatherMap.TempFlags;
 			// The handlers write the same bit values 2 for wind and 1 for rain as read above, so
 			// a checkbox state survives a reopen.
-			LanraVia.HelperX.FlagSet(ref f, 2, chkWind.Checked);
+			LanraVia.HelperX.FlagSet(ref f, (int)eWhatWeather.IconWind, chkWind.Checked);
 
 			_weatherMap.TempFlags = f;
 			// Also saved as the default, so new weather maps start with the same layers.
@@ -102,7 +103,7 @@ namespace BraroTec.Db
 		private async void chkRain_OnCheckedChanged(bool value)
 		{
 			int f = _weatherMap.TempFlags;
-			LanraVia.HelperX.FlagSet(ref f, 1, chkRain.Checked);
+			LanraVia.HelperX.FlagSet(ref f, (int)eWhatWeather.IconRain, chkRain.Checked);
 
 			_weatherMap.TempFlags = f;
 			App.Settings.DefaultWeatherFlags = f;
