@@ -15,10 +15,9 @@ namespace BraroTec.Find
     class ResultsListView : ListviewMarkEx
     {
         /// <summary>
-        /// The cast test is always true for this ListView subclass, so this yields the selected
-        /// item as IMarkEx, or null.
+        /// The selected item as IMarkEx, or null.
         /// </summary>
-        IMarkEx SelectedMark => this as xf.ListView != null ? SelectedItem as IMarkEx : null;
+        IMarkEx SelectedMark => SelectedItem as IMarkEx;
 
         public ResultsListView() : base(typeof(HitsListviewItemMenu), false, null)
         {
