@@ -40,7 +40,7 @@ namespace BraroTec
 
             // A mark counts as stored only with a view model and a nonzero id; this decides the
             // delete entry and properties versus save as new.
-            bool isvisible = (markex.Viewmodel != null && markex.Mark.Id != 0);
+            bool isstored = (markex.Viewmodel != null && markex.Mark.Id != 0);
             bool isinternal = markex.IsInternal();
             Trackpoint trp = null;
             // For a route point the route is its parent; otherwise markex itself is tried as a
@@ -94,7 +94,7 @@ namespace BraroTec
             // point text for a route point, the remove-point text in the trackpoint submenu,
             // nothing for a POI outside the properties page, otherwise the text for the mark's own
             // type.
-            string delete_text = (!isvisible) ? null : (isrt_) ? symrp : (trpmenue && istrp) ? symu : (ispoi && from != eFrom.properties) ? null : symm;
+            string delete_text = (!isstored) ? null : (isrt_) ? symrp : (trpmenue && istrp) ? symu : (ispoi && from != eFrom.properties) ? null : symm;
 
             // menu commands
 
@@ -206,7 +206,7 @@ namespace BraroTec
             {
                 // pm and search may show marks not yet stored, so those get save as new instead of
                 // properties.
-                commands.Add(isvisible ? eCommands.properties : eCommands.saveasnew);
+                commands.Add(isstored ? eCommands.properties : eCommands.saveasnew);
                 commands.Add(markex.Mark.Visible ? eCommands.hidemark : eCommands.showmark);
                 if (iswp)
                 {
