@@ -207,12 +207,12 @@ namespace BraroTec.Find
 
                             pickCategory.Values = this._server.Categories;
                             int c = 0;
-                            var coats = App.Settings.OnlineSearchPortalCategories.Split(';');
+                            var categories = App.Settings.OnlineSearchPortalCategories.Split(';');
                             // Falls back to the first category when the stored key matches none;
                             // when several match, the last one wins.
                             for (int i = 0; i < pickCategory.Values.Count; i++)
                             {
-                                if (pickCategory.Values[i].Key == coats[newindex])
+                                if (pickCategory.Values[i].Key == categories[newindex])
                                 {
                                     c = i;
                                 }
