@@ -287,8 +287,7 @@ namespace BraroTec.Tasks
             if (_netdropDest == null) return;
             var allowsend = true;
             // Data already sent successfully is only sent again after the user confirms.
-            var senddata = _selection.SentOk;
-            if (senddata)
+            if (_selection.SentOk)
                 allowsend = await HelperXF.AskYeyNo(AppResources.DataWasSentAlready + "\n" + AppResources.QuestionSendAgain);
 
             if (allowsend)
