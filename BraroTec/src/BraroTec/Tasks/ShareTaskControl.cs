@@ -218,8 +218,8 @@ namespace BraroTec.Tasks
                     // A null value clears the option panel and disables Start.
                     _netdropDest = v;
                     _lastChoice = _netdropDest?.Name;
-                    var arc = _netdropDest?.SendParameterControl(_selection, progress.ReportProgress) as Xamarin.Forms.View;
-                    destoptionspanel.Content = arc;
+                    var view = _netdropDest?.SendParameterControl(_selection, progress.ReportProgress) as Xamarin.Forms.View;
+                    destoptionspanel.Content = view;
                     _startButton.IsEnabled = (_netdropDest != null);
 
                 });
