@@ -242,8 +242,7 @@ namespace BraroTec.Db
 				btnMinus = new Button { Text = "- " + _dh + "h" };
 				btnMinus.Clicked += BtnMinus_Clicked;
 
-				var dummy=20; //Abstandetikett nach rechts
-				var layoutBtnTime=BraroTec.Helper.StandardLayouts.StackLayoutRow(btnMinus, btnNow, btnPlus, dummy);
+				var layoutBtnTime=BraroTec.Helper.StandardLayouts.StackLayoutRow(btnMinus, btnNow, btnPlus, 20); //Abstandetikett nach rechts
 
 				lblDate = new Label();
 				var layoutRight = BraroTec.Helper.StandardLayouts.StackLayoutColumn(lblDate, layoutBtnTime, new Thickness(6));

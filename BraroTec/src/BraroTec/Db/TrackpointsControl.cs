@@ -141,8 +141,7 @@ namespace BraroTec.Db
 			// properties.
 			lstPoints.GroupShortNameBinding = new Binding ("FirstPos");	// used for shorting
 
-			var oc = (Markex as TrackEx).Track;
-			lstPoints.ItemsSource = oc;
+			lstPoints.ItemsSource = (Markex as TrackEx).Track;
 		}
 
 
