@@ -205,7 +205,7 @@ namespace Brinorel.MapEngine.Layer
                     // MaxLevel.
                     int level = cview.Level + vm.ZoomOffset + 2;
                     if (level > _vectorMap.MaxLevel)
-                        level = (int)_vectorMap.MaxLevel; // vector map can still return cached way/poi/adresses at a higher level
+                        level = _vectorMap.MaxLevel; // vector map can still return cached way/poi/adresses at a higher level
                     bool useIndex = false;
 
                     foreach (Tile tile in _vectorMap.GetTilesIntersectingArea(area.North, area.South, area.East, area.West, level, useIndex))

@@ -138,7 +138,7 @@ namespace Brinorel.MapEngine.Layer
                             Center = new Coordinate(center.Latitude, center.Longitude),
                             Tag = weatheroptions
                         };
-                        var result = await (_weatherFlags.HasFlag(eWhatWeather.Yr) ? (IOnlinePortal)YrWeather.Instance() : OpenWeather.Instance()).Search(sj);
+                        var result = await (_weatherFlags.HasFlag(eWhatWeather.Yr) ? YrWeather.Instance() : OpenWeather.Instance()).Search(sj);
                         if (result.HasResult)
                         {
                             // Only the first returned mark per tile is used; the shown flags are

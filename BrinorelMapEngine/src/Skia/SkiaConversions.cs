@@ -82,8 +82,8 @@ namespace Brinorel.MapEngine.Skia
                         canvas.Clear(SKColors.Transparent);
                         // A canvas width or height of zero gives an infinite scale, and the encode
                         // then fails and returns null.
-                        var scalex = (float)size / svg.CanvasSize.Width;
-                        var scaley = (float)size / svg.CanvasSize.Height;
+                        var scalex = size / svg.CanvasSize.Width;
+                        var scaley = size / svg.CanvasSize.Height;
                         // The smaller ratio makes the whole drawing fit. A 100x50 SVG at size 40
                         // gets scale 0.4, so it is 40x20 with a vertical offset of 10.
                         var scale = Math.Min(scalex, scaley);

@@ -42,7 +42,7 @@ namespace Brinorel.MapEngine.Skia
                 if (source is Stream)
                 {
                     // A stream whose name ends with svg is not decoded here and yields null.
-                    if (!(name as string).EndsWithCaseInvariant("svg"))
+                    if (!name.EndsWithCaseInvariant("svg"))
                     {
                         using (var image = SKImage.FromEncodedData((Stream)source)) bitmap = SKBitmap.FromImage(image);
                     }
@@ -123,7 +123,7 @@ namespace Brinorel.MapEngine.Skia
                         // The foreground channels are ORed into the existing colour, so they can
                         // only raise channel values. Every visible pixel takes the foreground
                         // alpha.
-                        pixels[idx] = new SKColor((byte)(pixel.Red | cf[2]), (byte)(pixel.Green | cf[1]), (byte)(pixel.Blue | cf[0]), (byte)cf[3]);
+                        pixels[idx] = new SKColor((byte)(pixel.Red | cf[2]), (byte)(pixel.Green | cf[1]), (byte)(pixel.Blue | cf[0]), cf[3]);
                     }
                     else if (cb[3] != 0)
                     {
@@ -195,7 +195,7 @@ namespace Brinorel.MapEngine.Skia
                 {
                     foreach (var r in node.Contour)
                     {
-                        results.Add(new SKPoint((float)r.X, (float)r.Y));
+                        results.Add(new SKPoint(r.X, r.Y));
                     }
                 }
                 return results.ToArray();

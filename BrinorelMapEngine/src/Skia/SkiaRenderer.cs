@@ -720,9 +720,9 @@ namespace Brinorel.MapEngine.Skia
             var dy = element.Style.Dy + (h / 2.5f);
             // Align 1 starts the text at the point, 2 ends it there, 0 centres it; other values
             // start it at the point.
-            float plusx = ((int)element.Style.TextAlign == 1 ? 0 :
-                (int)element.Style.TextAlign == 2 ? w :
-                (int)element.Style.TextAlign == 0 ? w / 2 : 0);
+            float plusx = (element.Style.TextAlign == 1 ? 0 :
+                element.Style.TextAlign == 2 ? w :
+                element.Style.TextAlign == 0 ? w / 2 : 0);
 
             var P0 = new SKPoint(element.Point2.X - plusx + element.Style.Dx, element.Point2.Y + dy);
 

@@ -108,7 +108,7 @@ namespace Brinorel.MapEngine.Skia
                 var maxcount = 1;
                 foreach (var item in result)
                 {
-                    if (!(bool)item.Style.AllowMultipleLabelCopies)
+                    if (!item.Style.AllowMultipleLabelCopies)
                     {
                         if (currentname != item.Label)
                         {

@@ -1347,7 +1347,7 @@ namespace LanraVia
             {
                 // Literal key with a default of zero. This value is stored separately from
                 // NaviOptions.
-                return GetValueOrDefault("NaviMoreOptions", (int)0);
+                return GetValueOrDefault("NaviMoreOptions", 0);
             }
             set { AddOrUpdateValue("NaviMoreOptions", value); }
         }

@@ -26,12 +26,12 @@ namespace LanmeTra.Maps {
         /// </summary>
         public static float SymbolSize(int size_percent) {
             if (size_percent == 0) size_percent = 100;
-            return SYMBOL_SIZE_PIXEL * (float)size_percent / 100 * App.Settings.MarkScaleFactorF * App.HelperOS.DisplayDensity;
+            return SYMBOL_SIZE_PIXEL * size_percent / 100 * App.Settings.MarkScaleFactorF * App.HelperOS.DisplayDensity;
         }
         public static float LineWidth(int size_percent) {
             if (size_percent == 0) size_percent = 100;
             // Unlike SymbolSize and FontSize, the line width is not multiplied by display density.
-            return LINE_WIDTH_PIXEL * (float)size_percent / 100 * App.Settings.MarkScaleFactorF;
+            return LINE_WIDTH_PIXEL * size_percent / 100 * App.Settings.MarkScaleFactorF;
         }
 
         public static float FontSize() {

@@ -420,7 +420,7 @@ namespace LanraVia.Db
 			if (result is RouteEx)
 			{
 				(result as RouteEx).RWPs = (markex as RouteEx).RWPs.Select(r => FullClone(r) as RouteWaypoint).ToList();
-				(result.Mark as Route).Navitrack = (markex.Track.FirstOrDefault() as Segment)?.ToBlob();
+				(result.Mark as Route).Navitrack = markex.Track.FirstOrDefault()?.ToBlob();
 			}
 			else if (result is TrackEx)
 				result.Track = markex.Track.Clone;

@@ -904,7 +904,7 @@ namespace LanraVia.Db
 			{
 				Profile = profile_xml.DeserialiseXmlString<Profile>(out ex);
 			}
-			if (Profile == null || ex != null || (Profile.Flags == OptionFlags.EngineNone || (int)Profile.Flags == 0))
+			if (Profile == null || ex != null || (Profile.Flags == OptionFlags.EngineNone || Profile.Flags == 0))
 			{
 				Profile = Profile.CreateOffroadProfile;
 			}

@@ -249,7 +249,7 @@ namespace LanraVia.Geo
 
 		public void RemoveFirstpoint()
 		{
-			var seg = this.FirstOrDefault() as Segment;
+			var seg = this.FirstOrDefault();
 			if (seg?.Count > 0)
 			{
 				seg.RemoveAt(0);

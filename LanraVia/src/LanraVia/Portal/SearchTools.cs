@@ -139,7 +139,7 @@ namespace LanraVia.Portal
             if (regionfilter == eSearchRegion.Everywhere)
                 radiusmeter = 0;
             else if (regionfilter == eSearchRegion.CurrentMapDetail)
-                radiusmeter = (int)(visarea.WidthInMeter / 2);
+                radiusmeter = visarea.WidthInMeter / 2;
 
 
             // Falls Punt im Text und dieser passt auf ein what3words, dann eine what3worte-Suche einleiten

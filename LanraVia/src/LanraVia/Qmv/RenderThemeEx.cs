@@ -151,7 +151,7 @@ namespace LanraVia.Qmv
                         K = attr("k") ?? "name",
                         Size = (int)Math.Round(ParseFloat(attr("font-size"), 10)),
                         Color = ParseColor(attr("fill") ?? "#000000"),
-                        Color2 = attr("stroke") != null ? stroke : (int?)null,
+                        Color2 = attr("stroke") != null ? stroke : null,
                         Bold = (attr("font-style") ?? "").Contains("bold"),
                         Dx = ParseFloat(attr("dx"), 0),
                         Dy = ParseFloat(attr("dy"), 0),

@@ -102,7 +102,7 @@ namespace LanraVia.Xml
                                     var trackpoint = new Trackpoint() { Lat = point.Position.LatitudeDegrees, Lon = point.Position.LongitudeDegrees };
                                     trackpoint.Alt = point.AltitudeMetersSpecified ? point.AltitudeMeters : 0d;
                                     trackpoint.Datetime = point.Time;
-                                    trackpoint.HeartBeatsPerMinute = (ushort)(point.HeartRateBpm?.Value ?? 0);
+                                    trackpoint.HeartBeatsPerMinute = point.HeartRateBpm?.Value ?? 0;
                                     trackpoint.StepsPerMinute = (ushort)(point.CadenceSpecified ? point.Cadence : 0);
                                     trackpoint.TotalMeters = point.DistanceMetersSpecified ? point.DistanceMeters : 0d;
                                     segment.Add(trackpoint);
@@ -112,7 +112,7 @@ namespace LanraVia.Xml
                         }
                     }
 
-                    track.Info = ($"Calories: {calories}, MaximumHeartRateBpm: {maxHR}, MaximumSpeed: {((int)(maxSpeed)).ToStringSpeed(false, true)}")+Environment.NewLine+activity.Notes;
+                    track.Info = ($"Calories: {calories}, MaximumHeartRateBpm: {maxHR}, MaximumSpeed: {maxSpeed.ToStringSpeed(false, true)}")+Environment.NewLine+activity.Notes;
 
                     _marks.Add(trackex);
                 }

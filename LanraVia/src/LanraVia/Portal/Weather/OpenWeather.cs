@@ -52,7 +52,7 @@ namespace LanraVia.Portal.Weather
             Portal.Weather.Parameter p = thissearch.Tag as Portal.Weather.Parameter;
             _windspeedMs = p != null && p.What.HasFlag(eWhatWeather.UnitMS);
             int hour = (p != null ? p.Hour : 0);
-            eWhatWeather what = (p != null ? (eWhatWeather)p.What : default(eWhatWeather));
+            eWhatWeather what = (p != null ? p.What : default(eWhatWeather));
 
             // Hours above 0 ask for a forecast. Zero or negative hours give current weather.
             if (hour > 0) { return await GetForecast(thissearch, what,hour); }
