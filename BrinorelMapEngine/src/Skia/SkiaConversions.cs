@@ -108,7 +108,6 @@ namespace Brinorel.MapEngine.Skia
         public static SKPaint ReplaceColor()
         {
             var paint = new SKPaint();
-            var remove_oldColor = new SKColor(200,0,0);
             byte[] r = new byte[256];
             byte[] g = new byte[256];
             byte[] b = new byte[256];

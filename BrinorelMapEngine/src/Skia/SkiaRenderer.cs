@@ -347,7 +347,6 @@ namespace Brinorel.MapEngine.Skia
 
                     }
                 }
-                var dashes = element.Style.Dashes;
                 // The cached paint's stroke width and dash effect are set from the line factor on
                 // every call.
                 var paint = GetPaint(element.Style, _lineSizeFactor, _iconSizeFactor);

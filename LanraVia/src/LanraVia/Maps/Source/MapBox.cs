@@ -57,7 +57,6 @@ namespace LanraVia.Maps.Source
             // Only the first tile of the list is served, so the requested area is expected to
             // match exactly one tile at its level.
             var tileList = WebTiles.TileListArea(tile, tile.Level, 0);
-            var numTiles = tileList.Count;
 
             var tile0 = tileList[0];
 
@@ -124,7 +123,6 @@ namespace LanraVia.Maps.Source
         public List<LocationArea> GetQuads(LocationArea globetile)
         {
             var list = WebTiles.QuadTile(globetile);
-            int count = list.Count;
 
             var quadlist = new List<LocationArea>();
 

@@ -28,7 +28,6 @@ namespace LanraVia.Maps.Source
         public async Task<byte[]> GetBitmap(LocationArea tile, int bmpwidth, int bmpheight)
         {
             var tileList = WebTiles.TileListArea(tile, tile.Level, 0);
-            int numTiles = tileList.Count;
 
             // Only the first tile covering the requested area is fetched, so callers are expected
             // to request areas matching one tile at tile.Level.
@@ -67,9 +66,7 @@ namespace LanraVia.Maps.Source
 
         public List<LocationArea> GetQuads(LocationArea globetile)
         {
-            var globex = globetile.LevelKey == "04_-409798981_1575000000";
             var list = WebTiles.QuadTile(globetile);
-            int count = list.Count;
 
             var quadlist = new List<LocationArea>();
 
