@@ -298,10 +298,10 @@ namespace Brinorel.MapEngine.Skia
                 {
                     if (clipping != null)
                     {
-                        var fuckenpoints = SkiaHelper.Clip(clipping, points);
-                        if (fuckenpoints.Length > 0)
+                        var clippedpoints = SkiaHelper.Clip(clipping, points);
+                        if (clippedpoints.Length > 0)
                         {
-                            var p = SkiaHelper.ProjToXY(_viewport, fuckenpoints);
+                            var p = SkiaHelper.ProjToXY(_viewport, clippedpoints);
                             // The second argument closes the polygon for outlined areas; plain
                             // lines stay open.
                             path.AddPoly(p, element.Style.IsOutlinedArea);
