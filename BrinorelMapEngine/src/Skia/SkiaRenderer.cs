@@ -94,7 +94,7 @@ namespace Brinorel.MapEngine.Skia
 
                         // The ordered query is lazy and is enumerated twice, once for the main
                         // pass and once for the icon pass; both see the same draw order.
-                        var xxx = renderresult.Scene.Elements.OrderBy((e) => e.Draworder);
+                        var elements_ordered = renderresult.Scene.Elements.OrderBy((e) => e.Draworder);
 
 
                         var elements_labels = new List<SceneElementSK>();
@@ -102,7 +102,7 @@ namespace Brinorel.MapEngine.Skia
 
                         // Lines, areas and tiles are drawn in draw order here; text and labels are
                         // only collected, so they end up above all geometry.
-                        foreach (var element in xxx)
+                        foreach (var element in elements_ordered)
                         {
                             if (ctoken.CheckCancelRequested("scene.rendercontent elements")) break;
                             if (element is SceneElementDrawing)
@@ -153,7 +153,7 @@ namespace Brinorel.MapEngine.Skia
 
                         // Icons come last, above labels, and in draw order, so the earlier of two
                         // overlapping icons wins the overlap check.
-                        foreach (var element in xxx)
+                        foreach (var element in elements_ordered)
                         {
                             if (ctoken.CheckCancelRequested("scene.rendercontent poi")) break;
                             if (element.Style != null && element.Style.IsPoi)
