@@ -229,8 +229,8 @@ namespace LanraVia.Portal
                     if (extinfos.Count > 0)
                     {
                         var infosesc = string.Join("<p>", extinfos.ToArray());
-                        var sliferjs = @"<html>{0}<p>{1}</html>";
-                        mark.Info = string.Format(sliferjs, WebUtility.HtmlEncode(mark.Info).Replace("\n", "<br>"), infosesc);
+                        var htmlformat = @"<html>{0}<p>{1}</html>";
+                        mark.Info = string.Format(htmlformat, WebUtility.HtmlEncode(mark.Info).Replace("\n", "<br>"), infosesc);
                     }
 
                     if (string.IsNullOrEmpty(mark.Name))
