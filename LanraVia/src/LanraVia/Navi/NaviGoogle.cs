@@ -438,7 +438,7 @@ namespace LanraVia.Navi
                                 var points = GooglePoly.DecodePolyline(step.polyline.points);
                                 foreach (IMarkPoint item in points)
                                 {
-                                    bool nol = true;
+                                    bool keep = true;
                                     if (smp != null)
                                     {
                                         double dm = Calculations.CalcDistanceMeter(smp.Coordinate, item.Coordinate);
@@ -458,9 +458,9 @@ namespace LanraVia.Navi
                                         // point and a zero distance gives no usable course.
                                         // Distance and time are still added, so the totals stay
                                         // correct.
-                                        nol = dm > 1;
+                                        keep = dm > 1;
                                     }
-                                    if (nol)
+                                    if (keep)
                                     {
                                         item.Speed = speed;
                                         item.Course = cs;
@@ -510,7 +510,7 @@ namespace LanraVia.Navi
                                 var points = GooglePoly.DecodePolyline(step.polyline.points);
                                 foreach (IMarkPoint item in points)
                                 {
-                                    bool nol = true;
+                                    bool keep = true;
                                     if (smp != null)
                                     {
                                         double dm = Calculations.CalcDistanceMeter(smp.Coordinate, item.Coordinate);
@@ -518,9 +518,9 @@ namespace LanraVia.Navi
                                         double sec = dm / step.distance.meter * step.duration.seconds;
                                         ts += TimeSpan.FromSeconds(sec);
                                         cs = Calculations.CalcCourse(smp.Coordinate, item.Coordinate);  // why has google poly not Course-Field
-                                        nol = dm > 1;
+                                        keep = dm > 1;
                                     }
-                                    if (nol)
+                                    if (keep)
                                     {
                                         item.Speed = speed;
                                         item.Course = cs;
