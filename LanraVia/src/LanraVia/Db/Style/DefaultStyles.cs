@@ -254,7 +254,7 @@ namespace LanraVia.Db.Style
         }
 
         /// <summary>
-        /// Wendet falls nötig einen DefaultStyle auf ein Otismarkstyle an
+        /// Wendet falls nötig einen DefaultStyle auf ein IMarkStyle an
         /// </summary>
         /// <param name="markstyle"></param>
         public static void ApplyDefaultStyleIfMissing(IMarkStyle markstyle)
@@ -275,7 +275,7 @@ namespace LanraVia.Db.Style
         }
 
         /// <summary>
-        /// Wendet falls nötig einen DefaultStyle auf ein OtisMarkEx an
+        /// Wendet falls nötig einen DefaultStyle auf ein IMarkEx an
         /// </summary>
         /// <param name="markex"></param>
         public static void ApplyDefaultStyleIfMissing(IMarkEx markex)
