@@ -94,7 +94,7 @@ namespace Brinorel.MapEngine.Skia
 
                         // The ordered query is lazy and is enumerated twice, once for the main
                         // pass and once for the icon pass; both see the same draw order.
-                        var xxx = renderresult.Scene.Elements.OrderBy((e) => e.Draworder);
+                        var elements_ordered = renderresult.Scene.Elements.OrderBy((e) => e.Draworder);
 
 
                         var elements_labels = new List<SceneElementSK>();
@@ -102,7 +102,7 @@ namespace Brinorel.MapEngine.Skia
 
                         // Lines, areas and tiles are drawn in draw order here; text and labels are
                         // only collected, so they end up above all geometry.
-                        foreach (var element in xxx)
+                        foreach (var element in elements_ordered)
                         {
                             if (ctoken.CheckCancelRequested("scene.rendercontent elements")) break;
                             if (element is SceneElementDrawing)
@@ -153,7 +153,7 @@ namespace Brinorel.MapEngine.Skia
 
                         // Icons come last, above labels, and in draw order, so the earlier of two
                         // overlapping icons wins the overlap check.
-                        foreach (var element in xxx)
+                        foreach (var element in elements_ordered)
                         {
                             if (ctoken.CheckCancelRequested("scene.rendercontent poi")) break;
                             if (element.Style != null && element.Style.IsPoi)
@@ -298,10 +298,10 @@ namespace Brinorel.MapEngine.Skia
                 {
                     if (clipping != null)
                     {
-                        var fuckenpoints = SkiaHelper.Clip(clipping, points);
-                        if (fuckenpoints.Length > 0)
+                        var clippedpoints = SkiaHelper.Clip(clipping, points);
+                        if (clippedpoints.Length > 0)
                         {
-                            var p = SkiaHelper.ProjToXY(_viewport, fuckenpoints);
+                            var p = SkiaHelper.ProjToXY(_viewport, clippedpoints);
                             // The second argument closes the polygon for outlined areas; plain
                             // lines stay open.
                             path.AddPoly(p, element.Style.IsOutlinedArea);
@@ -347,7 +347,6 @@ namespace Brinorel.MapEngine.Skia
 
                     }
                 }
-                var dashes = element.Style.Dashes;
                 // The cached paint's stroke width and dash effect are set from the line factor on
                 // every call.
                 var paint = GetPaint(element.Style, _lineSizeFactor, _iconSizeFactor);
@@ -720,9 +719,9 @@ namespace Brinorel.MapEngine.Skia
             var dy = element.Style.Dy + (h / 2.5f);
             // Align 1 starts the text at the point, 2 ends it there, 0 centres it; other values
             // start it at the point.
-            float plusx = ((int)element.Style.TextAlign == 1 ? 0 :
-                (int)element.Style.TextAlign == 2 ? w :
-                (int)element.Style.TextAlign == 0 ? w / 2 : 0);
+            float plusx = (element.Style.TextAlign == 1 ? 0 :
+                element.Style.TextAlign == 2 ? w :
+                element.Style.TextAlign == 0 ? w / 2 : 0);
 
             var P0 = new SKPoint(element.Point2.X - plusx + element.Style.Dx, element.Point2.Y + dy);
 
