@@ -204,12 +204,9 @@ namespace LanraVia.Tiles
 								using (var entryStream = _zip.GetInputStream(entry))
 								{
 									bytes = new byte[entry.Size];
-									// Read repeatedly, since a single Read call may return fewer
-									// bytes than Size.
-									int total = 0;
-									int read;
-									while (total < bytes.Length && (read = entryStream.Read(bytes, total, bytes.Length - total)) > 0)
-										total += read;
+									// Read until the buffer is full, since a single Read call may
+									// return fewer bytes than Size.
+									StreamUtils.ReadFully(entryStream, bytes);
 								}
 
 								if (_deCrypter != null)
