@@ -35,11 +35,11 @@ namespace BraroTec.Db
             return true;
         }
         /// <summary>
-        /// Only Show is handled; any other command returns false.
+        /// Show and Refresh are handled; any other command returns false.
         /// </summary>
         public async System.Threading.Tasks.Task<bool> DoCommand(eTabbedPageCommand cmd)
         {
-            if (cmd == eTabbedPageCommand.Show)
+            if (cmd == eTabbedPageCommand.Show || cmd == eTabbedPageCommand.Refresh)
             {
                 this.Show();
                 return true;
