@@ -11,6 +11,7 @@ namespace BraroTec.Helper {
       HorizontalOptions = LayoutOptions.StartAndExpand;
       BackgroundColor = Color.Transparent;
       button = new ImageButtonEx(icon, null, 40, false) { VerticalOptions = LayoutOptions.Center };
+      button.Clicked += (s, e) => Clicked?.Invoke(this, e);
       Children.Add(button);
       if (!string.IsNullOrEmpty(text)) {
         label1 = new Label { Text = text, Style = Styles.QvmTextLabelStyle, VerticalOptions = LayoutOptions.Center };
