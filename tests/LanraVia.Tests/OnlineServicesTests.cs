@@ -1,6 +1,9 @@
 using LanraVia.Geo;
 using LanraVia.Packages;
+using LanraVia.Db;
 using LanraVia.Portal;
+using LanraVia.Portal.Weather;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -47,6 +50,18 @@ namespace LanraVia.Tests
             var frankfurt = new Coordinate(50.11, 8.68);
             var diy = await SearchTools.SeachPortalOnline(null, eSearchRegion.Everywhere, 5000, frankfurt, frankfurt, null, "301", eSearchWhere.OsmOverpass);
             Assert.Equal(new[] { "Hornbach Frankfurt" }, Names(diy));
+        }
+
+        [Fact]
+        public async Task WeatherForecastForAnHour_GivesTheOneEntryNearestIt_WithTheTextsAsked()
+        {
+            var frankfurt = new Coordinate(50.11, 8.68);
+            var rain = await OpenWeather.Instance().Search(new SearchJob(eSearchWhere.LocationMap) { Center = frankfurt, Tag = new Parameter { Hour = 9, What = eWhatWeather.TextRain } });
+            var entry = (Waypoint)Assert.Single(rain.Marks).Mark;
+            Assert.InRange(entry.Datetime, DateTime.UtcNow.AddHours(6.5), DateTime.UtcNow.AddHours(10.5));
+
+            var wind = await OpenWeather.Instance().Search(new SearchJob(eSearchWhere.LocationMap) { Center = frankfurt, Tag = new Parameter { Hour = 9, What = eWhatWeather.TextWind } });
+            Assert.Contains("km/h", Assert.Single(wind.Marks).Mark.Name);
         }
 
         [Fact]

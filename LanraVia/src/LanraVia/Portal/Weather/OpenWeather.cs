@@ -146,13 +146,12 @@ namespace LanraVia.Portal.Weather
 
 
             // Key rounding matches the request: latitude 0.001° is about 111 m.
-            string key = center.Latitude.ToString("0.000") + "_" + center.Longitude.ToString("0.000") + "_" + hourbase.ToString() + "_" +  thissearch.Tag?.ToString();
+            string key = center.Latitude.ToString("0.000") + "_" + center.Longitude.ToString("0.000") + "_" + hourbase.ToString() + "_" +  what.ToString();
             if (_cacheForecast.TryGetValue(key, out SearchResults searchResults))
             {
                 //always change the dates
                 DateTime requestedtime = hourbase.AddHours(hour);
-                // At 14:20 UTC with hour 5, the entry nearest 19:00 UTC is taken. Only cache hits
-                // are reduced to one entry; the first call returns the whole list.
+                // At 14:20 UTC with hour 5, the entry nearest 19:00 UTC is taken.
                 Waypoint closest = GetClosestTime(searchResults, requestedtime);
                 // The cached waypoint itself gets the exact center coordinates.
                 closest.Lat = center.Latitude;
@@ -174,7 +173,8 @@ namespace LanraVia.Portal.Weather
             {
                 parsed = await ParseResultForecast(result.ResultAsString, what);
                 // Failed downloads and empty results are not cached, so the next call tries again.
-                if (parsed.Marks.Count > 0) { _cacheForecast.AddItem(key, parsed); }
+                // A cached list is answered from the cache, with the one entry nearest the hour.
+                if (parsed.Marks.Count > 0) { _cacheForecast.AddItem(key, parsed); return await GetForecast(thissearch, what, hour); }
             }
             else { parsed = new SearchResults() { ErrorMessage = result.ErrorMessage }; };
             parsed.Tag = thissearch.Tag;
